@@ -1,0 +1,5 @@
+namespace Calsavel;
+
+internal static partial class SelfTest
+{
+}

@@ -1,0 +1,41 @@
+using System.IO;
+
+namespace Calsavel
+{
+    /// <summary>
+    /// Detail defaults to null, so a check may report only its name and result.
+    /// </summary>
+    internal delegate void CheckFn(string name, bool ok, string detail = null);
+
+    /// <summary>
+    /// Ready is member zero, so a default-initialised EngineState reads as Ready.
+    /// </summary>
+    public enum EngineState
+    {
+        Ready,
+        NeverInstalled,
+        Partial,
+        Broken,
+        SelfTestFailed,
+        Older,
+        Unreadable,
+        InstallRecordMissing,
+        InstallRecordUnreadable,
+        EngineFolderGone,
+    }
+
+    public interface IRunHandle
+    {
+        string JobDir { get; }
+        int Pid { get; }
+        bool HasEnded { get; }
+        int? ExitCode { get; }
+        void Kill();
+    }
+
+    public interface IStepFiles
+    {
+        FileAttributes Attributes(string path);
+        void ReadStart(string path);
+    }
+}

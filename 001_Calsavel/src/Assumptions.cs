@@ -320,32 +320,3 @@ public static class Assumptions
         return src == null ? v : v + " (" + src + ")";
     }
 }
-
-public class AssumptionList
-{
-    /// <summary>
-    /// 0 when the summary gives none that can be read.
-    /// </summary>
-    public int Version;                      // the list's version number
-    public List<Assumption> Entries = new(); // weight first, then the run's own order
-    /// <summary>
-    /// Also counts duplicate ids and entries whose text has an unfilled hole.
-    /// </summary>
-    public int Skipped;                      // unreadable entries - counted, shown, never dropped
-}
-
-public class Assumption
-{
-    public string Id, Category, Weight, Text;              // required in every entry (the run names them for itself)
-    public string What, Is, When, Action;                  // optional
-    public string Unit, Source;                            // optional, but named when present
-    public List<string> Where = new();                     // optional
-    /// <summary>
-    /// Counts skipped elements too, so the numbers can have gaps.
-    /// </summary>
-    public int Index;                                      // position in the run's own numbering - the tie-break
-
-    public int WeightRank => Assumptions.WeightRank(Weight);
-    /// Different numbers, units, sources or where-it-applies lists are a difference.
-    public string ValueKey => (Is ?? "") + "|" + (Unit ?? "") + "|" + (Source ?? "") + "|" + string.Join("/", Where);
-}

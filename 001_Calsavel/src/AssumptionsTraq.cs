@@ -42,7 +42,7 @@ public sealed class Assumption
     }
 
     /// <summary>Key that compares two assumptions by value, unit and source.</summary>
-    public string ValueKey => Is + "|" + Unit + "|" + Source;
+    public string ValueKey => Is + "|" + Unit + "|" + Source + "|" + string.Join("/", Where);
 }
 
 /// <summary>

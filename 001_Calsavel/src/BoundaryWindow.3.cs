@@ -64,13 +64,13 @@ public sealed partial class BoundaryWindow : PanelForm
     readonly Label roughU = new() { AutoSize = true, Padding = new Padding(0, 6, 0, 0), Visible = false };
     readonly Label roughWarn = new() { AutoSize = true, ForeColor = Ui.Amber, UseMnemonic = false, Padding = new Padding(0, 2, 0, 2), Visible = false };
     readonly SoloToolTip tips = new() { AutoPopDelay = 20000, InitialDelay = 300 };
-    readonly List<BRow> rows = [];
+    List<BRow> rows = [];
     readonly HashSet<string> expanded = [];   // the (type -> value) pairs left open in the list
     bool building = true, composited = true;
     readonly System.Windows.Forms.Timer fade = new() { Interval = 6000 };
 
     readonly HighlightSet hl;
-    readonly List<BRow> merging = [];
+    List<BRow> merging = [];
     readonly List<BRow> multi = [];
     readonly CheckBox oneBoundary = new() { Text = "Make them one boundary", AutoSize = true, Visible = false };
 

@@ -6,6 +6,8 @@ using System.Linq;
 using Calsavel.CadShape;
 using WinForms = System.Windows.Forms;
 using Draw = System.Drawing;
+using Point = Calsavel.CadShape.Point;
+using View = Calsavel.CadShape.View;
 
 namespace Calsavel
 {

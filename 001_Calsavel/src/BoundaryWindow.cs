@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Calsavel.CadShape;
+using Point = System.Drawing.Point;
 
 namespace Calsavel;
 
@@ -30,53 +31,18 @@ public sealed partial class BoundaryWindow : PanelForm
     /// <summary>The one open editor.</summary>
     public static BoundaryWindow? Current;
 
-    readonly CadShape.Application app;
-    readonly PartDocument doc;
-    readonly Action onChanged;
-    readonly ListView list;
-    readonly Label help;
-    readonly Label selLabel, footer;
-    readonly Label swatch;
-    readonly CheckBox colourTick;
-    readonly ComboBox type, kind;
     bool soloMeasuring;
-    readonly TextBox value;
-    readonly Label unit;
-    readonly ComboBox terrain;
-    readonly FanEditor fanEd;
-    readonly Label fanL, dirAngle;
-    readonly ComboBox dir;
-    readonly TextBox vec;
-    readonly Label turbL;
-    readonly TextBox turbI;
-    readonly TextBox turbLen;
     FlowLayoutPanel? turbPresets;
-    readonly Label turbU1, turbU2;
-    readonly LinkLabel turbReset;
     bool turbOwn;   // the shown turbulence numbers are the user's own
-    readonly Label tempL, tempU;
-    readonly TextBox tempBox;
     bool tempOwn;   // the shown temperature is the user's own
-    readonly Button pickBtn, allBtn, splitBtn, mergeBtn, removeBtn, openingBtn, innerFanBtn, finishBtn, cancelPickBtn, doneBtn, backBtn, okBtn, applyBtn, cancelBtn;
-    readonly Label stateL;
     TableLayoutPanel? ed;
-    readonly Label typeL;
-    readonly Label valueL;
-    readonly Label terrainL, dirL, desc, errL;
-    readonly Label roughL, roughU, roughWarn;
-    readonly ComboBox roughList;
-    readonly TextBox roughVal;
     FlowLayoutPanel? roughBox;
     /// <summary>Makes an inner fan for the study.</summary>
     public static Action? OnInnerFan;
-    readonly ToolTip tips;
 
     const string HelpText = "Select a boundary in the Calsavel tree (↑/↓ walks it), or click a face in the 3D view, to edit it here.";
-    List<BRow> rows = new();
-    readonly HashSet<string> expanded = new();
     Study? study;
     bool loading;
-    HighlightSet? hl;
     InteractionEvents? ie;
     SelectEvents? se;
     KeyboardEvents? ke;
@@ -88,10 +54,9 @@ public sealed partial class BoundaryWindow : PanelForm
 
     string? curKey, pendingKey;
     Face? pendingFace;
-    bool prepared, building;
+    bool prepared;
     int quietRow;   // the row changes Prepare and SelectIndex write are not the user's: no tree command runs inside
     bool treeDue;   // the tree's row is due once the quiet work has ended
-    bool composited;  // whole-window swaps paint one window so the panel behind does not show; off afterwards
     bool shownDone;
     bool hold;      // one opaque window across a whole-window swap: new frames paint only when the swap ends
     Action? afterShown;
@@ -99,10 +64,6 @@ public sealed partial class BoundaryWindow : PanelForm
     bool editMode, dirty;
     Point editSpot;
     bool userMoved, placing;
-    readonly System.Windows.Forms.Timer fade;
-    List<BRow>? merging;
-    readonly List<BRow> multi = new();
-    readonly CheckBox oneBoundary;
     readonly Label refuseL;
     const string SplitNote = " The opening must be a face of its own: if it is part of a larger face, split it in your CAD (with a sketch of the opening) and export the STEP file again.";
     const string OutletNote = "\nPressure at the outlet relative to the surroundings: 0 Pa = the flow leaves into open air. Only pressure differences drive the flow, so forces and the pressure drop do not change with it; set it only when the outlet blows into a space at another pressure (e.g. a tank at +200 Pa).";

@@ -9,7 +9,7 @@ public sealed partial class PostWindow : Form
     private struct Readout
     {
         public bool Liquid;
-        public UnitSystem UnitSys;
+        public bool UnitSys;
         public double FlowFactor;
         public string FlowUnit;
     }

@@ -9,15 +9,12 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Calsavel
 {
     public sealed partial class PostWindow : Form
     {
-        internal readonly AssumptionsBox assumeBox = new AssumptionsBox();
-        internal readonly AssumptionsBox assumeReport = new AssumptionsBox();
-        private readonly FlowLayoutPanel soloSetupRev;
-        private readonly FlowLayoutPanel soloTrust;
         /// <summary>
         /// Null means Quality.html gave no readable counts.
         /// </summary>
@@ -36,7 +33,6 @@ namespace Calsavel
         private Panel makingStrip;
         private Label makingLine;
         private Label makingNote;
-        private readonly List<Button> makingButtons;
         private Timer makingClock;
         private DateTime? makingSince;
         private string makingWatched;
@@ -57,9 +53,6 @@ namespace Calsavel
         private string visibleSent;
         private JsonElement runSummary;
 
-        private readonly Button mFaces = new Button();
-        private readonly ComboBox mAbout = new ComboBox();
-        private readonly Button mCopyF = new Button();
 
         private Control mAboutRow;
         private bool fillingAbout;
@@ -72,16 +65,10 @@ namespace Calsavel
         private SelectEvents fSel;
         private bool fPicking;
 
-        private readonly ListView measureList;
-        private readonly Label measureNote;
-        private readonly Label measureDetail;
-        private readonly Button mBoundary, mCut, mBody, mRename, mRemove;
 
         private MeasureStore mstore;
         private string mstoreFile;
-        private readonly Dictionary<string, JsonElement> measured = new Dictionary<string, JsonElement>();
         private List<(string Command, string Text, string Output)> runPatches;
-        private double runCp;
         private bool runHeat;
         private string mFor;
         private Action mStopWait;
@@ -92,8 +79,6 @@ namespace Calsavel
         private SelectEvents mSel;
         private bool mPicking;
 
-        private readonly ListView paramList;
-        private readonly Label paramHead, paramNote;
         private string paramPng;
 
         private static PostWindow current;
@@ -101,30 +86,11 @@ namespace Calsavel
         private readonly CadShape.Application app;
         private readonly PartDocument doc;
 
-        private List<RunInfo> runs;
         private RunInfo run;
-        private readonly ComboBox picker;
-        private readonly Label head;
-        private readonly Label headSub;
-        private readonly Label verdict;
-        private readonly FlowLayoutPanel aiRev;
-        private readonly LinkLabel liveRun;
         private string liveJob;
         private Action liveOpen;
         private Timer liveTimer;
-        private readonly LinkLabel openDesign;
         private string designCopy;
-        private readonly Label changed;
-        private readonly FlowLayoutPanel tiles;
-        private readonly TabControl tabs;
-        private readonly TextBox brief;
-        private readonly FlowLayoutPanel outputs;
-        private readonly Dictionary<string, CheckBox> formats = new Dictionary<string, CheckBox>();
-        private readonly ComboBox lang;
-        private readonly CheckBox anon;
-        private readonly Label aiNote;
-        private readonly Button make;
-        private readonly Timer timer;
 
         private string viewJson;
         private Control viewer;
@@ -136,82 +102,48 @@ namespace Calsavel
         public static Action<string, string> Act;
         public static PartDocument LiveDoc;
         private bool liveShown;
-        private string loadTimes;
-        private readonly Label saveTo;
-        private readonly Button changeTo;
-        private readonly LinkLabel backToDl;
-        private readonly TabPage reportPage;
         private Button reportBtn;
         private Button headerVideo;
         private FlowLayoutPanel runRow;
         private Action studioAct;
-        private string chipText, chipTip, chipKey;
         private Color chipBack, chipFore;
         private bool runLiquid;
-        private readonly Button alarmLine;
         private double splitFrac;
-        private readonly Panel view3dHost;
         public Action<int> ShowMode;
         private string ready3d;
         private Button inInventor;
         private Button studioBtn;
-        private readonly ToolTip tip = new ToolTip();
-        private readonly List<CheckBox> chipButtons = new List<CheckBox>();
         private int listedWidth;
         private string makingDir;
         private TableLayoutPanel chipsRef;
         private bool? internalFlow;
-        private readonly Label noVideo;
 
         private List<Control> soloHeld;
 
         private Timer wait3d;
 
         private TableLayoutPanel resTab;
-        private readonly List<Label> resNotes = new List<Label>();
         private bool fittingRes;
         private TextBox answerBox;
         private string answerDir;
         private bool makingFigures;
 
-        private readonly Dictionary<string, string> seen = new Dictionary<string, string>();
 
-        private readonly TabPage resultPage = new TabPage { Text = "Results: Files and viewer" };
-        private readonly TabPage explorePage = new TabPage { Text = "Design explorations" };
-        private readonly TabPage trayPage = new TabPage { Text = "Design explorations" };
-        private readonly Panel qualityHost;
-        private readonly Label verdictLine;
-        private readonly ListView viewList;
-        private readonly ListView trayList;
-        private readonly TextBox caption;
-        private readonly TextBox outline;
-        private readonly Label exploreStatus, trayNote;
         private bool outlineEdited;
         private bool filling;
         private bool repSized;
 
-        private readonly TableLayoutPanel strip;
-        private readonly Label[] stageLabels = new Label[7];
         private bool shortStages;
-        private readonly LinkLabel stageNote;
 
-        private readonly LinkLabel picOpen, picFolder;
-        private readonly Button pickBtn, pickCancel;
 
-        private readonly ImageList thumbs;
 
-        private readonly PictureBox pathPic;
         private string pathFile;
 
-        private readonly FlowLayoutPanel lookRow;
-        private List<object> looks;
 
-        private readonly Dictionary<string, Sec> secs = new Dictionary<string, Sec>();
 
         private Panel shownBody;
         private List<(string caption, bool download, string time, bool get, bool adjust, bool filter)> shownRows;
         private string shownSel;
-        private readonly List<int> shownIdx = new List<int>();
         private ViewStore store;
 
         private string storeFile;
@@ -235,8 +167,6 @@ namespace Calsavel
         private bool meshReady;
         private bool meshMode;
 
-        private readonly Dictionary<string, System.Threading.Tasks.TaskCompletionSource<string>> waiting =
-            new Dictionary<string, System.Threading.Tasks.TaskCompletionSource<string>>(StringComparer.Ordinal);
         private static bool hintSeenNow;
         private bool lastDirty;
 
@@ -250,11 +180,7 @@ namespace Calsavel
         private InteractionEvents pickIe;
         private SelectEvents pickSel;
         private bool picking;
-        private readonly List<object> picked;
-        private readonly Label pickStatus;
-        private readonly FlowLayoutPanel planesRow;
         private string planeShown;
-        private List<WorkPlane> planeList;
         private Form manageOpen;
 
         // Windows' own window enumeration, caption reading and foreground handling.

@@ -9,7 +9,9 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Calsavel.CadShape;
+using Point = System.Drawing.Point;
 
 namespace Calsavel
 {

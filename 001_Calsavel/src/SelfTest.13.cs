@@ -8,9 +8,9 @@ using Calsavel.CadShape;
 using Calsavel.Geo;
 using Calsavel.Pathway;
 using Calsavel.Shell;
-using Calsavel.SoloExamples;
+using static Calsavel.SoloExamples;
 using Calsavel.SoloStages;
-using SoloWindows;
+using static Calsavel.SoloWindows;
 using static Calsavel.StepPartModel;
 
 namespace Calsavel;

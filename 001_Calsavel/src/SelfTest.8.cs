@@ -5,7 +5,7 @@ namespace Calsavel;
 
 /// <summary>The same drives <c>selftest.py</c> runs, against the studies the schema
 /// reads — <c>Calsavel --selftest &lt;study.json&gt; &lt;exportDir&gt;</c>.</summary>
-internal static class SelfTest
+internal static partial class SelfTest
 {
     private static JsonObject BoxesJson(StepPartModel part)
     {

@@ -15,6 +15,8 @@ namespace Calsavel;
 /// </summary>
 static partial class Ui
 {
+    /// <summary>The product's name as the windows show it.</summary>
+    public const string Product = "Calsavel CFD";
   /// <summary>
   /// ConditionalWeakTable entries go with their form once it is collected, so none of these tables
   /// needs clearing on close.

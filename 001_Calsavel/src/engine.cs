@@ -7,23 +7,6 @@ namespace Calsavel
     /// </summary>
     internal delegate void CheckFn(string name, bool ok, string detail = null);
 
-    /// <summary>
-    /// Ready is member zero, so a default-initialised EngineState reads as Ready.
-    /// </summary>
-    public enum EngineState
-    {
-        Ready,
-        NeverInstalled,
-        Partial,
-        Broken,
-        SelfTestFailed,
-        Older,
-        Unreadable,
-        InstallRecordMissing,
-        InstallRecordUnreadable,
-        EngineFolderGone,
-    }
-
     public interface IRunHandle
     {
         string JobDir { get; }

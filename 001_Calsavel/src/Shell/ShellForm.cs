@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Calsavel.Geo;
 
 namespace Calsavel.Shell;
 
@@ -48,9 +49,9 @@ public sealed partial class ShellForm : Form
     /// are separate from marked, which only the tree's own clicks change.
     /// </summary>
     private readonly HashSet<string> faceMarks = [];
-    private readonly SoloTip outTips = new() { AutoPopDelay = 15000 };
-    private readonly SoloTip upTips = new() { AutoPopDelay = 15000 };
-    private readonly SoloTip stepTips = new() { AutoPopDelay = 20000, InitialDelay = 500, ReshowDelay = 200 };
+    private readonly SoloToolTip outTips = new() { AutoPopDelay = 15000 };
+    private readonly SoloToolTip upTips = new() { AutoPopDelay = 15000 };
+    private readonly SoloToolTip stepTips = new() { AutoPopDelay = 20000, InitialDelay = 500, ReshowDelay = 200 };
     /// <summary>
     /// Ticks once a second. OnShown starts it only when SoloWindows.SendJobs is set, so
     /// QueueWatched is false otherwise.

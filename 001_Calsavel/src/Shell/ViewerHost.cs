@@ -288,6 +288,10 @@ public sealed class ViewerHost : IPartView, IDisposable
     public void SetView(string name) => Send(new JsonObject { ["type"] = "setView", ["name"] = name });
     public event Action? PartShown;
     public void EndPick() => Send(new JsonObject { ["type"] = "endPick" });
+    /// <summary>Shows a run's results (or its mesh) in place of the part; null goes back to the part.</summary>
+    public void ShowResults(RunView? run) => Send(run is null ? new JsonObject { ["type"] = "showResults" }
+        : new JsonObject { ["type"] = "showResults", ["job"] = run.JobFolder, ["label"] = run.Label, ["data"] = run.DataDir,
+            ["mesh"] = run.MeshDir, ["up"] = run.UpAxis, ["us"] = run.Us, ["mode"] = run.Mode });
     public void Dispose()
     {
         try { web?.Dispose(); } catch { /* tearing down */ }

@@ -372,7 +372,9 @@ def op_open(a):
                       % os.path.basename(path))
     if info["unit"] not in ("mm", "unknown"):
         notices.append({"code": "unit", "where": "", "severity": "notice",
-                        "text": "The file is drawn in %s; Calsavel reads it in millimetres." % info["unit"]})
+                        "text": "The file is drawn in %s; Calsavel reads it in millimetres." % {
+                            "in": "inches", "ft": "feet", "m": "metres", "cm": "centimetres", "dm": "decimetres",
+                            "um": "micrometres", "km": "kilometres", "mil": "mils", "yd": "yards", "mi": "miles"}.get(info["unit"], info["unit"])})
     if info["unit"] == "unknown":
         notices.append({"code": "unit_unknown", "where": "", "severity": "notice",
                         "text": "The file does not say its length unit; we took millimetres."})
@@ -694,11 +696,9 @@ def passages(b, f):
             cap = Part.Face(w)
         except Exception:
             continue
-        p = inner_point(cap)
-        if p is None: continue
         eps = min(0.5, 0.05 * math.sqrt(max(cap.Area, 1e-12)))
-        try:
-            if not b.shape.isInside(p - n * eps, 1e-7, True): out.append((k, w, cap))
+        try:   # a hole goes in when the part has no material right behind its whole disc
+            if abs(cap.extrude(n * -eps).common(b.shape).Volume) < 1e-3 * cap.Area * eps: out.append((k, w, cap))
         except Exception:
             pass
     return out

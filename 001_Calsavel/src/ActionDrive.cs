@@ -120,7 +120,7 @@ public sealed class ActionDrive
     /// </summary>
     public Form RunWindow()
     {
-        SoloWindows.OpenRunStatus(part);
+        SoloWindows.OpenRunStatus(part, null, null);
         // The newest modeless window that is still undisposed is taken to be the run window.
         var w = modeless.LastOrDefault(f => !f.IsDisposed)
             ?? throw new DriveFailed("The run window did not open.");
@@ -151,5 +151,69 @@ public sealed class ActionDrive
         Drive.Click(b);
         Drive.Pump(3);
         return true;
+    }
+
+    /// <summary>The run window, opened on first use, with its action boxes by name.</summary>
+    public RunView Window => window ??= new RunView(RunWindow());
+    private RunView? window;
+
+    public sealed record Box(Control Inner);
+
+    /// <summary>The run window's boxes: "length" holds Run longer, "endtime" the transient run from this result.</summary>
+    public sealed class RunView(Form form)
+    {
+        public Form Form => form;
+        public Named Boxes { get; } = new(form);
+    }
+
+    public sealed class Named(Form form)
+    {
+        private static readonly Dictionary<string, string[]> holds = new()
+        {
+            ["length"] = ["Run longer"], ["endtime"] = ["Continue as transient", "Switch to unsteady flow"],
+        };
+        /// <summary>The box holding the named action's button, when the window shows it.</summary>
+        public Box? this[string name] =>
+            Drive.All(form).OfType<Button>().Where(Drive.OnScreen).FirstOrDefault(b => holds[name].Any(s => b.Text.StartsWith(s, StringComparison.Ordinal))) is { } b
+                ? new Box(b.Parent!)
+                : throw new DriveFailed($"The run window shows no \"{holds[name][0]}\": " + string.Join(" | ", Buttons(form)));
+    }
+
+    /// <summary>Presses the action's button in its box; questions that may come are answered as planned.</summary>
+    private void PressIn(Control inner, params string[] starts)
+    {
+        var b = Drive.All(inner).OfType<Button>().Where(Drive.OnScreen).FirstOrDefault(x => starts.Any(s => x.Text.StartsWith(s, StringComparison.Ordinal)))
+            ?? throw new DriveFailed($"The run window's box has no \"{starts[0]}\".");
+        Drive.Steps.Add($"run window: \"{b.Text}\"");
+        Drive.Click(b);
+        Drive.Pump(3);
+    }
+
+    /// <summary>An answer to a question the action asks only in some cases: dropped when it was not asked.</summary>
+    private void Maybe(string title, string button, Action act)
+    {
+        plan.Add((title, button));
+        try { act(); } finally { plan.Remove((title, button)); }
+    }
+
+    public void RunAgainLonger(Control inner) => Maybe("Run longer", "Run longer", () => PressIn(inner, "Run longer"));
+
+    public void RunTransient(Control inner) =>
+        Maybe("continue as transient", "Start transient", () => Maybe("switch to unsteady flow", "Switch",
+            () => PressIn(inner, "Continue as transient", "Switch to unsteady flow")));
+
+    /// <summary>The run window's Discard results, answered Yes.</summary>
+    public void Discard()
+    {
+        Answer("discard results", "Yes");
+        if (!Press(Window.Form, "Discard results")) throw new DriveFailed("The run window shows no \"Discard results\": " + string.Join(" | ", Buttons(Window.Form)));
+    }
+
+    /// <summary>The active study's "Delete study…", answered Delete study; whether it was deleted.</summary>
+    public bool DeleteStudy()
+    {
+        Answer("delete study", "Delete study");
+        Drive.Steps.Add("study menu: \"Delete study…\"");
+        return SoloWindows.DeleteStudy(part, null, null, Studies.ActiveId(part.Doc), true);
     }
 }

@@ -55,7 +55,7 @@ public static class AiReview
                 if (findings.Count > 0) ShowCard("AI review of the set-up", Summary(el), findings);
             },
             why => Log.Write("ai checks: set-up review failed: " + why),
-            timeoutSeconds: 240);
+            timeoutS: 240);
     }
 
     // ---------- AFTER the run: the card inside Result ----------
@@ -242,8 +242,39 @@ public static class AiReview
                 }
                 wait.Text = "No AI review this time: " + why;
                 wait.ForeColor = Ui.Note;
-            }, timeoutSeconds: 240, soloReachable: true);
+            }, timeoutS: 240, rawWhy: true);
     }
+
+    /// <summary>The result review of the run whose results are in <paramref name="dir"/>, asked into the
+    /// results window's panel; <paramref name="after"/> runs now and again once the answer is in. A review
+    /// kept under another <paramref name="pkey"/> was written for another state of the run and is asked again.</summary>
+    public static void Ask(CadShape.PartDocument doc, FlowLayoutPanel host, Action after, string? dir = null, string? pkey = null)
+    {
+        if (dir == null || !File.Exists(Path.Combine(dir, "summary.json"))) return;
+        JsonElement sum;
+        try { using var d = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "summary.json"))); sum = d.RootElement.Clone(); }
+        catch (Exception ex) { Log.Write("ai checks: summary: " + ex.Message); return; }
+        string keyFile = Path.Combine(dir, "ai_review.key.txt");
+        try
+        {
+            if (pkey != null && File.Exists(keyFile) && File.ReadAllText(keyFile).Trim() != pkey) File.Delete(Path.Combine(dir, "ai_review.json"));
+            if (pkey != null) Disk.WriteAllText(keyFile, pkey);
+        }
+        catch { }
+        string verdict = sum.TryGetProperty("verdict", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
+        Result(host, dir, Path.GetDirectoryName(dir), sum, verdict);
+        after();
+        ControlEventHandler late = null;
+        late = (_, _) => { host.ControlAdded -= late; if (host.IsHandleCreated) host.BeginInvoke(after); else after(); };
+        host.ControlAdded += late;
+    }
+
+    /// <summary>A run's mark as a review key that ignores case, spacing and digits past the fourth significant one,
+    /// so a result read again with the same numbers keeps its review.</summary>
+    public static string LooseKey(string mark)
+        => Regex.Replace(Regex.Replace((mark ?? "").ToLowerInvariant(), @"\s+", " "),
+            @"\d+(\.\d+)?", m => double.TryParse(m.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double x)
+                ? x.ToString("G4", System.Globalization.CultureInfo.InvariantCulture) : m.Value).Trim();
 
     // true when the service turned the request down for the licence
     public static bool LicenceRefused(string why)

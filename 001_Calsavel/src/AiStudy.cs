@@ -82,7 +82,7 @@ namespace Calsavel
                         double[] normal = null;
                         if (f.SurfaceType == SurfaceTypeEnum.kPlaneSurface)
                         {
-                            Point pt = f.PointOnFace; double[] pp = { pt.X, pt.Y, pt.Z }; double[] n = new double[3];
+                            var pt = f.PointOnFace; double[] pp = { pt.X, pt.Y, pt.Z }; double[] n = new double[3];
                             f.Evaluator.GetNormalAtPoint(ref pp, ref n);
                             normal = new[] { System.Math.Round(n[0], 3), System.Math.Round(n[1], 3), System.Math.Round(n[2], 3) };
                         }

@@ -48,7 +48,7 @@ namespace Calsavel {
             int wi = Ax(s.Wind).axis, ui = Ax(s.Up).axis, si = 3 - wi - ui;
             var sizes = new[] { (hi[wi] - lo[wi]) / 100, (hi[si] - lo[si]) / 100, (hi[ui] - lo[ui]) / 100 };
             bool small = sizes.Max() < 1;
-            Q q = small ? Q.LColor : Q.L;
+            Q q = small ? Q.SmallLength : Q.Length;
             string dims = string.Join(" × ", sizes.Select(x => Fmt.SigN(Units.Out(q, x, st.US), 3))) + " " + Units.Unit(q, st.US);
             var names = st.Solids.Select(x => x.Name).ToList();
             string around = names.Count == 0 ? ""
@@ -310,7 +310,7 @@ namespace Calsavel {
         // is excluded from the other studies that would take it as a solid.
         public static void AfterBuild(PartDocument doc, SurfaceBody box, Spec s) {
             var f = Store.ReadFlow(doc) ?? new FlowSettings { Terrain = "II" };
-            f.Type = s.Still ? FlowType.Still : FlowType.Instationary; f.AirBox = true; f.Up = s.Up; f.WindDir = s.Wind; f.Ground = s.Ground;
+            f.Type = s.Still ? FlowType.Internal : FlowType.ExternalBox; f.AirBox = true; f.Up = s.Up; f.WindDir = s.Wind; f.Ground = s.Ground;
             if (f.Terrain == null) f.Terrain = "II";
             // Still air: natural convection, gravity against Up, heat on the first time.
             if (s.Still) { bool wasStill = !f.StillAir; f.StillAir = true;
@@ -374,7 +374,7 @@ namespace Calsavel {
             public Panel(bool newStudy, Spec startSpec, Func<bool, string, string, Spec> calsavelSizes, bool usUnits, SurfaceBody body, bool legacy) {
                 NewStudy = newStudy; start = startSpec.Copy(); sizes = calsavelSizes; us = usUnits; Body = body; Legacy = legacy;
                 var bold = new Font("Segoe UI", 9.5f, FontStyle.Bold);
-                q = Math.Max(Math.Max(start.Upstream, start.Downstream), Math.Max(start.Sides, start.Top)) < 1 ? Q.LColor : Q.L;
+                q = Math.Max(Math.Max(start.Upstream, start.Downstream), Math.Max(start.Sides, start.Top)) < 1 ? Q.SmallLength : Q.Length;
                 if (legacy) {
                     var show = new LinkLabel { AutoSize = true, Text = "Show the air around the part as a see-through body \"Air\" ›", Margin = new Padding(0, Ui.Px(2), 0, 0) };
                     new SoloToolTip().SetToolTip(show, "Studies made before v0.47.17 build the air box at the run, without showing it. With the body you see it and can resize it; the study then treats it as its fluid region.");
@@ -426,7 +426,7 @@ namespace Calsavel {
                     }
                     var (lo, hi) = BoxAround(solidBox.Value, s);
                     int wi = AirBox.Ax(s.Wind).axis, ui = AirBox.Ax(s.Up).axis, si = 3 - wi - ui;
-                    var q = new[] { hi[wi] - lo[wi], hi[si] - lo[si], hi[ui] - lo[ui] }.Max() < 100 ? Q.LColor : Q.L;
+                    var q = new[] { hi[wi] - lo[wi], hi[si] - lo[si], hi[ui] - lo[ui] }.Max() < 100 ? Q.SmallLength : Q.Length;
                     dimsL.Text = "Box: " + string.Join(" × ", new[] { wi, si, ui }.Select(i => Fmt.SigN(Units.Out(q, (hi[i] - lo[i]) / 100, us), 3))) + " " + Units.Unit(q, us)
                         + (start.Still ? $" ({"XYZ"[wi]} × {"XYZ"[si]} × up)" : " (along the wind × across × up)");
                     if (t14L != null) {

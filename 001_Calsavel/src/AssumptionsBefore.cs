@@ -33,7 +33,7 @@ public static class AssumptionsBefore
 
         // Porous bodies and ignored bodies are dropped too, not just the fluid.
         return [.. Study.Bodies(st.Doc).Where(b =>
-            b != st.Fluid && Study.RoleOf(b) != BodyRole.Porous && Study.RoleOf(b) != BodyRole.Ignore)];
+            b != st.Fluid && Study.RoleOf(b) != BodyRole.Porous && Study.RoleOf(b) != BodyRole.Excluded)];
     }
 
     private static string N(double x, string f = "0.##")

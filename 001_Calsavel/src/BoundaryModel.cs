@@ -116,7 +116,7 @@ public static class BoundaryModel
 
     /// <summary>The table, top to bottom. A face with no tag renders with its default:
     /// a no-slip wall, or symmetry where that is the face's default.</summary>
-    public static List<BRow> Build(PartDocument doc, Study st, ISet<string> expanded)
+    public static List<BRow> Build(PartDocument doc, Study st, ISet<string> expanded = null)
     {
         var rows = new List<BRow>();
         // Maps a face key to true if any issue listing that face blocks, or false if its issues
@@ -132,7 +132,7 @@ public static class BoundaryModel
             // with no issue.
             return bad is true ? "✗" : bad == false ? "!" : set ? "●" : "·";
         }
-        if (st.Type == FlowType.External) rows.AddRange(AutoSides(st));
+        if (st.Type == FlowType.ExternalAuto) rows.AddRange(AutoSides(st));
         else if (st.Type == FlowType.ExternalBox && st.GroundSide == null && st.UpSource != "ground")
         {
             if (!st.Flow!.AirBox || AirBox.Of(st) == null)
@@ -141,7 +141,7 @@ public static class BoundaryModel
                     ValueText = "lift is measured along it", DirText = "",
                     Dot = SoloUpConfirm.Needed(st) ? "○" : "●" });
         }
-        if (st.Type != FlowType.External && st.Fluid != null)
+        if (st.Type != FlowType.ExternalAuto && st.Fluid != null)
         {
             // An ExternalBox study lists only the faces on the box's outer sides. Other studies
             // list every fluid face.

@@ -55,7 +55,7 @@ public sealed partial class BoundaryWindow : PanelForm
                 // Only the part of the window that's on this screen: on
                 // a two-monitor setup the far screen would push the pane
                 // onto your secondary display.
-                if (GetWindowRect(new(app.MainFrameHWND), out var wr))
+                if (GetWindowRect((nint)app.MainFrameHWND, out var wr))
                     area = Rectangle.Intersect(area,
                         Rectangle.FromLTRB(wr.L, wr.T, wr.R, wr.B));
             }

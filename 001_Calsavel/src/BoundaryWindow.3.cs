@@ -15,7 +15,7 @@ public sealed partial class BoundaryWindow : PanelForm
     readonly CadShape.Application app;
     readonly PartDocument doc;
     readonly Action onChanged;
-    readonly ListView list = new() { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = true, GridLines = false, Dock = DockStyle.Fill };
+    readonly ListView list = new() { View = System.Windows.Forms.View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = true, GridLines = false, Dock = DockStyle.Fill };
     readonly Label help = new() { AutoSize = true, ForeColor = Color.DimGray };
     readonly Label selLabel = new() { AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) },
                    footer = new() { AutoSize = true };
@@ -79,6 +79,37 @@ public sealed partial class BoundaryWindow : PanelForm
         this.app = app;
         this.doc = doc;
         this.onChanged = onChanged;
+        // The solid, porous, contact and heat controls BoundaryWindow.cs declares: built here, with the
+        // window, and filled and shown per row by BuildSolidBox, BuildPorous, BuildContact and the Fill* methods.
+        Label Note() => new() { AutoSize = true, ForeColor = Color.DimGray, UseMnemonic = false, MaximumSize = new Size(Ui.Px(420), 0), Padding = new Padding(0, 2, 0, 2) };
+        FlowLayoutPanel Row(bool down = false) => new() { AutoSize = true, WrapContents = false, Margin = new Padding(0), FlowDirection = down ? FlowDirection.TopDown : FlowDirection.LeftToRight };
+        ComboBox List() => new() { DropDownStyle = ComboBoxStyle.DropDownList };
+        refuseL = new Label { AutoSize = true, ForeColor = Color.Firebrick, UseMnemonic = false, Padding = new Padding(6, 8, 0, 0), Visible = false };
+        matL = new Label { Text = "Material:", AutoSize = true, Padding = new Padding(0, 6, 0, 0), Visible = false };
+        solidBox = Row(true); solidBox.Visible = false; mat = List(); matNote = Note(); customRow = Row(); customRow.Visible = false;
+        kBox = new(); rhoBox = new(); cpBox = new(); powBox = new(); contactBox = new(); coatMm = new(); coatK = new();
+        outsideBox = List(); outH = new(); outEmis = new(); outAbs = new(); outRow2 = Row(); outRow2.Visible = false;
+        porBox = Row(true); porBox.Visible = false; porMode = List(); porDir = List(); porAxisBox = List();
+        porTable = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, WordWrap = false };
+        porCurve = new Panel { BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+        porTableL = Note(); porOpen = new(); porHole = new(); porThick = new(); porCpsi = new(); porWall = new();
+        porSheet = Row(true); porOpenRow = Row(); porHoneyRow = Row(); porAxisRow = Row();
+        porAxisPick = new Button { Text = "Pick in the 3D view…", AutoSize = true };
+        porMeasure = new LinkLabel { Text = "Measure the holes on the plate…", AutoSize = true, Margin = new Padding(0, Ui.Px(2), 0, Ui.Px(2)) };
+        porAxisNote = Note(); porNote = Note();
+        coatLink = new LinkLabel { Text = "Coating on its faces (paint, anodising)…", AutoSize = true, Margin = new Padding(Ui.Px(2), Ui.Px(4), 0, 0) };
+        faceHeatLink = new LinkLabel { Text = "A heater or a fixed temperature on some of its faces: pick them…", AutoSize = true };
+        faceCards = new HeatCards(false); bodyCards = new HeatCards(true);
+        allWetNote = Note(); allWetNote.Visible = false;
+        contactPanel = Row(true); contactPanel.Visible = false;
+        cPerfect = new RadioButton { Text = "Perfect contact (as if one body)", AutoSize = true };
+        cPaste = new RadioButton { Text = "Thermal paste or grease (0.2 K·cm²/W)", AutoSize = true };
+        cMetal = new RadioButton { Text = "Dry metal on metal (1.5 K·cm²/W)", AutoSize = true };
+        cPad = new RadioButton { Text = "A thermal pad", AutoSize = true };
+        cR = new RadioButton { Text = "A resistance", AutoSize = true };
+        cMm = new(); cK = new(); cRBox = new(); cNote = Note();
+        emisBox = new TextBox { Visible = false }; emisU = new Label { Text = "emissivity", AutoSize = true, Padding = new Padding(2, 6, 0, 0), Visible = false };
+        seeThrough = new LinkLabel { Text = "See through the fluid body", AutoSize = true, Visible = false };
         Text = "Calsavel: Boundaries · " + Studies.Active(doc).Name;
         Font = new Font("Segoe UI", 9f);
         ShowInTaskbar = false;
@@ -95,16 +126,16 @@ public sealed partial class BoundaryWindow : PanelForm
         // the default location stays.
         try { editSpot = new System.Drawing.Point(Screen.FromHandle(new System.IntPtr(app.MainFrameHWND)).WorkingArea.Left + Ui.Px(330), Screen.FromHandle(new System.IntPtr(app.MainFrameHWND)).WorkingArea.Top + Ui.Px(190)); Location = editSpot; }
         catch { }
-        // editSpot follows the user's moves, so the Geometry button reopens the rebuilt window
-        // where this one was left.
-        ResizeEnd += (_, _) => editSpot = Location;
-        PanelPlace.Remember(this, "boundaries", () => ReferenceEquals(this, App.Boundaries));
-        PanelPlace.SelfPlaced(this, () => building);
+        // editSpot follows the user's moves: the edit form goes back there when no kept spot is
+        // found (PlaceForMode), and a move while editing keeps it where it was put (SoloPlacesItself).
+        ResizeEnd += (_, _) => { editSpot = Location; if (editMode && !placing && !hold) userMoved = true; };
+        PanelPlace.Remember(this, "boundaries", () => ReferenceEquals(this, Current));
+        PanelPlace.SelfPlaced(this, () => building || SoloPlacesItself);
         PanelPlace.PlaceOnGrowth(this, "boundaries",
-            () => App.Marker?.Entity == doc.Entity, () => LamG.Tr("pa.boundaries", "boundaries"));
+            () => SoloPlacesItself, () => "boundaries");
         // The fade only runs once the pointer is off the panel. While the pointer is over it, each
         // tick restarts the wait.
-        fade.Tick += (_, _) => { if (Bounds.Contains(Cursor.Position)) Restart(); else TickFade(null); };
+        fade.Tick += (_, _) => { if (Bounds.Contains(Cursor.Position)) Restart(); else TickFade(); };
         MouseEnter += (_, _) => Restart();
         Disposed += (_, _) => { fade.Stop(); fade.Dispose(); };
         KeyPreview = true;
@@ -155,8 +186,7 @@ public sealed partial class BoundaryWindow : PanelForm
         roughVal.TextChanged += (_, _) => RerollType();   // the window's own roughness, entered
         BuildSolidBox(); BuildContact(); faceCards.Visible = false; faceCards.Changed += () => MarkDirty();
         ed.Controls.Add(terrainColl, 0, 4); ed.Controls.Add(terrainEd, 1, 4); ed.SetColumnSpan(terrainEd, 5);
-        fanEd.Changed += () => { if (!building) UpdateButtons(); };
-        SizeChanged += (_, _) => { if (ColourTick) App.Marker?.RepaintIf(new[] { doc.Entity }); };
+        fanEd.Changed += () => { if (!building) MarkDirty(); };
         ed.Controls.Add(dirL, 0, 5); ed.Controls.Add(dir, 1, 5); ed.Controls.Add(vec, 2, 5);
         ed.Controls.Add(dirAngle, 3, 5);
         var turbEd = new TableLayoutPanel { AutoSize = true, ColumnCount = 5, RowCount = 2, Margin = new Padding(0) };
@@ -178,9 +208,9 @@ public sealed partial class BoundaryWindow : PanelForm
         tempBox.Width = Ui.Px(60);
         var tempRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
         tempRow.Controls.Add(tempBox); tempRow.Controls.Add(tempU); tempRow.Controls.Add(emisBox); tempRow.Controls.Add(emisU);
-        emisBox.Width = Ui.Px(44); emisBox.TextChanged += (_, _) => EmissivityChanged();
+        emisBox.Width = Ui.Px(44); emisBox.TextChanged += (_, _) => MarkDirty();
         ed.Controls.Add(tempL, 0, 7); ed.Controls.Add(tempRow, 1, 7); ed.SetColumnSpan(tempRow, 5);
-        tempBox.TextChanged += (_, _) => { if (!building) UpdateButtons(); };
+        tempBox.TextChanged += (_, _) => { if (!building) MarkDirty(); };
         var actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(0, 4, 0, 0) };
         actions.Controls.AddRange(new Control[] { pickBtn, finishBtn, cancelPickBtn, allBtn, splitBtn, mergeBtn, removeBtn, openingBtn, innerFanBtn });
         innerFanBtn.Click += (_, _) => { try { OnInnerFan?.Invoke(); } catch { } };   // the app starts the pick on its own 3D view
@@ -195,7 +225,14 @@ public sealed partial class BoundaryWindow : PanelForm
         var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight };
         buttons.Controls.AddRange(new Control[] { backBtn, doneBtn, okBtn, applyBtn, cancelBtn, stateL, refuseL });
         applyBtn.Click += (_, _) => Apply();
-        okBtn.Click += (_, _) => { if (Apply()) Close(); };   // a refused entry is kept open
+        // OK applies; an accepted change hides the editor (SoloOkHideNow/SoloOkAfter in Edit), a
+        // refused entry is kept open with its reason shown.
+        okBtn.Click += (_, _) =>
+        {
+            soloOkClosing = true;
+            try { Apply(); } finally { soloOkClosing = false; }
+            if (!errL.Visible && !refuseL.Visible && Visible && !IsDisposed) { dirty = false; Hide(); }
+        };
         cancelBtn.Click += (_, _) => Close();
         bottom.Controls.Add(footer, 0, 0);
         bottom.Controls.Add(buttons, 0, 1);
@@ -203,18 +240,16 @@ public sealed partial class BoundaryWindow : PanelForm
         colourTick.CheckedChanged += (_, _) =>
         {
             var s = UserSettings.Load(); s.BoundaryColours = colourTick.Checked; s.Save();
-            App.Marker?.RepaintIf(new[] { doc.Entity });
+            try { onChanged?.Invoke(); } catch { }   // the tree and the part's colours follow
         };
         bottom.Controls.Add(colourTick, 0, 2);
-        seeThrough.LinkClicked += (_, _) => MakeBoxSeeThrough();
+        seeThrough.LinkClicked += (_, _) => MakeSeeThrough();
         tips.SetToolTip(seeThrough, "Shows the fluid body see-through, so the part inside shows through the boundary colours.");
         bottom.Controls.Add(seeThrough, 0, 3);
         SoloUpBuild(bottom);
-        // The steps run in order. The pick is cancelled and the marker disposed before the fluid
-        // box is located again. The new window is assigned to App.Boundaries and placed before
-        // this one closes, so FormClosed sees it is no longer current and leaves App.Boundaries
-        // alone.
-        backBtn.Click += (_, _) => { CancelBoundaryPick(); App.Marker?.Dispose(); App.Marker = null; app.LocateFluidBox(Studies.ShowFaces(doc)); App.Boundaries = new BoundaryWindow(app, doc, onChanged); App.Boundaries.MoveTo(editSpot); App.Boundaries.ShowPage(1); Close(); };
+        // The steps run in order. The pick is cancelled and the highlight cleared before step 1
+        // (Geometry) opens through the shell's step navigation; this editor then closes.
+        backBtn.Click += (_, _) => { CancelBoundaryPick(); EndEdit(); try { nav?.Invoke(1); } catch (Exception ex) { Log.Write("boundaries: back to geometry: " + ex.Message); } Close(); };
         content = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(Ui.Px(10)) };
         list.Visible = false;
         // The list stays the row and selection model that the handlers read by index, though it is
@@ -224,28 +259,30 @@ public sealed partial class BoundaryWindow : PanelForm
         footer.MaximumSize = new Size(Ui.Px(420), 0); // wraps with the text's own words, never mid-word
         content.Controls.Add(help, 0, 0); content.Controls.Add(ed, 0, 1); content.Controls.Add(bottom, 0, 2); content.Controls.Add(list, 0, 3);
         Controls.Add(content);
-        PanelNarrow.Attach(this, () => ed, () => content,
-            () => App.Marker?.Entity == doc.Entity && !editing && multi.Count <= 1,
-            a => App.Marker.FaceAction = a);
-        // The key is the multi-selection count and the row count, for example "2|5". It is null
-        // while editing or while the marker belongs to another document.
-        PanelNarrow.LockKey(this, () => App.Marker?.Entity == doc.Entity && !editing ? $"{multi.Count}|{rows.Count}" : null);
-        PanelNarrow.Variants(this, () => editing || multi.Count > 1 ? 0 : 1, () => 0,
-            i => { if (i == 0) { Denarrow(); EditDone(); } });
-        // The variant index is 0 for one selected row, 1 for several, 2 for no rows, and otherwise
-        // the current type's value.
-        PanelNarrow.Types(this, () => multi.Count == 1 ? 0 : multi.Count > 1 ? 1 : rows.Count == 0 ? 2 : (int)CurrentType(), () => NarrowWidest, i => SetType((BType)i),
+        // The root table, the editor's table, whether the one-column fit applies (a row edited in
+        // place), and the guard every layout change runs under (quiet work: not the user's).
+        PanelNarrow.Attach(this, () => content, () => ed,
+            () => SoloPlacesItself && multi.Count <= 1,
+            a => { quietRow++; try { a(); } finally { quietRow--; } });
+        // The key is the row and the chosen type (SoloFitKey), for example "f12|3": another row
+        // calls for a new fit. It is null while browsing.
+        PanelNarrow.LockKey(this, () => SoloFitKey);
+        PanelNarrow.Variants(this, () => editMode || multi.Count > 1 ? 0 : 1, () => 0,
+            i => { if (i == 0) { EndEdit(); editMode = false; SetMode(); } });
+        // The types the fit measures are the entries of the Type list, the current one first;
+        // SetType shows one without it counting as the user's choice.
+        PanelNarrow.Types(this, () => editMode && type.Visible && multi.Count <= 1 ? type.Items.Count : 0, () => type.SelectedIndex, SetType,
             () =>
             {
-                string picked(ComboBox c) => c.SelectedItem is BKind k ? k.Label : "";
+                string picked(ComboBox c) => c.SelectedItem as string ?? "";
                 bool heatShown = faceCards.Visible || contactPanel.Visible;
                 bool showKind = kind.Visible || heatShown || roughBox.Visible;
                 string[] a;
-                if (multi.Count == 1) a = new[] { "Set to", picked(type), editing ? picked(kind) : "" };
+                if (multi.Count == 1) a = new[] { "Set to", picked(type), editMode ? picked(kind) : "" };
                 else if (multi.Count > 1)
                 {
                     bool set = splitBtn.Visible;
-                    a = set ? new[] { "Set to", picked(type), singleSelected && splitBtn.Visible ? picked(kind) : "" }
+                    a = set ? new[] { "Set to", picked(type), Selected().Count == 1 && splitBtn.Visible ? picked(kind) : "" }
                             : new[] { "Pick the particular face that differs first", list.Items.Count <= 1 ? "Pick it once" : "", " ", " " };
                 }
                 else a = new[] { "Add", picked(type), (!valueL.Visible || showKind) && kind.Visible ? picked(kind) : "" };
@@ -255,147 +292,62 @@ public sealed partial class BoundaryWindow : PanelForm
             });
         list.SelectedIndexChanged += (_, _) =>
         {
-            if (suppressSelect) return;                 // a restyle pass, not a real selection
-            // The list's selection and the boundary the frame acts on must be the same boundary.
-            if (rows.Count > 1 && !editing && App.Marker != null && App.Marker.Entity == doc.Entity)
-            {
-                // Only the first LiveFaces() marker faces have a row at the same index. The frame
-                // follows only when exactly one of them is selected, and it is assigned only when
-                // it differs.
-                int live = LiveFaces();
-                var ix = App.Marker.Faces.Take(live).Select((_, i) => i).Where(i => rows[i].Selected).ToArray();
-                if (ix.Length == 1 && App.Marker.Selected != ix[0]) App.Marker.Selected = ix[0];
-            }
-            Changed();
+            if (loading) return;                        // a refill by Reload, not a real selection
+            // The list's selection and the row the editor shows must be the same row. The list is
+            // not shown; it holds one item per row (Reload), so its indices are the rows'.
+            var ix = list.SelectedIndices.Cast<int>().Where(i => i < rows.Count).ToArray();
+            if (ix.Length == 1 && rows[ix[0]].Key != curKey) ShowIndex(ix[0]);
         };
         list.MouseDown += (_, e) =>
         {
             var hit = list.GetItemAt(e.X, e.Y);
-            if (hit == null) return;
+            if (hit == null || hit.Index >= rows.Count) return;
             int r = hit.Index;
-            int live = LiveFaces();
-            // The list shows the live face rows first. One header row follows for each batch of
-            // more than one row whose type-and-value key is not in expanded. With 4 live rows and
-            // 2 batches, one of them expanded, visible is 5.
-            int visible = live + Batches().Count(g => g.Count > 1 && !expanded.Contains(string.Concat(g[0].Def.Type, "\t", g[0].Def.Value)));
-            // Rows from visible on are past the headers. A click on the row at visible plus the
-            // number of batches unlinks only when the marker has faces beyond the live ones. Any
-            // other click there, with nothing multi-selected, only refreshes the notes.
-            if (r >= visible) { if (r == visible + Batches().Count && LiveFaces() < App.Marker.Faces.Count) UnlinkTape(); else if (multi.Count == 0) { Changed(); NoteConditions(); LimitNote(RowTypes().Count); } return; }
-            // A header row toggles its batch's key. Remove returns false when the key was closed,
-            // which then opens it.
-            if (r >= live) { var open = Batches()[r - live]; string k = open[0].Def.Type + "\t" + open[0].Def.Value;
-                // The typed values are read back before multi is cleared and the list is rebuilt,
-                // as elsewhere in this handler.
-                ReadSelection(); multi.Clear();
-                if (!expanded.Remove(k)) expanded.Add(k);
-                Reload(); list.SelectedIndices.Add(r); return; }
-            // A batch is edited as a whole: expanding it is how you reach an odd row.
-            if (rows[r].Group.Count(x => x.OfDef == true) > 1)
+            // Several rows picked (Ctrl+click) are edited together, as Ctrl+clicked faces are:
+            // what is set applies to each of them (SetMulti); bodies and sides stand alone.
+            if ((ModifierKeys & Keys.Control) != 0 && rows[r].Kind is not ("body" or "side"))
             {
-                ReadSelection();
-                var batch = Batches().First(g => g.Contains(rows[r]));
-                expanded.Add(batch[0].Def.Type + "\t" + batch[0].Def.Value);
-                Reload();
-                // After Reload the indices have moved, so each row of the batch is found again and
-                // selected.
-                foreach (int i in RowIx(batch)) list.SelectedIndices.Add(i);
+                var next = list.SelectedIndices.Cast<int>().Concat(new[] { r }).Where(i => i < rows.Count).Distinct().OrderBy(i => i).ToList();
+                SetMulti(next.Select(i => rows[i]).ToList());
                 return;
             }
-            if (rows[r].Group.Count(x => x.Stacked) > 1)
-            {
-                var atSlot = rows[r].Group
-                    .Where(x => x != rows[r] && BuildingSlot(x.Frags) == BuildingSlot(rows[r].Frags)).ToArray();
-                if (atSlot.Length != 1) return;      // nothing to reopen
-                ReadSelection();
-                foreach (var m in rows[r].Group.Where(x => x != rows[r] && x != atSlot[0])) Take(m);   // its other faces go on their own rows
-                Reload(); list.SelectedIndices.Add(rows.IndexOf(atSlot[0])); return;
-            }
-            // An attributed row is reopened, unless nothing is multi-selected and the row is one
-            // of the unlinked ones.
-            if (rows[r].Attributed != null && !(multi.Count == 0 && unlinked.Contains(rows[r].Attributed)))
-            {
-                ReadSelection();
-                foreach (var m in rows[r].Group.Where(x => x != rows[r])) Take(m);   // reopened on its own row
-                Reload(); return;
-            }
-            // Several rows picked resolve together when they make ONE boundary, else each on its own.
-            var next = list.SelectedIndices.Cast<int>().Concat(new[] { r }).Where(i => i < live).Distinct().OrderBy(i => i).ToList();
-            // Group handling below applies only with more than one row and the marker on this
-            // document. The clicked row's first face must also index into the marker's faces and
-            // be neither OfDef nor attributed.
-            bool davit = rows.Count > 1 && App.Marker != null && App.Marker.Entity == doc.Entity && App.Marker.Faces.Count > 0 && rows[r].Group[0].Index < App.Marker.Faces.Count && rows[r].Group[0].OfDef != true && rows[r].Group[0].Attributed == null;
-            if (davit && rows[r].Group.Count > 1) next = RowIx(rows[r].Group).OrderBy(i => i).ToList();   // one boundary taken intact puts its whole bond back
-            // When every picked row shares one group but covers only part of it, the group is
-            // expanded.
-            if (davit && next.Count > 1 && !next.Select(GroupOf).Distinct().Skip(1).Any() && next.Count != rows[r].Group.Count)
-                ExpandGroup(next);
-            if (davit && next.Count > 1 && GroupOf(next[0]).Count != next.Count && UnionJack(next) && !IntentionalDisjoint(next)) ExpandGroup(next);
-            colourTick.Visible = oneBoundary.Visible = false;
-            var picked = list.SelectedIndices.Cast<int>().OrderBy(i => i).ToList();
-            bool fresh = picked.Count != next.Count || !picked.SequenceEqual(next);   // the 3D highlight re-picks only when the rows actually change
-            ReadSelection();
-            if (next.Count == 0) { PaintShared(); UpdateFooter(); }
-            if (next.Count == 0) { if (multi.Count == 0) { Changed(); NoteConditions(); LimitNote(RowTypes().Count); } }
-            else if (next.Count == 1 || next.Select(GroupOf).Distinct().Count() == 1 || next.All(UnionJack) || CommonParallel(next) is not null)
-            {
-                multi.Clear(); multi.AddRange(next.Select(i => rows[i]));
-                PickRows(next);
-                Reload(); Selected = navigate;
-                foreach (int i in next) list.SelectedIndices.Add(i);
-            }
-            else
-            {
-                // Several selected boundaries land on ONE frame, sharing what they agree on and naming what they do not.
-                multi.Clear(); multi.AddRange(next.Select(i => rows[i]));
-                PickRows(next);
-                if (fresh)
-                {
-                    ReadSelection();   // what was typed reaches the rows in view before the frame becomes the selection's
-                    Step(1, 1);
-                }
-            }
+            // A plain click edits the row alone, after asking about a change not yet applied.
+            if (ConfirmLeave()) ShowIndex(r);
         };
         Picked(type, TypeChosen);
         Picked(kind, () => { if (!building) MarkDirty(); });
         Picked(terrain, MarkDirty);
         Picked(dir, () => { if (!building) MarkDirty(); });
-        value.TextChanged += (_, _) => { if (!building) UpdateButtons(); };
-        turbI.TextChanged += (_, _) => { if (!building) UpdateButtons(); };
-        turbLen.TextChanged += (_, _) => { if (!building) UpdateButtons(); };
+        value.TextChanged += (_, _) => { if (!building) MarkDirty(); };
+        turbI.TextChanged += (_, _) => { if (!building) MarkDirty(); };
+        turbLen.TextChanged += (_, _) => { if (!building) MarkDirty(); };
         turbReset.LinkClicked += (_, _) => turbI.Text = turbLen.Text = "";
-        vec.TextChanged += (_, _) => { if (!building) UpdateButtons(); };
+        vec.TextChanged += (_, _) => { if (!building) MarkDirty(); };
         // With KeyPreview the form's KeyDown sees Enter first and applies. Suppressing the key
         // press stops the single-line box from handling it as well.
         value.KeyDown += (_, e) => { if (e.KeyCode == Keys.Return) e.SuppressKeyPress = true; };
         vec.KeyDown += (_, e) => { if (e.KeyCode == Keys.Return) e.SuppressKeyPress = true; };
-        pickBtn.Click += (_, _) => DrawEstablished();
-        finishBtn.Click += (_, _) => { DetachSidePick(); FinishDrawing(); Open(app, doc, app.RunStatsDone, app.RunStatsHasStrong, app.RunStatsHasFan); };
-        cancelPickBtn.Click += (_, _) => { DetachSidePick(); CancelBoundaryPick(); Open(app, doc, app.RunStatsDone, app.RunStatsHasStrong, app.RunStatsHasFan); };
-        allBtn.Click += (_, _) => { if (multi.Count == 0) Status(); else { expanded.Add(KeyOf(multi[0])); Normalise(multi); Reload(); } };
-        splitBtn.Click += (_, _) => { if (Split()) { PickRows(multi); Reload(); Selected = navigate; foreach (var r in multi) list.SelectedIndices.Add(rows.IndexOf(r)); NoteConditions(); } };
-        mergeBtn.Click += (_, _) => Merge();
+        pickBtn.Click += (_, _) => StartPick();
+        finishBtn.Click += (_, _) => FinishPick();
+        cancelPickBtn.Click += (_, _) => CancelBoundaryPick();
+        // A body's row: its faces shown as rows of their own, or folded back into the body's row.
+        allBtn.Click += (_, _) => { if (Cur?.Body is { } b) { if (!expanded.Remove(b.Name)) expanded.Add(b.Name); Reload(curKey); } };
+        splitBtn.Click += (_, _) => { if (Split()) Status("Split: each face is a row of its own now; set the ones that differ."); };
+        mergeBtn.Click += (_, _) => MergeKeys(Selected().Select(r => r.Key).ToList());
         removeBtn.Click += (_, _) =>
         {
-            // Remove acts only with two or more rows selected. With one row or none it does
-            // nothing.
-            if (multi.Count <= 1) return;
-            // One row goes back to the body it describes; the rest are taken out.
-            BRow back = multi.FirstOrDefault(x => mergeBody && IsBodyBoundary(x.Frags) && !x.Stacked) ?? multi[0];
-            var others = multi.Where(x => x != back).ToArray();
-            // The others are taken out before multi is reset. back's index is then read again,
-            // since Take shifts the rows.
-            foreach (var x in others) Take(x);
-            multi.Clear(); multi.Add(back);
-            PickRows([rows.IndexOf(back)]);
-            Reload(); Selected = navigate;
-            list.SelectedIndices.Add(rows.IndexOf(back));
-            NoteConditions();
-            if (currentRow != null) UpdateButtons();
+            // The current row goes back to its body's type (an opening is removed); rows picked
+            // together all go back, as one edit.
+            var sel = multi.Count > 1 ? multi.ToList() : Cur is { } one ? new List<BRow> { one } : new List<BRow>();
+            if (sel.Count == 0) return;
+            // The rows are taken out inside the edit, which reloads the rows once at its end.
+            Edit(sel.Count == 1 ? "remove" : $"remove {sel.Count} boundaries", () => { foreach (var x in sel) Take(x); },
+                null, sel[0].Faces.FirstOrDefault(), sel[0].Kind == "opening" ? sel[0].Key : null);
+            multi.Clear(); oneBoundary.Visible = false;
         };
-        openingBtn.Click += (_, _) => { PickOpening(); if (onOpening) PickRows(multi); };
+        openingBtn.Click += (_, _) => StartOpeningPick();
         // A failing CancelPick is ignored, so Done still applies and closes.
-        doneBtn.Click += (_, _) => { try { App.Marker.CancelPick(); } catch { } Apply(); Close(); };
+        doneBtn.Click += (_, _) => { try { CancelBoundaryPick(); } catch { } Apply(); Close(); };
         KeyDown += (_, e) =>
         {
             // Escape ends any boundary pick before the window closes.
@@ -403,32 +355,30 @@ public sealed partial class BoundaryWindow : PanelForm
             else if (e.KeyCode == Keys.Return) Apply();
         };
         // If the highlight set cannot be created, hl stays null and the editing colour is not set.
-        try { hl = doc.CreateHighlightSet(); var c = BoundaryColours.Editing; hl.Color = app.TransientObjects.CreateColor(c.R, c.G, c.B); } catch { }
+        try { hl = doc.CreateHighlightSet(); hl.Color = BoundaryColours.Editing; } catch { }
         DoubleBuffered = true;                                   // no flicker while the window keeps appearing
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
-        Paint += (_, e) =>
-        {
-            if (content == null) return;
-            try { ProCanvas.PaintPanelChrome(e.Graphics, content.Bounds, (uint)Ui.Px(10), System.Threading.Thread.CurrentThread.CurrentUICulture.DisplayName, (int)(Handle != IntPtr.Zero ? Native.GetDpiForWindow(Handle) : 96), 0.92); } catch { }
-        };
-        // The background is recomposed at its own visible size.
+        // The panel's chrome (its header band, grip, close button and edge) is painted by
+        // Ui.AsPanel's Paint handler above; the background is recomposed at its own visible size.
         Layout += (_, _) => Invalidate();
         TransparencyKey = Color.FromArgb(1, 0, 1);   // not otherwise present: must match the key PanelForm composites
         // Reload runs while building is still true, so handlers guarded by !building do not mark
         // the window dirty or refresh the buttons for the initial fill.
-        Reload();
+        Reload(null);
         building = false;
         Shown += (_, _) =>
         {
-            // A saved pick is restored only when no pick is already running.
-            if (!inPick) TryRestorePick();
-            HighlightBoundary();
+            // The first frame is up: the editor is revealed, its row lit in the 3D view, and what
+            // waited for it (WhenReady) runs.
+            shownDone = true;
+            Reveal();
+            Highlight(Cur);
+            var then = afterShown; afterShown = null;
+            try { then?.Invoke(); } catch (Exception ex) { Log.Write("boundaries: when ready: " + ex.Message); }
         };
-        FormClosing += (_, _) => { if (!accent) DisableModernSheen(); };
-        // App.Boundaries is cleared only if it still points at this window. A window opened from
-        // here may already have replaced it.
-        FormClosed += (_, _) => { if (ReferenceEquals(this, App.Boundaries)) App.Boundaries = null; RestoreHighlight(); App.DetachSoloUp(this); fade.Stop(); fade.Dispose(); tips.Dispose();
-            if (PendingSet == null && !HasModernSheen) DisableModernSheen(); };
+        // Current is cleared only if it still points at this window. A window opened from here
+        // may already have replaced it.
+        FormClosed += (_, _) => { if (ReferenceEquals(this, Current)) Current = null; StopInteraction(); try { hl?.Delete(); } catch { } PorousAxis.Clear(doc); fade.Stop(); fade.Dispose(); tips.Dispose(); };
     }
 
     static readonly IFormatProvider ci = System.Globalization.CultureInfo.InvariantCulture;

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Calsavel.CadShape;
 using static Calsavel.Ui;
+using Application = System.Windows.Forms.Application;
 
 namespace Calsavel;
 

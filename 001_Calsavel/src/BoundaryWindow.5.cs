@@ -188,7 +188,7 @@ void FillEditorCore(BRow r)
 
 		// Emissivity falls back to the study's wall value, then to 0.9.
 		emisBox.Text = (tag.Emis > 0 ? tag.Emis : study.Flow?.EmisWalls ?? 0.9)
-			.ToString("0.##", Inv);
+			.ToString("0.##", ci);
 		faceCards.RoomFixed = !SolidHere || r.Indent <= 0 || r.Body is null
 			|| !study.Solids.Any(b => b.Name == r.Body.Name);
 		faceCards.Load(tag.IsHeat ? tag.Kind : "heat_none", tag.Value,
@@ -239,7 +239,7 @@ void FillEditorCore(BRow r)
 		// never decimals.
 		vec.Text = vecDir is null ? ""
 			: string.Join(", ", vecDir.Select(x =>
-				Math.Round(x, 4).ToString(Inv)));
+				Math.Round(x, 4).ToString(ci)));
 		FillTurb(r.Tag is { Role: Role.Inlet, TurbOwn: true } ? r.Tag : null);
 		FillTemp(r.Tag is { Role: Role.Inlet } ? r.Tag.TempC : null);
 		// Runs while loading is still set, so the combo indices SyncEditor changes are not written
@@ -417,7 +417,7 @@ void SyncEditorCore()
 		bool wet = solid && r.Faces.Count > 0
 			&& r.Faces.All(f => BoundaryModel.Wetted(study)
 				.Contains(BoundaryModel.Key(f)));
-		string body = SolidHere && DetectedWall(r)
+		string body = SolidHere && st0FluidWall(r)
 			&& r.Faces.Count > 0
 			&& BoundaryModel.Against(study).TryGetValue(
 				BoundaryModel.Key(r.Faces[0]), out var against)
@@ -435,7 +435,7 @@ void SyncEditorCore()
 				  + "row); a heater on the outside: pick an outside face."
 				: solid ? " This overrides " + r.Body.Name
 					+ "'s default for its other faces."
-				: DetectedWall(r)
+				: st0FluidWall(r)
 					? " This is the fluid's wall: the choice says what lies "
 					  + "beyond it (insulation, the room, a liquid, a fixed "
 					  + "temperature, a heater)."

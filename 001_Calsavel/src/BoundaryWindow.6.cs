@@ -41,8 +41,8 @@ public sealed partial class BoundaryWindow : PanelForm
             if (h == null) { porNote.Text = "The cell density (cells per square inch, above 0) and the wall thickness (thinner than one cell)."; return; }
             // Channel velocity is the face velocity divided by the open fraction, so Re = 2000 on
             // width L gives v = 2000·ν·Open/L; e.g. ν 1.516e-5, Open 0.8, L 1 mm → about 24 m/s.
-            double vCrit = 2000 * nu * h.Value.Open / h.Value.L;     // Re ≈ 2000 — the flow stops being laminar
-            hand = $"Open frontal area {Fmt.SigN(h.Value.Open * 100, 2)} %, channels {Units.Show3(Q.SmallLength, h.Value.L, us)} wide, {Units.Show3(Q.SmallLength, thk, us)} long (from the model). "
+            double vCrit = 2000 * nu * h.Value.phi / h.Value.hyd;     // Re ≈ 2000 — the flow stops being laminar
+            hand = $"Open frontal area {Fmt.SigN(h.Value.phi * 100, 2)} %, channels {Units.Show3(Q.SmallLength, h.Value.hyd, us)} wide, {Units.Show3(Q.SmallLength, thk, us)} long (from the model). "
                 + $"The channels' flow is laminar up to about {PorousLaw.ShowV(vCrit, us)} face velocity.\n";
         }
         else if (now.PorMode == "datasheet" && byAxis == false && porBody != null && PorousAxis.ThinClear(porBody))
@@ -230,7 +230,7 @@ public sealed partial class BoundaryWindow
     // Between two touching solids: perfect contact, paste, bare metal, a gap pad (thickness
     // and k) or a resistance from a datasheet; a note says what it means as a temperature step.
     // ---------------------------------------------------------------------------------------
-    private double RoomC => study?.Flow?.RoomC ?? Job.Fluid(study).Room;
+    private double RoomC => study?.Flow?.RoomC ?? Job.Fluid(study).tempC;
     private bool st0FluidWall(BRow r) => study.Fluid != null && r.Body != null && r.Body.Name == study.Fluid.Name;
 
     /// <summary>
@@ -370,7 +370,7 @@ public sealed partial class BoundaryWindow
         if (emisBody == null) return;
         bool pick = !matChosen && !matPicked;
         var m = pick ? Materials.For(null, emisBody).Item1
-                     : mat.SelectedIndex >= 0 && mat.SelectedIndex < Materials.All.Count ? Materials.All[mat.SelectedIndex] : new Materials.Mat("Custom", 0, 0, 0, 0.9);
+                     : mat.SelectedIndex >= 0 && mat.SelectedIndex < Materials.All.Count ? Materials.All[mat.SelectedIndex] : new Materials.Mat("Custom", 0, 0, 0, 0.9, "");
         bodyCards.EmisFollow(m.Emis, EmisSource(m, pick && matGuessed), EmisMetal(m));
     }
 

@@ -501,7 +501,7 @@ public sealed partial class BoundaryWindow : PanelForm
     /// unchanged from what was put there the SI value is reused verbatim: a unit round trip
     /// would quietly drift it.</summary>
     double Take(System.Windows.Forms.TextBox b, Q q, double typed)
-        => shownVals.TryGetValue(b, out var s) && s.Text == b.Text ? s.Si : Units.In(q, typed, us);
+        => shownVals.TryGetValue(b, out var s) && s.Item1 == b.Text ? s.Item2 : Units.In(q, typed, us);
 
     // "Fan (curve)" chosen in the kind list.
     bool IsFan => KindKey == "fan";

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Calsavel.CadShape;
+using Application = System.Windows.Forms.Application;
 
 namespace Calsavel;
 

@@ -17,6 +17,8 @@ static internal class Card
     public static readonly Color Line = Color.FromArgb(229, 231, 235);
     public static readonly Color Border = Color.FromArgb(208, 213, 221);
     public static readonly Color Soft = Color.FromArgb(243, 246, 250);
+    public static readonly Color Back = Soft;   // behind a page of cards
+    public static readonly Color Mist = Line;   // a separator line
     public static readonly Color Good = Color.FromArgb(46, 125, 50);
     public static readonly Color Fair = Color.FromArgb(176, 96, 0);
     public static readonly Color Bad = Color.FromArgb(198, 40, 40);

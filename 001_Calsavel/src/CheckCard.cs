@@ -57,7 +57,7 @@ namespace Calsavel
             // A second click would add nothing, so the button is disabled; "Cancelling…" stays
             // until the check stops.
             cancel.Click += (s, e) => { Work.CancelAsked = true; cancel.Enabled = false; line.Text = "Cancelling…"; };
-            body.Controls.Add(Card.Buttons(null, cancel));
+            body.Controls.Add(Card.Buttons(null, new Control[] { cancel }));
             Controls.Add(body);
 
             // Escape cancels, and the cancel becomes a request rather than a close mid-measurement.

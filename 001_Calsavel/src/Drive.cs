@@ -51,6 +51,8 @@ public static class Drive
     /// </summary>
     private static readonly object visibleFlag =
         getState == null ? null : Enum.Parse(getState.GetParameters()[0].ParameterType, "Visible");
+    /// <summary>Mono keeps the control's own Visible bit in this field.</summary>
+    private static readonly FieldInfo monoVisible = typeof(Control).GetField("is_visible", NP);
 
     /// <summary>Fresh record of steps and reached controls.</summary>
     public static void Reset() { Steps.Clear(); seen.Clear(); touched.Clear(); }
@@ -116,7 +118,8 @@ public static class Drive
         NoScreenGuard.Build(f, () => createControl?.Invoke(f, [true]));
         // Setting the Visible state bit directly marks the form visible without calling Show, so
         // no window appears. OnScreen stops below the form and never reads this bit itself.
-        typeof(Control).GetMethod("SetState", NP, null, [getState.GetParameters()[0].ParameterType, typeof(bool)], null)?.Invoke(f, [visibleFlag, true]);
+        if (getState == null) monoVisible?.SetValue(f, true);
+        else typeof(Control).GetMethod("SetState", NP, null, [getState.GetParameters()[0].ParameterType, typeof(bool)], null)?.Invoke(f, [visibleFlag, true]);
         Call(f, "OnLoad", EventArgs.Empty);
         Register(f);
         Pump();
@@ -152,7 +155,7 @@ public static class Drive
     {
         // The walk stops at the form because the form itself is never really shown.
         for (Control x = c; x != null && x is not Form; x = x.Parent)
-            if (!(getState != null ? (bool)getState.Invoke(x, [visibleFlag]) : x.Visible) || !x.Enabled) return false;
+            if (!(getState != null ? (bool)getState.Invoke(x, [visibleFlag]) : (bool?)monoVisible?.GetValue(x) ?? x.Visible) || !x.Enabled) return false;
         return true;
     }
 
@@ -195,6 +198,16 @@ public static class Drive
         if (hit == null) throw new DriveFailed($"Not on screen in \"{Title(root as Form ?? root.FindForm())}\": {what}.\n{Dump(root)}");
         return hit;
     }
+
+    /// <summary>The button with exactly this text under root, shown or not: a dialog a test hook answers is never shown.</summary>
+    public static Button FindButton(Control root, string text) =>
+        All(root).OfType<Button>().FirstOrDefault(b => b.Text == text)
+        ?? throw new DriveFailed($"No button \"{text}\" in \"{Title(root as Form ?? root.FindForm())}\": {string.Join(" | ", All(root).OfType<Button>().Select(b => b.Text))}");
+
+    /// <summary>The text box that is, or is first under, <paramref name="within"/>, in the window <paramref name="root"/>.</summary>
+    public static TextBox FindTextBox(Control root, Control within) =>
+        within as TextBox ?? All(within).OfType<TextBox>().FirstOrDefault()
+        ?? throw new DriveFailed($"No text box in \"{Title(root as Form ?? root.FindForm())}\".");
 
     public static T FindText<T>(Control root, string contains) where T : Control =>
         Find<T>(root, c => (c.Text ?? "").Contains(contains, StringComparison.OrdinalIgnoreCase), $"{typeof(T).Name} \"{contains}\"");

@@ -141,8 +141,8 @@ public sealed class FanEditor : TableLayoutPanel
             var cell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
             // Rewritten only when the text differs from Fmt.Sig4's form of the same number.
             // filling keeps this rewrite from redrawing or raising Changed.
-            if (e.ColumnIndex < 2 && Num(Convert.ToString(cell.Value), out _)
-                && Convert.ToString(cell.Value) != Fmt.Sig4(Num(Convert.ToString(cell.Value), out var v) ? v : null))
+            if (e.ColumnIndex < 2 && Num(Convert.ToString(cell.Value), out double _)
+                && Convert.ToString(cell.Value) != Fmt.Sig4(Num(Convert.ToString(cell.Value), out double v) ? v : null))
             {
                 filling = true; cell.Value = Fmt.Sig4(Num(Convert.ToString(cell.Value), out var v2) ? v2 : null); filling = false;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Calsavel.CadShape;
+using Application = System.Windows.Forms.Application;
 
 namespace Calsavel;
 
@@ -67,7 +68,7 @@ public static class GeometryDialog
         var bad = new CheckReport(false, new List<CheckItem> { new CheckItem("Body 'Duct' is not closed (3 open edges)",
             "The mesher needs a watertight solid to know what is inside.",
             "Close the gaps in your CAD (stitch, patch) and export the STEP file again, or tell Calsavel to leave the body out.", true) },
-            "The part is in inches; Calsavel converts it, so the results are right whatever the part's units.");
+            "The part is in inches; Calsavel converts it, so the results are right whatever the part's units.", null);
         form.Controls.Clear();
         form.Controls.Add(CheckView(bad));
         Application.DoEvents();
@@ -175,7 +176,7 @@ public static class GeometryDialog
     static string MaterialOf(SurfaceBody b)
     {
         // Any failure reading the material counts as no material.
-        try { var m = b.Parent.Material; return m == null ? null : (string)m.Name; }
+        try { dynamic m = b.Parent.Material; return m == null ? null : (string)m.Name; }
         catch { return null; }
     }
 

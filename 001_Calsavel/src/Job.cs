@@ -221,10 +221,10 @@ namespace Calsavel
             var est = Make(st, sim, level);
             var cur = Steps.CurrentMesh(doc, level);
             var prevMesh = Store.ReadMeshJob(doc);
-            string prevInput = prevMesh.job, beforeFolder = prevMesh.geom, oldLevel = prevMesh.level;
+            string prevInput = prevMesh.job, beforeFolder = prevMesh.hash, oldLevel = prevMesh.level;
             // Read before Submit, because WriteMeshJob below overwrites this record. The old mesh
             // is kept only when the current mesh is "ok" or "other".
-            bool keepPrev = prevInput != null && (cur.status == "ok" || cur.status == "other");
+            bool keepPrev = prevInput != null && (cur.state == "ok" || cur.state == "other");
             var state = Submit(doc, st, sim, Steps.AllGoals(st), est, meshOnly: true);
             if (keepPrev) Store.WritePrevMesh(doc, prevInput, beforeFolder, oldLevel);
             Store.WriteMeshJob(doc, state.Folder, Steps.MeshHash(doc, level), level);
@@ -238,7 +238,7 @@ namespace Calsavel
             // has no param while the current mesh for this fineness is "ok".
             SoloMemory.BeforeRun(doc, st, sim, est, !meshOnly &&
                 (restartFrom != null || meshFrom != null || (param == null && est != null
-                 && Steps.CurrentMesh(doc, est.Fineness).status == "ok")), meshOnly);
+                 && Steps.CurrentMesh(doc, est.Fineness).state == "ok")), meshOnly);
             Room.BeforeRun(est?.Cells ?? 0, sim?.Transient == true && !meshOnly, meshOnly);
             SoloRun.LicenceBeforeRun(!meshOnly);
             // Only full runs spend a run id. A mesh-only job passes null and is never refunded.

@@ -168,10 +168,10 @@ public static class Materials
         try
         {
             CadPart d = Assemblies.ComponentDoc(b);
-            if (d != null && !Placeholder(d)) return d.ComponentDefinition.Material?.Name;
+            if (d != null && !Placeholder(d)) return ((dynamic)d.ComponentDefinition.Material)?.Name;
         }
         catch { }
-        try { return b.Parent.Material?.Name; } catch { return null; }
+        try { return ((dynamic)b.Parent.Material)?.Name; } catch { return null; }
     }
 
     /// <summary>a material built from the physical values of the assigned material asset; null when

@@ -241,7 +241,7 @@ namespace Calsavel
         // when they aren't.
         public static bool Shown(PartDocument doc)
         {
-            try { return doc.ComponentDefinition.ClientGraphicsCollection[Id] != null; } catch { return false; }
+            try { return ((dynamic)doc.ComponentDefinition.ClientGraphicsCollection)[Id] != null; } catch { return false; }
         }
 
         // A line through the body's centre along n with a two-stroke head at each
@@ -277,8 +277,8 @@ namespace Calsavel
                   At(halfLineLen, 0), At(halfLineLen - 0.18 * halfLineLen, -0.09 * halfLineLen),
                   At(-halfLineLen, 0), At(-halfLineLen + 0.18 * halfLineLen, 0.09 * halfLineLen),
                   At(-halfLineLen, 0), At(-halfLineLen + 0.18 * halfLineLen, -0.09 * halfLineLen) };
-                dynamic set = doc.GraphicsDataSetsCollection.AddNonTransacting(Id);
-                dynamic graphics = doc.ComponentDefinition.ClientGraphicsCollection.AddNonTransacting(Id);
+                dynamic set = ((dynamic)doc.GraphicsDataSetsCollection).AddNonTransacting(Id);
+                dynamic graphics = ((dynamic)doc.ComponentDefinition.ClientGraphicsCollection).AddNonTransacting(Id);
                 dynamic node = graphics.AddNode(1);
                 var flat = new double[coords.Count * 3];
                 for (int i = 0; i < coords.Count; i++) for (int j = 0; j < 3; j++) flat[3 * i + j] = coords[i][j];
@@ -297,7 +297,7 @@ namespace Calsavel
                 g.LineWeight = 4; g.DepthPriority = 5;
                 // The setting may throw. The arrow is still drawn without it.
                 try { g.BurnThrough = true; } catch { }
-                ((Application)doc.Parent).ActiveView.Update();
+                ((dynamic)((CadShape.Application)doc.Parent).ActiveView).Update();
             }
             catch (Exception ex) { Log.Write("porous axis arrow: " + ex.Message); }
         }
@@ -307,9 +307,9 @@ namespace Calsavel
             if (doc == null) return;
             // This literal has to match Id. Each delete has its own try, so a missing graphics
             // object still lets the data set go.
-            try { doc.ComponentDefinition.ClientGraphicsCollection["Calsavel.PorousAxis"].Delete(); } catch { }
-            try { doc.GraphicsDataSetsCollection["Calsavel.PorousAxis"].Delete(); } catch { }
-            try { ((Application)doc.Parent).ActiveView.Update(); } catch { }
+            try { ((dynamic)doc.ComponentDefinition.ClientGraphicsCollection)["Calsavel.PorousAxis"].Delete(); } catch { }
+            try { ((dynamic)doc.GraphicsDataSetsCollection)["Calsavel.PorousAxis"].Delete(); } catch { }
+            try { ((dynamic)((CadShape.Application)doc.Parent).ActiveView).Update(); } catch { }
         }
 
         private static double[] Cross(double[] a, double[] b) =>

@@ -156,6 +156,8 @@ public sealed partial class PostWindow : Form
         string? level = hasPrec && prec.TryGetProperty("level", out var lvl) ? lvl.GetString() : null;
 
         var meshU = CompareWindow.VerifyFor(doc, r);
+        // The notes and tiles below read the run through these.
+        this.hasCv = hasCv; this.cv = cv; this.hasPrec = hasPrec; this.prec = prec; this.meshU = meshU; this.us = us;
 
         if (NoValue.Obj(s, "forces", out var forces))
             foreach (var p in forces.EnumerateObject())
@@ -297,6 +299,11 @@ public sealed partial class PostWindow : Form
                 || (fans[0].TryGetProperty("inside", out var fIn) && fIn.ValueKind == JsonValueKind.True)
                 || (fans[0].TryGetProperty("toward_inlets", out var fTow) && fTow.ValueKind == JsonValueKind.True)
                 || (fans[0].TryGetProperty("rise_Pa", out var fRise) && fRise.ValueKind == JsonValueKind.Number));
+        // The one fan's operating point heads the fan tiles where it runs forwards with a rise; otherwise each fan says how it runs.
+        fansFirst = false;
+        if (dpFansFirst && s.GetProperty("fans")[0] is var f1)
+            fansFirst = NoBand(f1, "rise_Pa").HasValue && !(f1.TryGetProperty("backwards", out var fb) && fb.ValueKind == JsonValueKind.True)
+                && !(f1.TryGetProperty("toward_inlets", out var ft) && ft.ValueKind == JsonValueKind.True);
 
         var hasTemp = s.TryGetProperty("heat", out var heatConv)
             && heatConv.ValueKind == JsonValueKind.Object

@@ -18,7 +18,7 @@ public sealed partial class PostWindow : Form
       // The first folder whose export is ready wins: the results folder before the job folder's
       // copy.
       return new[] { Path.Combine(Studies.ResultsDir(r) ?? "", "view3d"), Path.Combine(r.JobFolder ?? "", "results", "view3d") }
-        .FirstOrDefault(d => Studies.View3dState(d).ready);
+        .FirstOrDefault(d => Studies.View3dState(d).complete);
     }
     catch { return null; }
   }
@@ -90,14 +90,14 @@ public sealed partial class PostWindow : Form
     tv.Controls.Clear();
     Studies.CollectView3d(r);            // a finished run sheet may hold the export the copy is missing
     var dirs = new[] { Path.Combine(ResDir, "view3d"), Path.Combine(r.JobFolder ?? "", "results", "view3d") };
-    string ready = dirs.FirstOrDefault(d => Studies.View3dState(d).ready);
+    string ready = dirs.FirstOrDefault(d => Studies.View3dState(d).complete);
     ready3d = ready; try { PushResult(); } catch { }   // the applier may have come first
     if (inInventor != null) inInventor.Enabled = ready != null;
     if (studioBtn != null) studioBtn.Enabled = ready != null;
     if (ready != null)
     {
-      viewer = Web.Viewer(ready, Study.Analyse(doc).UpAxis, json => viewJson = json, units: Units.US(doc),
-        onMessage: OnViewerMessage);
+      viewer = Web.Viewer(ready, Study.Analyse(doc).UpAxis, json => viewJson = json, us: Units.US(doc),
+        onMsg: OnViewerMessage);
       viewer.Dock = DockStyle.Fill;
       meshDir = MeshDir(r); meshViewer = null; meshReady = false; meshMode = false; lastMeshJson = null;
       // Say so while the slow WebView2 page builds, so it doesn't read as a frozen, empty model.
@@ -120,7 +120,7 @@ public sealed partial class PostWindow : Form
     {
       // If no folder is ready, use the first one that has meta.json or some bytes written. When
       // none has either, the default tuple leaves ready null.
-      var withMeta = dirs.Select(d => (d, s: Studies.View3dState(d))).FirstOrDefault(x => File.Exists(Path.Combine(x.d, "meta.json")) || x.s.size > 0); ready = withMeta.d;
+      var withMeta = dirs.Select(d => (d, s: Studies.View3dState(d))).FirstOrDefault(x => File.Exists(Path.Combine(x.d, "meta.json")) || x.s.have > 0); ready = withMeta.d;
       // A copy kept from a shared study with no 3D data arriving shows its own note.
       if (ready == null && Calsavel.SoloRunCopies.IsCopy(r.RunFolder)) { Calsavel.SoloRunCopies.ShowNo3d(tv, doc, r); return; }
       if (ready == null) { tv.Controls.Add(new Label { Text = "This run has no 3D view (made with an older version, or the 3D export failed: see the run log). Run it again for the 3D view.", AutoSize = false, Dock = DockStyle.Fill, Padding = new Padding(12), ForeColor = Ui.Note }); return; }
@@ -128,9 +128,9 @@ public sealed partial class PostWindow : Form
       // shown. Otherwise 12 340 000 bytes shows as 12.3 MB.
       var v = withMeta.s;
       tv.Controls.Add(new Label { AutoSize = false, Dock = DockStyle.Fill, Padding = new Padding(12),
-        ForeColor = Color.FromArgb(30, 96, 176), Text = v.tot <= 0
+        ForeColor = Color.FromArgb(30, 96, 176), Text = v.want <= 0
           ? "The 3D data is still arriving from the solver PC… It opens by itself when it is complete."
-          : $"The 3D data is still {(Job.RemoteSolver() != null ? "arriving from the solver PC" : "being written")}: {Fmt.F(v.size / 1e6, "0.#")} of {Fmt.F(v.tot / 1e6, "0.#")} MB… It opens by itself when it is complete." });
+          : $"The 3D data is still {(Job.RemoteSolver() != null ? "arriving from the solver PC" : "being written")}: {Fmt.F(v.have / 1e6, "0.#")} of {Fmt.F(v.want / 1e6, "0.#")} MB… It opens by itself when it is complete." });
       wait3d = new System.Windows.Forms.Timer { Interval = 3000 };
       // The retry runs only while this window still shows run r and is not disposed.
       wait3d.Tick += (_2, _3) => { if (run == r && !IsDisposed) Fill3d(tv, r); };

@@ -162,9 +162,9 @@ public sealed partial class PostWindow : Form
         }
         catch { }
 
-        string state = Field(status, "status") ?? "queued";
+        string state = NoValue.Str(status, "status") ?? "queued";
         TableLayoutPanel row = new() { AutoSize = true, ColumnCount = 1, Margin = new(0, 0, 0, Ui.Px(8)), Width = RowW };
-        string? title = Field(status, "title");
+        string? title = NoValue.Str(status, "title");
         string asked = RequestText(rq);
         string name = Path.GetFileName(dir);
         // With a title, the first 16 characters of the folder name are shown with '.' turned into
@@ -219,7 +219,7 @@ public sealed partial class PostWindow : Form
                 && fr.ValueKind == JsonValueKind.Number ? fr.GetDouble() : 0d;
             // No status file at all means the request has not been picked up ("sent"). A status
             // without a stage means it has been picked up ("reading").
-            string stage = Field(status, "stage") ?? (status.ValueKind == JsonValueKind.Object ? "reading" : "sent");
+            string stage = NoValue.Str(status, "stage") ?? (status.ValueKind == JsonValueKind.Object ? "reading" : "sent");
             string? waitNote = null;
             // The wait note only appears before the solver has written any status. It explains the
             // delay from the watcher's liveness and state.
@@ -240,7 +240,7 @@ public sealed partial class PostWindow : Form
             row.Controls.Add(new Label
             {
                 AutoSize = true, MaximumSize = new Size(RowW, 0), ForeColor = Color.FromArgb(30, 96, 176),
-                Text = Field(status, "step") ?? "Queued"
+                Text = NoValue.Str(status, "step") ?? "Queued"
             });
             return row;
         }
@@ -251,12 +251,12 @@ public sealed partial class PostWindow : Form
             row.Controls.Add(new Label
             {
                 AutoSize = true, MaximumSize = new Size(RowW, 0), ForeColor = Ui.Amber,
-                Text = "Could not be made: " + (SoloEngineWords.Say(Field(status, "note")) ?? "see the solver PC's log")
+                Text = "Could not be made: " + (SoloEngineWords.Say(NoValue.Str(status, "note")) ?? "see the solver PC's log")
             });
             return row;
         }
 
-        string? note = SoloEngineWords.Say(Field(status, "note"));
+        string? note = SoloEngineWords.Say(NoValue.Str(status, "note"));
         if (note is not null)
         {
             // The short note keeps the text before the first ". " or ": ", at most 90 characters

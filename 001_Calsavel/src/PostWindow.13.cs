@@ -374,7 +374,7 @@ public sealed partial class PostWindow : Form
     // The quality note's height in device pixels, from its content's height in CSS pixels.
     void FitQuality(int cssPx)
     {
-        double s = DeviceDpi / 96.0;
+        double s = this.DeviceDpi / 96.0;
         // For example, at 144 DPI the scale is 1.5, so 200 CSS pixels become 300 plus Px(6). The
         // height never goes below Px(120).
         int want = Math.Max(Ui.Px(120), (int)Math.Ceiling(cssPx * s) + Ui.Px(6));

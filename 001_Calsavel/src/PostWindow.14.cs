@@ -121,7 +121,7 @@ public sealed partial class PostWindow : Form
             {
                 Guard(delegate
                 {
-                    if (meshMode) GuardAsync(() => SetMode(false));
+                    if (meshMode) GuardAsync(() => ShowMeshMode(false));
                     // Before the viewer is ready the click does nothing.
                     if (viewerReady && Wv?.CoreWebView2 != null)
                         Wv.CoreWebView2.ExecuteScriptAsync("calsavel.recipe('" + key + "')");

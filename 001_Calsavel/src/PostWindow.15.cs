@@ -39,7 +39,7 @@ public sealed partial class PostWindow : Form
         column.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         column.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-        var resBody = Body();
+        resBody = Body();
         // In a single-column table, adding order is row order, so these appear top to bottom as
         // listed.
         foreach (Control c in new Control[] { liveRun, head, headSub, changed, openDesign }) resBody.Controls.Add(c);
@@ -72,7 +72,7 @@ public sealed partial class PostWindow : Form
         column.Controls.Add(SectionRow("measure", "Forces and measurements", true, measureBody));
         column.Controls.Add(measureBody);
 
-        var savedBox = Body();
+        savedBox = Body();
         column.Controls.Add(SectionRow("saved", "Saved views", true, savedBox));
         column.Controls.Add(savedBox);
 

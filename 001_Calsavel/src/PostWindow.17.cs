@@ -268,7 +268,7 @@ public sealed partial class PostWindow
         if (apply) await ApplyView(v.View);
 
         // Four times the 64 × 36 list size, scaled by Ui.Px, so the shape stays 16:9.
-        byte[] png = await Picture(Ui.Px(64) * 4, Ui.Px(36) * 4);   // large enough to show the model clearly in the list
+        byte[] png = await Picture(Ui.Px(64) * 4, Ui.Px(36) * 4, null, null, true);   // large enough to show the model clearly in the list
         string f = ThumbFile(v); Directory.CreateDirectory(Path.GetDirectoryName(f));
         Disk.WriteAllBytes(f, png);
 
@@ -308,7 +308,7 @@ public sealed partial class PostWindow
         {
             thumbing = false;
             if (keep != null) await ApplyView(keep);
-            if (keepMesh) await SetMode(true);      // back on the cells if that was where they left it
+            if (keepMesh) await ShowMeshMode(true);      // back on the cells if that was where they left it
         }
     }
 
@@ -436,7 +436,7 @@ public sealed partial class PostWindow
                     resultSent = null; PushResult();
                     break;
                 case "flowMode":
-                    BeginInvoke(new Action(() => GuardAsync(() => SetMode(false))));
+                    BeginInvoke(new Action(() => GuardAsync(() => ShowMeshMode(false))));
                     break;
                 case "addView":
                     BeginInvoke(new Action(() => Guard(() => AddView(true))));
@@ -451,7 +451,7 @@ public sealed partial class PostWindow
                     BeginInvoke(new Action(() => Guard(() => ShowReport(tabs.SelectedIndex != 1))));
                     break;
                 case "manageViews":
-                    BeginInvoke(new Action(() => Guard(() => ManageViews())));
+                    BeginInvoke(new Action(() => Guard(() => OpenViews())));
                     break;
                 case "applied":
                     {
@@ -564,11 +564,11 @@ public sealed partial class PostWindow
                         int i = root.TryGetProperty("i", out var ix) ? ix.GetInt32() : 0;
                         BeginInvoke(new Action(() =>
                         {
-                            if (i >= 0 && i < planeList.Items.Count)
+                            if (i >= 0 && i < planeList.Count)
                             {
-                                ChoosePlane(i);
+                                CutInPlane(i);
                             }
-                            else if (planeList.Items.Count == 0)
+                            else if (planeList.Count == 0)
                             {
                                 pendingPlaneCut = i;                    // met before the planes were listed: asked again once they are
                             }
@@ -585,19 +585,19 @@ public sealed partial class PostWindow
                         // The document is disposed when this handler returns, before the queued
                         // work runs.
                         var copy = root.Clone();                 // parsed after this message ends
-                        BeginInvoke(new Action(() => Guard(() => FillPointsFromPicture(copy))));
+                        BeginInvoke(new Action(() => Guard(() => FillShown(copy))));
                         break;
                     }
                 case "meshMode":
                     // the viewer's switch to the mesh cells
-                    BeginInvoke(new Action(() => GuardAsync(() => SetMode(true))));
+                    BeginInvoke(new Action(() => GuardAsync(() => ShowMeshMode(true))));
                     break;
                 case "measure":
                     // a measure point picked in the viewer
                     {
                         // With no index given, -1 is passed.
                         int mi = root.TryGetProperty("i", out var mx) ? mx.GetInt32() : -1;
-                        BeginInvoke(new Action(() => Guard(() => MeasurePoint(mi))));
+                        BeginInvoke(new Action(() => Guard(() => MeasureFromToolbar(mi))));
                         break;
                     }
                 case "pickCancel":
@@ -605,7 +605,7 @@ public sealed partial class PostWindow
                     break;
                 case "manageViews":
                     // the view studio's manage menu, bridged from the model view
-                    BeginInvoke(new Action(() => Guard(() => ManageViews())));
+                    BeginInvoke(new Action(() => Guard(() => OpenViews())));
                     break;
                 case "compare":
                     BeginInvoke(new Action(() => Guard(() => CompareWindow.Open(this.doc))));

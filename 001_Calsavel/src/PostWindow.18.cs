@@ -50,7 +50,7 @@ public sealed partial class PostWindow : Form
         bool mesh = IsMeshView(viewJson);
         // The page is switched when the view's kind differs from the one on show, or when a mesh
         // view comes before the mesh page has loaded.
-        if (mesh != meshMode || mesh && !meshReady) await SetMode(mesh);
+        if (mesh != meshMode || mesh && !meshReady) await ShowMeshMode(mesh);
         string id = Guid.NewGuid().ToString("N");
         await Call($"calsavel.apply('{id}', {viewJson})", id);
     }
@@ -186,7 +186,7 @@ public sealed partial class PostWindow : Form
         if (keep != null) await ApplyView(keep);
         if (keepMesh)
         {
-            await SetMode(true);
+            await ShowMeshMode(true);
             if (keepMeshView != null) await ApplyView(keepMeshView);
         }
         return figs;
@@ -266,7 +266,7 @@ public sealed partial class PostWindow : Form
             }
             //mode switch
             if (modeSwitch?.Parent != null) modeSwitch.Parent.Visible = oklaar;
-            if (!oklaar && meshMode) _ = GuardAsync(() => SetMode(false));
+            if (!oklaar && meshMode) _ = GuardAsync(() => ShowMeshMode(false));
             if (viewerReady)
             {
                 Wv?.CoreWebView2?.ExecuteScriptAsync("calsavel.stageControls && calsavel.stageControls(" + (oklaar ? "true" : "false") + ")");
@@ -294,7 +294,7 @@ public sealed partial class PostWindow : Form
         if (k == null || Wv?.CoreWebView2 == null) return;
         if (tabs.SelectedIndex != 0) tabs.SelectedIndex = 0;   // the panel lives on the picture page, show it
         // The panel opens on the picture, never on the mesh - take the view back to the flow.
-        if (meshMode) _ = GuardAsync(() => SetMode(false));
+        if (meshMode) _ = GuardAsync(() => ShowMeshMode(false));
         Wv.CoreWebView2.ExecuteScriptAsync("calsavel.openPanel && calsavel.openPanel(" + JsonSerializer.Serialize(k) + ")");
     }
     /// <summary>Run a line of script on the model page and return what it answers.</summary>
@@ -316,7 +316,7 @@ public sealed partial class PostWindow : Form
         Disk.WriteAllBytes(path, bytes);
         return $"{bytes.Length} bytes";
     }
-    public static Task<string> AiViews(string specs) => AiViews(specs, null);
+    public static Task<string> AiViews(string specs) => RebuildDoorsFrom(null, specs);
     public static string TestSaveView(string name, bool star, string cap)
     {
         if (current == null || current.IsDisposed) return "no window";
@@ -338,7 +338,7 @@ public sealed partial class PostWindow : Form
         if (current == null || current.IsDisposed) return "no window";
         current.tabs.SelectedIndex = 0; //pictures is the first page, start there
         Application.DoEvents();
-        var task = current.SetMode(mesh);
+        var task = current.ShowMeshMode(mesh);
         var sw = Stopwatch.StartNew();
         // Waits by pumping messages rather than blocking, since SetMode's continuations are posted
         // back to this UI thread. It gives up after 40 s and reports "still loading".
@@ -497,7 +497,7 @@ public sealed partial class PostWindow : Form
         // An index out of range does nothing.
         if (i < 0 || i >= planeList.Count) return;
         var plane = planeList[i];
-        if (meshMode) _ = GuardAsync(() => SetMode(false));
+        if (meshMode) _ = GuardAsync(() => ShowMeshMode(false));
         if (CutFrom(new List<object> { plane }, true))
         {
             // The shown plane changes only when the cut was made.

@@ -221,7 +221,7 @@ public sealed partial class PostWindow : Form
 
     private Task LeaveMode()
     {
-        return SetMode(false);
+        return ShowMeshMode(false);
     }
 
     internal static double[] DirXyz(dynamic v)

@@ -563,7 +563,7 @@ public sealed partial class PostWindow : Form
             var col = ((Control)resultPage!).Controls.OfType<TableLayoutPanel>().FirstOrDefault();
             if (col == null || cssPx == 0) return;
             // CSS pixels are scaled by the window's DPI: 100 at 144 DPI scrolls 150 pixels.
-            var px = (int)Math.Round(cssPx * DeviceDpi / 96.0);
+            var px = (int)Math.Round(cssPx * this.DeviceDpi / 96.0);
             // AutoScrollPosition reads back negative but is set with positive values, hence the
             // sign change.
             col.AutoScrollPosition = new Point(0, -col.AutoScrollPosition.Y + px);

@@ -44,7 +44,15 @@ public sealed partial class PostWindow : Form
         }
         gridRow++;
     }
-    void Resized(object? s, LayoutEventArgs e)
+    // The constructor's grid: a new row of chips under its heading.
+    void AddGridRow(string heading, IEnumerable<Control> cells, bool span)
+    {
+        var list = cells.ToList();
+        chipRows.Add((heading, list, span));
+        Chip(heading, list, span);
+    }
+    // The grid's columns follow the report column's width.
+    void GridRewrap()
     {
         // Changing row heights, MaximumSize or rebuilding the grid raises layout again, so this
         // flag stops the handler from re-entering itself; the finally block always clears it.
@@ -85,13 +93,13 @@ public sealed partial class PostWindow : Form
             const int askMin = 3, askMax = 10;  // at least the box gets this many rows
             // Rows are the measured height divided by the line height, plus one, clamped to 3..10.
             // For example, text measuring 4 lines gets 5 rows.
-            var askRows = Math.Max(askMin, Math.Min(askMax, TextRenderer.MeasureText(ecu.brief.Text + "W", ecu.brief.Font, new(Math.Max(50, askW - Ui.Px(8)), 0),
-                TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height / Math.Max(1, ecu.brief.Font.Height) + 1));
+            var askRows = Math.Max(askMin, Math.Min(askMax, TextRenderer.MeasureText(brief.Text + "W", brief.Font, new(Math.Max(50, askW - Ui.Px(8)), 0),
+                TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height / Math.Max(1, brief.Font.Height) + 1));
             // A hidden prompt collapses its row to zero height.
-            var want = SoloFree.AskShown ? askRows * ecu.brief.Font.Height + Ui.Px(10) : 0;
+            var want = SoloFree.AskShown ? askRows * brief.Font.Height + Ui.Px(10) : 0;
             // Heights within 1 px are left alone, so rounding does not start another layout pass.
             if (Math.Abs(rep.RowStyles[1].Height - want) > 1) rep.RowStyles[1].Height = want;
-            ecu.brief.ScrollBars = askRows >= askMax ? ScrollBars.Vertical : ScrollBars.None;
+            brief.ScrollBars = askRows >= askMax ? ScrollBars.Vertical : ScrollBars.None;
             // Capped labels follow the summary's current width.
             foreach (Control ch in rep.Controls)
                 if (ch is Label lb && lb.MaximumSize.Width > 0 && lb.MaximumSize.Width != avail - lb.Margin.Horizontal)
@@ -104,14 +112,14 @@ public sealed partial class PostWindow : Form
     void modeFit(object? s2, LayoutEventArgs e2)
     {
         var want = Math.Max(Ui.Px(160), mrow.ClientSize.Width - Ui.Px(14));
-        if (ecu.aiNote.MaximumSize.Width != want) ecu.aiNote.MaximumSize = new(want, 0);
+        if (aiNote.MaximumSize.Width != want) aiNote.MaximumSize = new(want, 0);
     }
     // Painted rules: the mode row's top and the mode bar's bottom.
     void folLine(object? s, PaintEventArgs e) { using var p = new Pen(Card.Line); e.Graphics.DrawLine(p, 0, 0, mrow.Width, 0); }
     void divLine(object? s, PaintEventArgs e) { using var p = new Pen(Color.FromArgb(0xDD, 0xE3, 0xEA)); e.Graphics.DrawLine(p, 0, modeBar.Height - 1, modeBar.Width, modeBar.Height - 1); }
     Control GapBar() => new Panel { Dock = DockStyle.Right, Width = Ui.Px(6), BackColor = modeBar.BackColor };
 
-    void Fold(bool f)
+    void SetFold(bool f)
     {
         folded = f;
         fold.Text = f ? "▶ Show result panel" : "◀ Hide result panel";
@@ -127,18 +135,18 @@ public sealed partial class PostWindow : Form
         // applies.
         try { var u = UserSettings.Load(); (u.Windows ??= new())["post.fold"] = f ? "1" : "0"; u.Save(); } catch { }
     }
-    void ModeChanged(object? s, EventArgs e) => Fold(!folded);
-    void Mode(int m) => Fold(m == 1);
-    void printFit(object? s, EventArgs e) { PostFit.Mend(split); PostFit.Split(split, ecu.ClientSize.Width, frac); }
+    void ModeChanged(object? s, EventArgs e) => SetFold(!folded);
+    void Mode(int m) => SetFold(m == 1);
+    void printFit(object? s, EventArgs e) { PostFit.Mend(split); PostFit.Split(split, ClientSize.Width, frac); }
     /// <summary>
     /// The splitter position is kept as a fraction of the width. A zero width is skipped to avoid
     /// an infinite or NaN fraction.
     /// </summary>
-    void splitMoved(object? s, SplitterEventArgs e) { if (ecu.ClientSize.Width > 0) ecu.splitFrac = (double)split.SplitterDistance / ecu.ClientSize.Width; }
+    void splitMoved(object? s, SplitterEventArgs e) { if (ClientSize.Width > 0) splitFrac = (double)split.SplitterDistance / ClientSize.Width; }
     void modeFit2(object? s, EventArgs e)
     {
         // The fraction read before Keep is put back afterwards, but only when it is positive.
-        try { var f = ecu.splitFrac; PostFit.Keep(split); if (f > 0) ecu.splitFrac = f; }
+        try { var f = splitFrac; PostFit.Keep(split); if (f > 0) splitFrac = f; }
         catch { }
     }
 
@@ -147,28 +155,41 @@ public sealed partial class PostWindow : Form
     {
         if (!box.Checked) return;
         // If neither video format is chosen, mp4 is selected.
-        if (key.Contains("video") && !ecu.formats["mp4"].Checked && !ecu.formats["gif"].Checked)
-            ecu.formats["mp4"].Checked = true;
+        if (key.Contains("video") && !formats["mp4"].Checked && !formats["gif"].Checked)
+            formats["mp4"].Checked = true;
         // The two report kinds are recognised by caption text, so renaming a caption breaks this
         // exclusion.
         if (box.Text == "2-page summary" || box.Text == "Full technical report")
-            foreach (CheckBox other in ecu.chipButtons)
+            foreach (CheckBox other in chipButtons)
                 if (other != box && (other.Text == "2-page summary" || other.Text == "Full technical report"))
                     other.Checked = false;
     }
 
+    // The constructor's layout, kept for the members below.
+    TableLayoutPanel chips = null!, rep = null!, mrow = null!;
+    int gridRow, chipCols = 4;
+    List<(string, List<Control>, bool)> chipRows = new();
+    bool sizing, folded;
+    Button fold = null!;
+    SplitContainer split = null!;
+    Panel modeBar = null!;
+    double frac = 0.27;
+
+    // The run ShowCore is showing, for the notes below (set by ShowCore).
     bool hasCv;
     JsonElement cv;
     bool hasPrec;
     JsonElement prec;
     Dictionary<string, double>? meshU;
-    JsonElement s;
     bool us;
     bool fansFirst;
-    RunInfo r = null!;
+
+    // A number of the summary, or null where it is missing or no number.
+    static double? NoBand(JsonElement e, string key) => NoValue.Num(e, key);
+    static double? JsonNum(JsonElement e, string key) => NoValue.Num(e, key);
 
     // The worst convergence band of the given keys ("name*" matches a prefix).
-    string? Convergence(params string[] keys)
+    string? BandNote(params string[] keys)
     {
         // A run stopped in start-up overrides any convergence bands.
         if (hasCv && SoloStartup.Stopped(cv)) return "rough: stopped in the start-up";
@@ -180,7 +201,7 @@ public sealed partial class PostWindow : Form
                 worst = Math.Max(worst.GetValueOrDefault(), p.Value.GetDouble());
         return worst.HasValue ? SoloSteady.Within(worst.Value) + " (convergence)" : null;
     }
-    string? Uncertainty(string? conv, string meshKey)
+    string? MapNote(string? conv, string meshKey)
     {
         // Values under 0.1 % show as "< ±0.1 %".
         var mesh = meshU != null && meshU.TryGetValue(meshKey, out var u)
@@ -189,13 +210,13 @@ public sealed partial class PostWindow : Form
         if (conv != null) return mesh != null ? conv + " " + mesh : conv;
         return mesh;
     }
-    string? RefArea()
+    string? CdNote()
     {
-        var area = JsonNum(s, "Aref_m2");
+        var area = JsonNum(runSummary, "Aref_m2");
         // Notes are scanned only when Aref_kind is missing or not a string. The first matching
         // note replaces Aref_m2.
-        if ((s.TryGetProperty("Aref_kind", out var kind) && kind.ValueKind == JsonValueKind.String ? kind.GetString() : null) == null
-            && s.TryGetProperty("notes", out var notes) && notes.ValueKind == JsonValueKind.Array)
+        if ((runSummary.TryGetProperty("Aref_kind", out var kind) && kind.ValueKind == JsonValueKind.String ? kind.GetString() : null) == null
+            && runSummary.TryGetProperty("notes", out var notes) && notes.ValueKind == JsonValueKind.Array)
             foreach (var note in notes.EnumerateArray())
             {
                 var m = Regex.Match(note.GetString() ?? "", "[Rr]eference area ([0-9.eE+-]+) m²");
@@ -205,13 +226,13 @@ public sealed partial class PostWindow : Form
         // One ft² is 0.09290304 m², so 0.5 m² shows as 5.382 ft².
         var shown = us ? Fmt.Sig4(area.Value / 0.09290304) + " ft²" : Fmt.Sig4(area.Value) + " m²";
         // SoloRefArea.On takes precedence over the plain "on …" text.
-        return SoloRefArea.On(s, us) ?? "on " + shown;
+        return SoloRefArea.On(runSummary, us) ?? "on " + shown;
     }
     string ForceText(double si) => Units.Show(Q.Force, si, us);
     string MomentLine((string, double?) x) => x.Item1 + " " + MomentText(x.Item2.Value, us);
-    void FanTiles()
+    void AddFanTiles()
     {
-        if (!s.TryGetProperty("fans", out var fans) || fans.ValueKind != JsonValueKind.Array) return;
+        if (!runSummary.TryGetProperty("fans", out var fans) || fans.ValueKind != JsonValueKind.Array) return;
         if (fansFirst)
         {
             // In this layout only the first fan gets a tile.

@@ -210,7 +210,7 @@ public sealed partial class PostWindow : Form
             // column.
             for (Control? c = view; c != null && c != column; c = c.Parent) top += c.Top;
             // At 96 DPI one device pixel is one CSS pixel.
-            var part = VisiblePart(top, view.Height, column.ClientSize.Height, DeviceDpi / 96.0);
+            var part = VisiblePart(top, view.Height, column.ClientSize.Height, this.DeviceDpi / 96.0);
             // When the page is off screen nothing is sent, so the page keeps the last part it was
             // told.
             if (part is not { } p) return;

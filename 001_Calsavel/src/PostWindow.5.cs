@@ -522,12 +522,12 @@ public sealed partial class PostWindow
             // whenever Pick is null.
             return new PostWindow.MeasureDef { Kind = "cut", Pick = "all",
                 P0 = [pl.RootPoint.X / 100, pl.RootPoint.Y / 100, pl.RootPoint.Z / 100],
-                N = Unit(VecD(pl.Normal)), Name = "In " + wp.Name };
+                N = Unit(DirXyz(pl.Normal)), Name = "In " + wp.Name };
         }
         if (o is Face f && f.SurfaceType == SurfaceTypeEnum.kCylinderSurface)
         {
             dynamic jg = f.Geometry;
-            double[] bp = VecD((object)jg.BasePoint), ax = Unit(VecD((object)jg.AxisVector))!;
+            double[] bp = DirXyz((object)jg.BasePoint), ax = Unit(DirXyz((object)jg.AxisVector))!;
             double[] c = Geometry.Center(f);
             if (ax == null)
             {

@@ -276,7 +276,7 @@ public sealed partial class PostWindow : Form
     public static string TestTick(string? labels)
     {
         if (current == null || current.IsDisposed) return "no window";
-        var want = (labels ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var want = (labels ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
         // Clear every chip first, so the result shows exactly the requested labels. Unknown labels
         // are ignored.
         foreach (var t in current.chipButtons) t.Checked = false;

@@ -131,7 +131,7 @@ public sealed partial class PostWindow : Form
         {
             UserSettings.Note("ReviewOpened", "6 Post-processing");
             // a failure inside must not cost the window
-            try { if (Launch.OpenLockPress && ChooseAnother()) { Close(); return; } } catch { }
+            try { if (ModifierKeys == Keys.Shift && ChooseAnother()) { Close(); return; } } catch { }
             try { if (PostFlyIn) Ui.FlyIn(this, 360, 640); } catch { }
         };
         Text = "Calsavel: 6 Post-processing"; Font = new Font("Segoe UI", 9f);
@@ -139,7 +139,7 @@ public sealed partial class PostWindow : Form
         BackColor = Color.White;
         Ui.Place(this, "post", PostFit.Want(Ui.Px(1500), Ui.Px(900)), PostFit.Min(Ui.Px(820), Ui.Px(560)));
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, FixedPanel = FixedPanel.Panel1, SplitterWidth = Ui.Px(6), BackColor = Color.FromArgb(228, 232, 238) };
+        split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, FixedPanel = FixedPanel.Panel1, SplitterWidth = Ui.Px(6), BackColor = Color.FromArgb(228, 232, 238) };
         split.Panel1.BackColor = Color.White; split.Panel2.BackColor = Color.White;
         var left = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(Ui.Px(6), Ui.Px(4), Ui.Px(2), 0) };
         left.RowStyles.Add(new(SizeType.AutoSize));                 // the run line: its own height
@@ -167,7 +167,7 @@ public sealed partial class PostWindow : Form
         left.AutoScroll = true;
         left.Layout += (_, _) => HideDead();
         // The report's column scrolls its own height.
-        var rep = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(Ui.Px(6), Ui.Px(6), Ui.Px(6) + SystemInformation.VerticalScrollBarWidth, Ui.Px(6)) };
+        rep = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(Ui.Px(6), Ui.Px(6), Ui.Px(6) + SystemInformation.VerticalScrollBarWidth, Ui.Px(6)) };
         rep.AutoScroll = false; rep.HorizontalScroll.Maximum = 0; rep.HorizontalScroll.Enabled = false; rep.HorizontalScroll.Visible = false;
         rep.AutoScroll = true;
         rep.RowStyles.Add(new(SizeType.AutoSize));                                 // the question's own height
@@ -181,13 +181,13 @@ public sealed partial class PostWindow : Form
         rep.Controls.Add(brief);
         SoloFree.ReportAsk(rep, brief);
         // The report's options as a grid: column zero is the row's head (Report/Add/Files/...); columns one to four are the tiles.
-        var chips = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, AutoSize = true, Padding = new(0, Ui.Px(4), 0, Ui.Px(2)), Margin = new(0) };
+        chips = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, AutoSize = true, Padding = new(0, Ui.Px(4), 0, Ui.Px(2)), Margin = new(0) };
         chips.ColumnStyles.Add(new(SizeType.Absolute, Ui.Px(92)));
         for (int __ = 0; __ < 4; __++) chips.ColumnStyles.Add(new(SizeType.AutoSize));
-        int gridRow = 0;
-        var chipRows = new List<(string, List<Control>, bool)>();
-        int chipCols = 4;
-        bool sizing = false;
+        gridRow = 0;
+        chipRows = new List<(string, List<Control>, bool)>();
+        chipCols = 4;
+        sizing = false;
         rep.Layout += (_, _) => GridRewrap();
         Dictionary<string, List<Control>> grid = new() { ["Report"] = new(), ["Add"] = new(), ["Videos"] = new() };
         foreach (var (text, tip) in Chips)
@@ -219,12 +219,12 @@ public sealed partial class PostWindow : Form
         AddGridRow("Privacy", new Control[] { anon }, true);
         saveTo.Margin = new(0, Ui.Px(4), Ui.Px(8), 0); AddGridRow("Save to", new Control[] { saveTo, changeTo, backToDl }, true);
         rep.Controls.Add(chips);
-        brief.TextChanged += (_, _) => { RecomputeShown(); if (!negating) Him.NoteAnswerIfNo(brief.Text); };
+        brief.TextChanged += (_, _) => { RecomputeShown(); if (!negating) NoteAnswerIfNo(brief.Text); };
         chipsRef = chips;
         changeTo.Click += (_, _) => { try { ChangeSaveFolder(); } catch (Exception ex) { Ui.Err(this, ex.Message); } };
-        backToDl.LinkClicked += (_, _) => { try { App.ShowReview(); } catch (Exception ex) { Ui.Err(this, ex.Message); } };
+        backToDl.LinkClicked += (_, _) => { try { UseDownloads(); } catch (Exception ex) { Ui.Err(this, ex.Message); } };
         ShowSaveTo();
-        var mrow = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Margin = new(0, Ui.Px(6), 0, 0), Padding = new(0, Ui.Px(10), 0, 0) };
+        mrow = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Margin = new(0, Ui.Px(6), 0, 0), Padding = new(0, Ui.Px(10), 0, 0) };
         mrow.ColumnStyles.Add(new(SizeType.Percent, 100));
         mrow.ColumnStyles.Add(new(SizeType.AutoSize));
         mrow.Paint += (_, e) => { using var pen = new Pen(Card.Mist); e.Graphics.DrawLine(pen, 0, 0, mrow.Width, 0); }; // the make line's separator
@@ -257,10 +257,10 @@ public sealed partial class PostWindow : Form
         base.Controls.Add(split);
 
         // The mode bar over both columns: the run picker, the verdict and the mode buttons.
-        var modeBar = new Panel { Dock = DockStyle.Top, Height = Ui.Px(44), BackColor = Color.FromArgb(244, 246, 248), Padding = new(Ui.Px(10), Ui.Px(6), Ui.Px(10), Ui.Px(6)) };
+        modeBar = new Panel { Dock = DockStyle.Top, Height = Ui.Px(44), BackColor = Color.FromArgb(244, 246, 248), Padding = new(Ui.Px(10), Ui.Px(6), Ui.Px(10), Ui.Px(6)) };
         // A 1 px line along the bar's top edge and another along its bottom edge.
         modeBar.Paint += (_, e) => { using var pen = new Pen(Color.FromArgb(228, 232, 238)); e.Graphics.DrawLine(pen, 0, 0, modeBar.Width, 0); e.Graphics.DrawLine(pen, 0, modeBar.Height - 1, modeBar.Width, modeBar.Height - 1); };
-        var fold = Card.Secondary("◀ Hide result panel");
+        fold = Card.Secondary("◀ Hide result panel");
         fold.Dock = DockStyle.Left; fold.AccessibleName = "Hide result panel"; fold.AutoSize = false; fold.Width = Ui.Px(104);
         tip.SetToolTip(fold, "Fold the left column (the results tree, or the report) away for a larger 3D view; the same button brings it back");
         var chain = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = modeBar.BackColor, Padding = new(Ui.Px(8), 0, 0, 0) };
@@ -303,7 +303,7 @@ public sealed partial class PostWindow : Form
         headerVideo.Click += (_, _) => (studioBtn.Enabled ? studioAct! : DownloadsVideoAct ?? VideoAct)!();
         // The header button follows the studio button's enabled state. The line after sets the
         // starting value, because this event fires only on a change.
-        studioBtn.EnabledChanged += (_, _) => { headerVideo.Enabled = studioBtn.Enabled; VideoSwitch.Apply(); };
+        studioBtn.EnabledChanged += (_, _) => { headerVideo.Enabled = studioBtn.Enabled; StageControls(); };
         headerVideo.Enabled = studioBtn.Enabled;
         modeBar.Controls.Add(fold); // the tree folded away, the 3D view gets the height
         // Controls docked in one parent are laid out from the back of the z-order to the front, so
@@ -313,7 +313,7 @@ public sealed partial class PostWindow : Form
         // The split is brought to the front so the Top-docked mode bar is placed first and the
         // split fills the height under it; otherwise the bar would sit over the split's top edge.
         Controls.Add(modeBar); split.BringToFront();
-        bool folded = false;
+        folded = false;
         string? foldValue = null;
         // The fold is restored only when "post.fold" is exactly "1". A missing entry, any other
         // value or a load error leaves the column unfolded.
@@ -324,7 +324,7 @@ public sealed partial class PostWindow : Form
         // being left.
         ShowMode = i => { ShowStatus(); var p = i == 1 ? reportPage : resultPage; if (split.Panel1.Controls.Count == 0 || split.Panel1.Controls[0] != p) { split.Panel1.Controls.Clear(); split.Panel1.Controls.Add(p); } if (i == 0 && !folded) Do("HideDead"); if (i == 0 && !folded) NeedSizing(); if (i == 1) TintViews(); mode = i; headerVideo.Text = i == 1 ? "Web page ›" : "Video ›"; reportBtn.Text = i == 0 ? "Report ›" : "◀ Back to results"; SoloChip.Track(modeBar); };
         SetFold(folded);
-        double frac = 0.27; // the left column's share of the width, remembered
+        frac = 0.27; // the left column's share of the width, remembered
         try
         {
             var windows = UserSettings.Load().Windows;
@@ -343,7 +343,7 @@ public sealed partial class PostWindow : Form
         // frac is only updated while it is inside (0.2, 0.8) and the 3D side keeps at least 330
         // px. For example, width 1500, divider 6 and distance 500 give w = 994 and frac = 500 /
         // 1494 ≈ 0.335.
-        split.SplitterMoved += (_, _) => { if (sizing) return; int w = split.Width - split.SplitterDistance - split.SplitterWidth; if (0.2 < frac && frac < 0.8 && w >= Ui.Px(330)) frac = 1.0 * split.SplitterDistance / (split.Width - split.SplitterWidth); UserSettings.SetWindow("post", Window.Placement(this), (int)split.SplitterDistance); NeedSync(); Do("RefitView"); };
+        split.SplitterMoved += (_, _) => { if (sizing) return; int w = split.Width - split.SplitterDistance - split.SplitterWidth; if (0.2 < frac && frac < 0.8 && w >= Ui.Px(330)) frac = 1.0 * split.SplitterDistance / (split.Width - split.SplitterWidth); SaveIfOpen(); NeedSync(); Do("RefitView"); };
         split.SizeChanged += (_, _) => { NeedSizing(); SaveIfOpen(); };
         AcceptButton = null;     // Enter inside the brief field must not press the Make button
         // ShowAhead runs at most once for each time sizex is set, and only while there is status
@@ -360,5 +360,6 @@ public sealed partial class PostWindow : Form
         // as it was typed. With nothing saved, English is used.
         lang.Text = s.ReportLanguage ?? "English";
         anon.Checked = s.AnonymiseReports;
+        RestoreFlags();
     }
 }

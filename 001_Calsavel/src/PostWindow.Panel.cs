@@ -153,7 +153,7 @@ public sealed partial class PostWindow
                     // otherwise leave the mesh first, then apply
                     if (sv.View != null && !sv.View.Contains("\"mode\":\"mesh\"") && viewerReady)
                     {
-                        if (meshMode) GuardAsync(() => SetMode(false));
+                        if (meshMode) GuardAsync(() => ShowMeshMode(false));
                         GuardAsync(() => ApplyView(sv.View));
                         f.Close();
                     }

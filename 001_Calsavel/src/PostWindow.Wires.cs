@@ -19,7 +19,7 @@ public sealed partial class PostWindow
         if (!w.viewerReady || w.Wv?.CoreWebView2 == null) return "not ready";
         // leave the mesh first — the manager does the same before a
         // view applies
-        if (w.meshMode) await w.SetMode(false);
+        if (w.meshMode) await w.ShowMeshMode(false);
         var kept = new List<string>();
         int n = 0;
         // specs must be a JSON array of objects. An entry with no name is called after the count,

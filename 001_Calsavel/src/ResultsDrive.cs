@@ -207,6 +207,17 @@ public sealed class ResultsDrive
         return o;
     }
 
+    /// <summary>The results window on the latest results and its Compare…; fails when either does not open.</summary>
+    public JsonArray Inspect()
+    {
+        var w = OpenResults() ?? throw new DriveFailed("6 Post-processing did not open.");
+        Drive.Register(w);
+        var lists = CompareLists(w);
+        if (CompareWindow.Current == null) throw new DriveFailed(lists.Count > 0 ? (string?)lists[0] ?? "" : "no Compare window");
+        CloseAll();
+        return lists;
+    }
+
     public JsonObject Compare(PostWindow w, int a, int b)
     {
         // This goes through the window's own viewer message handler - the

@@ -94,10 +94,10 @@ public sealed class RunDrive
         string job;
         if (mode == "mesh")
         {
-            var (dir, _) = Store.ReadMeshJob(doc);
+            var (dir, _, _) = Store.ReadMeshJob(doc);
             if (dir == null) throw new DriveFailed("Generate mesh sent no mesh job.");
             job = dir;
-            var w = (MeshWindow)SoloWindows.OpenMesh(part);
+            var w = (MeshWindow)SoloWindows.OpenMesh(part, null, null);
             Drive.Open(w); Drive.RaiseShown(w);
             window = w;
         }
@@ -106,7 +106,7 @@ public sealed class RunDrive
             var last = Studies.LastRun(doc);
             if (last?.JobFolder == null) throw new DriveFailed("5 Run sent no run.");
             job = last.JobFolder;
-            SoloWindows.OpenRunStatus(part);
+            SoloWindows.OpenRunStatus(part, null, null);
             // The run window comes up modeless, so the hook in Follow has collected it. The newest
             // window that is not disposed is taken as the run's window.
             window = modeless.LastOrDefault(f => !f.IsDisposed) ?? throw new DriveFailed("The run window did not open.");

@@ -996,7 +996,7 @@ namespace Calsavel
                         && fluid.TryGetProperty("rho", out var rho) && rho.ValueKind == JsonValueKind.Number && rho.GetDouble() > 500;
                 }
                 catch { }
-                if (r.Status == "failed" && j.TryGetProperty("why", out var why) && why.ValueKind == JsonValueKind.String)
+                if (r.Status == "failed" && (j.TryGetProperty("why", out var why) && why.ValueKind == JsonValueKind.String || j.TryGetProperty("error", out why) && why.ValueKind == JsonValueKind.String))
                     r.Message = SoloEngineWords.Say(why.GetString());
                 SoloClosedRun.Read(r, j);
                 r.CreatedUtc = Utc(j, "created_utc");

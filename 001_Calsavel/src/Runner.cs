@@ -314,7 +314,7 @@ public sealed class GuardRunner : IRunner {
         // A separator is appended to both paths, so "X:\cases2" does not count as lying under
         // "X:\cases". The comparison ignores case, as Windows paths do. Any path error means "not
         // under".
-        try { return (Path.GetFullPath(path).TrimEnd('\\', '/') + "\\").StartsWith(Path.GetFullPath(root).TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase); }
+        try { return (Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
         catch { return false; }
     }
 

@@ -44,6 +44,12 @@ static partial class SelfTest
         // null-forgiving operators turn this into a NullReferenceException before any check runs.
         var outDir = (string)typeof(VideoStudio).GetField("outDir", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(st)!;
         var aiRoot = Path.Combine(SoloPaths.Jobs, "_ai");
+        // The studio's saved "Calsavel video.json" as text, or null while there is none.
+        string? VideoJson()
+        {
+            var path = (string)typeof(VideoStudio).GetProperty("VideoJsonPath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(st)!;
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
 
         // The plan requests this studio has made so far.
         HashSet<string> HaveReqs() => new(Directory.Exists(outDir) ? Directory.GetDirectories(outDir, "ai-*") : Array.Empty<string>());
@@ -268,7 +274,7 @@ static partial class SelfTest
 
         // The Ideas dialog: opening with none kept asks nothing; Generate asks once and the answer is kept with
         // the run (video ideas.json); the next opening lists the kept ideas with no second request.
-        string With(string rest) => IdeasMessage(true);
+        string With(string rest) => cct(true);
         if (spec["ideas"] is JsonValue ideaCheck && (bool)ideaCheck)
         {
             var idea = new JsonObject();
@@ -292,7 +298,7 @@ static partial class SelfTest
             mark = said.Count;
             var t0 = System.Diagnostics.Stopwatch.StartNew();
             Drive.Steps.Add("studio: Generate ideas for a script");
-            Send("ideas", IdeasMessage(false));
+            Send("ideas", cct(false));
             string? req = HaveReqs().Except(had).FirstOrDefault();
             idea["request_dir"] = req;
             if (req != null && File.Exists(Path.Combine(req, "request.json")))
@@ -332,7 +338,7 @@ static partial class SelfTest
             Send("ideas", With(",\"keptOnly\":true"));
             JsonNode? reopen = Said(said, "calsavel.storyIdeas(", mark);
             int mark2 = said.Count;
-            Send("ideas", IdeasMessage(false));
+            Send("ideas", cct(false));
             JsonNode? again = Said(said, "calsavel.storyIdeas(", mark2);
             idea["c"] = new JsonObject
             {

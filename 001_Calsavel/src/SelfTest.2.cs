@@ -63,7 +63,7 @@ internal static partial class SelfTest
             s2 != null && s2.Icon == after.Steps[1].State && colInlet && colOutlet,
             $"row {s2?.Icon} vs state {after.Steps[1].State}; colours {(colInlet ? "inlet" : ci.Role ?? "none")}/{(colOutlet ? "outlet" : co.Role ?? "none")}");
 
-        part.ClearTag(first, last);
+        part.ClearTag(new[] { first, last });
         Check("tags cleared", part.Tags.Count == 0 && Roles.Read(part, first) == null, null);
 
         // the picking handshake — a pick waits until it is answered or cancelled,
@@ -72,7 +72,7 @@ internal static partial class SelfTest
         Check("pick waits with its prompt", part.PendingPick?.Prompt == "Click the faces where the flow comes in" && !pick.IsCompleted, null);
         // "b999.f1" is not one of this part's faces. The result must drop it and keep only first
         // and last, in that order.
-        part.AnswerPick(first, "b999.f1", last);
+        part.AnswerPick(new[] { first, "b999.f1", last });
         Check("pick answered with the part's faces only", pick.IsCompletedSuccessfully && pick.Result.SequenceEqual(new[] { first, last }), null);
         var cancelled = part.PickAsync(new PickRequest { Prompt = "x" });
         part.CancelPick();

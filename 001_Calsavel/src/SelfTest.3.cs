@@ -314,14 +314,14 @@ internal static partial class SelfTest
         var liveLast = System.Linq.Enumerable.Last(samples);
         Check("the results window knew the run was live (LiveDoc, RunLive) while it ran",
             w1 != null && samples.Any(s => s!["phase"]!.GetValue<string>() == "during"
-                && cco(s, "run_live") && cco(s, "livedoc_is_part")), live.ToJsonString());
+                && Clear(s, "run_live") && Clear(s, "livedoc_is_part")), live.ToJsonString());
         // the page's live state is only judged where the page has a WebView2 core
         if ((bool)live["page_core"]!)
             Check("the window's live state followed (liveShown) while it ran",
-                samples.Any(s => cco(s, "live_shown")), live.ToJsonString());
+                samples.Any(s => Clear(s, "live_shown")), live.ToJsonString());
         else live["live_shown_not_judged"] = "the page has no WebView2 core without a screen: ShowLive (the links dimmed) does not run";
         Check("after the run: neither live nor shown live",
-            !cco(liveLast, "run_live") && !cco(liveLast, "live_shown") && !cco(liveLast, "livedoc_is_part"), liveLast!.ToJsonString());
+            !Clear(liveLast, "run_live") && !Clear(liveLast, "live_shown") && !Clear(liveLast, "livedoc_is_part"), liveLast!.ToJsonString());
         // Dispose errors are swallowed so the followed run is still returned.
         try { if (w1 != null && !w1.IsDisposed) w1.Dispose(); } catch { }
         PostWindow.CloseCurrent();

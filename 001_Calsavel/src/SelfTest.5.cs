@@ -157,7 +157,7 @@ internal static partial class SelfTest
         Check("Discard results is done", discard.Problems.Count == 0, string.Join(" | ", discard.Problems));
         o["after_discard"] = new JsonObject
         {
-            ["runs"] = new JsonArray(Studies.Runs(doc, live: false).Select(RunJson).ToArray()),
+            ["runs"] = new JsonArray(Studies.Runs(doc).Select(RunJson).ToArray()),
             // the tree under the model
             ["tree"] = new JsonArray(ShellState.Of(part).Tree.SelectMany(r => r.Flatten())
                 .Select(r => (JsonNode)r.Label).ToArray()),
@@ -169,7 +169,7 @@ internal static partial class SelfTest
 
         // Delete study
         string sid = Studies.ActiveId(doc);
-        List<RunInfo> before = Studies.Runs(doc, sid, live: false);
+        List<RunInfo> before = Studies.Runs(doc, sid);
         var plants = new JsonArray();
         // The study must already have at least one run; Last() throws on an empty list. The
         // planted folders go beside that run's folder.
@@ -426,4 +426,18 @@ internal static partial class SelfTest
 
     static object FV(object o, string name)
         => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
+
+    /// <summary>Ticks the run queue (it answers the AI's requests too) and pumps this thread until
+    /// <paramref name="until"/> holds; DriveFailed after <paramref name="seconds"/>.</summary>
+    static void WaitFor(Func<bool> until, double seconds, string what)
+    {
+        var t = Stopwatch.StartNew();
+        while (!until())
+        {
+            if (t.Elapsed.TotalSeconds > seconds) throw new DriveFailed($"no {what} after {seconds:0} s");
+            SoloRun.Tick();
+            Drive.Pump(3);
+            System.Threading.Thread.Sleep(100);
+        }
+    }
 }

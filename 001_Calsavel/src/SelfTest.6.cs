@@ -43,7 +43,7 @@ internal static partial class SelfTest
                 Check("the test licence is activated through Solo's own Licence (the test copy)", ans.Ok, ans.Ok ? Licence.Api : ans.Message);
             }
             SoloAi.HookFinder(part);
-            if (script["up"] is JsonValue upK) part.SetUp((string)upK!, who: "user");
+            if (script["up"] is JsonValue upK) part.SetUp((string)upK!, source: "user");
             var doc = part.Doc;
             if (script["fill"] is JsonArray fill)
             {
@@ -96,7 +96,7 @@ internal static partial class SelfTest
             {
                 // A study is created only when the part has none yet.
                 if (!SoloChoice.Made(part)) SoloWindows.CreateStudy(part, "Study 1", FlowType.ExternalAuto);
-                var win = SoloWindows.OpenAiStudy(part) ?? throw new DriveFailed("AI study did not open (consent or the AI switched off)");
+                var win = SoloWindows.OpenAiStudy(part, null, null) ?? throw new DriveFailed("AI study did not open (consent or the AI switched off)");
                 var f = F<Form>(win, "f"); var input = F<TextBox>(win, "input"); var send = F<Button>(win, "send");
                 var go = F<Button>(win, "go"); var log = F<RichTextBox>(win, "log"); var status = F<Label>(win, "status");
                 rec["opening_text"] = log.Text;
@@ -306,7 +306,9 @@ internal static partial class SelfTest
                 // throw.
                 var ed = typeof(BoundaryWindow).GetField("fanEd", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w);
                 var grid = typeof(FanEditor).GetField("grid", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(ed) as DataGridView;
-                o["units"] = new JsonObject { ["flow"] = Ui.String("qUnit"), ["pressure"] = Ui.String("pUnit") };
+                // The fan editor's unit lists, read as they show.
+                string Unit(string name) => (typeof(FanEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(ed) as ComboBox)!.Text;
+                o["units"] = new JsonObject { ["flow"] = Unit("qUnit"), ["pressure"] = Unit("pUnit") };
                 // The grid's empty new-entry row is left out.
                 o["rows"] = new JsonArray(grid!.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
                     .Select(r => (JsonNode)$"{r.Cells[0].Value} | {r.Cells[1].Value}").ToArray());

@@ -31,7 +31,7 @@ internal static partial class SelfTest
 
         // Blank and padded entries are dropped, so "verify, check_mesh," gives two actions.
         foreach (string action in actions.Split(',',
-            StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0))
         {
             var step = new System.Text.Json.Nodes.JsonObject
             {

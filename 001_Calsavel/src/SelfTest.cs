@@ -231,6 +231,6 @@ static partial class SelfTest
     static JsonArray TreeJson(Shell.ShellForm shell)
         => new JsonArray(shell.TreeAsShown().Select(r => (JsonNode)new JsonObject
         {
-            ["depth"] = r.depth, ["key"] = r.key, ["label"] = r.label, ["icon"] = r.icon
+            ["depth"] = r.level, ["key"] = r.key, ["label"] = r.label, ["icon"] = r.image
         }).ToArray());
 }

@@ -172,7 +172,7 @@ public sealed class ShellState
             }
         bool box = study.Type == FlowType.ExternalBox && study.Fluid != null;
         var key = BoundaryColours.KeyLines(all, colours, box)
-            .Select(k => (k.Colour == null ? null : Hex(k.Colour.Value), k.Text)).ToList();
+            .Select(k => (k.colour == null ? null : Hex(k.colour.Value), k.meaning)).ToList();
         return (faces, key);
     }
 

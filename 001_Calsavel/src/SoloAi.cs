@@ -210,9 +210,9 @@ public static class SoloAi
             // "inside" is always External. With no fluid body, openings give External and
             // otherwise Internal. With a fluid body, it is ExternalBox only when more than one
             // body is kept and that body encloses the others.
-            r.Type = where == "inside" ? FlowType.External
-                : r.Fluid == null ? (r.Openings ? FlowType.External : FlowType.Internal)
-                : kept.Count > 1 && Steps.Encloser(kept) == r.Fluid ? FlowType.ExternalBox : FlowType.External;
+            r.Type = where == "inside" ? FlowType.ExternalAuto
+                : r.Fluid == null ? (r.Openings ? FlowType.ExternalAuto : FlowType.Internal)
+                : kept.Count > 1 && Steps.Encloser(kept) == r.Fluid ? FlowType.ExternalBox : FlowType.ExternalAuto;
             // Defaults and Apply take only the document, so the new study is made active first.
             // All three steps are one undo step.
             s.Tx("new study", () => {

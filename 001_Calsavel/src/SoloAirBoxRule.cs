@@ -32,7 +32,7 @@ public static class SoloAirBoxRule
     /// across the wind and up, whichever the two of them say they are (it is not always the X-Y plane side).</summary>
     public static double Margin(double[] lo, double[] hi, bool ground, string up, string wind, double s)
     {
-        int u = AirBox.Ax(up).A, w = AirBox.Ax(wind).A;
+        int u = AirBox.Ax(up).axis, w = AirBox.Ax(wind).axis;
         // Up and wind on the same axis leave no cross-section, so the usual 5 is kept.
         if (u == w) return Usual;                                // no plane to measure the box's cross-section in
         // With axes 0 to 2, the third axis is what is left: wind 0 and up 2 give side 1.
@@ -45,7 +45,7 @@ public static class SoloAirBoxRule
     /// <summary>The share of the box's cross-section (across the wind, up) the part takes.</summary>
     public static double Blockage((double[] Lo, double[] Hi) solid, AirBox.Spec s)
     {
-        int u = AirBox.Ax(s.Up).A, w = AirBox.Ax(s.Wind).A;
+        int u = AirBox.Ax(s.Up).axis, w = AirBox.Ax(s.Wind).axis;
         // NaN here and below means "no share known", and Note then gives no message.
         if (u == w) return double.NaN;
         int side = 3 - w - u;
@@ -77,7 +77,7 @@ public static class SoloAirBoxRule
     /// would otherwise take more than 3 % of the cross-section.</summary>
     public static bool Widened((double[] Lo, double[] Hi) solid, AirBox.Spec d)
     {
-        int u = AirBox.Ax(d.Up).A;
+        int u = AirBox.Ax(d.Up).axis;
         // The 1e-4 floor keeps a flat part from giving a zero size.
         double above = Math.Max(1e-4, (solid.Hi[u] - solid.Lo[u]) / 100);
         double s = 1e-4;

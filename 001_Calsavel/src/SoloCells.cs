@@ -97,8 +97,8 @@ public static class SoloCells
         {
             // The two estimates differ only in the rounded flag, so their difference is what the
             // tick costs.
-            Job.Estimate round = Job.Make(st!, sim ?? new SimSettings(), level!, mesh: false, rounded: true, refine: refine);
-            Job.Estimate width = Job.Make(st!, sim ?? new SimSettings(), level!, mesh: false, rounded: false, refine: refine);
+            Job.Estimate round = Job.Make(st!, sim ?? new SimSettings(), level!, quick: false, rounded: true, refine: refine);
+            Job.Estimate width = Job.Make(st!, sim ?? new SimSettings(), level!, quick: false, rounded: false, refine: refine);
             if (round.Part == null || width.Part == null || width.Cells <= 0) return null;
             return "Follow rounded edges closely (about +" + M(round.Cells - width.Cells) + " cells for this part at this level: " + About(width.Cells) + " → " + M(round.Cells) + ")";
         }
@@ -118,10 +118,10 @@ public static class SoloCells
             // Buttons and marks are paired by position; any extra buttons or marks are left alone.
             for (int i = 0; i < buttons.Count && i < Job.Marks.Length; i++)
             {
-                string level = Job.Marks[i].Name;
+                string level = Job.Marks[i].Level;
                 // Levels above the allowed cells keep their current text.
                 if (Job.Marks[i].Cells > Job.MaxCells) continue;
-                Job.Estimate estimate = Job.Make(st, sim ?? new SimSettings(), level, mesh: false, rounded: rounded, refine: refine);
+                Job.Estimate estimate = Job.Make(st, sim ?? new SimSettings(), level, quick: false, rounded: rounded, refine: refine);
                 if (estimate.Part == null) continue;
                 // On the free plan, a level over 90,000 cells is labelled as needing the full
                 // version.
@@ -312,7 +312,7 @@ public static class SoloCells
     /// <summary>
     /// The level's line beside the slider: the level's own name when it is one of the marks, else its position name, then the cell count.
     /// </summary>
-    public static string SliderWords(string level, Job.Estimate e) => (Job.Marks.Any(m => m.Name == level) ? level : SoloRunName.Level(level)) + " · " + About(e.Cells) + " cells";
+    public static string SliderWords(string level, Job.Estimate e) => (Job.Marks.Any(m => m.Level == level) ? level : SoloRunName.Level(level)) + " · " + About(e.Cells) + " cells";
 
     /// <summary>Cell count words for a slider segment; null above the allowed cells or when the figure cannot be produced.</summary>
     public static string? Segment(Study? st, SimSettings? sim, string level)
@@ -320,7 +320,7 @@ public static class SoloCells
         try
         {
             if (st == null || Job.TargetCells(level) > Job.MaxCells) return null;
-            Job.Estimate estimate = Job.Make(st, sim ?? new SimSettings(), level, mesh: false);
+            Job.Estimate estimate = Job.Make(st, sim ?? new SimSettings(), level, quick: false);
             // With no part count, the estimate's own count is shown when it is positive.
             if (estimate.Part != null) return About(estimate.Cells) + " cells";
             return estimate.Cells > 0 ? About(estimate.Cells) + " cells" : null;

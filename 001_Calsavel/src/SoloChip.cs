@@ -10,6 +10,7 @@ public static class SoloChip
     public static void Hook(Label chip, FlowLayoutPanel row, Control bar)
     {
         if (chip == null || row == null) return;
+        hooked.Add(new WeakReference<Label>(chip), (row, bar));
         void fit()
         {
             if (chip == null || row == null || chip.IsDisposed) return; // a screen being torn down
@@ -20,6 +21,19 @@ public static class SoloChip
         chip.TextChanged += (_, _) => fit();
         chip.FontChanged += (_, _) => fit();
         row.Resize += (_, _) => fit();
+    }
+
+    private static readonly Dictionary<WeakReference<Label>, (FlowLayoutPanel row, Control bar)> hooked = new();
+
+    /// <summary>Refits the chips hooked to <paramref name="bar"/>, after the bar's content changed (a mode switch).</summary>
+    public static void Track(Control bar)
+    {
+        foreach (var kv in hooked.ToList())
+        {
+            if (!kv.Key.TryGetTarget(out var chip) || chip.IsDisposed) { hooked.Remove(kv.Key); continue; }
+            if (kv.Value.bar != bar) continue;
+            try { Fit(chip, kv.Value.row, bar); } catch (Exception e) { Log.Write("verdict chip: " + e.Message); }
+        }
     }
 
     /// <summary>

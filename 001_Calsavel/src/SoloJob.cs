@@ -120,7 +120,7 @@ public static class SoloJob
         {
             // After a cancel, progress is no longer shown, but messages are still pumped until the
             // server finishes.
-            if (stopped) { Application.DoEvents(); continue; }
+            if (stopped) { System.Windows.Forms.Application.DoEvents(); continue; }
             try
             {
                 var stage = seen.Stage;
@@ -179,8 +179,11 @@ public static class SoloJob
     {
         if (meshOnly || sweep == null) return;
         var run = study["run"] as JsonObject ?? throw new InvalidOperationException("The study has no run settings.");
-        // The object is serialized by its runtime type.
-        run["sweep"] = JsonSerializer.SerializeToNode(sweep);
+        // The object is serialized by its runtime type; a sweep point's tuple (whose fields System.Text.Json
+        // does not write) goes by name, its id read back as job.json's param.id.
+        run["sweep"] = sweep is ValueTuple<string, int, int, double, double[]> t
+            ? new JsonObject { ["id"] = t.Item1, ["index"] = t.Item2, ["count"] = t.Item3, ["percent"] = t.Item4, ["percents"] = JsonSerializer.SerializeToNode(t.Item5) }
+            : JsonSerializer.SerializeToNode(sweep);
     }
 
     /// <summary>Adds this run's <c>verify</c> block to the run settings, when given.</summary>

@@ -222,9 +222,9 @@ public static class SoloMemory
             try
             {
                 // A level whose estimate throws is skipped, not taken as fitting.
-                if (Judge(Job.Make(st, sim, m.Label, false).MemGB) == Fit.Fits) return m.Label;
+                if (Judge(Job.Make(st, sim, m.Level, false).MemGB) == Fit.Fits) return m.Level;
             }
-            catch (Exception e) { Log.Write("memory: level " + m.Label + ": " + e.Message); }
+            catch (Exception e) { Log.Write("memory: level " + m.Level + ": " + e.Message); }
         }
         return null;
     }

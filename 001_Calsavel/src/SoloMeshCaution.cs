@@ -17,7 +17,7 @@ public static class SoloMeshCaution
         if (quick || level == "Draft") return "Draft";
         if (string.IsNullOrWhiteSpace(level)) return null;
         // Job.Marks must hold a "Standard" entry; First throws without one.
-        long standard = Job.Marks.First(m => m.Label == "Standard").Cells;
+        long standard = Job.Marks.First(m => m.Level == "Standard").Cells;
         return Job.TargetCells(level) < standard ? "Coarse" : null;
     }
 

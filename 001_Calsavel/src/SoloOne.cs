@@ -203,7 +203,7 @@ public static class SoloOneSource
             if (TitleHead(e.Title) != head) continue;
             // The trailing backslash keeps a sibling folder whose name only starts with the key,
             // such as "pipe2" beside "pipe", from counting as inside the copy.
-            var home = Path.GetFullPath(Path.Combine(SoloExamples.CopiesDir, e.Key)).TrimEnd('\\') + "\\";
+            var home = Path.GetFullPath(Path.Combine(SoloExamples.CopiesDir, e.Key)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (Path.GetFullPath(dir).StartsWith(home, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;

@@ -73,9 +73,9 @@ public static class SoloPaths
     {
         // Both sides get a trailing separator, so "C:\A\Calsavel2\x" does not count as under
         // "C:\A\Calsavel". Case is ignored.
-        var full = Path.GetFullPath(path).TrimEnd('\\') + "\\";
+        var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return AddinFolders.Any(f =>
-            full.StartsWith(Path.GetFullPath(f).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+            full.StartsWith(Path.GetFullPath(f).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
     }
 
     private static string[] Concat2(this string[] first, string[] second)

@@ -67,7 +67,7 @@ public static class SoloProject
     /// <summary>What the open file asked for but could not take: settings and derived
     /// bodies carried from a saved project, with the reason. Empty when carried whole.</summary>
     public static IReadOnlyList<NotPlaced> NotPlacedOf(IPartModel part)
-        => Of(part)?.NotPlaced ?? Array.Empty<NotPlaced>();
+        => (IReadOnlyList<NotPlaced>)Of(part)?.NotPlaced ?? Array.Empty<NotPlaced>();
 
     /// <summary>Where the open part keeps its project; null until it was found or saved.</summary>
     public static string FolderOf(IPartModel part)

@@ -26,7 +26,7 @@ public static class SoloRun
     {
         // Chosen on first use: the installed guard runner, else a found one, else a direct runner.
         // Reset can replace it, or clear it so it is chosen again.
-        get => runner ??= GuardRunner.ForInstalled() ?? GuardRunner.Find() ?? new DirectRunner(null);
+        get => runner ??= GuardRunner.ForInstalled() ?? GuardRunner.Find() ?? (IRunner)new DirectRunner(null);
         set => runner = value;
     }
 
@@ -67,9 +67,23 @@ public static class SoloRun
         if (!Directory.Exists(SoloPaths.Jobs)) return new();
         return Directory.GetDirectories(SoloPaths.Jobs)
             .Where(d => Status(d) == "queued")
-            .OrderBy(d => Directory.GetCreationTimeUtc(d))
+            .OrderBy(d => Created(d) ?? Directory.GetCreationTimeUtc(d))
+            .ThenBy(d => Directory.GetCreationTimeUtc(d))
             .ThenBy(d => d, StringComparer.Ordinal)
             .ToList();
+    }
+
+    /// job.json's created_utc (export_job's stamp), or null: Linux keeps no creation time for a
+    /// folder (Mono gives its last change, which moves with every file written into it).
+    private static DateTime? Created(string dir)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "job.json")));
+            return doc.RootElement.TryGetProperty("created_utc", out var c) && DateTime.TryParse(c.GetString(), CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var t) ? t : null;
+        }
+        catch { return null; }
     }
 
     private static string? Status(string dir)
@@ -502,7 +516,7 @@ public static class SoloRun
         {
             // The trailing separator keeps a sibling such as "...\jobs2\x" from matching the
             // prefix "...\jobs\".
-            var jobs = Path.GetFullPath(SoloPaths.Jobs).TrimEnd('\\') + "\\";
+            var jobs = Path.GetFullPath(SoloPaths.Jobs).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return !string.IsNullOrEmpty(dir) && Path.GetFullPath(dir).StartsWith(jobs, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
@@ -665,11 +679,11 @@ public static class SoloRun
     {
         var file = Path.Combine(dir, "job.json");
         var job = JsonNode.Parse(File.ReadAllText(file)) as JsonObject;
-        // The error is written only when one is given, so an earlier one is kept. ended_utc is
-        // stamped on every call, including "cancelled".
+        // The error is written only when one is given, so an earlier one is kept. "<status>_utc"
+        // (the key RunState reads) is stamped on every call, including "cancelled".
         job!["status"] = status;
         if (error != null) job["error"] = error;
-        job["ended_utc"] = DateTime.UtcNow.ToString("u");
+        job[status + "_utc"] = DateTime.UtcNow.ToString("u");
         File.WriteAllText(file, job.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
     }
 

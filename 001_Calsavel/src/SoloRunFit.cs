@@ -5,10 +5,10 @@ namespace Calsavel
     public static class SoloRunFit
     {
         public const int Extra = 270;
-        static readonly System.Reflection.MethodInfo getState =
-            typeof(Control).GetMethod("GetState",
+        static readonly System.Reflection.FieldInfo getState =
+            typeof(Control).GetField("is_visible",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        public static bool Own(Control c) { return c != null && (bool)getState.Invoke(c, new object[] { 2 }); }
+        public static bool Own(Control c) { return c != null && (bool)getState.GetValue(c); }
         /// <summary>
         /// Zero without a last run holding a folder, for a mesh run, or when any later control
         /// passes Own.

@@ -24,7 +24,7 @@ public static class SoloSteps
         if (doc?.Part is not StepPartModel step || boundaries is null) return;
         IReadOnlyList<SoloGuard.Row> rows;
         // If the guard fails, the step keeps the engine's own judgement.
-        try { rows = SoloGuard.Found(SoloGuard.For(step)); }
+        try { rows = SoloGuard.Found(SoloGuard.For(step, null, false, null, null)); }
         catch (System.Exception ex) { Log.Write("solo steps: the guard could not look (" + ex.GetType().Name + ": " + ex.Message + ")"); return; }
         if (rows.Count == 0) return;
         // Each sentence is added once, so a repeated call does not duplicate it.

@@ -371,7 +371,7 @@ public static partial class SoloWindows
         string? set = null;
         // The trailing separator is trimmed so that GetFileName and GetDirectoryName give the job
         // folder's own name and its parent.
-        var baseJob = Path.GetFileName(fromJob.TrimEnd('\\'));
+        var baseJob = Path.GetFileName(fromJob.TrimEnd(Path.DirectorySeparatorChar));
         long cells = 0;
         try
         {
@@ -385,7 +385,7 @@ public static partial class SoloWindows
         }
         catch { }
         // The base run is looked for as a sibling of fromJob, in the same parent folder.
-        var baseDir = Path.Combine(Path.GetDirectoryName(fromJob.TrimEnd('\\'))!, baseJob!);
+        var baseDir = Path.Combine(Path.GetDirectoryName(fromJob.TrimEnd(Path.DirectorySeparatorChar))!, baseJob!);
         try
         {
             using var summary = JsonDocument.Parse(File.ReadAllText(Path.Combine(baseDir, "results", "summary.json")));

@@ -29,14 +29,14 @@ namespace Calsavel
                 if (string.IsNullOrEmpty(run.RunFolder) || !Directory.Exists(run.RunFolder)) continue;
                 // The trailing backslash is trimmed so GetDirectoryName yields the parent folder
                 // rather than the folder itself, and so paths compare alike.
-                var full = Path.GetFullPath(run.RunFolder).TrimEnd('\\');
+                var full = Path.GetFullPath(run.RunFolder).TrimEnd(Path.DirectorySeparatorChar);
                 // Only run folders the ownership check accepts go into the clean-up.
                 if (!AddInServer.OwnFolders(doc, run.JobFolder, full).Item1) continue;
                 results.Add(full);
                 parents.Add(Path.GetDirectoryName(full));
             }
             var study = Studies.All(doc).FirstOrDefault(x => x.Id == id);
-            if (study != null && folders.Root != null) parents.Add(Path.GetFullPath(Path.Combine(folders.Root, study.Dir)).TrimEnd('\\'));
+            if (study != null && folders.Root != null) parents.Add(Path.GetFullPath(Path.Combine(folders.Root, study.Dir)).TrimEnd(Path.DirectorySeparatorChar));
             folders.results = results.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // ownStudyDirs is a static field that DeleteOwnFolders reads, so OwnFoldersOf must run
             // for the same study just before DeleteOwnFolders; another call in between replaces
@@ -271,21 +271,21 @@ namespace Calsavel
         // down from the root may be a link-point
         internal static string DeleteRefusal(string folder, string root)
         {
-            var f = Path.GetFullPath(folder).TrimEnd('\\');
-            var r = Path.GetFullPath(root).TrimEnd('\\');
-            var home = Path.GetFullPath(SoloPaths.Home).TrimEnd('\\');
+            var f = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            var r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+            var home = Path.GetFullPath(SoloPaths.Home).TrimEnd(Path.DirectorySeparatorChar);
             // the root must be one under Solo's own home
-            if (!r.StartsWith(home + "\\", StringComparison.OrdinalIgnoreCase) && !r.Equals(home, StringComparison.OrdinalIgnoreCase))
+            if (!r.StartsWith(home + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !r.Equals(home, StringComparison.OrdinalIgnoreCase))
                 return "its root is not under Solo's home";
-            // The appended "\\" keeps a sibling such as "…\jobs2" from passing for root "…\jobs".
+            // The appended separator keeps a sibling such as "…\jobs2" from passing for root "…\jobs".
             // A folder equal to the root never passes this test, so the root itself is never
             // deleted from here.
-            if (!f.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)) return "not under " + r;
+            if (!f.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return "not under " + r;
             // A folder that no longer exists needs no refusal.
             if (!Directory.Exists(f)) return null;
             // Walks up from the folder to just below the root, comparing lengths of the trimmed
             // paths; the root itself is not tested for being a link-point.
-            for (var d = new DirectoryInfo(f); d != null && d.FullName.TrimEnd('\\').Length > r.Length; d = d.Parent)
+            for (var d = new DirectoryInfo(f); d != null && d.FullName.TrimEnd(Path.DirectorySeparatorChar).Length > r.Length; d = d.Parent)
                 if ((d.Attributes & FileAttributes.ReparsePoint) != 0) return "reached through a link: " + d.FullName;
             return null;
         }

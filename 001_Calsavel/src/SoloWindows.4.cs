@@ -20,21 +20,21 @@ namespace Calsavel {
         /// Bin.
         /// </summary>
         internal static string? RecycleRefusal(string folder, string root) {
-            var f = Path.GetFullPath(folder).TrimEnd('\\');
-            var r = Path.GetFullPath(root).TrimEnd('\\');
-            var home = Path.GetFullPath(SoloPaths.Home).TrimEnd('\\');
+            var f = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            var r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+            var home = Path.GetFullPath(SoloPaths.Home).TrimEnd(Path.DirectorySeparatorChar);
             // The separator is added before comparing, so a sibling such as "Home2" never passes
             // for a folder under "Home". The root may be the home itself.
-            if (!r.StartsWith(home + "\\", StringComparison.OrdinalIgnoreCase)
+            if (!r.StartsWith(home + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && !r.Equals(home, StringComparison.OrdinalIgnoreCase))
                 return "its root is not under Solo's home";
             // The folder must lie strictly below its root, so the root folder itself is always
             // refused.
-            if (!f.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!f.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return "not under " + r;
             // The walk checks the folder and each parent down to, but not including, the root.
             // Links at or above the root are not looked for here.
-            for (var d = new DirectoryInfo(f); d != null && d.FullName.TrimEnd('\\').Length > r.Length; d = d.Parent)
+            for (var d = new DirectoryInfo(f); d != null && d.FullName.TrimEnd(Path.DirectorySeparatorChar).Length > r.Length; d = d.Parent)
                 if ((d.Attributes & FileAttributes.ReparsePoint) != 0)
                     return "reached through a link: " + d.FullName;
             try {
@@ -191,7 +191,7 @@ namespace Calsavel {
                     // Links inside are taken out first, so their targets
                     // never go with the folder.
                     UnlinkInside(target!);
-                    if (!Recycle(target!)) {
+                    if (!RecycleBin.Send(target!)) {
                         Log.Write("delete run: " + target + ": not moved to the Recycle Bin");
                         sentBack.Add(target!); onDisk = true;
                     }

@@ -116,7 +116,7 @@ public static class Steps
             st[1].State = "bad";
             st[1].Missing.AddRange(bcIssues);
         }
-        else if (type == FlowType.External && !Store.Confirmed(doc, "boundaries"))
+        else if (type == FlowType.ExternalAuto && !Store.Confirmed(doc, "boundaries"))
             Set(st[1], "sug", "open Boundaries and check the wind on the fluid region's sides");
         else if (type == FlowType.ExternalBox && s.UpSource == "inventor" && SoloUpConfirm.Needed(s))
             Set(st[1], "sug", "confirm Up = " + s.UpAxis +
@@ -396,7 +396,7 @@ public static class Steps
             $"v15|{s.Type}|{level}|fluid:{s.Fluid?.Name}|ex:{string.Join(",", s.Excluded.Select(b => b.Name))}|dir:{Roles.DirString(s.InletDir)}\n");
 
         // The wind is part of the study: turning it moves which walls are inlet and outlet.
-        if (s.Type == FlowType.External) sb.Append($"{s.Flow.WindDir}|{s.Flow.Up}|{s.Flow.Ground}\n");
+        if (s.Type == FlowType.ExternalAuto) sb.Append($"{s.Flow.WindDir}|{s.Flow.Up}|{s.Flow.Ground}\n");
         if (s.UnsetOuter > 0) sb.Append("outer-default:symmetry:" + s.UnsetOuter + "\n");
         if (s.Type == FlowType.ExternalBox) sb.Append("thin:v0.47.20\nsliver:1.0.54\n");
         // Rounded changes the mesh a little (the curved wall entering the walls is a different face).
@@ -493,7 +493,7 @@ public static class Steps
 
     /// <summary>Which level the current mesh folder was made as - for the step wording ("medium on this part the
     /// last time").</summary>
-    public static string? MeshLevelOf(PartDocument doc) => Store.ReadMeshJob(doc).usedAs;
+    public static string? MeshLevelOf(PartDocument doc) => Store.ReadMeshJob(doc).level;
 
     /// <summary>When a study ran, from its folder name "yyyy-MM-dd HHmm", in the words the results and the
     /// mesh use; "made earlier" when the name carries no date (a hand-made study, or one moved around by hand).</summary>

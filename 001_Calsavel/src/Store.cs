@@ -98,7 +98,7 @@ public static class Store
         Role boundary = d.GetValueOrDefault("boundary") == nameof(Role.SlipSymmetry) ? Role.SlipSymmetry : Role.Wall;
         BodyTag t = new()
         {
-            Role = Enum.TryParse(d.GetValueOrDefault("role", ""), out BodyRole r) ? r : BodyRole.Inlet,
+            Role = Enum.TryParse(d.GetValueOrDefault("role", ""), out BodyRole r) ? r : BodyRole.Solid,
             Medium = d.GetValueOrDefault("medium", ""), Rho = D(d, "rho", 1.204), Nu = D(d, "nu", 1.516e-5),
             TempC = D(d, "tempC", 20), Boundary = boundary,
             // Read-raw: no medium supplies a solid, so a body in air must keep its value for a
@@ -201,7 +201,7 @@ public static class Store
         // The same fallback as ReadBody applies, so a study that never set a role still reports
         // the default study's role. Null comes back only when neither set exists.
         Dictionary<string, string> d = ReadAll(b.AttributeSets, Key(BodySet, studyId)) ?? ReadAll(b.AttributeSets, BodySet);
-        return d == null ? null : Enum.TryParse(d.GetValueOrDefault("role", ""), out BodyRole r) ? r : BodyRole.Inlet;
+        return d == null ? null : Enum.TryParse(d.GetValueOrDefault("role", ""), out BodyRole r) ? r : BodyRole.Solid;
     }
 
     /// <summary>Give a body a role in one study, leaving every other study's role on it untouched.</summary>
@@ -429,7 +429,7 @@ public static class Store
         // The hash is stored split into geometry and shape. When the new hash has no shape part,
         // the old shape key is removed, so a stale shape from an earlier job is never rejoined
         // onto the new geometry.
-        d["job"] = job; d["hash"] = Steps.Split(hash).geometry; d["meshLevel"] = level;
+        d["job"] = job; d["hash"] = Steps.Split(hash).hash; d["meshLevel"] = level;
         string sh = Steps.ShapeFor(hash);
         if (sh != null) d["shape"] = sh; else d.Remove("shape");
         WriteAll(doc.AttributeSets, K(doc, MeshSet), d);
@@ -452,7 +452,7 @@ public static class Store
         {
             // Same split as WriteMeshJob, under the prev keys, so a previous shape is never paired
             // with a new geometry.
-            d["prevJob"] = job; d["prevHash"] = Steps.Split(hash).geometry; d["prevLevel"] = level;
+            d["prevJob"] = job; d["prevHash"] = Steps.Split(hash).hash; d["prevLevel"] = level;
             string sh = Steps.ShapeFor(hash);
             if (sh != null) d["prevShape"] = sh; else d.Remove("prevShape");
         }

@@ -381,7 +381,7 @@ public static class Studies
             r.jobs = jobCands.Where(j => !string.IsNullOrEmpty(j) && !others.Contains(j) && Directory.Exists(j)
                     && (Path.GetFileName(j.TrimEnd('\\')).StartsWith(jobPrefix, StringComparison.OrdinalIgnoreCase)
                         || Path.GetFileName(j.TrimEnd('\\')).StartsWith(soloPrefix, StringComparison.OrdinalIgnoreCase))
-                    && Calsavel.AddInServer.OwnFolders(doc, j).Item2)
+                    && Calsavel.AddInServer.OwnFolders(doc, j, null).Item2)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
         catch (Exception e) { Log.Write("study folders: " + e.Message); }

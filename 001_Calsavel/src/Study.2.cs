@@ -371,7 +371,7 @@ public sealed class Study
                 // order.
                 ports[i].Patch = ports.Count == 1 ? stem : $"{stem}_{i + 1}";
                 ports[i].Label = (ports.Count == 1 ? word : $"{word} {i + 1}")
-                               + $" (at x {Fmt.F(ports[i].Centre[0] * 1000)}, y {Fmt.F(ports[i].Centre[1] * 1000)}, z {Fmt.F(ports[i].Centre[2] * 1000)} mm)";
+                               + $" (at x {Fmt.F(ports[i].Centre[0] * 1000, "0")}, y {Fmt.F(ports[i].Centre[1] * 1000, "0")}, z {Fmt.F(ports[i].Centre[2] * 1000, "0")} mm)";
             }
         }
         // Inlets first, then by patch name. Outlets and OutletPressure below rely on this order.
@@ -452,7 +452,7 @@ public sealed class Study
             // Part ports are always numbered, even when there is only one.
             p.Patch = (role == Role.Inlet ? "part_in_" : "part_out_") + (i + 1);
             p.Label = (ports.Count == 1 ? stem : $"{stem} {i + 1}")
-                      + $" (at x {Fmt.F(p.Centre[0] * 1000)}, y {Fmt.F(p.Centre[1] * 1000)}, z {Fmt.F(p.Centre[2] * 1000)} mm)";
+                      + $" (at x {Fmt.F(p.Centre[0] * 1000, "0")}, y {Fmt.F(p.Centre[1] * 1000, "0")}, z {Fmt.F(p.Centre[2] * 1000, "0")} mm)";
             // Only the first matching problem is reported for each port. These issues block.
             if (p.ValueKind == "flow" && p.AreaM2 <= 0)
                 Add($"{p.Label}: its area could not be measured, so its flow rate cannot be set. Give it a velocity instead.", p.Faces);
@@ -479,7 +479,7 @@ public sealed class Study
                     // note.
                     double side = d[(ax + 1) % 3] * d[(ax + 2) % 3];
                     if (side > 0 && p.AreaM2 > 0.5 * side)
-                        Add($"{p.Label} covers most of the part's {"XYZ"[ax]} side ({Fmt.F(100.0 * p.AreaM2 / side)} %). Unusual but allowed: if the opening is smaller, make it a face of its own in your CAD (split the face with a sketch of the opening), export the STEP file again and set only that face.", p.Faces, blocking: false);
+                        Add($"{p.Label} covers most of the part's {"XYZ"[ax]} side ({Fmt.F(100.0 * p.AreaM2 / side, "0")} %). Unusual but allowed: if the opening is smaller, make it a face of its own in your CAD (split the face with a sketch of the opening), export the STEP file again and set only that face.", p.Faces, blocking: false);
                 }
             }
             catch { }
@@ -640,7 +640,7 @@ public sealed class Study
             if (Doc != null && areaM2 > 0)
                 foreach (var f in InnerFans.Read(Doc))
                     if (f.Points.Count >= 2)
-                        sp = Math.Max(sp, Math.Max(0.5 * f.Points.Max(x => x.FlowM3S), 1.1 * FanMath.PeakFlow(f.Points)) / areaM2);
+                        sp = Math.Max(sp, Math.Max(0.5 * f.Points.Max(x => x.Q), 1.1 * FanMath.PeakFlow(f.Points)) / areaM2);
             // Never below 0.5 m/s.
             return Math.Max(0.5, sp);
         }
@@ -1169,7 +1169,7 @@ public sealed class Study
                 // The heat made by the bodies, in W.
                 street += bt?.PowerW ?? 0;
                 // Bodies whose material is only guessed are named in a note below.
-                if (string.IsNullOrEmpty(bt?.Material) && Materials.For(bt, s).Guessed) unsettled.Add(s.Name);
+                if (string.IsNullOrEmpty(bt?.Material) && Materials.For(bt, s).unknown) unsettled.Add(s.Name);
                 if (bt?.Outside == "room" || bt?.Outside == "h") attached = true;
             }
             // A solid body only a few cells thick has its inside temperature

@@ -340,7 +340,7 @@ public sealed class StudyTree
                 && br.Body.Name == study.Fluid.Name && (br.Kind == "patch" || br.Kind == "group"));
         int tri = doc.ComponentDefinition.SurfaceBodies.Count - study.Excluded.Count;
         var type = study.TypeDetected ? "say where the fluid is"
-            : study.Type == FlowType.External ? "Calsavel builds the fluid"
+            : study.Type == FlowType.ExternalAuto ? "Calsavel builds the fluid"
             : study.Fluid != null ? SoloKind.Where(study) : "choose where the fluid is";
         string box = null;
         // If the box line cannot be made, the generic geometry line is used.
@@ -354,7 +354,7 @@ public sealed class StudyTree
         // An incomplete step shows the short line for its first missing item, or nothing.
         if (st[1].State != "done")
             bflow = SoloRefusal.ShortLine(study, st[1].Missing.FirstOrDefault()) ?? "";
-        else if (study.Type != FlowType.External)
+        else if (study.Type != FlowType.ExternalAuto)
         {
             // With one inlet at most, a total pressure wins over a fan curve, which wins over a
             // velocity. The outlet pressure is shown only when there is exactly one outlet.
@@ -363,7 +363,7 @@ public sealed class StudyTree
                 var pin = study.Inlets.FirstOrDefault();
                 if (pin?.TotalPa != null) bflow = "complete, inlet at total " + Units.Show(Units.PressureOf(study), pin.TotalPa.Value, study.US);
                 else if (study.Inlets.FirstOrDefault()?.FanCurve != null) bflow = "complete, a fan at the inlet";
-                else bflow = "complete, inlet " + Units.Show(study.Type == FlowType.Internal ? Q.Velocity : Q.WindSpeed, study.InletVelocity, study.US)
+                else bflow = "complete, inlet " + Units.Show(study.Type == FlowType.Internal ? Q.Speed : Q.WindSpeed, study.InletVelocity, study.US)
                              + (study.Outlets.Count() == 1 ? ", outlet " + Units.Show(Units.PressureOf(study), study.OutletPressure, study.US) : "");
             }
             else bflow = $"complete, {study.Inlets.Count()} inlet{(study.Inlets.Count() > 1 ? "s" : "")}, {study.Outlets.Count()} outlet{(study.Outlets.Count() > 1 ? "s" : "")}";
@@ -496,7 +496,7 @@ public sealed class StudyTree
                  + (fs.LimitC is { } lim ? " · limit " + Units.Show(Q.Temperature, lim, Units.US(doc)) : "")
                  + (fs.RoomC is { } rt ? " · room " + Units.Show(Q.Temperature, rt, Units.US(doc)) : "")
                  + (fs.SunOn ? " · sun " + Fmt.SigN(fs.SunG, 3) + " W/m² " + (fs.SunMode == "dir" ? "from (" + fs.SunDir + ")" : fs.SunDate + " " + fs.SunTime) : "");
-        var fr = R(sid, 3, st[2].State, $"Fluid & flow · {_fv.Name} · {think}{heat}"
+        var fr = R(sid, 3, st[2].State, $"Fluid & flow · {_fv.medium} · {think}{heat}"
             + (st[2].State == "sug" ? " (suggested)" : ""));
         if (fs != null && fs.HeatOn && study.Type == FlowType.Internal)
         {
@@ -536,7 +536,7 @@ public sealed class StudyTree
                 if (hb.ThinCells > 0.30 * Job.TargetCells(level))
                     msp = Job.LevelText(level) + " · about " + Fmt.Cells(hb.Cells) + " cells: finer cells at thin fins and walls";
             }
-            else if (study.Ok && study.Type != FlowType.External)
+            else if (study.Ok && study.Type != FlowType.ExternalAuto)
             {
                 var est = Job.Make(study, Store.ReadSim(doc) ?? new SimSettings(), level, false, chosen?.Rounded, chosen?.Refine);
                 if (est.Part != null)
@@ -548,7 +548,7 @@ public sealed class StudyTree
         catch { }
         // Substring(3) drops the leading " · " of the cell words.
         yield return R(sid, 4, st[3].State, mesh.state == "ok"
-            ? "Mesh · " + cellWords.Substring(3).Replace(" (generated)", (RunState.MadeIn(mesh.folder) is string madeIn ? " · " + madeIn : "") + " ✓")
+            ? "Mesh · " + cellWords.Substring(3).Replace(" (generated)", (RunState.MadeIn(mesh.dir) is string madeIn ? " · " + madeIn : "") + " ✓")
             : "Mesh · " + msp + cellWords
               + (st[3].State == "sug" && chosen == null
                     ? " (suggested" + SoloMemory.Lowered(doc, level) + ")"

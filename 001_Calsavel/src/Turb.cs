@@ -53,7 +53,7 @@ namespace Calsavel
         {
             // External flow takes Vb0 when WindKind is "en" and WindSpeed otherwise; internal flow
             // always takes InletVelocity.
-            double nu = Nu(s), v = s.Type == FlowType.External && s.Flow.WindKind == "en" ? s.Flow.Vb0 : s.Type == FlowType.External ? s.Flow.WindSpeed : s.InletVelocity;
+            double nu = Nu(s), v = s.Type == FlowType.ExternalAuto && s.Flow.WindKind == "en" ? s.Flow.Vb0 : s.Type == FlowType.ExternalAuto ? s.Flow.WindSpeed : s.InletVelocity;
             double L;
             string label;
             if (s.Type == FlowType.Internal)

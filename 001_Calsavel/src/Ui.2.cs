@@ -200,7 +200,7 @@ static partial class Ui
     SoloBrand.Apply(f);
     TitleAsName(f);
     PanelWide.Attach(f, true);
-    SoloAmp.Literal(f);
+    NoMnemonics(f);
     SoloSwitch.Seen(f);
     SoloQuestionBar.Mark(f);
     bool switching = SoloSwitch.RoleOf(f) != null;
@@ -258,7 +258,7 @@ static partial class Ui
     SoloBrand.Apply(f);
     TitleAsName(f);
     PanelWide.Attach(f, false);
-    SoloAmp.Literal(f);
+    NoMnemonics(f);
     // The key hook is added once per form, so calling Modeless again does not raise CloseKey
     // twice.
     if (!closeKeyed.TryGetValue(f, out _))
@@ -284,7 +284,7 @@ static partial class Ui
   }
 
   /// <summary>Shows a menu under <paramref name="at"/>, or at the mouse.</summary>
-  public static void Menu(ContextMenuStrip m, Control? at)
+  public static void Menu(ContextMenuStrip m, Control? at = null)
   {
     // The test picks an item to click; null clicks nothing.
     if (TestMenu != null) { TestMenu(m)?.PerformClick(); return; }
@@ -968,6 +968,47 @@ static partial class Ui
     using (SoloLaunch.Start(psi)) { }
   }
 
+  /// <summary>An error in a window's action: logged, and shown to the user where there is a screen.</summary>
+  public static void Err(IWin32Window? owner, string text)
+  {
+    Log.Write("error: " + text.Replace("\n", " "));
+    if (NoScreen && TestMsgBox == null) { Refused++; return; }
+    MsgBox(owner, text, Product, MessageBoxButtons.OK, MessageBoxIcon.Error);
+  }
+
+  /// <summary>A panel window of <paramref name="w"/> x <paramref name="h"/> (at 96 dpi) that the caller fills.</summary>
+  public static Form Get(string title, int w, int h)
+  {
+    var f = NewForm(title);
+    f.AutoSize = false;
+    f.ClientSize = new Size(Px(w), Px(h));
+    return f;
+  }
+
+  /// <summary>Called by a picture render when it is done (a test's hook).</summary>
+  public static Action? RenderDone;
+
+  /// <summary>Lets a window slide in from the right edge of its screen to its place, at least
+  /// <paramref name="minW"/> x <paramref name="minH"/> (at 96 dpi).</summary>
+  public static void FlyIn(Form f, int minW, int minH)
+  {
+    if (NoScreen || f.IsDisposed) return;
+    var to = f.Bounds;
+    to.Width = Math.Max(to.Width, Px(minW));
+    to.Height = Math.Max(to.Height, Px(minH));
+    var work = Screen.FromControl(f).WorkingArea;
+    int from = work.Right, steps = 8, i = 0;
+    f.Bounds = new Rectangle(from, to.Y, to.Width, to.Height);
+    var t = new System.Windows.Forms.Timer { Interval = 15 };
+    t.Tick += (_, _) =>
+    {
+      i++;
+      if (f.IsDisposed || i >= steps) { t.Dispose(); if (!f.IsDisposed) { f.Bounds = to; KeepOnScreen(f); } return; }
+      f.Left = from + (to.X - from) * i / steps;
+    };
+    t.Start();
+  }
+
   /// <summary>Notifications not shown for want of a screen, counted.</summary>
   public static int Refused { get; private set; }
 
@@ -1108,8 +1149,8 @@ static partial class Ui
     PageWheel.Attach(f);
     f.Shown += (_, _) => KeepOnScreen(f);
     f.ResizeEnd += (_, _) => KeepOnScreen(f);
-    // BeginInvoke lets WinForms rescale for the new DPI first.
-    f.DpiChanged += (_, _) => f.BeginInvoke(() => KeepOnScreen(f));
+    // BeginInvoke lets WinForms rescale for the new DPI first (Mono has no DpiChanged: a DPI change rescales the font).
+    f.FontChanged += (_, _) => f.BeginInvoke(() => KeepOnScreen(f));
     Rectangle scr;
     try { scr = Owner != null ? Screen.FromHandle(Owner.Handle).WorkingArea : Screen.PrimaryScreen!.WorkingArea; }
     catch { scr = Screen.PrimaryScreen!.WorkingArea; }

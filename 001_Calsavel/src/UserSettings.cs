@@ -35,6 +35,21 @@ namespace Calsavel
                 return ReportFolder;
             }
         }
+        /// <summary>The first time each milestone happened (e.g. "ReviewOpened"): when and where.</summary>
+        public Dictionary<string, string> Noted { get; set; }
+        /// <summary>Notes a milestone once, with the time and the window it happened in.</summary>
+        public static void Note(string what, string where)
+        {
+            try
+            {
+                var s = Load();
+                if (s.Noted?.ContainsKey(what) == true) return;
+                (s.Noted ??= new Dictionary<string, string>())[what] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) + " · " + where;
+                s.Save();
+                Log.Write("first time: " + what + " (" + where + ")");
+            }
+            catch (Exception ex) { Log.Write("settings note: " + ex.Message); }
+        }
         public static UserSettings Load() => SoloSettingsRead.Load<UserSettings>(PathOf);
         static string PathOf => SoloPaths.Settings;
         public void Save()

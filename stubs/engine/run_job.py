@@ -6,6 +6,7 @@ GuardRunner.BeforeRun wants this file two folders above standalone/tools.
 """
 import os, sys
 sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "standalone", "tools"))
+sys.dont_write_bytecode = True                # nothing written beside the scripts
 import standin as S
 
 if len(sys.argv) < 2:

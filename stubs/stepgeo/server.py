@@ -1,68 +1,51 @@
 """Calsavel CFD geometry reader: a stand-in replacement, written for this project.
 
-The program's own reader is not part of the tree. This script takes its place: GeoClient starts it
-as `<python> -I server.py`, sends one JSON request per line on stdin and reads one JSON reply per
-line on stdout (progress lines carry the request's id and a "progress" stage). The geometry work is
-done by FreeCAD's Part module (OpenCASCADE): reading the STEP file, faces, edges, areas, volumes,
-booleans for the fill, the air box and the hollows, tessellation for the viewer, and the job
-folder the solver engine reads. Python standard library + FreeCAD only. Logs go to stderr.
-
-FreeCAD's library folder: CALSAVEL_FREECAD_LIB, else the usual Debian places.
+The program's own reader is not in the tree; this takes its place. GeoClient starts it as `<python> -I server.py`
+and speaks one JSON object per line (requests on stdin; replies and progress lines on stdout; logs on stderr).
+The geometry is done by FreeCAD's Part module (OpenCASCADE): the STEP file's bodies, faces and edges, the fill,
+air box and hollow booleans, the viewer's tessellation and the job folder the engine reads. Standard library +
+FreeCAD only. FreeCAD's library folder: CALSAVEL_FREECAD_LIB, else the usual Debian places.
 """
-import datetime, hashlib, json, math, os, re, shutil, socket, sys, tempfile, time
+import hashlib, json, math, os, re, shutil, socket, sys, tempfile, time
 
 _out = os.fdopen(os.dup(1), "w", encoding="utf-8", newline="\n")  # the protocol's own stdout
 os.dup2(2, 1)                    # anything the kernel prints goes to stderr, not into the protocol
 sys.stdout = sys.stderr
 KERNEL_ERR = None
-for _lib in [os.environ.get("CALSAVEL_FREECAD_LIB"), "/usr/lib/freecad-python3/lib",
-             "/usr/lib/freecad/lib", "/usr/local/lib/freecad/lib"]:
-    if _lib and os.path.isdir(_lib):
-        sys.path.append(_lib)
-        break
+for _lib in [os.environ.get("CALSAVEL_FREECAD_LIB"), "/usr/lib/freecad-python3/lib", "/usr/lib/freecad/lib"]:
+    if _lib and os.path.isdir(_lib): sys.path.append(_lib); break
 try:
     import FreeCAD, Part
     V = FreeCAD.Vector
 except Exception as e:  # still answers hello, and says why for everything else
     KERNEL_ERR = str(e)
 
-
 class Problem(Exception):
     def __init__(self, code, text):
         super().__init__(text); self.code, self.text = code, text
 
-
-def log(*a):
-    print("[stepgeo]", *a, file=sys.stderr, flush=True)
-
+def log(*a): print("[stepgeo]", *a, file=sys.stderr, flush=True)
 
 CUR = {"id": None}
 
-
-def send(obj):
-    _out.write(json.dumps(obj, ensure_ascii=False, separators=(",", ":")) + "\n"); _out.flush()
-
+def send(obj): _out.write(json.dumps(obj, ensure_ascii=False, separators=(",", ":")) + "\n"); _out.flush()
 
 def progress(stage, pct=None):
     if CUR["id"] is not None:
         send({"id": CUR["id"], "progress": stage, **({"pct": int(pct)} if pct is not None else {})})
 
+def r6(x): return float("%.9g" % x) + 0.0
 
-def r6(x):
-    return float("%.9g" % x) + 0.0
-
-
-def vec(v):
-    return [r6(v.x), r6(v.y), r6(v.z)]
-
+def vec(v): return [r6(v.x), r6(v.y), r6(v.z)]
 
 def bbox(bb, a="min_mm", b="max_mm"):
     return {a: [r6(bb.XMin), r6(bb.YMin), r6(bb.ZMin)], b: [r6(bb.XMax), r6(bb.YMax), r6(bb.ZMax)]}
 
+def diag(bb): return math.sqrt(bb.XLength ** 2 + bb.YLength ** 2 + bb.ZLength ** 2)
 
-def diag(bb):
-    return math.sqrt(bb.XLength ** 2 + bb.YLength ** 2 + bb.ZLength ** 2)
-
+def obox(sh):
+    try: return sh.optimalBoundingBox(False, False)
+    except Exception: return sh.BoundBox
 
 # ------------------------------------------------------------------ the part held in memory
 
@@ -74,32 +57,28 @@ class Body:
         self.key = None              # what made a derived body (fill openings), to re-make it in place
         self._faces = self._recs = None
 
-    @property
-    def solid(self):
-        return bool(self.shape.Solids)
+    solid = property(lambda self: bool(self.shape.Solids))
 
     def faces(self):
         if self._faces is None: self._faces = list(self.shape.Faces)
         return self._faces
 
-    def fid(self, i):
-        return "%s.f%d" % (self.id, i + 1)
-
+    def fid(self, i): return "%s.f%d" % (self.id, i + 1)
 
 P = {"path": None, "bodies": [], "next": 1, "unit": None, "sha": None, "name": None}
 
+def need_kernel():
+    if KERNEL_ERR: raise Problem("no_kernel", "The geometry kernel (FreeCAD) could not be loaded: " + KERNEL_ERR)
 
 def need_part():
-    if KERNEL_ERR: raise Problem("no_kernel", "The geometry kernel (FreeCAD) could not be loaded: " + KERNEL_ERR)
+    need_kernel()
     if not P["path"]: raise Problem("no_part", "No part is open in the geometry reader.")
-
 
 def body(bid):
     need_part()
     for b in P["bodies"]:
         if b.id == bid: return b
     raise Problem("no_body", "There is no body %s in this part." % bid)
-
 
 def face(fid):
     need_part()
@@ -110,28 +89,21 @@ def face(fid):
                 return b, int(m.group(2)) - 1, b.faces()[int(m.group(2)) - 1]
     raise Problem("no_face", "There is no face %s in this part." % fid)
 
-
 def new_id():
     n = P["next"]; P["next"] += 1
     return "b%d" % n
 
-
 KINDS = {"Plane": "plane", "Cylinder": "cylinder", "Cone": "cone", "Sphere": "sphere", "Toroid": "torus",
          "BSplineSurface": "bspline", "BezierSurface": "bspline"}
 
-
-def kind(f):
-    return KINDS.get(type(f.Surface).__name__, "other")
-
+def kind(f): return KINDS.get(type(f.Surface).__name__, "other")
 
 def mid_normal(f):
     try:
         u0, u1, v0, v1 = f.ParameterRange
         p = f.Surface.parameter(f.CenterOfMass) if kind(f) == "plane" else ((u0 + u1) / 2, (v0 + v1) / 2)
         return f.normalAt(*p)
-    except Exception:
-        return None
-
+    except Exception: return None
 
 def radius(f):
     s = f.Surface
@@ -139,13 +111,8 @@ def radius(f):
         if hasattr(s, a): return r6(getattr(s, a))
     return None
 
-
 def axis(f):
-    s = f.Surface
-    if kind(f) in ("cylinder", "cone", "sphere", "torus"):
-        return {"origin": vec(s.Center), "dir": vec(s.Axis)}
-    return None
-
+    return {"origin": vec(f.Surface.Center), "dir": vec(f.Surface.Axis)} if kind(f) in ("cylinder", "cone", "sphere", "torus") else None
 
 def surf_key(f):
     """Equal for faces that lie on one surface: they make one group when they meet."""
@@ -158,10 +125,8 @@ def surf_key(f):
             if a.x < 0 or (a.x == 0 and (a.y < 0 or (a.y == 0 and a.z < 0))): a = a * -1
             if k == "cylinder": c = c - a * c.dot(a)       # the axis line, not a point on it
             return (k, radius(f), round(a.x, 4), round(a.y, 4), round(a.z, 4), round(c.x, 3), round(c.y, 3), round(c.z, 3))
-    except Exception:
-        pass
+    except Exception: pass
     return None
-
 
 def edge_maps(b):
     """Edge ids of a body and, per edge, the faces it borders."""
@@ -180,7 +145,6 @@ def edge_maps(b):
                     if n > 1: seam[i] = True
         b._edges = (edges, idx, faces_of, seam)
     return b._edges
-
 
 def face_recs(b):
     if b._recs is not None: return b._recs
@@ -211,7 +175,6 @@ def face_recs(b):
     b._recs = recs
     return recs
 
-
 def body_rec(b):
     sh = b.shape
     return {"id": b.id, "name": b.name, "colour": b.colour, "status": b.status, "solid": b.solid,
@@ -221,20 +184,15 @@ def body_rec(b):
             "solids": len(sh.Solids), "voids": sum(max(0, len(s.Shells) - 1) for s in sh.Solids),
             "hollow_of": b.hollow_of, "problems": b.problems}
 
-
 # ------------------------------------------------------------------ the STEP file's own words
 
-def step_text_info(path):
+def step_text_info(raw):
     """Unit, solid names and colours from the file text (the kernel's reader drops them)."""
     info = {"unit": "unknown", "solids": [], "products": []}
-    try:
-        with open(path, "rb") as fh: text = fh.read().decode("latin-1")
-    except OSError:
-        return info
-    data = text.split("DATA;", 1)[-1]
-    ents = {}
-    for m in re.finditer(r"#(\d+)\s*=\s*(.*?);\s*(?=#\d+\s*=|ENDSEC)", data, re.S):
-        ents[int(m.group(1))] = m.group(2)
+    try: data = raw.decode("utf-8")
+    except UnicodeDecodeError: data = raw.decode("latin-1")
+    data = data.split("DATA;", 1)[-1]
+    ents = {int(m.group(1)): m.group(2) for m in re.finditer(r"#(\d+)\s*=\s*(.*?);\s*(?=#\d+\s*=|ENDSEC)", data, re.S)}
     typ = {k: (re.match(r"\(?\s*([A-Z0-9_]+)", v) or [None, ""])[1] for k, v in ents.items()}
     refs = {k: [int(x) for x in re.findall(r"#(\d+)", v)] for k, v in ents.items()}
     up = {}
@@ -243,16 +201,16 @@ def step_text_info(path):
 
     def name_of(k):
         m = re.search(r"'((?:[^']|'')*)'", ents.get(k, ""))
-        return m.group(1).replace("''", "'").strip() if m else ""
+        if not m: return ""
+        t = re.sub(r"\\X2\\((?:[0-9A-F]{4})+)\\X0\\", lambda x: "".join(chr(int(x.group(1)[i:i + 4], 16))
+                   for i in range(0, len(x.group(1)), 4)), m.group(1))          # the STEP file's own escapes
+        return re.sub(r"\\X\\([0-9A-F]{2})", lambda x: chr(int(x.group(1), 16)), t).replace("''", "'").strip()
     for v in ents.values():
         if "LENGTH_UNIT" in v:
             m = re.search(r"SI_UNIT\s*\(\s*(\$|\.\w+\.)\s*,\s*\.METRE\.", v)
             c = re.search(r"CONVERSION_BASED_UNIT\s*\(\s*'([^']*)'", v)
-            if m:
-                info["unit"] = {"$": "m", ".MILLI.": "mm", ".CENTI.": "cm", ".MICRO.": "um", ".KILO.": "km",
-                                ".DECI.": "dm"}.get(m.group(1), "m")
-            elif c:
-                info["unit"] = {"INCH": "in", "FOOT": "ft", "MIL": "mil", "YARD": "yd", "MILE": "mi"}.get(c.group(1).upper(), c.group(1).lower())
+            if m: info["unit"] = {".MILLI.": "mm", ".CENTI.": "cm", ".MICRO.": "um", ".KILO.": "km", ".DECI.": "dm"}.get(m.group(1), "m")
+            elif c: info["unit"] = {"INCH": "in", "FOOT": "ft", "YARD": "yd", "MILE": "mi"}.get(c.group(1).upper(), c.group(1).lower())
             break
 
     def product(k, depth=0, seen=None):
@@ -280,42 +238,34 @@ def step_text_info(path):
         if t == "COLOUR_RGB":
             nums = re.findall(r"[-+]?\d*\.?\d+(?:[eE][-+]?\d+)?", ents[k].split(",", 1)[-1])
             return [r6(float(x)) for x in nums[:3]] if len(nums) >= 3 else None
-        if t == "DRAUGHTING_PRE_DEFINED_COLOUR":
-            return {"red": [1, 0, 0], "green": [0, 1, 0], "blue": [0, 0, 1], "yellow": [1, 1, 0], "magenta": [1, 0, 1],
-                    "cyan": [0, 1, 1], "black": [0, 0, 0], "white": [1, 1, 1]}.get(name_of(k).lower())
-        if depth > 8: return None
-        for x in refs.get(k, []):
+        if t == "DRAUGHTING_PRE_DEFINED_COLOUR":    # red green blue yellow magenta cyan black white
+            rgb = {"red": 4, "green": 2, "blue": 1, "yellow": 6, "magenta": 5, "cyan": 3, "black": 0, "white": 7}.get(name_of(k).lower())
+            return None if rgb is None else [float(rgb >> 2 & 1), float(rgb >> 1 & 1), float(rgb & 1)]
+        for x in refs.get(k, []) if depth < 8 else []:
             c = colour(x, depth + 1)
             if c: return c
         return None
     styled = {}
     for k, t in typ.items():
-        if t in ("STYLED_ITEM", "OVER_RIDING_STYLED_ITEM") and refs[k]:
-            styled.setdefault(refs[k][-1], k)
+        if t in ("STYLED_ITEM", "OVER_RIDING_STYLED_ITEM") and refs[k]: styled.setdefault(refs[k][-1], k)
     for k in sorted(ents):
         if typ[k] in ("MANIFOLD_SOLID_BREP", "BREP_WITH_VOIDS"):
-            c = colour(styled[k]) if k in styled else None
-            info["solids"].append({"name": name_of(k) or product(k) or "", "colour": c})
-        elif typ[k] == "PRODUCT":
-            info["products"].append(name_of(k))
+            info["solids"].append({"name": name_of(k) or product(k) or "", "colour": colour(styled[k]) if k in styled else None})
+        elif typ[k] == "PRODUCT": info["products"].append(name_of(k))
     return info
-
 
 # ------------------------------------------------------------------ ops
 
-def op_hello(a):
-    return {"pid": os.getpid(), "kernel": "FreeCAD " + ".".join(FreeCAD.Version()[:3]) if not KERNEL_ERR else None,
-            "reader": "stand-in"}
-
+def op_hello(a): return {"pid": os.getpid(), "kernel": None if KERNEL_ERR else "FreeCAD " + ".".join(FreeCAD.Version()[:3])}
 
 def op_open(a):
-    if KERNEL_ERR: raise Problem("no_kernel", "The geometry kernel (FreeCAD) could not be loaded: " + KERNEL_ERR)
+    need_kernel()
     path, heal = a.get("path"), a.get("heal", True) is not False
     if not path or not os.path.isfile(path):
         raise Problem("no_file", "We cannot find the file \"%s\". It may have been moved or deleted." % path)
     t0 = time.time(); progress("reading", 5)
     with open(path, "rb") as fh: raw = fh.read()
-    if not raw.lstrip()[:64].upper().startswith(b"ISO-10303-21"):
+    if not raw.lstrip(b"\xef\xbb\xbf \t\r\n")[:64].upper().startswith(b"ISO-10303-21"):
         raise Problem("not_step", "\"%s\" is not a STEP file: it does not start the way every STEP file does. "
                                   "Save the part from your CAD as STEP (.step or .stp) and open that." % os.path.basename(path))
     src, tmp = path, None
@@ -329,8 +279,10 @@ def op_open(a):
     finally:
         if tmp: shutil.rmtree(tmp, ignore_errors=True)
     t_read = time.time() - t0; progress("checking", 50)
-    info = step_text_info(path)
-    bodies, notices, problems, nb = [], [], [], [0]
+    info = step_text_info(raw)
+    bodies, notices, nb = [], [], [0]
+    note = lambda code, text: notices.append({"code": code, "where": "", "severity": "notice", "text": text})
+    warn = lambda b, code, text: b.problems.append({"code": code, "where": b.id, "severity": "warning", "text": text})
 
     def add(sh, name=None, colour=None):
         nb[0] += 1
@@ -347,22 +299,16 @@ def op_open(a):
                 f = s.copy(); f.fix(1e-4, 1e-5, 1e-3)
                 if f.Volume < 0: f.reverse()
                 if f.isValid(): b.shape, b.status = f, "healed"
-            except Exception as e:
-                log("heal", b.id, e)
+            except Exception as e: log("heal", b.id, e)
         if not b.shape.isValid():
-            b.problems.append({"code": "invalid", "where": b.id, "severity": "warning",
-                               "text": "%s is not a clean solid: some of its faces do not join up. The mesh may leak there." % b.name})
+            warn(b, "invalid", "%s is not a clean solid: some of its faces do not join up. The mesh may leak there." % b.name)
         if abs(b.shape.Volume) < 1e-9:
-            b.status = "left_out"
-            b.problems.append({"code": "empty", "where": b.id, "severity": "warning",
-                               "text": "%s has no volume, so we left it out." % b.name})
+            b.status = "left_out"; warn(b, "empty", "%s has no volume, so we left it out." % b.name)
     in_solids = {f.hashCode() for s in solids for f in s.Faces}
     loose = [sh for sh in shape.Shells if not any(f.hashCode() in in_solids for f in sh.Faces)]
     for sh in loose:
         b = add(sh)
-        if not sh.isClosed():
-            b.problems.append({"code": "open_shell", "where": b.id, "severity": "warning",
-                               "text": "%s is a set of surfaces, not a closed solid: it has gaps." % b.name})
+        if not sh.isClosed(): warn(b, "open_shell", "%s is a set of surfaces, not a closed solid: it has gaps." % b.name)
     in_shells = {f.hashCode() for sh in shape.Shells for f in sh.Faces} | in_solids
     free = [f for f in shape.Faces if f.hashCode() not in in_shells]
     if free:
@@ -371,16 +317,12 @@ def op_open(a):
         raise Problem("empty", "\"%s\" holds no solid and no surface we can use (only curves or points, or nothing)."
                       % os.path.basename(path))
     if info["unit"] not in ("mm", "unknown"):
-        notices.append({"code": "unit", "where": "", "severity": "notice",
-                        "text": "The file is drawn in %s; Calsavel reads it in millimetres." % {
-                            "in": "inches", "ft": "feet", "m": "metres", "cm": "centimetres", "dm": "decimetres",
-                            "um": "micrometres", "km": "kilometres", "mil": "mils", "yd": "yards", "mi": "miles"}.get(info["unit"], info["unit"])})
-    if info["unit"] == "unknown":
-        notices.append({"code": "unit_unknown", "where": "", "severity": "notice",
-                        "text": "The file does not say its length unit; we took millimetres."})
-    if any(b.status == "healed" for b in bodies):
-        notices.append({"code": "healed", "where": "", "severity": "notice",
-                        "text": "We mended small flaws in %d bodies as we read them." % sum(b.status == "healed" for b in bodies)})
+        note("unit", "The file is drawn in %s; Calsavel reads it in millimetres." % {"in": "inches", "ft": "feet", "m": "metres",
+             "cm": "centimetres", "dm": "decimetres", "um": "micrometres", "km": "kilometres", "yd": "yards",
+             "mi": "miles"}.get(info["unit"], info["unit"]))
+    if info["unit"] == "unknown": note("unit_unknown", "The file does not say its length unit; we took millimetres.")
+    healed = sum(b.status == "healed" for b in bodies)
+    if healed: note("healed", "We mended small flaws in %d bod%s as we read %s." % (healed, "y" if healed == 1 else "ies", "it" if healed == 1 else "them"))
     P.update(path=path, bodies=bodies, next=nb[0] + 1, unit=info["unit"], sha=hashlib.sha256(raw).hexdigest(),
              name=os.path.splitext(os.path.basename(path))[0])
     progress("faces", 80)
@@ -388,23 +330,15 @@ def op_open(a):
     for b in bodies: face_recs(b)
     bb = shape.BoundBox
     return {"model": {"path": path, "name": P["name"], "unit": info["unit"], "sha256": P["sha"],
-                      "bbox": bbox(bb), "bodies": [body_rec(b) for b in bodies], "problems": problems,
+                      "bbox": bbox(bb), "bodies": [body_rec(b) for b in bodies], "problems": [],
                       "notices": notices, "timings": {"read": r6(t_read), "faces": r6(time.time() - t1),
                                                       "total": r6(time.time() - t0)}}}
 
-
 def op_faces(a):
     need_part()
-    if a.get("ids") is not None:
-        out = []
-        for i in a["ids"]:
-            try:
-                b, k, _ = face(i); out.append(face_recs(b)[k])
-            except Problem:
-                pass
-        return {"faces": out}
-    return {"faces": [r for b in P["bodies"] for r in face_recs(b)]}
-
+    if a.get("ids") is None: return {"faces": [r for b in P["bodies"] for r in face_recs(b)]}
+    ids = set(a["ids"])
+    return {"faces": [r for b in P["bodies"] for r in face_recs(b) if r["id"] in ids]}
 
 def op_edges(a):
     b = body(a.get("body"))
@@ -416,32 +350,26 @@ def op_edges(a):
                        "length_mm": r6(e.Length), "faces": [b.fid(f) for f in faces_of[i]], "seam": seam[i]}
                       for i, e in enumerate(edges)]}
 
-
 def inner_point(f):
     """A point that lies on the face itself (not just on its surface)."""
     try:
-        c = f.CenterOfMass; uv = f.Surface.parameter(c); p = f.valueAt(*uv)
+        p = f.valueAt(*f.Surface.parameter(f.CenterOfMass))
         if f.isInside(p, 1e-6, True): return p
-    except Exception:
-        pass
+    except Exception: pass
     try:
         pts, tris = f.tessellate(max(0.01, math.sqrt(f.Area) / 20))
         t = max(tris, key=lambda t: (pts[t[1]] - pts[t[0]]).cross(pts[t[2]] - pts[t[0]]).Length)
         return (pts[t[0]] + pts[t[1]] + pts[t[2]]) * (1.0 / 3)
-    except Exception:
-        return None
-
+    except Exception: return None
 
 def op_points(a):
     need_part()
     out = {}
     for i in a.get("ids") or []:
-        try:
-            p = inner_point(face(i)[2]); out[i] = vec(p) if p is not None else None
-        except Problem:
-            out[i] = None
+        try: p = inner_point(face(i)[2])
+        except Problem: p = None
+        out[i] = vec(p) if p is not None else None
     return {"points": out}
-
 
 def op_viewdata(a):
     need_part()
@@ -455,23 +383,22 @@ def op_viewdata(a):
         progress("view", 100 * n // max(1, len(P["bodies"])))
         fs = []
         for i, f in enumerate(b.faces()):
-            try:
-                pts, tris = f.tessellate(tol)
-            except Exception:
-                pts, tris = [], []
+            try: pts, tris = f.tessellate(tol)
+            except Exception: pts, tris = [], []
             fs.append({"id": b.fid(i), "group": face_recs(b)[i]["group"], "kind": kind(f),
                        "v": [round(c, 4) for p in pts for c in (p.x, p.y, p.z)], "t": [k for t in tris for k in t]})
         out["bodies"].append({"id": b.id, "name": b.name, "colour": b.colour, "derived": b.derived,
                               "left_out": b.status == "left_out", "faces": fs})
-    tmp = os.path.join(d, "part.json.tmp")
-    with open(tmp, "w", encoding="utf-8") as fh: json.dump(out, fh, separators=(",", ":"))
-    os.replace(tmp, os.path.join(d, "part.json"))
+    write_json(os.path.join(d, "part.json"), out, None)
     return {"files": ["part.json"]}
 
+def write_json(path, obj, indent=1):
+    with open(path + ".tmp", "w", encoding="utf-8") as fh:
+        json.dump(obj, fh, indent=indent, ensure_ascii=False, separators=None if indent else (",", ":"))
+    os.replace(path + ".tmp", path)
 
 def _near(a, b, tol):
     return a is not None and b is not None and all(abs(x - y) <= tol for x, y in zip(a, b))
-
 
 def op_match(a):
     need_part()
@@ -517,13 +444,11 @@ def op_match(a):
         if hit: btaken.add(hit.id)
     return {"faces": faces, "bodies": bodies}
 
-
 def on_bodies(a):
     on = a.get("on") or "part"
     if a.get("body"): return [body(a["body"])]
     if on == "airbox": return [b for b in P["bodies"] if b.derived == "airbox"]
     return list(P["bodies"])
-
 
 def resolve_one(sel, bodies):
     recs = [r for b in bodies for r in face_recs(b)]
@@ -549,34 +474,16 @@ def resolve_one(sel, bodies):
         return (f, None) if f else (None, "There is no face %s here." % sel["id"])
     return None, "That face selector names nothing: %s" % json.dumps(sel)
 
-
 def op_resolve(a):
-    need_part()
-    bodies = on_bodies(a)
-    out = []
-    for s in a.get("selectors") or []:
-        f, why = resolve_one(s, bodies)
-        out.append({"face": f, "problem": why})
-    return {"faces": out}
+    need_part(); bodies = on_bodies(a)
+    return {"faces": [dict(zip(("face", "problem"), resolve_one(s, bodies))) for s in a.get("selectors") or []]}
 
-
-def op_exact_box(a):
-    b = body(a.get("body"))
-    try:
-        bb = b.shape.optimalBoundingBox(False, False)
-    except Exception:
-        bb = b.shape.BoundBox
-    return {"bbox": bbox(bb)}
-
+def op_exact_box(a): return {"bbox": bbox(obox(body(a.get("body")).shape))}
 
 def file_solids(ids=None):
     return [b for b in P["bodies"] if not b.derived and b.solid and b.status != "left_out" and (ids is None or b.id in ids)]
 
-
-def fuse(shapes):
-    if not shapes: return None
-    return shapes[0].fuse(shapes[1:]) if len(shapes) > 1 else shapes[0]
-
+def fuse(shapes): return shapes[0].fuse(shapes[1:]) if len(shapes) > 1 else shapes[0]
 
 def wall_origin(f, cands, tol):
     """The face of the part a derived face lies on, if any."""
@@ -589,17 +496,16 @@ def wall_origin(f, cands, tol):
         if not bb.isInside(p): continue
         try:
             if g.distToShape(vx)[0] <= tol: return b.fid(i)
-        except Exception:
-            pass
+        except Exception: pass
     return None
 
+def walls(shape, cands, tol, origins):
+    for i, f in enumerate(shape.Faces):
+        w = None if i in origins else wall_origin(f, cands, tol)
+        if w: origins[i] = {"wall_of": w}
+    return origins
 
-def cands_of(bodies):
-    out = []
-    for b in bodies:
-        for i, g in enumerate(b.faces()): out.append((b, i, g))
-    return out
-
+def cands_of(bodies): return [(b, i, g) for b in bodies for i, g in enumerate(b.faces())]
 
 def adopt(bid, name, shape, derived, origins, key=None, hollow_of=None):
     """Add a derived body, or re-make the one with this id in place."""
@@ -613,12 +519,10 @@ def adopt(bid, name, shape, derived, origins, key=None, hollow_of=None):
         if m: P["next"] = max(P["next"], int(m.group(1)) + 1)
     return b
 
-
 def axis_of(s):
     s = (s or "+Z").strip().upper()
     if len(s) == 1: s = "+" + s
     return "XYZ".index(s[1]) if len(s) == 2 and s[1] in "XYZ" else 2, -1 if s[0] == "-" else 1
-
 
 def op_airbox_make(a):
     need_part()
@@ -626,11 +530,7 @@ def op_airbox_make(a):
     solids = file_solids()
     if not solids: raise Problem("no_solid", "There is no solid in the part to put an air box around.")
     progress("air box", 10)
-    comp = Part.makeCompound([b.shape for b in solids])
-    try:
-        bb = comp.optimalBoundingBox(False, False)
-    except Exception:
-        bb = comp.BoundBox
+    bb = obox(Part.makeCompound([b.shape for b in solids]))
     lo, hi = [bb.XMin, bb.YMin, bb.ZMin], [bb.XMax, bb.YMax, bb.ZMax]
     wi, ws = axis_of(a.get("wind") or spec.get("wind") or "+X")
     ui, us = axis_of(a.get("up") or spec.get("up") or "+Z")
@@ -657,15 +557,9 @@ def op_airbox_make(a):
         side = next((names[2 * k + (abs(fl[k] - hi[k]) < tol)] for k in range(3)
                      if kind(f) == "plane" and fh[k] - fl[k] < tol and (abs(fl[k] - lo[k]) < tol or abs(fl[k] - hi[k]) < tol)), None)
         if side: origins[i] = {"airbox_side": side}
-        else:
-            w = wall_origin(f, cands, tol)
-            if w: origins[i] = {"wall_of": w}
-    progress("air box", 90)
-    bid = a.get("body") if a.get("body") and not a.get("new") else None
-    if not bid: bid = new_id()
-    b = adopt(bid, "Air box", shape, "airbox", origins)
+    walls(shape, cands, tol, origins); progress("air box", 90)
+    b = adopt(a.get("body") if a.get("body") and not a.get("new") else new_id(), "Air box", shape, "airbox", origins)
     return {"body": body_rec(b), "faces": face_recs(b)}
-
 
 def op_hollow_make(a):
     src = body(a.get("body"))
@@ -676,14 +570,10 @@ def op_hollow_make(a):
     for k, sh in enumerate(voids):
         s = Part.Solid(sh)
         if s.Volume < 0: s.reverse()
-        origins = {}
-        for i, f in enumerate(s.Faces):
-            w = wall_origin(f, cands, tol)
-            if w: origins[i] = {"wall_of": w}
+        origins = walls(s, cands, tol, {})
         name = src.name + " hollow" + ("" if len(voids) == 1 else " %d" % (k + 1))
         made.append(adopt(old[k] if k < len(old) else new_id(), name, s, "hollow", origins, hollow_of=src.id))
     return {"bodies": [body_rec(b) for b in made], "faces": [r for b in made for r in face_recs(b)]}
-
 
 def passages(b, f):
     """The inner loops of a flat face that go through into the part's inside: (wire index, wire, cap)."""
@@ -692,21 +582,15 @@ def passages(b, f):
     outer = f.OuterWire
     for k, w in enumerate(f.Wires):
         if w.isSame(outer): continue
-        try:
-            cap = Part.Face(w)
-        except Exception:
-            continue
+        try: cap = Part.Face(w)
+        except Exception: continue
         eps = min(0.5, 0.05 * math.sqrt(max(cap.Area, 1e-12)))
         try:   # a hole goes in when the part has no material right behind its whole disc
             if abs(cap.extrude(n * -eps).common(b.shape).Volume) < 1e-3 * cap.Area * eps: out.append((k, w, cap))
-        except Exception:
-            pass
+        except Exception: pass
     return out
 
-
-def hole_dia(cap):
-    return 2 * math.sqrt(cap.Area / math.pi)
-
+def hole_dia(cap): return 2 * math.sqrt(cap.Area / math.pi)
 
 def op_fill(a):
     need_part()
@@ -735,32 +619,23 @@ def op_fill(a):
         pieces = outside.generalFuse([c for _, _, c in caps], tol)[0]
     except Exception as e:
         return fail("The kernel could not split the space round the part (%s). Model the fluid as its own body in your CAD instead." % e)
-    spaces = pieces.Solids
-    progress("filling", 70)
-    inner = []
+    spaces = pieces.Solids; progress("filling", 70)
+    inner, near = [], FreeCAD.BoundBox(bb)
+    near.enlarge(margin / 2)     # a space that reaches out to the box round the part is the outside
     for s in spaces:
-        sb = s.BoundBox
-        if sb.XMin < bb.XMin - margin / 2 or sb.YMin < bb.YMin - margin / 2 or sb.ZMin < bb.ZMin - margin / 2 or \
-                sb.XMax > bb.XMax + margin / 2 or sb.YMax > bb.YMax + margin / 2 or sb.ZMax > bb.ZMax + margin / 2:
-            continue
-        touch = False
-        for g in s.Faces:
-            p = inner_point(g) if kind(g) == "plane" else None
-            if p is not None and any(c.distToShape(Part.Vertex(p))[0] <= tol for _, _, c in caps):
-                touch = True; break
-        if touch: inner.append(s)
+        if not near.isInside(s.BoundBox): continue
+        pts = [inner_point(g) for g in s.Faces if kind(g) == "plane"]
+        if any(p is not None and c.distToShape(Part.Vertex(p))[0] <= tol for p in pts for _, _, c in caps): inner.append(s)
     if not inner:
         return fail("The openings you picked do not close a space inside the part: the inside is still open to the "
                     "outside somewhere. Pick every opening (the flat face round each pipe end or port), then fill again.")
     shape = inner[0] if len(inner) == 1 else Part.makeCompound(inner)
-    origins, cands = {}, cands_of(solids)
+    origins = {}
     for i, f in enumerate(shape.Faces):
         p = inner_point(f) if kind(f) == "plane" else None
-        cap = next((c for c in caps if p is not None and c[2].distToShape(Part.Vertex(p))[0] <= tol), None) if p is not None else None
+        cap = next((c for c in caps if c[2].distToShape(Part.Vertex(p))[0] <= tol), None) if p is not None else None
         if cap: origins[i] = {"cap_of": cap[0], "wire": cap[1]}
-        else:
-            w = wall_origin(f, cands, tol)
-            if w: origins[i] = {"wall_of": w}
+    walls(shape, cands_of(solids), tol, origins)
     used = {o["cap_of"] for o in origins.values() if "cap_of" in o}
     key = ",".join(sorted(openings))
     bid = next((b.id for b in P["bodies"] if b.derived == "fill" and b.key == key), None) or new_id()
@@ -776,19 +651,12 @@ def op_fill(a):
     progress("filling", 95)
     return {"fill": {"ok": True, "level": level, "text": text, "fluid_body_id": b.id}, "body": body_rec(b), "faces": face_recs(b)}
 
-
 def op_body_gaps(a):
     ids = a.get("bodies") or []
     if len(ids) != 2: raise Problem("bad_request", "body_gaps needs two bodies.")
     x, y = body(ids[0]), body(ids[1])
     d = x.shape.distToShape(y.shape)[0]
-    if d < 1e-9 and x.solid and y.solid:
-        try:
-            if x.shape.common(y.shape).Volume > 1e-9: d = 0.0
-        except Exception:
-            pass
     return {"pairs": [{"a": x.id, "b": y.id, "mm": r6(d)}]}
-
 
 def op_plate_measure(a):
     try:
@@ -812,7 +680,6 @@ def op_plate_measure(a):
             "hole_mm": r6(sum(hole_dia(c) for c in holes) / len(holes)), "thick_mm": r6(thick),
             "face_cm2": r6(gross / 100.0)}
 
-
 def op_mesh_facts(a):
     b = body(a.get("body"))
     edges, idx, faces_of, seam = edge_maps(b)
@@ -823,8 +690,7 @@ def op_mesh_facts(a):
             m = e.valueAt((e.FirstParameter + e.LastParameter) / 2)
             n1, n2 = [fs[k].normalAt(*fs[k].Surface.parameter(m)) for k in faces_of[i]]
             if n1.getAngle(n2) > math.radians(30): sharp += e.Length
-        except Exception:
-            pass
+        except Exception: pass
     faces = []
     for i, f in enumerate(fs):
         per = sum(w.Length for w in f.Wires)
@@ -832,7 +698,6 @@ def op_mesh_facts(a):
                       "area_m2": r6(f.Area * 1e-6), "part": not b.derived or "wall_of" in (b.origins.get(i) or {})})
     return {"area_m2": r6(b.shape.Area * 1e-6), "volume_m3": r6(abs(b.shape.Volume) * 1e-9) if b.solid else 0.0,
             "sharp_edge_m": r6(sharp / 1000.0), "faces": faces}
-
 
 def describe(fid):
     """One face read as an opening: a flat face with holes that go into the part."""
@@ -859,13 +724,12 @@ def describe(fid):
     return {"id": fid, "ok": False, "why": "a %s face, not a flat face round an opening" % kind(f),
             "dia_mm": None, "holes": 0, "opening": None, "faces": [fid]}
 
-
 def check_first(descs):
     notes = []
     many = [d["id"] for d in descs if d["ok"] and d["holes"] > 4]
-    if many: notes.append("%s has many holes: it may be a perforated plate rather than an opening." % ", ".join(many))
+    if many: notes.append("%s %s many holes: %s may be a perforated plate rather than an opening." % (
+        ", ".join(many), "has" if len(many) == 1 else "have", "it" if len(many) == 1 else "each"))
     return " ".join(notes)
-
 
 def op_suggest_openings(a):
     need_part()
@@ -875,10 +739,11 @@ def op_suggest_openings(a):
             if kind(f) == "plane" and len(f.Wires) > 1:
                 d = describe(b.fid(i))
                 if d["ok"]: descs.append(d)
+    top = max((d["dia_mm"] for d in descs), default=0)
+    descs = [d for d in descs if d["dia_mm"] >= top / 2]    # small through-holes (bolt holes) are not ports
     cf = check_first(descs)
     if not descs: cf = "We found no flat face with a hole into the part: click the flat face round each opening."
     return {"faces": [d["id"] for d in descs], "check_first": cf}
-
 
 def op_describe_openings(a):
     need_part()
@@ -887,7 +752,6 @@ def op_describe_openings(a):
     cf = check_first(descs)
     if bad: cf = (cf + " " if cf else "") + "%s %s not an opening." % (", ".join(bad), "is" if len(bad) == 1 else "are")
     return {"openings": descs, "check_first": cf}
-
 
 def op_remove_derived(a):
     need_part()
@@ -898,11 +762,9 @@ def op_remove_derived(a):
     P["bodies"] = [b for b in P["bodies"] if b.id != bid]
     return {"bodies": [{"id": b.id} for b in P["bodies"]]}
 
-
 # ------------------------------------------------------------------ the job for the engine
 
 LEVEL_N = {"Draft": 20.0, "Standard": 34.0, "Fine": 54.0}
-
 
 def level_n(fineness):
     """Background cells across the part's size for a mesh level (or a typed cell count)."""
@@ -912,7 +774,6 @@ def level_n(fineness):
         n = float(m.group(1)) * {"k": 1e3, "m": 1e6}.get(m.group(2).lower(), 1)
         if n > 0: return LEVEL_N["Standard"] * (n / 5e5) ** (1 / 3.0)
     return LEVEL_N["Standard"]
-
 
 def fluid_body(study):
     ft = study.get("flow_type")
@@ -926,7 +787,6 @@ def fluid_body(study):
         return next((b for b in P["bodies"] if study["fluid_body"] in (b.id, b.name)), None)
     return None
 
-
 def op_export_job(a):
     need_part()
     study, out = a.get("study"), a.get("out")
@@ -938,7 +798,8 @@ def op_export_job(a):
         raise Problem("no_fluid", "The study's fluid body (%s) is not in the part: make it again, then run."
                       % ("the air box" if study.get("air_box") is not None else study.get("fluid_body") or "?"))
     solids = [b for b in file_solids({x.get("body") for x in study.get("bodies") or []
-                                      if x.get("role") not in ("excluded",)} or None) if b is not fl]
+                                      if x.get("role") not in ("excluded",)} or None) if b is not fl] + \
+        [b for b in P["bodies"] if fl and b.derived == "hollow" and b.hollow_of == fl.id]     # the hollow as the part
     faces_role, bnds = {}, []
     for k, bnd in enumerate(study.get("boundaries") or []):
         got = []
@@ -952,34 +813,28 @@ def op_export_job(a):
     os.makedirs(geo, exist_ok=True)
     shutil.copyfile(P["path"], os.path.join(geo, "part.step"))
     used = ([fl] if fl else []) + [b for b in solids if b is not fl]
-    recs = []
-    for b in used:
-        fname = "%s.step" % b.id
-        b.shape.exportStep(os.path.join(geo, fname))
-        r = body_rec(b); r["file"] = fname; r["role"] = "fluid" if b is fl else "solid"; recs.append(r)
-    fluid_faces = []
-    for r in (face_recs(fl) if fl else [x for b in solids for x in face_recs(b)]):
-        role, k = faces_role.get(r["id"], ("wall", None))
-        fluid_faces.append({x: r[x] for x in ("id", "body", "kind", "area_mm2", "centroid_mm", "normal", "radius_mm",
-                                              "bbox_mm", "origin")} | {"role": role, "boundary": k})
+    for b in used: b.shape.exportStep(os.path.join(geo, "%s.step" % b.id))
+    recs = [body_rec(b) | {"file": "%s.step" % b.id, "role": "fluid" if b is fl else "solid"} for b in used]
+    keep = ("id", "body", "kind", "area_mm2", "centroid_mm", "normal", "radius_mm", "bbox_mm", "origin")
+    fluid_faces = [{x: r[x] for x in keep} | dict(zip(("role", "boundary"), faces_role.get(r["id"], ("wall", None))))
+                   for r in (face_recs(fl) if fl else [x for b in solids for x in face_recs(b)])]
     progress("estimating the mesh", 70)
     sol = Part.makeCompound([b.shape for b in solids]) if solids else None
     ref = sol.BoundBox if sol else fl.shape.BoundBox
     est = run.get("estimate") or {}
     cell = float(est.get("cell_m") or 0) * 1000.0 or diag(ref) / level_n(run.get("fineness"))
-    if fl is not None:
-        vol, wall = abs(fl.shape.Volume), fl.shape.Area
-    else:                                          # a wind study: the engine makes its own box, 5/15/3 part sizes
-        h = max(ref.XLength, ref.YLength, ref.ZLength)
-        vol = (ref.XLength + 20 * h) * (ref.YLength + 6 * h) * (ref.ZLength + 3 * h) - abs(sol.Volume); wall = sol.Area
-    cells = int(vol / cell ** 3 + 7 * wall / cell ** 2) if cell > 0 else 0   # one refined band along the walls
+    h = max(ref.XLength, ref.YLength, ref.ZLength)     # plain: level-sized cells near the solids, 4x further
+    if fl is not None: vol, wall = abs(fl.shape.Volume), fl.shape.Area    # out, one finer band along the walls
+    else: vol, wall = 360 * h ** 3 - abs(sol.Volume), sol.Area            # wind: the engine's box, 20x6x3 sizes
+    near = min(vol, (ref.XLength + h) * (ref.YLength + h) * (ref.ZLength + h))
+    cells = int(near / cell ** 3 + (vol - near) / (4 * cell) ** 3 + 7 * wall / cell ** 2) if cell > 0 else 0
     ins = [b for b in bnds if b.get("role") == "inlet"]
     speed = next((b["speed_m_s"] for b in ins if isinstance(b.get("speed_m_s"), (int, float))), None)
     up = study.get("up") or (study.get("air_box") or {}).get("up") or "+Z"
     ui, us = axis_of(up)
     fluid = study.get("fluid") or {}
     job = {
-        "status": "queued", "created_utc": datetime.datetime.now(datetime.timezone.utc).strftime("%Y-%m-%dT%H:%M:%SZ"),
+        "status": "queued", "created_utc": time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime()),
         "mode": run.get("mode") or "run", "cores": run.get("cores") or 1, "machine": socket.gethostname(),
         "run": run.get("run"), "part": P["name"], "study": run.get("study"), "step": P["path"], "sha256": P["sha"],
         "flow_type": {"internal": "Internal", "around": "ExternalBox", "wind": "ExternalAuto"}.get(study.get("flow_type"), study.get("flow_type")),
@@ -1005,39 +860,30 @@ def op_export_job(a):
         if study.get(k) is not None: job[k] = study[k]
     if speed is not None: job["inlet_velocity_m_s"] = speed
     if study.get("flow_type") == "wind" or study.get("wind"):
-        job["wind"] = {"dir": study.get("wind"), "speed": study.get("wind_m_s") or study.get("vb0"),
+        job["wind"] = {"dir": study.get("wind"), "speed": study.get("wind_m_s") or study.get("vb0") or speed,
                        "kind": study.get("wind_kind") or "plain", "ground": study.get("ground"), "terrain": study.get("terrain")}
     temps = [b for b in ins if isinstance(b.get("temp_c"), (int, float))]
     if temps: job["temperature"] = {"inlets": [{"temp_c": b["temp_c"], "faces": b["faces"]} for b in temps]}
     bb = Part.makeCompound([b.shape for b in used]).BoundBox if used else ref
-    with open(os.path.join(geo, "geometry.json"), "w", encoding="utf-8") as fh:
-        json.dump({"unit": "mm", "source_unit": P["unit"], "bbox": bbox(bb), "fluid_body": fl.id if fl else None,
-                   "bodies": recs, "faces": fluid_faces}, fh, indent=1)
-    with open(os.path.join(job_dir, "study.json"), "w", encoding="utf-8") as fh:
-        json.dump(study, fh, indent=1, ensure_ascii=False)
-    tmp = os.path.join(job_dir, "job.json.tmp")
-    with open(tmp, "w", encoding="utf-8") as fh: json.dump(job, fh, indent=1, ensure_ascii=False)
-    os.replace(tmp, os.path.join(job_dir, "job.json"))
+    write_json(os.path.join(geo, "geometry.json"), {"unit": "mm", "source_unit": P["unit"], "bbox": bbox(bb),
+               "fluid_body": fl.id if fl else None, "bodies": recs, "faces": fluid_faces})
+    write_json(os.path.join(job_dir, "study.json"), study)
+    write_json(os.path.join(job_dir, "job.json"), job)      # last: its "queued" hands the job to the engine
     progress("done", 100)
     return {"job_dir": job_dir, "cells": cells}
 
-
-def op_close(a):
-    return {}
-
+def op_close(a): return {}
 
 OPS = {k[3:]: v for k, v in globals().items() if k.startswith("op_")}
 
-
 def main():
+    sys.stdin.reconfigure(encoding="utf-8")
     log("started, pid", os.getpid(), "kernel", "FreeCAD" if not KERNEL_ERR else "missing: " + KERNEL_ERR)
     for line in sys.stdin:
         line = line.strip().lstrip("\ufeff")
         if not line: continue
-        try:
-            req = json.loads(line)
-        except ValueError:
-            log("not JSON:", line[:200]); continue
+        try: req = json.loads(line)
+        except ValueError: log("not JSON:", line[:200]); continue
         if not isinstance(req, dict): continue
         rid, op = req.get("id"), req.get("op")
         CUR["id"] = rid; t0 = time.time()
@@ -1054,7 +900,6 @@ def main():
         log(op, "ok" if reply["ok"] else reply["problem"]["code"], "%.3f s" % (time.time() - t0))
         if op == "close": break
     log("ended")
-
 
 if __name__ == "__main__":
     main()

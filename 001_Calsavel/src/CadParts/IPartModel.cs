@@ -48,6 +48,16 @@ public interface IPartModel
 public interface IPartView
 {
     void ShowResults(RunView? run);
+    /// <summary>The air box's outline; <paramref name="sides"/> names what each side is.</summary>
+    void ShowAirBox(double[] lo, double[] hi, IReadOnlyDictionary<string, string>? sides = null);
+    void HideAirBox();
+    void Highlight(IReadOnlyList<string> faceIds);
+    void ShowSelection(IReadOnlyList<string> faceIds);
+    void ZoomTo(IReadOnlyList<string> faceIds);
+    void ZoomToBox(double[] lo, double[] hi);
+    void Fit();
+    void ShowTagLooks(IReadOnlyDictionary<string, (string Role, string? Colour)> looks);
+    void ShowVeils(IReadOnlyList<string> faceIds);
 }
 
 /// <summary>A run shown in the part's view: its results (or its mesh) in place of the part.</summary>

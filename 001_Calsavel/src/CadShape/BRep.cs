@@ -33,7 +33,18 @@ public sealed class SurfaceBody
     public Box PreciseRangeBox => doc.Part is StepPartModel s
         ? new Box(s.ExactBoxMm(b.Id)[0], s.ExactBoxMm(b.Id)[1])
         : throw new NotInStepPart("SurfaceBody.PreciseRangeBox", null);
-    public object OrientedMinimumRangeBox => throw new NotInStepPart("SurfaceBody.OrientedMinimumRangeBox", null);
+    /// <summary>
+    /// The reader gives no oriented box, so this is the body's exact box along the axes (its sides
+    /// as directions, in cm): a box around the body, never smaller than the minimum oriented one.
+    /// </summary>
+    public OrientedBox OrientedMinimumRangeBox
+    {
+        get
+        {
+            var r = doc.Part is StepPartModel ? PreciseRangeBox : RangeBox;
+            return new OrientedBox(new Vector(r.MaxPoint.X - r.MinPoint.X, 0, 0), new Vector(0, r.MaxPoint.Y - r.MinPoint.Y, 0), new Vector(0, 0, r.MaxPoint.Z - r.MinPoint.Z));
+        }
+    }
     public AttributeSets AttributeSets => new(doc.Part, b.Id, false);
     public PartComponentDefinition Parent => doc.ComponentDefinition;
     public bool Visible { get => b.Visible; set => doc.Part.SetVisible(b.Id, value); }
@@ -44,6 +55,23 @@ public sealed class SurfaceBody
     /// </summary>
     public override bool Equals(object? o) => o is SurfaceBody x && x.b.Id == b.Id && ReferenceEquals(x.doc, doc);
     public override int GetHashCode() => b.Id.GetHashCode();
+}
+
+/// <summary>A box by its three side vectors (cm).</summary>
+public sealed class OrientedBox
+{
+    public OrientedBox(Vector one, Vector two, Vector three) => (DirectionOne, DirectionTwo, DirectionThree) = (one, two, three);
+    public Vector DirectionOne { get; }
+    public Vector DirectionTwo { get; }
+    public Vector DirectionThree { get; }
+}
+
+/// <summary>A vector in cm.</summary>
+public sealed class Vector
+{
+    public double X, Y, Z;
+    public Vector(double x, double y, double z) => (X, Y, Z) = (x, y, z);
+    public double Length => System.Math.Sqrt(X * X + Y * Y + Z * Z);
 }
 
 public sealed class FaceShell

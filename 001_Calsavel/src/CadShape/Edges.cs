@@ -38,7 +38,7 @@ public sealed class Edge
     /// </summary>
     public AttributeSets AttributeSets => new(doc.Part, e.Id, true);
     /// <summary>Lengths in centimetres.</summary>
-    public object Evaluator => new EdgeEvaluator(e.LengthMm / 10d);
+    public EdgeEvaluator Evaluator => new(e.LengthMm / 10d);
     public CurveTypeEnum GeometryType => throw new NotInStepPart("Edge.GeometryType", null);
 
     public Vertex StartVertex => new();

@@ -286,10 +286,8 @@ public sealed class Ribbon : Panel
 
     /// <summary>The control's own visible flag, whatever its parents show.</summary>
     public static bool Shown(Control c)
-        => (bool)typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(c, new object[] { Enum.Parse(typeof(Control).GetMethod("GetState",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .GetParameters()[0].ParameterType, "Visible") })!;
+        => (bool)typeof(Control).GetField("is_visible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .GetValue(c)!;
 
     protected override void Dispose(bool disposing)
     {

@@ -87,8 +87,8 @@ public sealed partial class ShellForm
         if (stepText.Width <= 0) return;
         var textHeight = TextRenderer.MeasureText(stepText.Text ?? "", stepText.Font, new Size(stepText.Width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
         var actsHeight = bottomNow != null && (bottomNow.FixText != null || bottomNow.Why != null) ? stepActs.GetPreferredSize(Size.Empty).Height : 0;
-        var want = bottom.Padding.Vertical + stepTitle.Height + status.Height + Math.Max(textHeight, actsHeight) + LogicalToDeviceUnits(6) + (OpenedNote != null ? openedLine.Height : 0);
-        var height = Math.Max(LogicalToDeviceUnits(96), Math.Min(want, (int)(ClientSize.Height * 0.4)));
+        var want = bottom.Padding.Vertical + stepTitle.Height + status.Height + Math.Max(textHeight, actsHeight) + this.LogicalToDeviceUnits(6) + (OpenedNote != null ? openedLine.Height : 0);
+        var height = Math.Max(this.LogicalToDeviceUnits(96), Math.Min(want, (int)(ClientSize.Height * 0.4)));
         // Differences of one pixel are left alone, so rounding does not keep relaying out the
         // panel.
         if (Math.Abs(bottom.Height - height) > 1) bottom.Height = height;
@@ -178,6 +178,73 @@ public sealed partial class ShellForm
         dlg.Title = "Open a STEP file";
         if (Ui.Modal(dlg, this) != DialogResult.OK) return;
         await OpenPartAsync(dlg.FileName);
+    }
+
+    /// <summary>
+    /// Opens a STEP file as the part. With <paramref name="closeFirst"/> the open part closes first
+    /// (its windows, its project saved; the variant path has closed them already). The file is
+    /// checked, the card shows the reading, the part's project is attached, and the part is shown
+    /// with what the project brought back. An unreadable file leaves its reason on the card.
+    /// </summary>
+    public async Task OpenPartAsync(string path, CancellationToken ct = default, bool closeFirst = true)
+    {
+        var name = Path.GetFileName(path);
+        if (closeFirst && Part != null && !ClosePart()) return;
+        if (StepFileCheck.Problem(path) is { } problem)
+        {
+            Log.Write("open: " + problem);
+            ShowOpenProblem(path, problem);
+            return;
+        }
+        openName = name;
+        openClock.Restart();
+        ShowReading(name, null);
+        SetStatus("Reading " + name + "…");
+        // Created on the UI thread, so its reports come back here.
+        var progress = new Progress<GeoProgress>(p => { if (Part == null && openName == name) ShowReading(name, p.ToString()); });
+        ProjectOpen open;
+        try
+        {
+            open = await SoloProject.OpenAsync(Geo, path, progress, ct);
+        }
+        catch (GeoProblem x)
+        {
+            openClock.Stop();
+            Log.Write("open: " + name + ": " + x.Code + " " + x.Message);
+            ShowOpenProblem(path, x.Message);
+            return;
+        }
+        catch (OperationCanceledException)
+        {
+            openClock.Stop();
+            ShowStartCard();
+            SetStatus("Opening " + name + " was cancelled.");
+            return;
+        }
+        catch (Exception x)
+        {
+            openClock.Stop();
+            Log.Write("open: " + name + ": " + x);
+            ShowProblem(path, "We could not open " + name + ": " + x.Message, false);
+            return;
+        }
+        LastOpenSeconds = (openClock.Elapsed.TotalSeconds, 0);
+        OpenTimed("read", openClock.Elapsed.TotalSeconds);
+        var part = open.Part!;
+        ApplyPart(part);
+        var sentences = open.Sentences.ToList();
+        // The cloud note is told once per file in a session.
+        SyncedNoteShown = syncedTold.Add(part.Path) ? StepFileCheck.SyncedNote(part.Path) : null;
+        if (SyncedNoteShown != null) sentences.Add(SyncedNoteShown);
+        ProjectSentences = sentences;
+        foreach (var s in ProjectSentences) Log.Write("project: " + s);
+        OpenedNote = PartClosing.OpenedLine(part, open.SavedUtc);
+        ShowOpenedNote();
+        // Runs of this machine left in the results folder and not in the project are listed again.
+        try { RunsFoundAgain = SoloWindows.FindRunsAgain(part); }
+        catch (Exception x) { Log.Write("open: runs found again: " + x.Message); }
+        Refresh2();
+        if (ProjectSentences.Count > 0) ShowProjectSentences();
     }
 
     /// <summary>The project panel's own "opened from an example" sentence while it is shown.</summary>
@@ -443,11 +510,10 @@ public sealed partial class ShellForm
 
     private static bool IsShownInParent(Control c)
     {
-        // Reads the control's own Visible flag through a non-public member of Windows Forms. The
-        // Visible property would also be false while any parent is hidden. If that member is
-        // missing, the ! throws.
-        var getState = typeof(Control).GetMethod("GetState", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        return (bool)getState.Invoke(c, [Enum.Parse(getState.GetParameters()[0].ParameterType, "Visible")])!;
+        // Reads the control's own Visible flag through a non-public member of Windows Forms (Mono's
+        // field is_visible). The Visible property would also be false while any parent is hidden.
+        // If that member is missing, the ! throws.
+        return (bool)typeof(Control).GetField("is_visible", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(c)!;
     }
 
     /// <summary>One button for everything about the part: open, an example, close.</summary>
@@ -1527,10 +1593,10 @@ public sealed partial class ShellForm
     internal string ShownText(TreeNode n)
     {
         var full = WithoutBodyName(n);
-        var width = tree.ClientSize.Width - LogicalToDeviceUnits(6);
+        var width = tree.ClientSize.Width - this.LogicalToDeviceUnits(6);
         if (width <= 0) return full;
-        var image = (icons?.ImageSize.Width ?? 16) + LogicalToDeviceUnits(4);
-        var room = width - image - (n.Level + 1) * tree.Indent - LogicalToDeviceUnits(8);
+        var image = (icons?.ImageSize.Width ?? 16) + this.LogicalToDeviceUnits(4);
+        var room = width - image - (n.Level + 1) * tree.Indent - this.LogicalToDeviceUnits(8);
         if ((n.Tag as TreeRow)?.Key == "part" && n.Level == 0) room -= CloseCross().Width;
         return FitRow(full, n.NodeFont ?? tree.Font, room);
     }
@@ -1587,7 +1653,7 @@ public sealed partial class ShellForm
         if (tree.Nodes.Count == 0 || (tree.Nodes[0].Tag as TreeRow)?.Key != "part") return Rectangle.Empty;
         var b = tree.Nodes[0].Bounds;
         if (b.Height <= 0) return Rectangle.Empty;
-        var side = Math.Max(b.Height, LogicalToDeviceUnits(22));
+        var side = Math.Max(b.Height, this.LogicalToDeviceUnits(22));
         return new Rectangle(Math.Max(0, tree.ClientSize.Width - side), b.Y, side, b.Height);
     }
 
@@ -1645,7 +1711,7 @@ public sealed partial class ShellForm
         var lit = (e.State & TreeNodeStates.Selected) != 0 || (n.Tag is TreeRow markRow && marked.Contains(markRow.Key));
         var text = ShownText(n);
         // The box is kept inside the tree's client width.
-        var width = Math.Min(TextRenderer.MeasureText(text, font, Size.Empty, flags).Width + LogicalToDeviceUnits(2), Math.Max(0, tree.ClientSize.Width - e.Bounds.X));
+        var width = Math.Min(TextRenderer.MeasureText(text, font, Size.Empty, flags).Width + this.LogicalToDeviceUnits(2), Math.Max(0, tree.ClientSize.Width - e.Bounds.X));
         var box = new Rectangle(e.Bounds.X, e.Bounds.Y, width, e.Bounds.Height);
         var back = lit ? (tree.Focused ? SystemColors.Highlight : SystemColors.ControlLight) : tree.BackColor;
         var fore = lit && tree.Focused ? SystemColors.HighlightText : n.ForeColor.IsEmpty ? tree.ForeColor : n.ForeColor;
@@ -1744,7 +1810,7 @@ public sealed partial class ShellForm
         {
             Directory.CreateDirectory(SoloPaths.Home);
             // Stored at 96 DPI: 450 px at 144 DPI is saved as 300.
-            var width = (int)Math.Round(leftCol.Width * 96d / DeviceDpi);
+            var width = (int)Math.Round(leftCol.Width * 96d / this.DeviceDpi);
             File.WriteAllText(ShellFile, new JsonObject { ["tree_width"] = width }.ToJsonString());
         }
         catch (Exception x)
@@ -2317,8 +2383,8 @@ public sealed partial class ShellForm
     {
         base.OnShown(e);
         Ui.Owner = this;
-        SoloDpi.Apply(DeviceDpi);
-        DpiChanged += (_, ev) => SoloDpi.Apply(ev.DeviceDpiNew);
+        SoloDpi.Apply(this.DeviceDpi);
+        FontChanged += (_, _) => SoloDpi.Apply(this.DeviceDpi); // Mono has no DpiChanged; a DPI change rescales the font
         // The queue is watched only when jobs are sent.
         if (SoloWindows.SendJobs) queueTick.Start();
         else Log.Write("queue: not watched (CALSAVEL_NO_JOBS=1): no run, measurement or AI answer starts from this app");

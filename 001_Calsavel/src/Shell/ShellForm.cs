@@ -728,7 +728,7 @@ public sealed partial class ShellForm : Form
 
         Resize += (_, _) => FitBottom();
         ShowNoPart();
-        SoloAmp.Literal(this); // the program's "&" stays literal
+        Ui.NoMnemonics(this); // the program's "&" stays literal
         ResumeLayout(false);
     }
 

@@ -78,7 +78,7 @@ public sealed class TutorWindow : PanelForm
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new Padding(12);
         ShowInTaskbar = false;
-        Ui.AsPanel(this, Title, closeButton: true, theme: null, scrollable: true);
+        Ui.AsPanel(this, Title);
 
         var stack = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
         stack.Controls.Add(new Label
@@ -270,7 +270,7 @@ public sealed class TutorWindow : PanelForm
         if (s.AiTutor != "yes")
         {
             // Declining records nothing, so the consent is shown again on the next ask.
-            if (!Ui.Choice("CFD Tutor", ConsentText, go: "Agree and ask", stop: "Not now")) { status.Text = "Nothing was sent. Ask again when you want the Tutor to answer."; return; }
+            if (!Ui.Choice("CFD Tutor", ConsentText, primary: "Agree and ask", secondary: "Not now")) { status.Text = "Nothing was sent. Ask again when you want the Tutor to answer."; return; }
             // The answer is saved before anything is sent, so the question is asked only once.
             s.AiTutor = "yes";
             SoloAiConsent.Yes(s);          // the shared record, so a later check isn't asked again
@@ -284,7 +284,7 @@ public sealed class TutorWindow : PanelForm
         // BeginInvoke hands both callbacks to this window's own thread, whichever thread calls
         // back. The returned stop is kept so that closing the window can call it.
         stop = SoloAi.AskTutor(p, q,
-            answered: obj => BeginInvoke(new Action(() => ShowAnswer(obj))),
+            done: obj => BeginInvoke(new Action(() => ShowAnswer(obj))),
             failed: why => BeginInvoke(new Action(() => { Answering = false; status.Text = why; ask.Enabled = true; })));
     }
 

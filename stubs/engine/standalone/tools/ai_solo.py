@@ -6,6 +6,7 @@ ai_solo.py report <job folder> <rid>  makes <job>/reports/<rid>/Report.* and sta
 """
 import os, sys
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
+sys.dont_write_bytecode = True                # nothing written beside the scripts
 import standin as S
 
 if len(sys.argv) >= 3 and sys.argv[1] == "ai":

@@ -1,5 +1,0 @@
-namespace Calsavel;
-
-internal static partial class SelfTest
-{
-}

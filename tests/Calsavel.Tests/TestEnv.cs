@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using Calsavel.Geo;
+
+namespace Calsavel.Tests;
+
+/// <summary>
+/// What the tests share: the repo's stand-ins found through the program's own settings
+/// (CALSAVEL_PYTHON, CALSAVEL_STEPGEO), a home folder of their own, and STEP parts made with FreeCAD.
+/// </summary>
+static class TestEnv
+{
+    public static readonly string Root = FindRoot();
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "calsavel-tests-" + Process.GetCurrentProcess().Id);
+
+    static TestEnv()
+    {
+        Environment.SetEnvironmentVariable("CALSAVEL_PYTHON", "/usr/bin/python3");
+        Environment.SetEnvironmentVariable("CALSAVEL_STEPGEO", Path.Combine(Root, "stubs", "stepgeo", "server.py"));
+        Environment.SetEnvironmentVariable("CALSAVEL_SOLO_HOME", Home);
+        Directory.CreateDirectory(Home);
+    }
+
+    public static void Init() { }
+
+    static string FindRoot()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (d != null && !File.Exists(Path.Combine(d.FullName, "stubs", "stepgeo", "server.py"))) d = d.Parent;
+        return d?.FullName ?? throw new InvalidOperationException("repo root not found");
+    }
+
+    public static GeoClient Geo()
+    {
+        var (py, server) = GeoClient.Locate();
+        return new GeoClient(py, server);
+    }
+
+    /// <summary>Writes a STEP file from a FreeCAD Part expression, e.g. <c>Part.makeBox(10,10,10)</c>.</summary>
+    public static string Step(string name, string shape)
+    {
+        var dir = Path.Combine(Home, "parts", Guid.NewGuid().ToString("N").Substring(0, 6));
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, name + ".step");
+        var script = "import sys\nsys.path.append('/usr/lib/freecad-python3/lib')\nimport FreeCAD, Part\nfrom FreeCAD import Vector\n"
+                   + $"({shape}).exportStep('{path}')\n";
+        var psi = new ProcessStartInfo("/usr/bin/python3", "-") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        using var p = Process.Start(psi)!;
+        p.StandardInput.Write(script); p.StandardInput.Close();
+        p.StandardOutput.ReadToEnd(); p.WaitForExit();
+        if (!File.Exists(path)) throw new InvalidOperationException("FreeCAD wrote no STEP: " + p.StandardError.ReadToEnd());
+        return path;
+    }
+
+    public const string BoxWithHole = "Part.makeBox(100,50,20).cut(Part.makeCylinder(5,20,Vector(50,25,0)))";
+}

@@ -38,7 +38,7 @@ public sealed class AiStudyWindow
         send.Click += (_, _) => Send();
         go.Click += (_, _) => Go();
         f.FormClosed += (_, _) => { try { stop?.Invoke(); } catch { } };
-        if (SoloPlan.IsFree) { Say(Free); status.Text = Free; send.Enabled = false; }
+        if (SoloPlan.IsFree) { Say(Free); status.Text = Free; }
         else Say("Tell me what you want to know about this part: where the fluid flows, what makes heat, what you want to find out. I propose a study; Go sets it up and runs it.");
     }
 
@@ -72,7 +72,7 @@ public sealed class AiStudyWindow
     {
         string q = input.Text.Trim();
         if (q.Length == 0) { status.Text = "Type what you want to study first."; return; }
-        if (SoloPlan.IsFree) { status.Text = Free; return; }
+        if (SoloPlan.IsFree) { status.Text = Free; Say(Free); return; }
         Say("You: " + q);
         input.Clear();
         said.Add(new { role = "user", text = q });
@@ -121,7 +121,7 @@ public sealed class AiStudyWindow
             Watch();
         }
         catch (Exception e) { Say("The study could not be set up: " + e.Message); status.Text = e.Message; }
-        finally { busy = false; send.Enabled = !SoloPlan.IsFree; go.Enabled = ready && jobFolder == null; }
+        finally { busy = false; send.Enabled = true; go.Enabled = ready && jobFolder == null; }
     }
 
     // Follows the run until it ends; then the results open and the AI answers from its numbers.

@@ -117,7 +117,7 @@ namespace Calsavel {
                 foreach (Calsavel.CadShape.Attribute e in b.AttributeSets[SetName]) d[e.Name] = Convert.ToString(e.Value, C);
                 return new Spec { Still = d.GetValueOrDefault("still") == "1", Ground = d.GetValueOrDefault("ground") == "1",
                     Up = d.GetValueOrDefault("up", "+Z"), Wind = d.GetValueOrDefault("wind", "+X"),
-                    Upstream = D("upstream"), Downstream = D(""), Sides = D("sides"), Top = D("top"), Below = D("below") };
+                    Upstream = D("upstream"), Downstream = D("downstream"), Sides = D("sides"), Top = D("top"), Below = D("below") };
             } catch { return null; }
         }
         internal static void Write(SurfaceBody b, Spec s, string plane, string sketch, string feature) {
@@ -371,11 +371,11 @@ namespace Calsavel {
             private readonly Dictionary<string, TextBox> box = new Dictionary<string, TextBox>();
             private readonly Dictionary<string, double> exact = new Dictionary<string, double>();   // the stored values (m)
 
-            public Panel(bool newStudy, Spec startSpec, Func<bool, string, string, Spec> calsavelSizes, bool usUnits, SurfaceBody body, bool legacy) {
-                NewStudy = newStudy; start = startSpec.Copy(); sizes = calsavelSizes; us = usUnits; Body = body; Legacy = legacy;
+            public Panel(bool newStudy, Spec startSpec, Func<bool, string, string, Spec> calsavelSizes, bool usUnits, SurfaceBody body, bool wantSizer) {
+                NewStudy = newStudy; start = startSpec.Copy(); sizes = calsavelSizes; us = usUnits; Body = body; Legacy = wantSizer;
                 var bold = new Font("Segoe UI", 9.5f, FontStyle.Bold);
                 q = Math.Max(Math.Max(start.Upstream, start.Downstream), Math.Max(start.Sides, start.Top)) < 1 ? Q.SmallLength : Q.Length;
-                if (legacy) {
+                if (wantSizer) {
                     var show = new LinkLabel { AutoSize = true, Text = "Show the air around the part as a see-through body \"Air\" ›", Margin = new Padding(0, Ui.Px(2), 0, 0) };
                     new SoloToolTip().SetToolTip(show, "Studies made before v0.47.17 build the air box at the run, without showing it. With the body you see it and can resize it; the study then treats it as its fluid region.");
                     View.Controls.Add(show);

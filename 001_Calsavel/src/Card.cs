@@ -201,7 +201,7 @@ static internal class Card
 
     // The bar at the bottom of a form: buttons on the left and on the
     // right, under a thin rule.
-    public static Control Buttons(Control[] left, Control[] right)
+    public static Control Buttons(Control[] left, params Control[] right)
     {
         var t = new TableLayoutPanel
         {

@@ -77,8 +77,8 @@ public sealed class Compare3DWindow : Form
         howL = how;
         string axis = Study.Analyse(doc).UpAxis;
         bool us = Units.US(doc);
-        va = (WebView2)Web.Viewer(dirA, axis, onMsg: (t, raw) => OnMsg(true, t, raw), mode: "compare", us: us);
-        vb = (WebView2)Web.Viewer(dirB, axis, onMsg: (t, raw) => OnMsg(false, t, raw), mode: "twin", us: us);
+        va = (WebView2)Web.Viewer(dirA, axis, null, onMsg: (t, raw) => OnMsg(true, t, raw), mode: "compare", us: us);
+        vb = (WebView2)Web.Viewer(dirB, axis, null, onMsg: (t, raw) => OnMsg(false, t, raw), mode: "twin", us: us);
         va.Dock = vb.Dock = DockStyle.Fill;
         va.Margin = new Padding(0, 0, Ui.Px(3), 0); vb.Margin = new Padding(Ui.Px(3), 0, 0, 0);
         va.AccessibleName = "Run A in 3D"; vb.AccessibleName = "Run B in 3D";

@@ -21,7 +21,7 @@ public sealed class CompareWindow : Form
 
     readonly List<(string Title, RunInfo Run)> runs = new();
     readonly ComboBox a = new() { DropDownStyle = ComboBoxStyle.DropDownList }, b = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    readonly ListView table = new() { View = View.Details, FullRowSelect = true, HeaderStyle = ColumnHeaderStyle.Nonclickable, Dock = DockStyle.Fill };
+    readonly ListView table = new() { View = System.Windows.Forms.View.Details, FullRowSelect = true, HeaderStyle = ColumnHeaderStyle.Nonclickable, Dock = DockStyle.Fill };
     readonly Label diffs = new() { AutoSize = true, ForeColor = Color.FromArgb(51, 64, 80), Padding = new Padding(0, 6, 0, 0) };
     // The assumptions that differ between the runs, so that a changed result can be told apart from a changed assumption.
     internal readonly Label assumeDiffs = new() { AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.FromArgb(122, 69, 0),

@@ -113,9 +113,10 @@ public static class Drive
     public static void Open(Form f)
     {
         NoScreenGuard.Require();
-        // CreateControl is protected.
+        // CreateControl(bool) is internal to .NET; Mono has none, and there reading Handle creates the
+        // window without showing it.
         var createControl = typeof(Control).GetMethod("CreateControl", NP, null, [typeof(bool)], null);
-        NoScreenGuard.Build(f, () => createControl?.Invoke(f, [true]));
+        NoScreenGuard.Build(f, () => { if (createControl != null) createControl.Invoke(f, [true]); else _ = f.Handle; });
         // Setting the Visible state bit directly marks the form visible without calling Show, so
         // no window appears. OnScreen stops below the form and never reads this bit itself.
         if (getState == null) monoVisible?.SetValue(f, true);

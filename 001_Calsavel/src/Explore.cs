@@ -46,7 +46,6 @@ public static class Explore
         try { File.WriteAllText(SoloPaths.Under("explore.html"), html); }
         catch (Exception e) { Log.Write("explore: page not written: " + e.Message); }
         var f = Ui.Get("Explore Calsavel", 460, 560);
-        f.FormBorderStyle = FormBorderStyle.Sizable;
         var list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Card.Bg };
         int w = Ui.Px(420);
         Label Text(string t, bool head = false) => new Label
@@ -75,8 +74,8 @@ public static class Explore
         SoloWindows.PlaceExplore(f);
         f.ResizeEnd += (_, _) => SoloWindows.ExploreWant[f] = f.Size;
         f.FormClosed += (_, _) => { SoloWindows.ExploreWant.Remove(f); if (current == f) current = null; };
-        current = f;
         Ui.Modeless(f);
+        current = f;
     }
 
     /// <summary>A link of the page: "example/KEY" opens that example, "ask/QUESTION" asks the Tutor.</summary>

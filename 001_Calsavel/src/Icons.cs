@@ -28,7 +28,7 @@ static class Icons {
     static extern int OleCreatePictureIndirect(ref PICTDESC desc, ref Guid iid, bool own, [MarshalAs(UnmanagedType.IDispatch)] out object pic);
 
     // Detected from the Inventor/Windows DPI, or chosen in Settings.
-    public static (int, int) Pair = (16, 32);
+    public static (int icons, int pair) Pair = (16, 32);
     public static float ScaleDpi = 96f;
     public static string Diag = "icons 16/32 (not initialised)";
     public static string SizeChoice = "Auto", Format = "icon";

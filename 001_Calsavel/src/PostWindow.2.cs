@@ -496,7 +496,7 @@ public sealed partial class PostWindow : Form
         var real = SoloReadyPopup.InOrder(placed);
         if (real.Count == 0) return;
         // A failure to show the report page does not stop the ready message.
-        try { ShowReport(requestFocus: true); }
+        try { ShowReport(true); }
         catch { }
         ReadySaidForTest++;
         Log.Write($"report ready: {real.Count} file(s) in {Path.GetDirectoryName(real[0])}, said by the popup");

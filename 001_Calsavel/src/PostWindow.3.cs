@@ -55,7 +55,7 @@ public sealed partial class PostWindow : Form
         verdict.SizeChanged += (_, _) => VerdictFit();
         verdict.FontChanged += (_, _) => VerdictFit();
         verdict.PaddingChanged += (_, _) => VerdictFit();
-        verdict.DpiChangedAfterParent += (_, _) => VerdictFit();
+        verdict.ParentChanged += (_, _) => VerdictFit();   // Mono has no DpiChangedAfterParent: a DPI change comes as FontChanged
         verdictRow.SizeChanged += (_, _) => VerdictFit();
         return verdictRow;
     }
@@ -300,8 +300,8 @@ public sealed partial class PostWindow : Form
             var frame = SoloRunFrame.Differs(run?.JobFolder, ResDir, doc);
             // The tooltip is set only when the note shows the short "from run" text for this same
             // pair of folders.
-            if (frame is not { } f || f.Done == null || f.Now == null || !note.Text.Contains(SoloRunFrame.Short(f.Done, f.Now))) return;
-            var line = SoloRunFrame.Line(f.Done, f.Now);
+            if (frame is not { } f || f.run == null || f.now == null || !note.Text.Contains(SoloRunFrame.Short(f.run, f.now))) return;
+            var line = SoloRunFrame.Line(f.run, f.now);
             tip.SetToolTip(note, line);
             note.AccessibleDescription = line;
         }

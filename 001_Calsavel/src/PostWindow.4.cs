@@ -180,7 +180,7 @@ public sealed partial class PostWindow : WfForm
             // Only the old group's label is kept for the note. Writing the new tag below replaces
             // the old one.
             var old = Forces.Read(f);               // a face already in a group moves, not copies
-            if (old.id != null) olds.Add(old.label);
+            if (old.id != null) olds.Add(old.name);
             keep.Add(f);
         }
         string skipNote = (away > 0 ? $" {away} picked face(s) are not on the part's solid bodies " +
@@ -278,6 +278,10 @@ public sealed partial class PostWindow : WfForm
     {
         var L = new List<string>();
         string V3(double[] z, Func<double, string> f) => "(" + string.Join(", ", z.Select(f)) + ")";
+        // A force, a force component and a moment component, in the unit system asked for.
+        string Ls(double n) => Units.Show(Q.Force, n, us);
+        string Num(double n) => Fmt.Sig4(Units.Out(Q.Force, n, us));
+        string Tnm(double nm) => Fmt.Sig4(us ? nm * 0.7375621 : nm);
         L.Add(name + (faces > 0 ? $" · {faces} face{(faces == 1 ? "" : "s")}" : ""));
         var F = Vec3(g, "F_N");
         var Mm = Vec3(g, "M_Nm");

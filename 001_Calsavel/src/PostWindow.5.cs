@@ -348,7 +348,7 @@ public sealed partial class PostWindow
                 mBusy = false;
                 mStopWait = null;
                 measureNote.Text = why.Replace("the AI cannot answer now", "nothing can be measured now");
-            }, poll: 600, rest: false);
+            }, timeoutS: 600);
     }
 
     /// <summary>Remember the labelled boundaries the executable reported, so a measurement

@@ -43,7 +43,7 @@ public sealed partial class PostWindow : Form
     /// <summary>The unit family pressures in this run's summary are in — wind pressure when the run
     /// has an "object" patch, liquid pressure for a liquid run, pressure otherwise (the solver's
     /// numbers stay in Pa).</summary>
-    Q PQ => runPatches != null && runPatches.Any(p => p.type == "object") ? Q.WindPressure
+    Q PQ => runPatches != null && runPatches.Any(p => p.role == "object") ? Q.WindPressure
         : runLiquid ? Q.LiquidPressure : Q.Pressure;
 
     void FillMeasures()
@@ -109,7 +109,7 @@ public sealed partial class PostWindow : Form
     }
     public string DetailText(MeasureDef d)
     {
-        var F = new je { us = Units.US(doc) };
+        var F = new Xyz(Units.US(doc));
         if (d.Kind == "faces") return FaceText(d);
         if (!measured.TryGetValue(d.Id, out var r)) return d.Name + ": not measured yet.";
         if (!r.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
@@ -138,10 +138,10 @@ public sealed partial class PostWindow : Form
             var e3 = VecPm(r, "force_N");
             // The magnitude is the root of the summed squares, so (3, 4, 0) N gives 5 N. The
             // per-axis spreads are combined the same way.
-            L.Add($"Force on it {F.eci(f3, Q.Force)} = {Pm(Q.Force, Math.Sqrt(f3.Sum(x => x * x)), e3 != null ? Math.Sqrt(e3.Sum(x => x * x)) : 0)} along x, y, z");
+            L.Add($"Force on it {F.Text(f3, Q.Force)} = {Pm(Q.Force, Math.Sqrt(f3.Sum(x => x * x)), e3 != null ? Math.Sqrt(e3.Sum(x => x * x)) : 0)} along x, y, z");
             if (Vec(r, "force_pressure_N") is { } fp && Vec(r, "force_friction_N") is { } fr)
-                L.Add($"  of it pressure {F.eci(fp, Q.Force)}, friction {F.eci(fr, Q.Force)}");
-            if (Vec(r, "moment_Nm") is { } mo) L.Add("Moment about the middle of the part's box (" + string.Join(", ", mo.Select(F.ecj)) + ") " + (F.us ? "lbf·ft" : "N·m"));
+                L.Add($"  of it pressure {F.Text(fp, Q.Force)}, friction {F.Text(fr, Q.Force)}");
+            if (Vec(r, "moment_Nm") is { } mo) L.Add("Moment about the middle of the part's box (" + string.Join(", ", mo.Select(F.Moment)) + ") " + (F.us ? "lbf·ft" : "N·m"));
             if (r.TryGetProperty("note", out var note)) L.Add(note.GetString());
         }
         if (Val(r, "heat_W", out var hq, out var phq))
@@ -159,7 +159,7 @@ public sealed partial class PostWindow : Form
     string OpeningRole(MeasureDef d)
     {
         if (d?.Kind != "patch" || d.Patches == null || d.Patches.Count == 0 || runPatches == null) return null;
-        var roles = d.Patches.Select(n => runPatches.FirstOrDefault(p => p.type == n).id).Distinct().ToList();
+        var roles = d.Patches.Select(n => runPatches.FirstOrDefault(p => p.name == n).role).Distinct().ToList();
         // Mixed roles, or anything other than inlet and outlet, give null. DiffText then keeps the
         // order the pair was selected in.
         return roles.Count == 1 && (roles[0] is "inlet" or "outlet") ? roles[0] : null;
@@ -254,7 +254,7 @@ public sealed partial class PostWindow : Form
                 w.MStore.MomentAbout = w2.Length > 1 ? w2[1] : "cog"; w.SaveMeasures(); w.FillMeasures();
                 return string.Join(",", w.MomentPoint(out var lb).Select(x => x.ToString("0.####", CultureInfo.InvariantCulture))) + " " + lb;
             case "list":
-                return w.runPatches != null ? string.Join("; ", w.runPatches.Select(p => $"{p.type}={p.name}/{p.id}")) : "no list";
+                return w.runPatches != null ? string.Join("; ", w.runPatches.Select(p => $"{p.name}={p.label}/{p.role}")) : "no list";
             case "asklist": // re-ask the group list
                 w.Measure(new());
                 return "asked";

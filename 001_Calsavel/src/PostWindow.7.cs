@@ -205,7 +205,7 @@ public sealed partial class PostWindow : Form
             foreach (var cy in cols)
             {
                 string t;
-                if (results.TryGetProperty(cy, out var rv) && rv.ValueKind == JsonValueKind.Number) t = CellText(cy, rv.GetDouble(), us, liquid, fk, fu);
+                if (results.TryGetProperty(cy, out var rv) && rv.ValueKind == JsonValueKind.Number) t = ValueText(cy, rv.GetDouble(), new Readout { UnitSys = us, Liquid = liquid, FlowFactor = fk, FlowUnit = fu });
                 else t = finished ? "" : c.TryGetProperty("status", out var st) ? st.GetString()! : "…";
                 it.SubItems.Add(t);
             }
@@ -406,7 +406,7 @@ public sealed partial class PostWindow : Form
         if (Directory.Exists(current.OutRoot))
             foreach (var d in Directory.GetDirectories(current.OutRoot))
                 lines.Add(Path.GetFileName(d) + ": " + string.Join(", ", Directory.GetFiles(d).Select(p => Path.GetFileName(p))));
-        foreach (Control c in current.outputs.Controls) lines.Add("row: " + string.Join(" | ", RowTexts(c)));
+        foreach (Control c in current.outputs.Controls) lines.Add("row: " + string.Join(" | ", TextsOf(c)));
         return string.Join("\n", lines);
     }
 }

@@ -263,14 +263,17 @@ public sealed partial class PostWindow : Form
     var tCollect = sw.ElapsedMilliseconds;
         runs = Studies.Runs(doc, null, false).Where(r => System.IO.File.Exists(System.IO.Path.Combine(Studies.ResultsDir(r) ?? "", "summary.json"))).ToList();
         loadTimes = $"collect {tCollect} · runs {sw.ElapsedMilliseconds - tCollect}";
+        // The list is refilled with rebuilding set, so its selection changes switch nothing.
+        rebuilding = true;
         picker.Items.Clear();
         foreach (var r in runs) picker.Items.Add(r.Label + " · " + (ShippedExampleRun(r) ? "solved for the example" : RunWindow.Pretty(System.IO.Path.GetFileName(r.JobFolder ?? "")).Split(" · ").LastOrDefault()));
         // The requested job folder wins, matched without regard to case; otherwise the last run
         // with results opens.
         RunInfo open = runs.FirstOrDefault(r => jobFolder != null && string.Equals(r.JobFolder, jobFolder, StringComparison.OrdinalIgnoreCase))
                     ?? runs.LastOrDefault();
+        if (open != null) picker.SelectedIndex = runs.IndexOf(open);
+        rebuilding = false;
         if (open == null) { head.Text = "No finished run with results in this study yet."; return; }
-        picker.SelectedIndex = runs.IndexOf(open);
         // Showing is skipped when the run is already the one on screen.
         if (!ReferenceEquals(run, open)) Show(open);
     }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace Calsavel;
 
@@ -56,7 +57,8 @@ public sealed partial class PostWindow
     // Opened with Shift held: the run box opens, to pick another run.
     bool ChooseAnother() { if (runs.Count > 1) picker.DroppedDown = true; return false; }
     void OpenDesignCopy() { if (designCopy != null) Ui.ShellOpen(designCopy, null); }
-    void ForgetStudio() { try { if (VideoStudio.Current is { IsDisposed: false } st && ReferenceEquals(current, this)) st.Close(); } catch { } }
+    // The studio of this window's part goes with it.
+    void ForgetStudio() { try { if (VideoStudio.Current is { IsDisposed: false } st && ReferenceEquals(st.Part, doc)) st.Close(); } catch { } }
     // Sections with nothing in them are hidden.
     void HideDead() { foreach (var p in new Control[] { soloTrust, soloSetupRev, aiRev }) if (p.Controls.Count == 0 && p.Visible) p.Visible = false; }
 
@@ -249,7 +251,11 @@ public sealed partial class PostWindow
     void Back_Click(object? s, EventArgs e) => Guard(() => ShowMode?.Invoke(0));
     void Tabs_SelectedIndexChanged(object? s, EventArgs e) => StageControls();
     void VerdictLine_Click(object? s, EventArgs e) => Guard(() => { ShowMode?.Invoke(0); OpenSection("checks", true); });
-    void ChipButton_CheckedChanged(object? s, EventArgs e) { if (!outlineEdited && !filling) MakeOutline(); }
+    void ChipButton_CheckedChanged(object? s, EventArgs e)
+    {
+        if (s is CheckBox b && !rebuilding) ExportChecked((string)b.Tag, b);
+        if (!outlineEdited && !filling) MakeOutline();
+    }
     void PostWindow_FormClosed(object? s, FormClosedEventArgs e)
     {
         try { if (picking) StopPick(null); } catch { }
@@ -288,4 +294,64 @@ public sealed partial class PostWindow
     // The four stages, as the strip and the pages name them; the short names where the long ones do not fit.
     static readonly string[] StageNames = { "① Check the result", "② Explore and pick", "③ Arrange the report", "④ Make the report" };
     static readonly string[] StageShort = { "① Check", "② Explore", "③ Arrange", "④ Make" };
+}
+
+public sealed partial class PostWindow
+{
+    // A cut of the flow in the plane the picks fix: a flat face or work plane, one cylinder (across
+    // it), two cylinders (the plane through both axes) or three points. False when they fix none.
+    bool CutFrom(List<object> sel, bool say)
+    {
+        MeasureDef? d = null;
+        try
+        {
+            var flat = sel.FirstOrDefault(o => o is CadShape.WorkPlane || o is CadShape.Face f && f.SurfaceType == CadShape.SurfaceTypeEnum.kPlaneSurface);
+            var cyl = sel.Where(o => o is CadShape.Face f && f.SurfaceType == CadShape.SurfaceTypeEnum.kCylinderSurface).ToList();
+            var pts = sel.Where(o => o is CadShape.WorkPoint || o is CadShape.Vertex).Select(o => PointXyz((object)((dynamic)o).Point)).Select(p => new[] { p[0] / 100, p[1] / 100, p[2] / 100 }).ToList();
+            if (flat != null) d = CutDef(flat);
+            else if (cyl.Count >= 2 && CutDef(cyl[0]) is MeasureDef a && CutDef(cyl[1]) is MeasureDef b)
+                d = Through(a.P0, a.N, Minus(b.P0, a.P0), "Through both axes");
+            else if (cyl.Count == 1) d = CutDef(cyl[0]);
+            else if (pts.Count >= 3) d = Through(pts[0], Minus(pts[1], pts[0]), Minus(pts[2], pts[0]), "Through the three points");
+        }
+        catch (Exception x) { Log.Write("cut from the part: " + x.Message); }
+        if (d?.N == null || d.P0 == null)
+        {
+            if (say) PickSay("These picks make no plane: pick one flat face, two cylinders or three points.");
+            return false;
+        }
+        try { Wv?.CoreWebView2?.ExecuteScriptAsync("calsavel.cutAt && calsavel.cutAt(" + JsonSerializer.Serialize(new { p0 = d.P0, n = d.N, name = d.Name }) + ")"); }
+        catch (Exception x) { Log.Write("cut from the part: " + x.Message); }
+        if (say) PickSay("Cut: " + d.Name + ".");
+        return true;
+
+        static double[] Minus(double[] p, double[] q) => new[] { p[0] - q[0], p[1] - q[1], p[2] - q[2] };
+        // The plane through p spanned by u and v; none where they are parallel.
+        static MeasureDef? Through(double[] p, double[] u, double[] v, string name)
+        {
+            var n = new[] { u[1] * v[2] - u[2] * v[1], u[2] * v[0] - u[0] * v[2], u[0] * v[1] - u[1] * v[0] };
+            double l = Math.Sqrt(n[0] * n[0] + n[1] * n[1] + n[2] * n[2]);
+            return l < 1e-12 ? null : new MeasureDef { Kind = "cut", Pick = "all", P0 = p, N = new[] { n[0] / l, n[1] / l, n[2] / l }, Name = name };
+        }
+    }
+}
+
+public sealed partial class PostWindow
+{
+    // A measurement's vectors in the unit system asked for.
+    sealed class Xyz
+    {
+        public readonly bool us;
+        public Xyz(bool us) => this.us = us;
+        // (x, y, z) and the unit of q.
+        public string Text(double[] v, Q q) => "(" + string.Join(", ", v.Select(x => Fmt.Sig4(Units.Out(q, x, us)))) + ") " + Units.Unit(q, us);
+        // A moment component, in lbf·ft or N·m.
+        public string Moment(double nm) => Fmt.Sig4(us ? nm * 0.7375621 : nm);
+    }
+}
+
+public sealed partial class PostWindow
+{
+    // The set-up review's head and its findings' titles.
+    static readonly Font SetupBold = new("Segoe UI", 9f, FontStyle.Bold);
 }

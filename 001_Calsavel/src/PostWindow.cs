@@ -68,7 +68,7 @@ namespace Calsavel
 
         private MeasureStore mstore;
         private string mstoreFile;
-        private List<(string Command, string Text, string Output)> runPatches;
+        private List<(string name, string label, string role)> runPatches;
         private bool runHeat;
         private string mFor;
         private Action mStopWait;

@@ -190,9 +190,9 @@ public sealed class ResultsDrive
         if (File.Exists(page))
             foreach (Match m in Regex.Matches(File.ReadAllText(page), "src=\"([^\"]+\\.png)\""))
             {
-                // Escapes such as %20 are undone and forward slashes turned to backslashes before
-                // joining to the folder.
-                string rel = System.Uri.UnescapeDataString(m.Groups[1].Value).Replace('/', '\\');
+                // Escapes such as %20 are undone and forward slashes turned to the platform's separator
+                // before joining to the folder.
+                string rel = System.Uri.UnescapeDataString(m.Groups[1].Value).Replace('/', Path.DirectorySeparatorChar);
                 string full = Path.Combine(dir, rel);
                 shown.Add(new JsonObject { ["src"] = m.Groups[1].Value, ["path"] = full,
                     ["bytes"] = File.Exists(full) ? new FileInfo(full).Length : -1L });

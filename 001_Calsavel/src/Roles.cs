@@ -202,7 +202,7 @@ public static class Roles
     public static List<(double FlowM3S, double Pa)> ParseCurve(string? s)
     {
         var r = new List<(double, double)>();
-        foreach (var pair in (s ?? "").Split(';'))
+        foreach (var pair in (s ?? "").Split('|')[0].Split(';'))
         {
             var p = pair.Split(':');
             if (p.Length == 2 && double.TryParse(p[0], NumberStyles.Float, C, out var q) && double.TryParse(p[1], NumberStyles.Float, C, out var pa))

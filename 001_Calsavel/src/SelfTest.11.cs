@@ -396,7 +396,7 @@ internal static partial class SelfTest
                     (string?)v["film_job"]);
             Check("the film is written in the studio's films folder (the run's videos folder or the one chosen)",
                 video != null && File.Exists(video)
-                    && string.Equals(Path.GetDirectoryName(video), ((string?)v["video_dir"])?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase),
+                    && string.Equals(Path.GetDirectoryName(video), ((string?)v["video_dir"])?.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase),
                 video ?? (string?)v["status"]);
             var handed = opened.OfType<JsonObject>().ToList();
             // Exactly two hand-offs of the film are expected, one from playVideo and one from

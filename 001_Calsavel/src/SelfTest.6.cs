@@ -79,9 +79,9 @@ internal static partial class SelfTest
             if (script["review_setup"] is JsonValue)
             {
                 string? got = null, why = null;
-                AiAssist.Wait(AiAssist.Send(new { kind = "review_setup", text = "",
+                AiAssist.Wait(AiAssist.Send(new { request = "review_setup", text = "",
                         study = Finder.StudyText!.Invoke(), units = Finder.UnitsText!.Invoke(),
-                        annotations = new List<string>() }),
+                        fixed_notes = new List<string>() }),
                     _ => { }, c => got = c.GetRawText(), d => why = d, 240);
                 WaitFor(() => got != null || why != null, 300, "the set-up review");
                 rec["review_setup"] = got == null ? new JsonObject { ["failed"] = why } : JsonNode.Parse(got);

@@ -200,13 +200,13 @@ namespace Calsavel
                 // ready. The label then shows the engine's own state in amber.
                 string engState = solverHost != null
                     ? solverHost + ", your solver PC" + (solverVersion != null ? (solverNewer ? " (Calsavel " + solverVersion + " there: install the newer add-in on this PC)" : " (Calsavel " + solverVersion + " there ✓)") : "")
-                    : (engLine.ready ? "this PC ✓" : null);
-                eng.Controls.Add(new Label { Text = engState != null ? "Simulations run on: " + engState : "The simulation engine on this PC: " + engLine.state, AutoSize = true, MaximumSize = new Size(Ui.Px(540), 0), UseMnemonic = false,
-                    ForeColor = (solverHost != null ? !solverNewer : engLine.ready) ? Card.Good : Ui.Amber, Padding = new Padding(0, 2, 0, 2) });
+                    : (engLine.installed ? "this PC ✓" : null);
+                eng.Controls.Add(new Label { Text = engState != null ? "Simulations run on: " + engState : "The simulation engine on this PC: " + engLine.line, AutoSize = true, MaximumSize = new Size(Ui.Px(540), 0), UseMnemonic = false,
+                    ForeColor = (solverHost != null ? !solverNewer : engLine.installed) ? Card.Good : Ui.Amber, Padding = new Padding(0, 2, 0, 2) });
                 FlowLayoutPanel engBtnRow = new FlowLayoutPanel { AutoSize = true, Padding = new Padding(0) };
                 // A repair or install button, shown when the engine on this PC is not ready.
                 EngineCheck engNow = SoloEngine.Current();
-                var engRepair = new Button { Text = solverHost != null ? "Install the simulation engine on this PC too…" : SoloEngine.ButtonText(engNow), AutoSize = true, Visible = !engLine.ready && solverHost == null && SoloEngine.CanInstall(engNow) };
+                var engRepair = new Button { Text = solverHost != null ? "Install the simulation engine on this PC too…" : SoloEngine.ButtonText(engNow), AutoSize = true, Visible = !engLine.installed && solverHost == null && SoloEngine.CanInstall(engNow) };
                 new SoloToolTip { AutoPopDelay = 20000 }.SetToolTip(engRepair, "The simulation engine: the mesher and solver, ParaView for the pictures, the Python tools.\n" + SoloEngine.ButtonTip(engNow) + "\nYour studies, results and settings stay.");
                 engRepair.Click += (x, y) => EngineInfo.Repair(f);
                 Button support = new Button { Text = "Support bundle…", AutoSize = true };

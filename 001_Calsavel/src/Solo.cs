@@ -500,13 +500,13 @@ namespace Calsavel
             if (!Uri.TryCreate(v, UriKind.Absolute, out Uri u) || !u.IsFile ||
                 u.IsUnc || !string.IsNullOrEmpty(u.Host)) return null;
             string p = u.LocalPath;
-            // Only drive-letter paths such as C:\ reach the drive check.
-            if (p.StartsWith(@"\\") || !Regex.IsMatch(p, @"^[A-Za-z]:\\")) return null;
+            // Only rooted paths such as C:\ (or / on Linux) reach the drive check.
+            if (p.StartsWith(@"\\") || !Path.IsPathRooted(p)) return null;
             try
             {
-                // The first three characters name the drive root, such as "C:\". Removable,
-                // network and optical drives are refused.
-                if (new DriveInfo(p.Substring(0, 3)).DriveType != DriveType.Fixed) return null;
+                // The path's root names the drive, such as "C:\". Removable, network and optical
+                // drives are refused.
+                if (new DriveInfo(Path.GetPathRoot(p)).DriveType != DriveType.Fixed) return null;
             }
             catch { return null; }
             return File.Exists(p) ? p : null;

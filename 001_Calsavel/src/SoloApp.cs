@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using Calsavel.CadShape;
+using Application = System.Windows.Forms.Application;
 using Calsavel.Shell;
 using Microsoft.Web.WebView2.Core;
 
@@ -154,7 +155,7 @@ static class AddInServer
     internal static bool Busy;
 
     /// <summary>Whether the part owns the results folder and the jobs folder.</summary>
-    internal static (bool Results, bool Jobs) OwnFolders(PartDocument? doc, string jobFolder, string runFolder)
+    internal static (bool Results, bool Jobs) OwnFolders(PartDocument? doc, string jobFolder, string? runFolder = null)
     {
         // With no document, a null part is passed to both ownership checks.
         return (SoloProject.Owns(doc?.Part, runFolder, SoloPaths.Under("Results")),

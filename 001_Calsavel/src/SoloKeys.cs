@@ -17,8 +17,8 @@ namespace Calsavel
         /// <summary>Is this message Alt+F4, no matter what its keyData says?</summary>
         public static bool IsAltF4(ref System.Windows.Forms.Message m, System.Windows.Forms.Keys keyData)
             => keyData == (System.Windows.Forms.Keys.Alt | System.Windows.Forms.Keys.F4)
-                || (m.Msg == WM_SYSKEYDOWN && (m.WParam & 0xFFFF) == VK_F4
-                    && (m.LParam & 0x20000000) != 0);
+                || (m.Msg == WM_SYSKEYDOWN && ((long)m.WParam & 0xFFFF) == VK_F4
+                    && ((long)m.LParam & 0x20000000) != 0);
 
         /// <summary>
         /// The Alt+F4 message, for a test to send to such a window's ProcessCmdKey: Control.SendKeys cannot produce the SC_CLOSE command Windows itself sends for a real Alt+F4 — PostMessage is the exact equivalent of the event the input queue carries.

@@ -251,7 +251,7 @@ public static class SoloProject
 
     private static string NewId() => Guid.NewGuid().ToString("N");
     private static bool Same(string a, string b)
-        => string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        => string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
     private static string WhereSentence(string folder)
         => "The folder of the STEP file cannot be written, so we keep this project in " + folder + ".";
 
@@ -901,7 +901,7 @@ public static class SoloProject
         try
         {
             string m = (string)JsonNode.Parse(File.ReadAllText(
-                Path.Combine(Path.GetFullPath(folder).TrimEnd('\\'), MarkerFile)))?["step"];
+                Path.Combine(Path.GetFullPath(folder).TrimEnd('\\', '/'), MarkerFile)))?["step"];
             // A mark that names no STEP, or a part without a path, counts as this part's.
             return string.IsNullOrEmpty(m) || string.IsNullOrEmpty(part.Path)
                 || string.Equals(Path.GetFullPath(m), Path.GetFullPath(part.Path), StringComparison.OrdinalIgnoreCase);
@@ -921,9 +921,9 @@ public static class SoloProject
             if (projectId == null || string.IsNullOrWhiteSpace(folder) || string.IsNullOrWhiteSpace(root)) return false;
             // A ".." anywhere could resolve past the home before the prefix test sees it.
             if (folder.Replace('/', '\\').Split('\\').Any(s => s == "..")) return false;
-            string f = Path.GetFullPath(folder).TrimEnd('\\');
-            // The trailing backslash keeps "C:\homeX" from passing as under "C:\home".
-            string home = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string f = Path.GetFullPath(folder).TrimEnd('\\', '/');
+            // The trailing separator keeps "C:\homeX" from passing as under "C:\home".
+            string home = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // Under the home, however deep, and never the home itself.
             if (!f.StartsWith(home, StringComparison.OrdinalIgnoreCase) || f.Length <= home.Length) return false;
             string mark = Path.Combine(f, MarkerFile);

@@ -156,7 +156,7 @@ namespace Calsavel
                 catch (Exception ex) { Log.Write("cancel meshing: " + ex.Message); }
             }
             // step 5's mesh side is released, and the previous mesh comes back if the study had one
-            if (string.Equals(Store.ReadMeshJob(doc).folder, folder, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Store.ReadMeshJob(doc).job, folder, StringComparison.OrdinalIgnoreCase))
             {
                 KeepSaved(part, () => Tx(part, "cancel meshing", () =>
                 {
@@ -228,15 +228,15 @@ namespace Calsavel
             try
             {
                 var cur = Steps.CurrentMesh(doc, SoloMemory.Level(doc));
-                if (cur.state != "stale" || cur.folder == null) return null;
-                if (!Disk.Answers(cur.folder, 1500)) return null;   // can't read the disk right now: ask later
+                if (cur.state != "stale" || cur.dir == null) return null;
+                if (!Disk.Answers(cur.dir, 1500)) return null;   // can't read the disk right now: ask later
                 // Both answers are taken before the mesh job is cleared below.
-                bool used = UsedByRun(doc, cur.folder); bool ownFolder = AddInServer.OwnFolders(doc, cur.folder).Item2;
+                bool used = UsedByRun(doc, cur.dir); bool ownFolder = AddInServer.OwnFolders(doc, cur.dir).Item2;
                 // The study drops the mesh in every case; only the deletion depends on use and
                 // ownership.
                 KeepSaved(part, () => Tx(part, "drop out-of-date mesh", () => { Store.ClearMeshJob(doc); return 0; }));
-                if (!used && ownFolder) pendingDiscard.Add(Path.GetFullPath(cur.folder));
-                var msg = "out-of-date mesh " + Path.GetFileName(cur.folder) + " dropped" + (used ? " (kept on disk: a run ran on it)" : !ownFolder ? " (kept on disk: it is not this project's)" : ", folder deleted");
+                if (!used && ownFolder) pendingDiscard.Add(Path.GetFullPath(cur.dir));
+                var msg = "out-of-date mesh " + Path.GetFileName(cur.dir) + " dropped" + (used ? " (kept on disk: a run ran on it)" : !ownFolder ? " (kept on disk: it is not this project's)" : ", folder deleted");
                 Log.Write(msg);
                 Raise(part);   // the mesh knobs come back open: a fresh mesh follows on its own
                 return msg;
@@ -398,7 +398,7 @@ namespace Calsavel
         {
             // The "unsteady" marker file makes the hint once per run. If writing it fails, the
             // check and the notice come back on the next tick.
-            if (r.Verdict.IterKind == "unsteady" && run != null && run.JobFolder != null &&
+            if (r.Verdict.Item1 == "unsteady" && run != null && run.JobFolder != null &&
                 !File.Exists(Path.Combine(run.JobFolder, "unsteady")))
             {
                 try { Disk.WriteAllText(Path.Combine(run.JobFolder, "unsteady"), "transient flow detected at iteration " + r.Iteration + " · " + DateTime.UtcNow.ToString("u") + "\n"); }

@@ -234,7 +234,7 @@ namespace Calsavel
             // Any failure is logged and gives no panel, so the dialog opens without the air box.
             try
             {
-                var solids = Bodies();
+                var solids = Study.Bodies(doc);
                 if (solids.Count == 0) return null;
                 // A new study never reuses a box. Otherwise the active study's own box comes
                 // first, then the first box in the part that is not one of the solids.
@@ -260,9 +260,9 @@ namespace Calsavel
                         : AirBox.Defaults(solids, own ? st.Flow.Ground : true, up, wind);
                 }
                 return new AirBox.Panel(newStudy, spec,
-                    (g, u, w) => AirBox.Defaults(Bodies(), g, u, w),   // the body as it is when you save: one of the run's solids may have changed since 1 Geometry opened
+                    (g, u, w) => AirBox.Defaults(Study.Bodies(doc), g, u, w),   // the body as it is when you save: one of the run's solids may have changed since 1 Geometry opened
                     Units.US(doc), have, wantSizer: want)
-                { sizesSolids = () => Bodies(), stillSizes = sp => AirBox.StillDefaults(Bodies(), sp.Ground, sp.Up, sp.Wind) };
+                { sizesSolids = () => Study.Bodies(doc), stillSizes = sp => AirBox.StillDefaults(Study.Bodies(doc), sp.Ground, sp.Up, sp.Wind) };
             }
             catch (Exception ex) { Log.Write("air box: section: " + ex); return null; }
         }

@@ -21,6 +21,8 @@ namespace Calsavel
             // Bodies in study.Excluded are left out of the check. Any drawn issue fails the report
             // on its own, and in that case the repair search never runs.
             var drawn = Steps.PartIssues(bodies.Except(study.Excluded).ToList(), study.Type);
+            // one line of the check: its text, and whether it stops the study
+            static CheckItem car(string text, bool problem) => new CheckItem(text, "", "", problem);
             string note = "The part is in " + UnitName(doc.Part.FileUnit) +
                 "; Calsavel converts it, so the results are right whatever the part's units.";
             if (drawn.Count > 0)
@@ -126,7 +128,7 @@ namespace Calsavel
             FlowSettings flow; SimSettings sim;
             bool ok;
             using (SoloSwitch.Expect("3 Fluid & flow", "3 Fluid & flow"))
-                ok = FluidDialog.Show(Store.ReadFlow(doc) ?? study.Flow, pre.fluid, pre.water, pre.air, pre.vap, Store.ReadSim(doc), study, out flow, out sim);
+                ok = FluidDialog.Show(Store.ReadFlow(doc) ?? study.Flow, pre.medium, pre.rho, pre.nu, pre.tempC, Store.ReadSim(doc), study, out flow, out sim);
             if (!ok)
             {
                 // The choice named a heat the part has no colour for, and yes was chosen to add
@@ -229,7 +231,7 @@ namespace Calsavel
                     // level's card when it opens.
                     try { var s0 = Study.Analyse(doc);
                         if (s0.Ok) { var ss = Store.ReadSim(doc) ?? new SimSettings();
-                            if (SoloMemory.Refused(doc, s0, ss, Job.Make(s0, ss, level), layers: false, stopping: true, onLevel: lvl => { if (lvl != null) MeshWindow.Current?.SoloSetLevel(lvl); })) return false; } }
+                            if (SoloMemory.Refused(doc, s0, ss, Job.Make(s0, ss, level), onFinishedMesh: false, meshOnly: true, fixAt: lvl => { if (lvl != null) MeshWindow.Current?.SoloSetLevel(lvl); })) return false; } }
                     catch (Exception ex) { Log.Write("memory (generate mesh): " + ex.Message); }
                     // Keep the level the box shows before the check, so the check never opens a document.
                     KeepSaved(part, () => Tx(part, "mesh", () =>
@@ -377,13 +379,13 @@ namespace Calsavel
             string keptLevel = SoloMemory.Level(doc, study, sim);
             var keptMesh = Steps.CurrentMesh(doc, keptLevel);
             (string Folder, long Cells, string Level, bool Stale)? kept =
-                keptMesh.state == "other" ? (keptMesh.folder, keptMesh.cells, Steps.MeshLevelOf(doc), false)        // an older mesh kept anyway
-              : keptMesh.state == "stale" && keptMesh.folder != null
-                  ? (keptMesh.folder, keptMesh.cells, (string)null, true) : (ValueTuple<string, long, string, bool>?)null;   // 0.2.44: one run in progress
+                keptMesh.state == "other" ? (keptMesh.dir, keptMesh.cells, Steps.MeshLevelOf(doc), false)        // an older mesh kept anyway
+              : keptMesh.state == "stale" && keptMesh.dir != null
+                  ? (keptMesh.dir, keptMesh.cells, (string)null, true) : (ValueTuple<string, long, string, bool>?)null;   // 0.2.44: one run in progress
             // 0.2.88: the narrowest passage the mesh draws through, read on the kept mesh only; the
             // warning shows before the run (RunDialog's notes).
             if (keptMesh.state == "ok" && study.Type == FlowType.Internal
-                && Job.PassageFew(keptMesh.folder) is var pas && pas.HasValue)
+                && Job.PassageFew(keptMesh.dir) is var pas && pas.HasValue)
             {
                 var (least, few) = pas.Value;
                 double shown = least;
@@ -434,7 +436,7 @@ namespace Calsavel
                     est = RunDialog.Show(study, sim, keptLevel, sug, warns,
                         keptMesh.state == "ok" ? keptMesh.cells : 0L,
                         aIgn,
-                        keptMesh.state == "ok" ? keptMesh.folder : null, kept);
+                        keptMesh.state == "ok" ? keptMesh.dir : null, kept);
             } finally { RunDialog.SoloKeep = null; }
             // Save (no estimate, but SoloKept set) writes the sim once and ends without a run.
             if (est == null && RunDialog.SoloKept)     // 0.2.83: Save: one Tx, the run length written once

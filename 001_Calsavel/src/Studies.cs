@@ -349,17 +349,17 @@ public static class Studies
                 cands.Add(Path.GetDirectoryName(x.RunFolder));
             // Inside our folder is not enough: folders of runs that are not ours stay.
             // A folder whose owner cannot be read counts as ours.
-            var root = Path.GetFullPath(r.Root).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(r.Root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             var notMine = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var x in studyRuns)
                 try
                 {
                     if (!string.IsNullOrEmpty(x.RunFolder) && !Calsavel.AddInServer.OwnFolders(doc, x.JobFolder, x.RunFolder).Item1)
-                        notMine.Add(Path.GetFullPath(Path.GetDirectoryName(x.RunFolder)).TrimEnd('\\'));
+                        notMine.Add(Path.GetFullPath(Path.GetDirectoryName(x.RunFolder)).TrimEnd('\\', '/'));
                 }
                 catch { }
             r.results = cands.Where(d => !string.IsNullOrEmpty(d) && Directory.Exists(d))
-                .Select(d => Path.GetFullPath(d).TrimEnd('\\'))
+                .Select(d => Path.GetFullPath(d).TrimEnd('\\', '/'))
                 .Where(d => d.StartsWith(root, StringComparison.OrdinalIgnoreCase) && !notMine.Contains(d))
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -379,8 +379,8 @@ public static class Studies
             // A job folder must exist, carry one of the prefixes, be claimed by no other study and
             // pass the ownership check.
             r.jobs = jobCands.Where(j => !string.IsNullOrEmpty(j) && !others.Contains(j) && Directory.Exists(j)
-                    && (Path.GetFileName(j.TrimEnd('\\')).StartsWith(jobPrefix, StringComparison.OrdinalIgnoreCase)
-                        || Path.GetFileName(j.TrimEnd('\\')).StartsWith(soloPrefix, StringComparison.OrdinalIgnoreCase))
+                    && (Path.GetFileName(j.TrimEnd('\\', '/')).StartsWith(jobPrefix, StringComparison.OrdinalIgnoreCase)
+                        || Path.GetFileName(j.TrimEnd('\\', '/')).StartsWith(soloPrefix, StringComparison.OrdinalIgnoreCase))
                     && Calsavel.AddInServer.OwnFolders(doc, j, null).Item2)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
@@ -693,7 +693,7 @@ public static class Studies
             }
             // An unmarked folder with a study of this document is still this part's: renaming
             // the part must not start a second folder for what is already there.
-            string full = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string full = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // Runs as recorded, without ResultsRoot. A folder holding any recorded run folder of
             // this document counts as this part's.
             return All(doc).Any(st => Runs(doc, st.Id, true).Any(r =>

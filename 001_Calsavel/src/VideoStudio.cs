@@ -37,6 +37,7 @@ public sealed class VideoStudio : Form
     /// answer, otherwise the count (0 when only the words went).</summary>
     public int LastPicturesSent = -1;
     PartDocument? part;
+    internal PartDocument? Part => part;
     /// <summary>What the viewer answered to the part's geometry.</summary>
     public string? GeometryResult;
     public static Action<string>? TestJs;
@@ -880,7 +881,7 @@ public sealed class VideoStudio : Form
                 stopAi = null;
                 LastStatus = "plan failed: " + why;
                 Js("calsavel.studioPlan(" + JsonSerializer.Serialize(new { error = why }) + ")");
-            }, timeout: 180, showConsent: false);    }
+            }, timeoutS: 180);    }
 
     /// <summary>The study's remembered video settings (films folder, the answer to the pictures question), kept beside the
     /// run's folder so a study asks once only.</summary>
@@ -994,6 +995,6 @@ public sealed class VideoStudio : Form
                     File.WriteAllText(kept, JsonSerializer.Serialize(new { ideas = fromAi })); }
                 catch (Exception e) { Log.Write("video studio: keep ideas: " + e.Message); }
             },
-            why => { stopIdeas = null; Js("calsavel.storyIdeas(" + JsonSerializer.Serialize(new { error = why }) + ")"); }, timeout: 180, showConsent: false);
+            why => { stopIdeas = null; Js("calsavel.storyIdeas(" + JsonSerializer.Serialize(new { error = why }) + ")"); }, timeoutS: 180);
     }
 }

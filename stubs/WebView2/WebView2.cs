@@ -9,24 +9,23 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { Allow }
     public enum CoreWebView2WebResourceContext { All }
-    public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
+    public enum CoreWebView2CapturePreviewImageFormat { Png }
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null) => AdditionalBrowserArguments = additionalBrowserArguments;
-        public string? AdditionalBrowserArguments { get; set; }
+        // The browser's switches have no browser to go to.
+        public CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null) { }
         public bool IsCustomCrashReportingEnabled { get; set; }
         public bool EnableTrackingPrevention { get; set; } = true;
     }
 
     public class CoreWebView2Environment
     {
-        public string? UserDataFolder { get; private set; }
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null,
             CoreWebView2EnvironmentOptions? options = null)
-            => Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            => Task.FromResult(new CoreWebView2Environment());
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string headers)
             => new() { Content = content, StatusCode = statusCode, ReasonPhrase = reasonPhrase, Headers = headers };
     }
@@ -80,7 +79,6 @@ namespace Microsoft.Web.WebView2.Core
         readonly Control owner;
         internal CoreWebView2(Control owner) => this.owner = owner;
         public CoreWebView2Settings Settings { get; } = new();
-        public string Source { get; private set; } = "about:blank";
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
@@ -101,7 +99,6 @@ namespace Microsoft.Web.WebView2.Core
             await Task.Yield();
             var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, e);
-            if (!e.Cancel) Source = uri;
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = !e.Cancel });
         }
 
@@ -110,7 +107,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             using var b = new Bitmap(Math.Max(1, owner.Width), Math.Max(1, owner.Height));
             owner.DrawToBitmap(b, new Rectangle(0, 0, b.Width, b.Height));
-            b.Save(imageStream, imageFormat == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
+            b.Save(imageStream, ImageFormat.Png);
             return Task.CompletedTask;
         }
     }

@@ -198,3 +198,30 @@ public static class MonoFillsSha1
         public static byte[] HashData(Stream source) { using var h = SHA1.Create(); return h.ComputeHash(source); }
     }
 }
+
+namespace System.Numerics
+{
+    /// <summary>Mono holds BitOperations internal only.</summary>
+    public static class BitOperations
+    {
+        public static int PopCount(ulong value) { int n = 0; for (; value != 0; value &= value - 1) n++; return n; }
+    }
+}
+
+namespace System.Security.Cryptography
+{
+    /// <summary>The signature layouts of .NET 5's DSA/ECDsa overloads.</summary>
+    public enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }
+
+    public static class ECDsaFills
+    {
+        extension(ECDsa ec)
+        {
+            /// <summary>Mono's VerifyData takes the IEEE P1363 layout (r‖s) only.</summary>
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) =>
+                format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation
+                    ? ec.VerifyData(data, signature, hash)
+                    : throw new NotSupportedException("DER signatures are not read here");
+        }
+    }
+}

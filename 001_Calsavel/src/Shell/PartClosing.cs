@@ -88,7 +88,7 @@ public static class PartClosing
                         r.Add(new LiveJob { Study = s.Name, What = $"Run {run.N}", Folder = run.JobFolder, Status = st.Status });
                     }
                 }
-                string mf = Store.ReadMeshJobOf(doc, s.Id).Folder;
+                string mf = Store.ReadMeshJobOf(doc, s.Id).job;
                 if (!string.IsNullOrEmpty(mf))
                 {
                     RunState mst = RunState.Read(mf);
@@ -178,7 +178,7 @@ public static class PartClosing
         string ms = "not meshed";
         try
         {
-            string f = Store.ReadMeshJobOf(doc, sid).Folder;
+            string f = Store.ReadMeshJobOf(doc, sid).job;
             if (!string.IsNullOrEmpty(f))
             {
                 RunState st = RunState.Read(f);

@@ -594,7 +594,7 @@ public static class GeometryDialog
             // from the roles, then the model question, then the kind panel, then the fill body
             // (always Internal), then a new air box (always ExternalBox), then a rebuilt air box.
             // Reordering these lines changes the result.
-            res.Type = fluid == null ? (res.Openings ? FlowType.Internal : FlowType.Pipe)
+            res.Type = fluid == null ? (res.Openings ? FlowType.Internal : FlowType.ExternalAuto)
                 : solids.Count > 1 && Steps.Encloser(solids) == fluid ? FlowType.ExternalBox
                 : FlowType.Internal;
             if (mIn != null && fluid != null) res.Type = mIn.Checked || mHt.Checked ? FlowType.Internal : FlowType.ExternalBox;

@@ -670,7 +670,7 @@ namespace Calsavel
                 it = (int)Math.Ceiling(k * (quick ? 0.1 : 1) * sim.EndTime * st.InletVelocity / Math.Max(1e-7, finest));
                 why = spans ? "the finest cells at the part" : "the thin wall cells the fluid crosses at the part's edges";
             }
-            bool turb = st.Type != FlowType.Tunnel
+            bool turb = st.Type != FlowType.ExternalAuto
                 && st.Inlets.Any(p => p.TempC.HasValue && Math.Abs(p.TempC.Value - SafeTemp(st)) > 1e-9);
             bool heat = (st.Flow?.HeatOn ?? false) && (st.Flow?.Conduction ?? false);   // also needs a solid to conduct into
             bool solveHeat = (st.Flow?.HeatOn ?? false) || turb;
@@ -766,7 +766,7 @@ namespace Calsavel
         static Measures Measure(Study st, bool transient = false)
         {
             var m = new Measures();
-            if (st.Type == FlowType.Tunnel)       // solid bodies, not faces
+            if (st.Type == FlowType.ExternalAuto)       // solid bodies, not faces
             {
                 var (span, vol) = Box(st.Solids);
                 m.SolidSpan = span; m.SolidVol = vol;
@@ -794,7 +794,7 @@ namespace Calsavel
         {
             long cells;
             double cell;
-            if (st.Type == FlowType.Tunnel)
+            if (st.Type == FlowType.ExternalAuto)
             {
                 double h = Math.Max(1e-6, m.SolidSpan[2]);
                 double a = Math.Max(m.SolidSpan[0], m.SolidSpan[1]);

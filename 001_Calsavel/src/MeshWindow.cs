@@ -87,6 +87,7 @@ public sealed class MeshWindow : PanelForm
         onPart.Checked = host.Shown?.Invoke() == true;
         onPart.CheckedChanged += (_, _) =>
         {
+            if (setting) return;
             if (!onPart.Checked) { host.HideOnPart?.Invoke(); return; }
             var why = host.ShowOnPart?.Invoke(folder);
             if (why != null) { stageText.Text = why; setting = true; onPart.Checked = false; setting = false; }

@@ -55,7 +55,7 @@ public static class Roles
         new() { Role = Role.Opening, Label = "Opening", HasValue = true, ValueName = "Pressure", Unit = "Pa", Patch = "opening" },
         new() { Role = Role.HeatSource, Label = "Heat source", HasValue = true, ValueName = "Power", Unit = "W", Patch = "heat" },
         new() { Role = Role.Solid, Label = "Solid", Patch = "solid" },
-        new() { Role = Role.None, Label = "No type", Patch = "wall" },
+        new() { Role = Role.None, Label = "None", Patch = "wall" },
         new() { Role = Role.Unset, Label = "(not set)", Patch = "wall" },
     ];
 

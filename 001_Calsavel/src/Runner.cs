@@ -207,7 +207,7 @@ public sealed class GuardRunner : IRunner {
     public IRunHandle Start(string jobDir) {
         // The log folder must exist before Tee opens its StreamWriter.
         Directory.CreateDirectory(Path.GetDirectoryName(LogOf(jobDir, ".log")));
-        var p = SoloLaunch.Start(StartInfo(jobDir)) ?? throw new InvalidOperationException("The runner did not start.");
+        var p = SoloLaunch.Start(StartInfo(jobDir).WithArguments()) ?? throw new InvalidOperationException("The runner did not start.");
         Tee(p, LogOf(jobDir, ".log"));
         return new ProcessRun(p, jobDir, true);
     }
@@ -228,7 +228,7 @@ public sealed class GuardRunner : IRunner {
     }
 
     public IRunHandle StartMeasure(string requestDir) {
-        var p = SoloLaunch.Start(MeasureStartInfo(requestDir)) ?? throw new InvalidOperationException("The runner did not start.");
+        var p = SoloLaunch.Start(MeasureStartInfo(requestDir).WithArguments()) ?? throw new InvalidOperationException("The runner did not start.");
         Tee(p, Path.Combine(requestDir, "runner.log"));
         return new ProcessRun(p, requestDir, true);
     }
@@ -258,7 +258,7 @@ public sealed class GuardRunner : IRunner {
     }
 
     public IRunHandle StartAi(string requestDir) {
-        var p = SoloLaunch.Start(AiStartInfo(requestDir)) ?? throw new InvalidOperationException("The AI's answerer did not start.");
+        var p = SoloLaunch.Start(AiStartInfo(requestDir).WithArguments()) ?? throw new InvalidOperationException("The AI's answerer did not start.");
         // The log lies beside the request folder. "ai\q12" logs to "ai\q12.log".
         Tee(p, Path.Combine(requestDir, "..", Path.GetFileName(requestDir.TrimEnd('\\', '/')) + ".log"));
         return new ProcessRun(p, requestDir, false);
@@ -286,7 +286,7 @@ public sealed class GuardRunner : IRunner {
     }
 
     public IRunHandle StartReport(string jobDir, string rid) {
-        var p = SoloLaunch.Start(ReportStartInfo(jobDir, rid)) ?? throw new InvalidOperationException("The report writer did not start.");
+        var p = SoloLaunch.Start(ReportStartInfo(jobDir, rid).WithArguments()) ?? throw new InvalidOperationException("The report writer did not start.");
         Tee(p, Path.Combine(jobDir, "reports", rid, "runner.log"));
         return new ProcessRun(p, Path.Combine(jobDir, "reports", rid), true);
     }
@@ -392,7 +392,7 @@ public sealed class DirectRunner : IRunner {
     public IRunHandle Start(string jobDir) {
         if (Ui.NoScreen) throw new InvalidOperationException("The product's runner never runs on the development PC (no screen).");
         Directory.CreateDirectory(Path.GetDirectoryName(GuardRunner.LogOf(jobDir, ".log")));
-        var p = SoloLaunch.Start(StartInfo(jobDir)) ?? throw new InvalidOperationException("The engine did not start.");
+        var p = SoloLaunch.Start(StartInfo(jobDir).WithArguments()) ?? throw new InvalidOperationException("The engine did not start.");
         GuardRunner.Tee(p, GuardRunner.LogOf(jobDir, ".log"));
         return new ProcessRun(p, jobDir, false);
     }
@@ -410,7 +410,7 @@ public sealed class DirectRunner : IRunner {
 
     public IRunHandle StartMeasure(string requestDir) {
         if (Ui.NoScreen) throw new InvalidOperationException("The product's runner never runs on the development PC (no screen).");
-        var p = SoloLaunch.Start(MeasureStartInfo(requestDir)) ?? throw new InvalidOperationException("The engine did not start.");
+        var p = SoloLaunch.Start(MeasureStartInfo(requestDir).WithArguments()) ?? throw new InvalidOperationException("The engine did not start.");
         GuardRunner.Tee(p, Path.Combine(requestDir, "runner.log"));
         return new ProcessRun(p, requestDir, false);
     }
@@ -454,14 +454,14 @@ public sealed class DirectRunner : IRunner {
 
     public IRunHandle StartAi(string requestDir) {
         if (Ui.NoScreen) throw new InvalidOperationException("The product's runner never runs on the development PC (no screen).");
-        var p = SoloLaunch.Start(AiStartInfo(requestDir)) ?? throw new InvalidOperationException("The AI's answerer did not start.");
+        var p = SoloLaunch.Start(AiStartInfo(requestDir).WithArguments()) ?? throw new InvalidOperationException("The AI's answerer did not start.");
         GuardRunner.Tee(p, Path.Combine(requestDir, "..", Path.GetFileName(requestDir.TrimEnd('\\', '/')) + ".log"));
         return new ProcessRun(p, requestDir, false);
     }
 
     public IRunHandle StartReport(string jobDir, string rid) {
         if (Ui.NoScreen) throw new InvalidOperationException("The product's runner never runs on the development PC (no screen).");
-        var p = SoloLaunch.Start(ReportStartInfo(jobDir, rid)) ?? throw new InvalidOperationException("The report writer did not start.");
+        var p = SoloLaunch.Start(ReportStartInfo(jobDir, rid).WithArguments()) ?? throw new InvalidOperationException("The report writer did not start.");
         GuardRunner.Tee(p, Path.Combine(jobDir, "reports", rid, "runner.log"));
         return new ProcessRun(p, Path.Combine(jobDir, "reports", rid), false);
     }

@@ -84,7 +84,7 @@ public static class SoloJob
         try { s = Study.Analyse(doc); }
         catch (Exception e) { Log.Write("up guard: " + e.Message); return; }
         // Only external-box and enclosed studies are compared.
-        if (s.Type != FlowType.ExternalBox && s.Type != FlowType.Enclosed) return;
+        if (s.Type != FlowType.ExternalBox && s.Type != FlowType.ExternalAuto) return;
         var path = Path.Combine(jobDir, "job.json");
         string? job;
         using (var doc2 = JsonDocument.Parse(File.ReadAllText(path)))

@@ -63,7 +63,7 @@ namespace Calsavel
             try {
                 // A null part counts as internal, so no run up is looked for.
                 var t = doc == null ? FlowType.Internal : Study.Analyse(doc).Type;
-                return t == FlowType.ExternalBox || t == FlowType.Unknown ? RunUp(jobFolder, resDir) : null;
+                return t == FlowType.ExternalBox || t == FlowType.ExternalAuto ? RunUp(jobFolder, resDir) : null;
             } catch (System.Exception ex) { Log.Write("run frame: " + ex.Message); return null; }
         }
 
@@ -77,7 +77,7 @@ namespace Calsavel
                 // With no run up known, the part is not analysed at all.
                 if (was == null || doc == null) return null;
                 var st = Study.Analyse(doc);
-                if (st.Type != FlowType.ExternalBox && st.Type != FlowType.Unknown) return null;
+                if (st.Type != FlowType.ExternalBox && st.Type != FlowType.ExternalAuto) return null;
                 return !string.IsNullOrEmpty(st.UpAxis) && st.UpAxis != was ? (was, st.UpAxis) : null;
             } catch (System.Exception ex) { Log.Write("run frame, now: " + ex.Message); return null; }
         }

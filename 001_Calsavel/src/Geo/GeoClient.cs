@@ -391,7 +391,7 @@ public sealed class GeoClient : IDisposable
         si.ArgumentList.Add(ServerScript);
         si.Environment["PYTHONIOENCODING"] = "utf-8";
 
-        var p = new Process { StartInfo = si, EnableRaisingEvents = true };
+        var p = new Process { StartInfo = si.WithArguments(), EnableRaisingEvents = true };
         p.Start();
         // Without this, a request line could stay in the buffer and the wait would run into the
         // deadline.

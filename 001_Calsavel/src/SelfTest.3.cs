@@ -283,8 +283,8 @@ internal static partial class SelfTest
 
         var opened = ResultsDrive.With(part, d =>
         {
-            w1 = PostWindow.CloseCurrent();
-            PostWindow.Open(d, run1, new JsonObject());
+            PostWindow.CloseCurrent();
+            w1 = d.OpenResults(run1.JobFolder);
             typeof(PostWindow).GetMethod("LoadView", bf)!.Invoke(w1, ["tv_study"]);
         });
         live["open_problems"] = new JsonArray([.. opened.Problems.Select(p => (JsonNode)p)]);

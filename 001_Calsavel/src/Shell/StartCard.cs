@@ -74,7 +74,7 @@ public sealed class StartCard : Panel
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        Place(Width, true);
+        if (notes != null) Place(Width, true); // not while the constructor is still building the card
     }
 
     // Stacks the parts at width w; returns the height they take.

@@ -182,16 +182,15 @@ public sealed class AssumptionsBox : TableLayoutPanel
 		foreach (Control x in c.Controls) { yield return x; foreach (var d in All(x)) yield return d; }
 	}
 
+	// Mono keeps the visible state (flag 2) in the field is_visible; it has no GetState.
 	private static bool GetState(Control c, int flag) =>
-		(bool)typeof(Control).GetMethod("GetState", BindingFlags.Instance | BindingFlags.NonPublic)!
-			.Invoke(c, new object[] { flag })!;
+		(bool)typeof(Control).GetField("is_visible", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(c)!;
 
 	// What the control currently shows, for automated checks.
 	public JsonObject State()
 	{
 		// Visibility here needs a non-empty list as well as the control's own state flag, read by
-		// reflection through Control's non-public GetState; if that method is absent, the call
-		// throws.
+		// reflection through Control's non-public state.
 		var d = new JsonObject { ["visible"] = Shown != null && GetState(this, 2) };
 		if (Shown is not { } s) return d;
 		d["line"] = line.Text;

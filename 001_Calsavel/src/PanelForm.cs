@@ -19,6 +19,22 @@ namespace Calsavel
         /// </summary>
         private PanelProvider uia;                // answers UI Automation before the base window procedure
 
+        private static readonly bool mono = Type.GetType("Mono.Runtime") != null;
+
+        // Mono sizes an auto-sized form without the widths its docked children prefer (a table
+        // docked at the top comes out 1 px wide): on Mono the widest of them is kept here.
+        protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
+        {
+            if (mono && AutoSize)
+            {
+                int docked = 0;
+                foreach (Control c in Controls)
+                    if (c.Dock != DockStyle.None) docked = Math.Max(docked, c.GetPreferredSize(Size.Empty).Width);
+                if (docked > 0) width = Math.Max(width, docked + Padding.Horizontal + (Width - ClientSize.Width));
+            }
+            base.SetBoundsCore(x, y, width, height, specified);
+        }
+
         protected override void WndProc(ref Message m)
         {
             // A message that Answer takes never reaches the base window procedure.

@@ -18,7 +18,9 @@ public static class SoloStack
             try
             {
                 f.PerformLayout();
-                int wide = f.GetPreferredSize(System.Drawing.Size.Empty).Width;
+                // Mono leaves a docked frame's width out of the form's own preferred width.
+                int wide = Math.Max(f.GetPreferredSize(System.Drawing.Size.Empty).Width,
+                    frame.GetPreferredSize(System.Drawing.Size.Empty).Width + f.Padding.Horizontal);
                 // Only a right control still in column 1 moves. A form already stacked has it in
                 // column 0 and is left alone.
                 if (wide <= PanelWide.Limit(f) || frame.GetColumn(right) != 1) return;

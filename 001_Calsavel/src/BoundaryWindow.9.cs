@@ -155,16 +155,18 @@ public sealed partial class BoundaryWindow : PanelForm
         return Dump();
     }
 
-    /// <summary>Press Split on a row; returns Dump.</summary>
-    public string Split(int i) { SelectIndex(i); splitBtn.PerformClick(); return Dump(); }
+    /// <summary>Press Split on a row, edited as a tree row's double-click opens it (the row's
+    /// buttons show only while it is edited); returns Dump.</summary>
+    public string Split(int i) { ShowIndex(i); splitBtn.PerformClick(); return Dump(); }
 
     /// <summary>Merge the rows whose 0-based indices are given (comma-separated); returns Dump.</summary>
     public string Merge(string idx)
     {
-        // The first listed row becomes the current row before Merge is pressed.
+        // The first listed row becomes the current row before the merge (what the Merge button
+        // runs), which keeps it.
         merging = idx.Split(',').Select(k => rows[int.Parse(k)]).ToList();
         curKey = merging[0].Key;
-        mergeBtn.PerformClick();
+        MergeKeys(merging.Select(r => r.Key).ToList());
         return Dump();
     }
 
@@ -196,10 +198,10 @@ public sealed partial class BoundaryWindow : PanelForm
     public void PickKey(string k) { ShowKey(k); StartPick(); }
 
     /// <summary>Select a row and remove it; returns Dump.</summary>
-    public string RemoveRow(int i) { SelectIndex(i); removeBtn.PerformClick(); return Dump(); }
+    public string RemoveRow(int i) { ShowIndex(i); removeBtn.PerformClick(); return Dump(); }
 
     /// <summary>Press the All↔Partial toggle on a body row; returns Dump.</summary>
-    public string ToggleAll(int i) { SelectIndex(i); allBtn.PerformClick(); return Dump(); }
+    public string ToggleAll(int i) { ShowIndex(i); allBtn.PerformClick(); return Dump(); }
 
     /// <summary>What the highlighted faces are shown with — &quot;none&quot; or a mode, for the REPL.</summary>
     public string Mode => mode ?? "none";

@@ -402,6 +402,9 @@ public sealed partial class BoundaryWindow : PanelForm
             // A null argument keeps the callback already set.
             Current.onRow = onRow ?? Current.onRow;
             Current.nav = nav ?? Current.nav;
+            // An editor hidden by OK skipped its reload (SoloOkAfter): its rows follow the part
+            // again, and it comes back opaque (the hide left it transparent).
+            if (!Current.Visible) { Current.Reload(Current.curKey, null); Current.Opacity = 1; Current.Show(); }
             Ui.Front(Current);
             if (rowKey != null) Current.ShowKey(rowKey);   // keeps an edit in progress
             if (focus != null) Current.FocusFace(focus);

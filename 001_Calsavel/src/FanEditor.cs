@@ -438,7 +438,7 @@ public sealed class FanEditor : TableLayoutPanel
     /// <summary>A label beside a box.</summary>
     private static Label L(string t) => new() { Text = t, AutoSize = true, Margin = new Padding(0, Ui.Px(4), Ui.Px(2), 0) };
 
-    private bool us, filling;
+    private bool us, filling, ending;
     private LinkLabel readLink, readNote;
     private string sheet;
     private Action stopRead;   // cancels the datasheet reading if the editor goes away before it arrives
@@ -490,7 +490,9 @@ public sealed class FanEditor : TableLayoutPanel
     private void FillRows(List<(double q, double p)> si)
     {
         filling = true;
-        try { grid.Rows.Clear(); foreach (var r in si) grid.Rows.Add(Fmt.Sig4(QOut(r.q)), Fmt.Sig4(POut(r.p))); }
+        // An open cell is cancelled first (as Undo does), so its old text is not committed over
+        // the new rows by the next read.
+        try { if (grid.IsCurrentCellInEditMode) grid.CancelEdit(); grid.Rows.Clear(); foreach (var r in si) grid.Rows.Add(Fmt.Sig4(QOut(r.q)), Fmt.Sig4(POut(r.p))); }
         finally { filling = false; }
     }
 
@@ -509,8 +511,11 @@ public sealed class FanEditor : TableLayoutPanel
     {
         error = null;
         warning = null;
-        // Commits an open cell, so its text is read too.
-        try { if (grid.IsCurrentCellInEditMode) grid.EndEdit(); } catch { }   // an open cell: read the text being typed
+        // Commits an open cell, so its text is read too. The commit raises CellValueChanged, whose
+        // Redraw reads again: that inner read does not commit once more (ending), or the two would
+        // call each other without end where the grid is still in edit mode while it raises the event (Mono).
+        if (!ending && grid.IsCurrentCellInEditMode)
+        { ending = true; try { grid.EndEdit(); } catch { } finally { ending = false; } }   // an open cell: read the text being typed
         var raw = new List<(double q, double p)>();
         foreach (DataGridViewRow row in grid.Rows)
         {

@@ -288,8 +288,8 @@ namespace Calsavel
             Disk.WriteAllText(Path.Combine(runFolder, "run.json"),
                 JsonSerializer.Serialize(new
                 {
-                    Study = study.Name, Number = num, Level = est.Fineness, Quick = est.Quick,
-                    job = id, submitted = DateTime.UtcNow.ToString("u"),
+                    study = study.Name, number = num, level = est.Fineness, quick_look = est.Quick,
+                    job_folder = id, submitted_utc = DateTime.UtcNow.ToString("u"),
                 }, new JsonSerializerOptions { WriteIndented = true }));
             var state = new JobState { Folder = id, Submitted = DateTime.UtcNow.ToString("u"),
                 GeometryHash = Steps.Hash(doc), EstCells = est.Cells, EstMinutes = est.Minutes };

@@ -83,7 +83,7 @@ public sealed partial class PostWindow
     {
         var u = UserSettings.Load();
         using var d = new FolderBrowserDialog { Description = "Where the reports are saved", SelectedPath = u.ReportDir };
-        if (d.ShowDialog(this) != DialogResult.OK) return;
+        if (Ui.Modal(d, this) != DialogResult.OK) return;
         u.ReportFolder = d.SelectedPath; u.Save();
         ShowSaveTo();
     }
@@ -172,7 +172,7 @@ public sealed partial class PostWindow
         t.Controls.AddRange(new Control[] { new Label { Text = "Name of the view (figure " + figure + " if it goes in the report):", AutoSize = true }, nameBox,
             new Label { Text = "Caption (optional):", AutoSize = true }, notesBox, buttons });
         f.Controls.Add(t); f.AcceptButton = ok; f.CancelButton = cancel;
-        if (f.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(nameBox.Text)) return null;
+        if (Ui.Modal(f, this) != DialogResult.OK || string.IsNullOrWhiteSpace(nameBox.Text)) return null;
         return (nameBox.Text, notesBox.Text);
     }
 

@@ -17,6 +17,7 @@ public static class SoloSingle
     /// mutex's abandoned state after its holder dies is what the next launch
     /// takes the run over with.</summary>
     private static Mutex? running;
+    private static FileStream? held;
 
     /// <summary>The event a second launch raises, so the first instance comes
     /// to the front.</summary>
@@ -53,6 +54,11 @@ public static class SoloSingle
         // created is true only when no process has this mutex open. Windows closes a dead holder's
         // handle, so the next launch creates it afresh.
         var mine = new Mutex(initiallyOwned: true, key + "-run", out bool created);
+        // Mono keeps a named mutex inside its process: a lock on a file in the home, freed by the
+        // system when the process ends, holds the run across processes there.
+        if (created && Type.GetType("Mono.Runtime") != null)
+            try { Directory.CreateDirectory(home); held = new FileStream(Path.Combine(home, "run.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite); held.Lock(0, 1); }
+            catch (IOException) { held?.Dispose(); held = null; created = false; mine.ReleaseMutex(); }
         if (created)
         {
             running = mine;
@@ -111,6 +117,7 @@ public static class SoloSingle
         try { running?.ReleaseMutex(); } catch { }
         try { running?.Dispose(); } catch { }
         running = null;
+        held?.Dispose(); held = null;
         try { front?.Dispose(); } catch { }
         front = null;
     }

@@ -238,7 +238,7 @@ public sealed partial class ShellForm
         if (SyncedNoteShown != null) sentences.Add(SyncedNoteShown);
         ProjectSentences = sentences;
         foreach (var s in ProjectSentences) Log.Write("project: " + s);
-        OpenedNote = PartClosing.OpenedLine(part, open.SavedUtc);
+        OpenedNote = open.Existing ? PartClosing.OpenedLine(part, open.SavedUtc) : null;   // a new project brought nothing back
         ShowOpenedNote();
         // Runs of this machine left in the results folder and not in the project are listed again.
         try { RunsFoundAgain = SoloWindows.FindRunsAgain(part); }

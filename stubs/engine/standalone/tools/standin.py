@@ -288,6 +288,18 @@ class Job:
             "files": {"mesh_cells.bin": len(blob)}, "cells": self.cells, "size_m": [min(h), max(h)], "non_orth_max": 0.0,
             "skew_max": 0.0, "fail": [], "plane": {"axis": 0 if axis_of(m["up"], (2, 1))[0] == 1 else 1, "origin_m": m["centre"]},
             "standin": STANDIN})
+        segs = []                                                 # the grid's lines (the viewer's line art): 6 floats each
+        for q in range(3):
+            u, v = [x for x in range(3) if x != q]
+            for i in range(n[u] + 1):
+                for k in range(n[v] + 1):
+                    a = [0.0] * 3; a[u], a[v], a[q] = lo[u] + i * h[u], lo[v] + k * h[v], lo[q]
+                    b = list(a); b[q] = hi[q]
+                    segs.append(struct.pack("<6f", *a, *b))
+        with open(os.path.join(self.res, "mesh_lines.bin"), "wb") as f:
+            f.write(b"".join(segs))
+        write(os.path.join(self.res, "mesh_lines.json"), {"files": {"mesh_lines.bin": 24 * len(segs)}, "lines": len(segs),
+              "cut_size_m": [min(h), max(h)], "standin": STANDIN})
         write(os.path.join(self.res, "mesh_report.json"), {
             "cells": self.cells, "cell_m": max(h), "grid": n, "domain_m": {"min": lo, "max": hi}, "layers": {},
             "kind": "a regular grid of equal boxes (stand-in)", "note": STANDIN})

@@ -267,8 +267,10 @@ public sealed partial class BoundaryWindow : PanelForm
         // The key is the row and the chosen type (SoloFitKey), for example "f12|3": another row
         // calls for a new fit. It is null while browsing.
         PanelNarrow.LockKey(this, () => SoloFitKey);
-        PanelNarrow.Variants(this, () => editMode || multi.Count > 1 ? 0 : 1, () => 0,
-            i => { if (i == 0) { EndEdit(); editMode = false; SetMode(); } });
+        // Browsing has one variant, the pane as SetMode lays it out; a row edited has none (-1),
+        // so a fit that puts the shown variant back never leaves the edit.
+        PanelNarrow.Variants(this, () => editMode || multi.Count > 1 ? 0 : 1, () => editMode || multi.Count > 1 ? -1 : 0,
+            i => { if (i == 0 && !editMode) SetMode(); });
         // The types the fit measures are the entries of the Type list, the current one first;
         // SetType shows one without it counting as the user's choice.
         PanelNarrow.Types(this, () => editMode && type.Visible && multi.Count <= 1 ? type.Items.Count : 0, () => type.SelectedIndex, SetType,

@@ -306,9 +306,9 @@ public sealed partial class BoundaryWindow : PanelForm
     /// <summary>Move the selection one row down, as the down arrow would.</summary>
     public string ArrowDown()
     {
-        // With nothing selected, at is -1, so the first row gets selected. On the last row nothing
-        // moves.
-        int at = list.SelectedIndices.Count > 0 ? list.SelectedIndices[0] : -1;
+        // From the row shown; with none, at is -1, so the first row gets selected. On the last row
+        // nothing moves.
+        int at = rows.FindIndex(r => r.Key == curKey);
         if (at + 1 < rows.Count) SelectIndex(at + 1);
         return $"{Cur?.Label} · highlighted {hl?.Count ?? 0}";
     }

@@ -490,9 +490,14 @@ public sealed class FanEditor : TableLayoutPanel
     private void FillRows(List<(double q, double p)> si)
     {
         filling = true;
-        // An open cell is cancelled first (as Undo does), so its old text is not committed over
-        // the new rows by the next read.
-        try { if (grid.IsCurrentCellInEditMode) grid.CancelEdit(); grid.Rows.Clear(); foreach (var r in si) grid.Rows.Add(Fmt.Sig4(QOut(r.q)), Fmt.Sig4(POut(r.p))); }
+        // An open cell is cancelled first (as Undo does), and the table is left with no open cell,
+        // so an edit box's old text is not committed over the new rows by the next read.
+        try
+        {
+            if (grid.IsCurrentCellInEditMode) grid.CancelEdit();
+            grid.Rows.Clear(); foreach (var r in si) grid.Rows.Add(Fmt.Sig4(QOut(r.q)), Fmt.Sig4(POut(r.p)));
+            if (grid.IsCurrentCellInEditMode) { grid.CancelEdit(); grid.CurrentCell = null; }
+        }
         finally { filling = false; }
     }
 

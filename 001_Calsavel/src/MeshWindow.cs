@@ -92,7 +92,7 @@ public sealed class MeshWindow : PanelForm
             var why = host.ShowOnPart?.Invoke(folder);
             if (why != null) { stageText.Text = why; setting = true; onPart.Checked = false; setting = false; }
         };
-        var buttons = new FlowLayoutPanel { AutoSize = true };
+        var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         buttons.Controls.AddRange(new Control[] { back, generate, meshRun, cancel, inspect, next });
         generate.Click += (_, _) => Generate();
         meshRun.Click += (_, _) => { host.Keep?.Invoke(level); host.Next?.Invoke(); };

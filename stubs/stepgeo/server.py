@@ -293,6 +293,7 @@ def op_open(a):
     one_name = info["products"][-1] if len(info["products"]) == 1 and info["products"][0] else None
     for i, s in enumerate(solids):
         nm = (named[i]["name"] if named else None) or (one_name if len(solids) == 1 else None)
+        if nm and "STEP translator" in nm: nm = None    # the writing program's label, not a body name
         b = add(s, nm, named[i]["colour"] if named else None)
         if heal and (not s.isValid() or s.Volume < 0):
             try:

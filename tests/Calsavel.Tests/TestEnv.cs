@@ -48,6 +48,8 @@ static class TestEnv
         p.StandardInput.Write(script); p.StandardInput.Close();
         p.StandardOutput.ReadToEnd(); p.WaitForExit();
         if (!File.Exists(path)) throw new InvalidOperationException("FreeCAD wrote no STEP: " + p.StandardError.ReadToEnd());
+        // A comment makes each file's bytes (and so its hash) its own.
+        File.WriteAllText(path, File.ReadAllText(path).Replace("ISO-10303-21;", "ISO-10303-21;\n/* " + Guid.NewGuid() + " */"));
         return path;
     }
 

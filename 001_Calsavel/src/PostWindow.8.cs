@@ -349,7 +349,7 @@ public sealed partial class PostWindow : Form
         // ShowAhead runs at most once for each time sizex is set, and only while there is status
         // text. The flag is cleared before the call. Each tick also polls the reports being made
         // (Poll delivers a finished one to the reports folder).
-        timer.Tick += (_, _) => { if (sizex && statusText.Length > 0) { sizex = false; ShowAhead(); } };
+        timer.Tick += (_, _) => { try { Poll(); } catch (Exception e) { Log.Write("report poll: " + e.Message); } if (sizex && statusText.Length > 0) { sizex = false; ShowAhead(); } };
         timer.Start();
         // The timer keeps ticking until the window is disposed, and is stopped and disposed here.
         Disposed += (_, _) => { timer.Stop(); timer.Dispose(); };

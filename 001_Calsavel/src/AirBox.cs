@@ -281,9 +281,11 @@ namespace Calsavel {
             foreach (var k in tags.Where(kv => kv.Value.Role == Role.Ground && (kv.Key != floor || !s.Ground)).Select(kv => kv.Key).ToList()) tags.Remove(k);
             if (s.Ground && !tags.ContainsKey(floor)) tags[floor] = new Roles.Tag { Role = Role.Ground, Terrain = terrain ?? "II" };
             if (!s.Ground && tags.TryGetValue(floor, out var fl) && fl.Role == Role.Ground) tags.Remove(floor);
+            // A side in several faces (the floor under a hole through the part) is one pick: one group.
+            var one = Sides(b).GroupBy(x => x.side).Where(g => g.Count() > 1 && tags.ContainsKey(g.Key)).ToDictionary(g => g.Key, g => Roles.NewGroupId());
             foreach (var (side, face) in Sides(b)) {
                 if (tags.TryGetValue(side, out var tag)) Roles.Write(face, tag); else Roles.Clear(face);
-                Roles.SetGroup(face, null);
+                Roles.SetGroup(face, one.TryGetValue(side, out var g) ? g : null);
             }
             return string.Join(", ", tags.Select(kv => $"{kv.Key} {kv.Value.Role}")) + (moved.Count > 0 ? " · moved " + string.Join(", ", moved) : "");
         }

@@ -234,7 +234,9 @@ namespace Calsavel
             // Any failure is logged and gives no panel, so the dialog opens without the air box.
             try
             {
-                var solids = Study.Bodies(doc);
+                // The box's own body is none of the solids it goes around (else it measures 0 from itself).
+                List<Calsavel.CadShape.SurfaceBody> Solids() => Study.Bodies(doc).Where(b => !AirBox.IsOurs(b)).ToList();
+                var solids = Solids();
                 if (solids.Count == 0) return null;
                 // A new study never reuses a box. Otherwise the active study's own box comes
                 // first, then the first box in the part that is not one of the solids.
@@ -260,9 +262,9 @@ namespace Calsavel
                         : AirBox.Defaults(solids, own ? st.Flow.Ground : true, up, wind);
                 }
                 return new AirBox.Panel(newStudy, spec,
-                    (g, u, w) => AirBox.Defaults(Study.Bodies(doc), g, u, w),   // the body as it is when you save: one of the run's solids may have changed since 1 Geometry opened
+                    (g, u, w) => AirBox.Defaults(Solids(), g, u, w),   // the body as it is when you save: one of the run's solids may have changed since 1 Geometry opened
                     Units.US(doc), have, wantSizer: want)
-                { sizesSolids = () => Study.Bodies(doc), stillSizes = sp => AirBox.StillDefaults(Study.Bodies(doc), sp.Ground, sp.Up, sp.Wind) };
+                { sizesSolids = Solids, stillSizes = sp => AirBox.StillDefaults(Solids(), sp.Ground, sp.Up, sp.Wind) };
             }
             catch (Exception ex) { Log.Write("air box: section: " + ex); return null; }
         }

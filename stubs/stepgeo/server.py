@@ -168,8 +168,9 @@ def face_recs(b):
                "bbox_mm": bbox(f.BoundBox, "min", "max"), "normal": vec(n) if n else None,
                "centroid_mm": vec(f.CenterOfMass), "group": b.fid(root(i)), "wires": wires,
                "axis_mm": axis(f), "origin": b.origins.get(i)}
-        sig = "%s|%.5g|%s|%s|%s|%d" % (rec["kind"], f.Area, [round(x, 3) for x in rec["centroid_mm"]],
-                                       [round(x, 4) for x in rec["normal"]] if n else None, rec["radius_mm"], len(wires))
+        # + 0.0 turns a rounded -0.0 into 0.0: noise either side of zero must not change the signature
+        sig = "%s|%.5g|%s|%s|%s|%d" % (rec["kind"], f.Area, [round(x, 3) + 0.0 for x in rec["centroid_mm"]],
+                                       [round(x, 4) + 0.0 for x in rec["normal"]] if n else None, rec["radius_mm"], len(wires))
         rec["signature"] = hashlib.sha1(sig.encode()).hexdigest()[:16]
         recs.append(rec)
     b._recs = recs

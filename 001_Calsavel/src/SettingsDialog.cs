@@ -116,7 +116,7 @@ namespace Calsavel
                 g.Controls.Add(new Label { Text = "(" + Cpu.Describe + ")", AutoSize = true, ForeColor = Color.DimGray, Anchor = AnchorStyles.Left }, 1, 3);
 
                 // Results and reports, stacked over the two columns.
-                FlowLayoutPanel res = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(0, 6, 0, 0) };
+                FlowLayoutPanel res = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 6, 0, 0) };
                 res.Controls.Add(new Label { Text = "Where Calsavel puts its files", AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Margin = new Padding(0, Ui.Px(6), 0, Ui.Px(2)) });
                 res.Controls.Add(new Label { Text = "Run results: the numbers, pictures and 3D data that Post-processing shows (the study itself is saved in its project, beside the STEP file)", AutoSize = true, MaximumSize = new Size(Ui.Px(540), 0), UseMnemonic = false });
                 // Own folder is chosen when the setting says so or when no other folder was ever
@@ -142,11 +142,11 @@ namespace Calsavel
                 // The handlers were attached after Checked was set, so no event has fired yet.
                 // This sets the starting enabled state.
                 ResState();
-                FlowLayoutPanel ro = new FlowLayoutPanel { AutoSize = true }; ro.Controls.AddRange(new Control[] { other, path, browse });
+                FlowLayoutPanel ro = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; ro.Controls.AddRange(new Control[] { other, path, browse });
                 FlowLayoutPanel rb = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; rb.Controls.AddRange(new Control[] { beside, openRes });
                 res.Controls.Add(rb);
                 res.Controls.Add(ro);
-                FlowLayoutPanel rep = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(0, 2, 0, 0) };
+                FlowLayoutPanel rep = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 2, 0, 0) };
                 rep.Controls.Add(new Label { Text = "Finished reports and videos: the PDF, Word, PowerPoint and MP4 files you send on", AutoSize = true, MaximumSize = new Size(Ui.Px(540), 0) });
                 RadioButton dl = new RadioButton { Text = "Downloads (" + Ui.Downloads + ")", AutoSize = true, Checked = string.IsNullOrWhiteSpace(s.ReportFolder) };
                 RadioButton rother = new RadioButton { Text = "another folder:", AutoSize = true, Checked = !dl.Checked };
@@ -158,7 +158,7 @@ namespace Calsavel
                 rother.CheckedChanged += (x, y) => { if (rother.Checked) dl.Checked = false; ReportsFolderState(); };
                 dl.CheckedChanged += (x, y) => { if (dl.Checked) rother.Checked = false; };
                 ReportsFolderState();
-                FlowLayoutPanel rowo = new FlowLayoutPanel { AutoSize = true }; rowo.Controls.AddRange(new Control[] { rother, rpath, rbrowse });
+                FlowLayoutPanel rowo = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; rowo.Controls.AddRange(new Control[] { rother, rpath, rbrowse });
                 rep.Controls.Add(dl);
                 rep.Controls.Add(rowo);
                 // Rows are given explicitly, so the order of the Add calls does not set the
@@ -168,7 +168,7 @@ namespace Calsavel
                 CheckBox notif = new CheckBox { Text = "Windows notification when a run or a mesh finishes", AutoSize = true, Checked = s.Notifications, Padding = new Padding(0, 6, 0, 0) };
                 CheckBox bcol = new CheckBox { Text = "Boundary colours on the faces (while the Calsavel tree shows)", AutoSize = true, Checked = s.BoundaryColours };
                 CheckBox asave = new CheckBox { Text = "Save the part before a mesh or a run without asking", AutoSize = true, Checked = s.AlwaysSaveFirst };
-                FlowLayoutPanel col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Margin = new Padding(0, Ui.Px(8), 0, 0) };
+                FlowLayoutPanel col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(0, Ui.Px(8), 0, 0) };
                 col.Controls.Add(new Label { Text = "Display and notices", AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Margin = new Padding(0, Ui.Px(10), 0, Ui.Px(2)) });
                 col.Controls.Add(notif);
                 col.Controls.Add(bcol);
@@ -190,7 +190,7 @@ namespace Calsavel
                 twoRight.Controls.Add(col);
 
                 var engLine = EngineInfo.Line();
-                FlowLayoutPanel eng = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(0, 8, 0, 0) };
+                FlowLayoutPanel eng = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
                 // Where simulations run; a solver PC's add-in version is named, with a hint when it is newer.
                 var sv = SolverVersion();
                 var solverVersion = sv.version;

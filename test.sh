@@ -13,9 +13,16 @@ for p in tests/*/; do
   n=$(basename "$p")
   dotnet build -nologo -v q "$p$n.csproj" || exit 1
   dll="$p/bin/Debug/net48/$n.dll"
-  xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -xml "/tmp/$n.xml" || rc=1
-  t=$(grep -o 'total="[0-9]*"' "/tmp/$n.xml" | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "/tmp/$n.xml" | head -1 | grep -o '[0-9]*')
-  pass=$((pass + ${t:-0} - ${f:-0})); fail=$((fail + ${f:-0}))
+  # Each test class runs in a process of its own: the program keeps much state in statics.
+  for c in $(grep -ho 'public class [A-Za-z]*Tests\b' "$p"*.cs | awk '{print $3}'); do
+    x="/tmp/$n.$c.xml"; rm -f "$x"
+    timeout 900 xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -class "Calsavel.Tests.$c" -class "$c" -xml "$x"
+    t=$(grep -o 'total="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*')
+    e=$(grep -o 'errors="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*')
+    [ -f "$x" ] || { echo "$c: no result (hung or crashed)"; f=1; t=1; }
+    [ "${f:-0}" = 0 ] && [ "${e:-0}" = 0 ] || rc=1
+    pass=$((pass + ${t:-0} - ${f:-0})); fail=$((fail + ${f:-0}))
+  done
 done
 echo "$pass passed, $fail failed"
 exit $rc

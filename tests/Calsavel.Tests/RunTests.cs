@@ -15,9 +15,6 @@ public class RunTests : IDisposable
     public RunTests()
     {
         TestEnv.Init();
-        foreach (var (k, v) in new[] { ("SOLO_DEV_PYTHON", "/usr/bin/python3"), ("SOLO_ENGINE_PYTHON", "/usr/bin/python3"),
-                                       ("CALSAVEL_SOLO_DEV_ENGINE", "1"), ("CALSAVEL_STANDIN_SECONDS", "1") })
-            Environment.SetEnvironmentVariable(k, v);
         SoloRun.Reset();
         Ui.Owner = null;                                                        // no main window: the windows stand alone
     }

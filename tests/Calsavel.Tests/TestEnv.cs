@@ -17,6 +17,10 @@ static class TestEnv
         Environment.SetEnvironmentVariable("CALSAVEL_PYTHON", "/usr/bin/python3");
         Environment.SetEnvironmentVariable("CALSAVEL_STEPGEO", Path.Combine(Root, "stubs", "stepgeo", "server.py"));
         Environment.SetEnvironmentVariable("CALSAVEL_SOLO_HOME", Home);
+        // The engine's stand-in, as the README's start command names it; short jobs.
+        foreach (var (k, v) in new[] { ("SOLO_DEV_PYTHON", "/usr/bin/python3"), ("SOLO_ENGINE_PYTHON", "/usr/bin/python3"),
+                                       ("CALSAVEL_SOLO_DEV_ENGINE", "1"), ("CALSAVEL_STANDIN_SECONDS", "1") })
+            Environment.SetEnvironmentVariable(k, v);
         Directory.CreateDirectory(Home);
     }
 

@@ -40,6 +40,7 @@ public static class SoloChecks
             result["available"] = Update.Available?.version;
             result["required"] = Update.Required;
             result["ok"] = done && info != null;
+            if (Update.LastError != null) result["error"] = Update.LastError;
         }
         catch (Exception e)
         {

@@ -285,6 +285,8 @@ namespace Calsavel
         /// Kept so callers can await the running check.
         /// </summary>
         public static Task LastCheck = Task.CompletedTask;
+        /// <summary>Why the last check failed; null when it did not.</summary>
+        public static string? LastError;
 
         /// <summary>Reads the update file at most once every 20 hours, on its own thread.</summary>
         public static void CheckInBackground()
@@ -310,7 +312,7 @@ namespace Calsavel
                     Disk.WriteAllText(Cache, JsonSerializer.Serialize(fresh));
                     Log.Write("update check: latest " + fresh.version + (fresh.min_version != null ? ", minimum " + fresh.min_version : ""));
                 }
-                catch (Exception e) { Log.Write("update check: " + e.Message); }
+                catch (Exception e) { LastError = e.Message; Log.Write("update check: " + e.Message); }
             });
         }
 

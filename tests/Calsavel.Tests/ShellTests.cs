@@ -62,6 +62,7 @@ public class ShellTests : IDisposable
         Assert.False((bool)j["ok"]!);
         Assert.True((bool)j["finished"]!, output);
         Assert.Null(j["available"]);
+        Assert.False(string.IsNullOrEmpty((string?)j["error"]), output);   // offline it says why
     }
 
     [Fact]

@@ -39,33 +39,16 @@ public class ResultsTests : IDisposable
         SynchronizationContext.SetSynchronizationContext(context);
     }
 
-    // --- a duct (100 x 20 x 20 mm, the fluid), inlet at x = 0, outlet at x = 100, and its runs ---
+    // --- runs of TestEnv's duct ---
 
-    static (GeoClient geo, StepPartModel part) Duct()
-    {
-        var geo = TestEnv.Geo();
-        var part = (StepPartModel)SoloProject.OpenAsync(geo, TestEnv.Step("duct", "Part.makeBox(100,20,20)")).GetAwaiter().GetResult().Part;
-        var doc = part.Doc;
-        Studies.Create(doc, "Duct", "");
-        Store.WriteFlow(doc, new FlowSettings { Type = FlowType.Internal });
-        Store.WriteBody(Study.Bodies(doc).Single(), new BodyTag { Role = BodyRole.Fluid });
-        Roles.Write(part, Face(part, 100), Role.Outlet, 0);
-        return (geo, part);
-    }
     static string Face(StepPartModel part, double xMm) => part.Faces(part.Bodies.Single().Id).Single(f => Math.Abs(f.CentroidMm![0] - xMm) < 1).Id!;
 
     /// A run at the given inlet speed, written as Job.Submit writes it once the gate lets it go, run to its end.
     static RunInfo Run(StepPartModel part, double speed)
     {
         Roles.Write(part, Face(part, 0), Role.Inlet, speed);
-        var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
-        var est = Job.Make(st, sim, SoloMemory.Level(doc));
-        var dir = Path.Combine(SoloPaths.Jobs, "run-" + Guid.NewGuid().ToString("N").Substring(0, 6));
-        int n = Studies.NextRunNumber(doc);
-        var runFolder = Studies.RunFolderFor(doc, Studies.Active(doc), n, est.Fineness, est.Quick);
-        SoloJob.Write(doc, est, dir, false, n, runFolder, null, sim: sim, rw: Steps.AllGoals(st));
-        var r = Studies.AddRun(doc, new RunInfo { JobFolder = dir, RunFolder = runFolder, Submitted = DateTime.UtcNow.ToString("u"),
-            GeometryHash = Steps.Hash(doc), PartHash = Steps.PartHash(doc), Level = est.Fineness, EstCells = est.Cells });
+        var dir = TestEnv.WriteJob(part, meshOnly: false);
+        var r = Studies.Runs(part.Doc).Single(x => x.JobFolder == dir);
         var end = DateTime.UtcNow.AddSeconds(40);
         while ((RunState.Read(dir).Live || SoloRun.Live != null) && DateTime.UtcNow < end) { SoloWindows.Tick(part); Application.DoEvents(); Thread.Sleep(100); }
         SoloWindows.Tick(part);                                                 // collects the results into the run folder
@@ -119,7 +102,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void ResultsWindowShowsTheRunMeasuresItKeepsAViewAndDeletesARun()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 2.0);
         var s = JsonNode.Parse(File.ReadAllText(Path.Combine(Studies.ResultsDir(r), "summary.json")))!;
@@ -153,7 +136,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void ReportIsMadeByTheEnginesReportMakerAndDeliveredToTheReportsFolder()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 2.0);
         var folder = Path.Combine(TestEnv.Home, "reports-" + Guid.NewGuid().ToString("N").Substring(0, 4));
@@ -174,7 +157,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void VideoStudioOpensOnTheRunsViewAndKeepsItsFramesWhenNoEncoderIsThere()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 2.0);
         var w = Open(part, r);
@@ -200,7 +183,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void CompareShowsTwoRunsDifferencesAndOpensIn3D()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var a = Run(part, 2.0);
         var b = Run(part, 4.0);
@@ -226,7 +209,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void VerdictComesFromTheSummarysConvergenceRecordAndTheHeatLimit()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 2.0);
         (string text, bool longer, System.Drawing.Color fore) Verdict(string? convergence, string? heat = null)
@@ -249,7 +232,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void TilesShowPressureHeatAndForceInTheChosenUnits()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 4.0);
         Summary(r, s => s["heat"] = JsonNode.Parse(HotPart));
@@ -272,7 +255,7 @@ public class ResultsTests : IDisposable
     [Fact]
     public void CompareJudgesADifferenceByTheRunsUncertaintyAndGivesTemperatureDifferencesNoPercent()
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var a = Run(part, 2.0);
         var b = Run(part, 4.0);

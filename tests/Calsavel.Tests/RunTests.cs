@@ -39,41 +39,6 @@ public class RunTests : IDisposable
         }
     }
 
-    // --- the part: a fluid body (a duct 100 x 20 x 20 mm), inlet at x = 0, outlet at x = 100 ---
-
-    static (GeoClient geo, StepPartModel part) Duct()
-    {
-        var geo = TestEnv.Geo();
-        var part = (StepPartModel)SoloProject.OpenAsync(geo, TestEnv.Step("duct", "Part.makeBox(100,20,20)")).GetAwaiter().GetResult().Part;
-        var doc = part.Doc;
-        Studies.Create(doc, "Duct", "");
-        Store.WriteFlow(doc, new FlowSettings { Type = FlowType.Internal });
-        var body = Study.Bodies(doc).Single();
-        Store.WriteBody(body, new BodyTag { Role = BodyRole.Fluid });
-        var faces = part.Faces(part.Bodies.Single().Id);
-        Roles.Write(part, faces.Single(f => f.CentroidMm![0] < 1).Id!, Role.Inlet, 2.0);
-        Roles.Write(part, faces.Single(f => f.CentroidMm![0] > 99).Id!, Role.Outlet, 0);
-        var st = Study.Analyse(doc);
-        Assert.True(st.Ok, string.Join(" | ", st.Issues.Select(i => i.Message)));
-        return (geo, part);
-    }
-
-    /// What Job.Submit writes once the gate lets a job go: the folder through SoloJob.Write.
-    static string Write(StepPartModel part, bool meshOnly)
-    {
-        var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
-        var level = SoloMemory.Level(doc);                                      // what 4 Mesh and 5 Run open at
-        var est = Job.Make(st, sim, level);
-        var dir = Path.Combine(SoloPaths.Jobs, (meshOnly ? "mesh-" : "run-") + Guid.NewGuid().ToString("N").Substring(0, 6));
-        int n = Studies.NextRunNumber(doc);
-        var runFolder = Studies.RunFolderFor(doc, Studies.Active(doc), n, est.Fineness, est.Quick);
-        SoloJob.Write(doc, est, dir, meshOnly, n, runFolder, null, sim: sim, rw: Steps.AllGoals(st));
-        if (meshOnly) Store.WriteMeshJob(doc, dir, Steps.MeshHash(doc, level), level);
-        else Studies.AddRun(doc, new RunInfo { JobFolder = dir, RunFolder = runFolder, Submitted = DateTime.UtcNow.ToString("u"),
-            GeometryHash = Steps.Hash(doc), PartHash = Steps.PartHash(doc), Level = est.Fineness, EstCells = est.Cells });
-        return dir;
-    }
-
     static RunState Until(string dir, Func<RunState, bool> done, Action? tick = null, int seconds = 40)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
@@ -103,7 +68,7 @@ public class RunTests : IDisposable
     [Fact]
     public void MeshWindowGeneratesBehindTheGateAndItsJobRunsToTheMeshViewer() => OnOneThread(() =>
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var shown = Shown();
         var w = (MeshWindow)SoloWindows.OpenMesh(part);
@@ -112,7 +77,7 @@ public class RunTests : IDisposable
         Assert.Equal("settings", w.Stage);
         Assert.Empty(SoloRun.Queued());
 
-        var dir = Write(part, meshOnly: true);
+        var dir = TestEnv.WriteJob(part, meshOnly: true);
         var r = Until(dir, x => !x.Live);
         Assert.Equal("done", r.Status);
         Assert.True(r.IsMesh, "mesh " + r.Line);
@@ -130,7 +95,7 @@ public class RunTests : IDisposable
     [Fact]
     public void RunDialogRunsIntoTheGateAndARunJobEndsDoneWithItsSummaryInTheRunWindow() => OnOneThread(() =>
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var shown = Shown();
         Assert.False(SoloWindows.OpenRun(part, null, null));
@@ -138,7 +103,7 @@ public class RunTests : IDisposable
         Assert.Contains(shown, s => s.Contains("sign up"));
         Assert.Empty(SoloRun.Queued());
 
-        var dir = Write(part, meshOnly: false);
+        var dir = TestEnv.WriteJob(part, meshOnly: false);
         Assert.Equal(SoloFreeCells.CellCap, (long)JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "job.json")))![SoloFreeCells.JobKey]!);
         SoloWindows.OpenRunStatus(part);
         var r = Until(dir, x => !x.Live && SoloRun.Live == null, () => SoloWindows.Tick(part));
@@ -155,11 +120,11 @@ public class RunTests : IDisposable
     [Fact]
     public void RunWindowShowsProgressStopsARunningJobAndCancelsAQueuedOneBeforeItStarts() => OnOneThread(() =>
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         Shown();
         Environment.SetEnvironmentVariable("CALSAVEL_STANDIN_SECONDS", "30");     // long enough to be stopped
-        var a = Write(part, meshOnly: false);
+        var a = TestEnv.WriteJob(part, meshOnly: false);
         SoloWindows.OpenRunStatus(part);
         var w = Application.OpenForms.Cast<Form>().Single(f => f.Text.Contains("run status"));
         void Tick() => SoloWindows.Tick(part);
@@ -173,7 +138,7 @@ public class RunTests : IDisposable
         Assert.True(r.Iteration < r.Total, r.Line);
 
         SoloRun.Hold = true;
-        var b = Write(part, meshOnly: false);
+        var b = TestEnv.WriteJob(part, meshOnly: false);
         Tick();
         Click(All(w).OfType<Button>().First(x => x.Text == "Cancel run" && x.Visible));
         SoloRun.Hold = false;
@@ -188,7 +153,7 @@ public class RunTests : IDisposable
     [Fact]
     public void FreePlanCapsTheLevelAndRefusesAFinerMeshThatAPaidPlanRuns() => OnOneThread(() =>
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var shown = Shown();
         var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
@@ -216,7 +181,7 @@ public class RunTests : IDisposable
         Assert.Equal(kb["MemTotal"] / (1024 * 1024), SoloMemory.RamGB, 6);
         Assert.Equal(kb["SwapTotal"] / (1024 * 1024), SoloMemory.PageGB, 6);
 
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var shown = Shown();
         var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
@@ -305,11 +270,11 @@ public class RunTests : IDisposable
     [Fact]
     public void CancelMeshingInTheMeshWindowEndsTheJobAndLetsItsFolderGo() => OnOneThread(() =>
     {
-        var (geo, part) = Duct();
+        var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         Shown();
         Environment.SetEnvironmentVariable("CALSAVEL_STANDIN_SECONDS", "30");     // long enough to be cancelled
-        var dir = Write(part, meshOnly: true);
+        var dir = TestEnv.WriteJob(part, meshOnly: true);
         void Tick() => SoloWindows.Tick(part);
         Until(dir, x => x.Status == "running", Tick);
         var w = (MeshWindow)SoloWindows.OpenMesh(part);

@@ -57,5 +57,40 @@ static class TestEnv
         return path;
     }
 
+    // --- the part: a fluid body (a duct 100 x 20 x 20 mm), inlet at x = 0, outlet at x = 100 ---
+
+    public static (GeoClient geo, StepPartModel part) Duct()
+    {
+        var geo = Geo();
+        var part = (StepPartModel)SoloProject.OpenAsync(geo, Step("duct", "Part.makeBox(100,20,20)")).GetAwaiter().GetResult().Part;
+        var doc = part.Doc;
+        Studies.Create(doc, "Duct", "");
+        Store.WriteFlow(doc, new FlowSettings { Type = FlowType.Internal });
+        var body = Study.Bodies(doc).Single();
+        Store.WriteBody(body, new BodyTag { Role = BodyRole.Fluid });
+        var faces = part.Faces(part.Bodies.Single().Id);
+        Roles.Write(part, faces.Single(f => f.CentroidMm![0] < 1).Id!, Role.Inlet, 2.0);
+        Roles.Write(part, faces.Single(f => f.CentroidMm![0] > 99).Id!, Role.Outlet, 0);
+        var st = Study.Analyse(doc);
+        Assert.True(st.Ok, string.Join(" | ", st.Issues.Select(i => i.Message)));
+        return (geo, part);
+    }
+
+    /// What Job.Submit writes once the gate lets a job go: the folder through SoloJob.Write.
+    public static string WriteJob(StepPartModel part, bool meshOnly)
+    {
+        var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
+        var level = SoloMemory.Level(doc);                                      // what 4 Mesh and 5 Run open at
+        var est = Job.Make(st, sim, level);
+        var dir = Path.Combine(SoloPaths.Jobs, (meshOnly ? "mesh-" : "run-") + Guid.NewGuid().ToString("N").Substring(0, 6));
+        int n = Studies.NextRunNumber(doc);
+        var runFolder = Studies.RunFolderFor(doc, Studies.Active(doc), n, est.Fineness, est.Quick);
+        SoloJob.Write(doc, est, dir, meshOnly, n, runFolder, null, sim: sim, rw: Steps.AllGoals(st));
+        if (meshOnly) Store.WriteMeshJob(doc, dir, Steps.MeshHash(doc, level), level);
+        else Studies.AddRun(doc, new RunInfo { JobFolder = dir, RunFolder = runFolder, Submitted = DateTime.UtcNow.ToString("u"),
+            GeometryHash = Steps.Hash(doc), PartHash = Steps.PartHash(doc), Level = est.Fineness, EstCells = est.Cells });
+        return dir;
+    }
+
     public const string BoxWithHole = "Part.makeBox(100,50,20).cut(Part.makeCylinder(5,20,Vector(50,25,0)))";
 }

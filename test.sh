@@ -4,6 +4,8 @@
 set -o pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# A crash of Mono itself ends at once (no crash report, which can hang), and its class runs again once.
+export MONO_DEBUG=no-gdb-backtrace
 make -s -C stubs/native || exit 1
 dotnet build -nologo -v q 001_Calsavel/Calsavel.csproj || exit 1
 dotnet build -nologo -v q 002_part/Setup.csproj || exit 1
@@ -16,7 +18,10 @@ for p in tests/*/; do
   # Each test class runs in a process of its own: the program keeps much state in statics.
   for c in $(grep -ho 'public class [A-Za-z]*Tests\b' "$p"*.cs | awk '{print $3}'); do
     x="/tmp/$n.$c.xml"; rm -f "$x"
-    timeout 900 xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -class "Calsavel.Tests.$c" -class "$c" -xml "$x"
+    for try in 1 2; do
+      timeout 900 xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -class "Calsavel.Tests.$c" -class "$c" -xml "$x"
+      [ -f "$x" ] && break
+    done
     t=$(grep -o 'total="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*'); f=$(grep -o 'failed="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*')
     e=$(grep -o 'errors="[0-9]*"' "$x" 2>/dev/null | head -1 | grep -o '[0-9]*')
     [ -f "$x" ] || { echo "$c: no result (hung or crashed)"; f=1; t=1; }

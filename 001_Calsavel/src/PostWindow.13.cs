@@ -246,22 +246,9 @@ public sealed partial class PostWindow : Form
         // The note's link leads to stage ②, index 1.
         stageNote.LinkClicked += (_, _) => tabs.SelectedIndex = 1;
         var host = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, Ui.Px(4), 0, 0) };
-        // Without dock or anchor the tab control keeps its own size, and Centre positions it.
-        host.Controls.Add(tabs); tabs.Dock = DockStyle.None; tabs.Anchor = AnchorStyles.None;
-        void Centre()
-        {
-            // Centre the stage at its natural size. Stretching it to fill the window made
-            // the viewer (and everything drawn in it) balloon up whenever a result came
-            // back; a stage should keep the size the person dragged the window to.
-            tabs.Left = Math.Max(0, (host.ClientSize.Width - tabs.Width) / 2);
-            // When the host is smaller than the stage, Max(0) pins the stage to the top-left
-            // instead of pushing it off-screen.
-            tabs.Top = Math.Max(0, (host.ClientSize.Height - tabs.Height) / 2);
-        }
-        host.Resize += (_, _) => Centre();
-        Centre();
+        // The tab control fills the host (its own Dock), so the page on show fills the column.
+        host.Controls.Add(tabs);
         tabs.SelectedIndexChanged += (_, _) => StageTitles();
-        tabs.SelectedIndexChanged += (_, _) => Centre();
         strip.SizeChanged += (_, _) => FitStrip();
         StageTitles();
         return host;

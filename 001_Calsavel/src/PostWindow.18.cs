@@ -240,11 +240,8 @@ public sealed partial class PostWindow : Form
     public void ShowReport(bool on)
     {
         tabs.SelectedIndex = on ? 1 : 0;
-        if (on)
-        {
-            try { ShowMode?.Invoke(0); }
-            catch { }
-        }
+        try { ShowMode?.Invoke(on ? 1 : 0); }
+        catch { }
         StageControls();
     }
     /// <summary>Bring the stage controls in line with the page on show: the Report button, the mode switch

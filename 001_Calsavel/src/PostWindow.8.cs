@@ -319,10 +319,9 @@ public sealed partial class PostWindow : Form
         // value or a load error leaves the column unfolded.
         try { folded = (UserSettings.Load().Windows?.TryGetValue("post.fold", out foldValue) ?? false) && foldValue == "1"; } catch { }
         fold.Click += (_, _) => SetFold(!folded);
-        // The page is swapped only when Panel1 does not already hold it, so a repeat call does not
-        // clear and re-add it. mode is written last, so every call before it still sees the mode
-        // being left.
-        ShowMode = i => { ShowStatus(); var p = i == 1 ? reportPage : resultPage; if (split.Panel1.Controls.Count == 0 || split.Panel1.Controls[0] != p) { split.Panel1.Controls.Clear(); split.Panel1.Controls.Add(p); } if (i == 0 && !folded) Do("HideDead"); if (i == 0 && !folded) NeedSizing(); if (i == 1) TintViews(); mode = i; headerVideo.Text = i == 1 ? "Web page ›" : "Video ›"; reportBtn.Text = i == 0 ? "Report ›" : "◀ Back to results"; SoloChip.Track(modeBar); };
+        // The pages are the tabs' (index 0 the results, 1 the report): the mode selects its tab.
+        // mode is written last, so every call before it still sees the mode being left.
+        ShowMode = i => { ShowStatus(); tabs.SelectedIndex = i; if (i == 0 && !folded) Do("HideDead"); if (i == 0 && !folded) NeedSizing(); if (i == 1) TintViews(); mode = i; headerVideo.Text = i == 1 ? "Web page ›" : "Video ›"; reportBtn.Text = i == 0 ? "Report ›" : "◀ Back to results"; SoloChip.Track(modeBar); };
         SetFold(folded);
         frac = 0.27; // the left column's share of the width, remembered
         try

@@ -155,6 +155,23 @@ public class ResultsTests : IDisposable
     }
 
     [Fact]
+    public void RibbonsReportShowsTheReportPageAndBackTheResultsAcrossTheirPane()
+    {
+        var (geo, part) = TestEnv.Duct();
+        using var _ = geo;
+        Run(part, 2.0);
+        // the ribbon's Report, through the finder's shell as the main window hooks it: step 6, then the report page
+        new SoloFindShell(() => part, () => null!, null!, i => SoloWindows.OpenStep(i, part, null!, null!), _ => { }, () => { }, () => { }, () => { }).Report();
+        var w = PostWindow.Current!;
+        Pump(200);
+        Assert.True(Field<TabPage>(w, "reportPage").Visible && !Field<TabPage>(w, "resultPage").Visible && w.SoloOnReportPage);
+        All(w).OfType<Button>().Single(b => b.AccessibleName == "Back to the results").PerformClick();
+        Pump(200);
+        Assert.True(Field<TabPage>(w, "resultPage").Visible && !w.SoloOnReportPage);
+        Assert.True(Field<TabPage>(w, "resultPage").Width > Field<SplitContainer>(w, "split").Panel1.Width * 9 / 10);
+    }
+
+    [Fact]
     public void VideoStudioOpensOnTheRunsViewAndKeepsItsFramesWhenNoEncoderIsThere()
     {
         var (geo, part) = TestEnv.Duct();

@@ -43,7 +43,7 @@ public static class Explore
     {
         if (current != null && !current.IsDisposed) { Ui.Front(current); return; }
         var html = Html();
-        try { File.WriteAllText(SoloPaths.Under("explore.html"), html); }
+        try { Directory.CreateDirectory(SoloPaths.Home); File.WriteAllText(SoloPaths.Under("explore.html"), html); }
         catch (Exception e) { Log.Write("explore: page not written: " + e.Message); }
         var f = Ui.Get("Explore Calsavel", 460, 560);
         var list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Card.Bg };

@@ -378,6 +378,17 @@ public class ShellTests : IDisposable
     });
 
     [Fact]
+    public void ExploreWritesItsPageIntoANewHome()
+    {
+        var home = Path.Combine(TestEnv.Home, "new-home");                  // a new user's, not made yet
+        Ui.TestModeless = kept.Add;
+        Environment.SetEnvironmentVariable(SoloPaths.EnvVar, home);
+        try { SoloWindows.OpenExplore(null); }
+        finally { Environment.SetEnvironmentVariable(SoloPaths.EnvVar, TestEnv.Home); }
+        Assert.Contains("href='calsavel://example/duct'", File.ReadAllText(Path.Combine(home, "explore.html")));
+    }
+
+    [Fact]
     public void SettingsKeepUnitsCoresAndFoldersAndOpenTheLicenceWindow() => OnScreen(async shell =>
     {
         var file = Path.Combine(TestEnv.Home, "settings.json");

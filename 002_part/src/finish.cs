@@ -107,9 +107,9 @@ public static class Finish
     /// <summary>Where it has been placed, in one sentence the user can find.</summary>
     private static string Sentence(Info i)
     {
-        // With no Start menu entry the sentence names the folder instead. The Desktop is mentioned
-        // only together with the Start menu.
-        if (i.StartMenu == "") return "It is in " + Path.GetDirectoryName(i.AppExe ?? "") + ".";
+        // With no Start menu entry the sentence names the folder instead, and with no folder either
+        // there is none. The Desktop is mentioned only together with the Start menu.
+        if (i.StartMenu == "") return i.AppExe == "" ? "" : "It is in " + Path.GetDirectoryName(i.AppExe) + ".";
         if (i.Desktop != "") return "You find it in the Start menu and on the Desktop: " + Name + ".";
         return "You find it in the Start menu: " + Name + ".";
     }

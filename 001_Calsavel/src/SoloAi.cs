@@ -207,12 +207,12 @@ public static class SoloAi
             foreach (SurfaceBody b in bodies)
                 r.Roles[b] = b == r.Fluid ? BodyRole.Fluid : skip.Contains(b.Name) ? BodyRole.Excluded : BodyRole.Solid;
             List<SurfaceBody> kept = bodies.Where(b => r.Roles[b] != BodyRole.Excluded).ToList();
-            // "inside" is always External. With no fluid body, openings give External and
-            // otherwise Internal. With a fluid body, it is ExternalBox only when more than one
+            // "inside" is always Internal. With no fluid body, openings give Internal and
+            // otherwise ExternalAuto. With a fluid body, it is ExternalBox only when more than one
             // body is kept and that body encloses the others.
-            r.Type = where == "inside" ? FlowType.ExternalAuto
-                : r.Fluid == null ? (r.Openings ? FlowType.ExternalAuto : FlowType.Internal)
-                : kept.Count > 1 && Steps.Encloser(kept) == r.Fluid ? FlowType.ExternalBox : FlowType.ExternalAuto;
+            r.Type = where == "inside" ? FlowType.Internal
+                : r.Fluid == null ? (r.Openings ? FlowType.Internal : FlowType.ExternalAuto)
+                : kept.Count > 1 && Steps.Encloser(kept) == r.Fluid ? FlowType.ExternalBox : FlowType.Internal;
             // Defaults and Apply take only the document, so the new study is made active first.
             // All three steps are one undo step.
             s.Tx("new study", () => {

@@ -159,6 +159,29 @@ public class AiTests : IDisposable
         Assert.False(Directory.Exists(AiFolder) && Directory.GetDirectories(AiFolder).Except(before).Any());
     });
 
+    [Fact]
+    public void AiStudyGoSetsThePlanUpAsItsStudyAndStopsAtTheSignUpCard() => OnScreen(async (shell, opened) =>
+    {
+        SoloPlan.TestFree = false;                 // this test's own call: a plan with the AI
+        Ui.TestScript = new Queue<string>(new[] { "yes" });                 // AI study's consent
+        try
+        {
+            await shell.OpenExampleAsync("duct");
+            Click(All(shell).OfType<RibbonButton>().Single(b => b.AccessibleName == "AI study"));
+            var w = Assert.Single(opened, f => f.Text == "Calsavel CFD: AI study");
+            All(w).OfType<TextBox>().Single(t => t.AccessibleName == "What you want to study").Text = "air through the duct at 3 m/s";
+            Click(All(w).OfType<Button>().Single(b => b.Text == "Send"));
+            var go = All(w).OfType<Button>().Single(b => b.Text == "Go: set up and run");
+            Until(() => go.Enabled);                // the engine stand-in's plan: inside the body "Air"
+            Click(go);
+            Assert.EndsWith("The run was not sent: ERROR The run was not started (see the message).", All(w).OfType<RichTextBox>().Single().Text);
+            Assert.Equal("Calsavel CFD: Welcome to Calsavel CFD", opened.Last().Text);
+            var st = Study.Analyse(shell.Part!.Doc);
+            Assert.Equal(("AI study", FlowType.Internal, true), (Studies.Active(shell.Part.Doc).Name, st.Type, st.Ok));
+        }
+        finally { SoloPlan.TestFree = null; }
+    });
+
     // --- job 20: the CFD Tutor and its finder ---
 
     [Fact]

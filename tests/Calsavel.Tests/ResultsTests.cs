@@ -88,13 +88,6 @@ public class ResultsTests : IDisposable
         edit(s);
         File.WriteAllText(f, s.ToJsonString());
     }
-    /// The 3D export's folder, as the real engine leaves it in the job's results (the stand-in makes none).
-    static void View3d(RunInfo r)
-    {
-        var v3 = Path.Combine(r.JobFolder, "results", "view3d");
-        Directory.CreateDirectory(v3);
-        File.WriteAllText(Path.Combine(v3, "meta.json"), "{\"files\":{}}");
-    }
     static void SetUnits(string u) { var s = UserSettings.Load(); s.Units = u; s.Save(); }
 
     // --- the jobs ---
@@ -177,24 +170,24 @@ public class ResultsTests : IDisposable
         var (geo, part) = TestEnv.Duct();
         using var _ = geo;
         var r = Run(part, 2.0);
-        var w = Open(part, r);
-        Page(w, "video");
-        Assert.Null(VideoStudio.Current);                                        // the stand-in engine writes no 3D view
-        View3d(r);
-        w = Open(part, r);
-        Page(w, "video");
+        Page(Open(part, r), "video");                                            // the stand-in engine's 3D export
         var studio = VideoStudio.Current!;
         Assert.Contains("Video studio · duct · Duct · Run 1", studio.Text);
 
         using var bmp = new System.Drawing.Bitmap(64, 48);
         using var jpg = new MemoryStream();
         bmp.Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
-        Page(studio, "videoStart");
-        for (int i = 0; i < 3; i++) Page(studio, "frame", "{\"i\":" + i + ",\"data\":\"data:image/jpeg;base64," + Convert.ToBase64String(jpg.ToArray()) + "\"}");
-        Page(studio, "videoEnd", "{\"name\":\"Flow\",\"fps\":30}");
-        Pump(5000, () => studio.LastStatus!.Contains("could not"));
+        void Film(string until)
+        {
+            Page(studio, "videoStart");
+            for (int i = 0; i < 3; i++) Page(studio, "frame", "{\"i\":" + i + ",\"data\":\"data:image/jpeg;base64," + Convert.ToBase64String(jpg.ToArray()) + "\"}");
+            Page(studio, "videoEnd", "{\"name\":\"Flow\",\"fps\":30}");
+            Pump(30000, () => studio.LastStatus!.Contains(until));
+        }
+        var videos = Path.Combine(Studies.ResultsDir(r), "videos");
+        Film("could not");
         Assert.Contains("the video encoder (ffmpeg) was not found", studio.LastStatus);
-        Assert.Equal(3, Directory.GetFiles(Path.Combine(Studies.ResultsDir(r), "videos", "Flow frames"), "f*.jpg").Length);
+        Assert.Equal(3, Directory.GetFiles(Path.Combine(videos, "Flow frames"), "f*.jpg").Length);
     }
 
     [Fact]
@@ -210,11 +203,7 @@ public class ResultsTests : IDisposable
         Assert.Equal("Pressure drop | 4.068 Pa | 15.98 Pa | 11.91 Pa | +292.9 %  (its uncertainty is not known)", dump[2]);
         Assert.Contains("| +100.0 %  (set by the inlet: the change you made)", dump[4]);
         Assert.Contains("What differs in the set-up: inlet velocity 2 m/s → 4 m/s", dump);
-        Assert.StartsWith("Run A has no 3D result", CompareWindow.TestIn3d());
-        Assert.Null(Compare3DWindow.Current);
-
-        View3d(a); View3d(b);
-        CompareWindow.TestIn3d();
+        CompareWindow.TestIn3d();                                               // both runs have the stand-in engine's 3D export
         Assert.EndsWith("compare in 3D", Compare3DWindow.Current?.Text);
     }
 

@@ -118,6 +118,19 @@ public class RunTests : IDisposable
     });
 
     [Fact]
+    public void SweepPointsRunAtTheirShareOfTheSetInflow()
+    {
+        var (geo, part) = TestEnv.Duct();                                       // inlet 2 m/s into 20 x 20 mm
+        using var _ = geo;
+        double[] shares = { 0.5, 1.5 };                                         // "50, 150" in the 5 Run dialog's sweep
+        var dirs = shares.Select((v, k) => TestEnv.WriteJob(part, false, ("ab12cd34", k, shares.Length, v, shares))).ToList();
+        Assert.All(dirs, d => Assert.Equal("done", Until(d, x => !x.Live).Status));
+        var drops = dirs.Select(d => JsonNode.Parse(File.ReadAllText(Path.Combine(d, "results", "summary.json")))!["pressure_drop"]!).ToList();
+        Assert.Equal(new[] { 1.0, 3.0 }, drops.Select(p => (double)p["velocity_m_s"]!));
+        Assert.Equal(new[] { 0.4, 1.2 }, drops.Select(p => Math.Round((double)p["flow_m3_s"]! * 1000, 6)));
+    }
+
+    [Fact]
     public void RunWindowShowsProgressStopsARunningJobAndCancelsAQueuedOneBeforeItStarts() => OnOneThread(() =>
     {
         var (geo, part) = TestEnv.Duct();

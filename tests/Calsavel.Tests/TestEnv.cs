@@ -76,8 +76,8 @@ static class TestEnv
         return (geo, part);
     }
 
-    /// What Job.Submit writes once the gate lets a job go: the folder through SoloJob.Write.
-    public static string WriteJob(StepPartModel part, bool meshOnly)
+    /// What Job.Submit writes once the gate lets a job go: the folder through SoloJob.Write (a sweep point with its sweep).
+    public static string WriteJob(StepPartModel part, bool meshOnly, object? sweep = null)
     {
         var doc = part.Doc; var st = Study.Analyse(doc); var sim = Store.ReadSim(doc) ?? new SimSettings();
         var level = SoloMemory.Level(doc);                                      // what 4 Mesh and 5 Run open at
@@ -85,7 +85,7 @@ static class TestEnv
         var dir = Path.Combine(SoloPaths.Jobs, (meshOnly ? "mesh-" : "run-") + Guid.NewGuid().ToString("N").Substring(0, 6));
         int n = Studies.NextRunNumber(doc);
         var runFolder = Studies.RunFolderFor(doc, Studies.Active(doc), n, est.Fineness, est.Quick);
-        SoloJob.Write(doc, est, dir, meshOnly, n, runFolder, null, sim: sim, rw: Steps.AllGoals(st));
+        SoloJob.Write(doc, est, dir, meshOnly, n, runFolder, null, sweep: sweep, sim: sim, rw: Steps.AllGoals(st));
         if (meshOnly) Store.WriteMeshJob(doc, dir, Steps.MeshHash(doc, level), level);
         else Studies.AddRun(doc, new RunInfo { JobFolder = dir, RunFolder = runFolder, Submitted = DateTime.UtcNow.ToString("u"),
             GeometryHash = Steps.Hash(doc), PartHash = Steps.PartHash(doc), Level = est.Fineness, EstCells = est.Cells });

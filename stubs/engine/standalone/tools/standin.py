@@ -157,6 +157,10 @@ def model(job_dir, job):
         U = num(wind.get("speed")) or num(wind.get("speed_m_s"))
     U = U or first(inlets, "speed_m_s") or first(job, "wind_speed", "wind_speed_m_s")
     q_set = first(inlets, "flow_m3_s")
+    sweep = num(job["param"].get("percent")) if isinstance(job.get("param"), dict) else None   # a sweep point: its share of the set inflow
+    if sweep:
+        U, q_set = U and U * sweep, q_set and q_set * sweep
+        m["notes"].append(f"Sweep point: {sweep:.0%} of the set inflow.")
     if U is None and q_set:
         U = q_set / m["a_in"]
     power = sum(num(d.get("power_w")) or 0 for d in dicts(job))
@@ -224,6 +228,14 @@ def patches(m, job):
             out.append({"name": str(b["body"]), "label": str(b.get("name") or b["body"]), "role": "body"})
     return out
 
+def domain(m):
+    """The fluid's box: the part's own inside it; around a part, room round it and a longer wake."""
+    lo, hi, pad = list(m["lo"]), list(m["hi"]), max(m["size"])
+    if not m["internal"]:
+        lo, hi = [x - pad for x in lo], [x + pad for x in hi]
+        (hi if m["sign"] > 0 else lo)[m["axis"]] += 2 * pad * m["sign"]
+    return lo, hi
+
 # ---------------------------------------------------------------- a run or mesh job -------------------
 class Job:
     def __init__(self, job_dir, job):
@@ -267,10 +279,7 @@ class Job:
             self.say(f"mesh: {name}")
             if self.wait(t_stage):
                 return None
-        lo, hi, pad = list(m["lo"]), list(m["hi"]), max(m["size"])
-        if not m["internal"]:                                     # around a part: room round it, a longer wake
-            lo, hi = [x - pad for x in lo], [x + pad for x in hi]
-            (hi if m["sign"] > 0 else lo)[m["axis"]] += 2 * pad * m["sign"]
+        lo, hi = domain(m)
         hh = (math.prod(hi[i] - lo[i] for i in range(3)) / min(first(self.job, "cells") or 20000, 40000)) ** (1 / 3)
         n = [max(2, round((hi[i] - lo[i]) / hh)) for i in range(3)]
         h = [(hi[i] - lo[i]) / n[i] for i in range(3)]
@@ -366,6 +375,9 @@ class Job:
             s["still_air"] = m["still"] or None
             s["headline"] += (" · " if s["headline"] else "") + f"hottest surface {fmt(hot, 'degC')}"
         s["text"] = s["headline"] + ". " + STANDIN
+        lo, hi = domain(m)          # the 3D export's record in its plainest form: the stand-in has no field, so it lists no files
+        write(os.path.join(self.res, "view3d", "meta.json"), {"files": {}, "standin": STANDIN, "internal": m["internal"],
+              "domain_m": {"min": lo, "max": hi}, "patches": patches(m, self.job)})
         write(os.path.join(self.res, "summary.json"), {k: v for k, v in s.items() if v is not None})
         self.say("summary: " + s["headline"])
         self.quality(m, [("Inputs", f"{fmt(m['U'], 'm/s')} · rho {m['rho']:g} · {m['geo_from']}", "ok")])

@@ -33,7 +33,7 @@ public class ResultsTests : IDisposable
     {
         var u = UserSettings.Load(); u.Units = units!; u.ReportFolder = reportFolder!; u.Save();
         SoloRun.KillLive(); SoloRun.CancelWaiting(); SoloRun.Reset();
-        Ui.TestModal = null; Ui.TestModeless = null; Ui.TestToast = null; Ui.TestMenu = null;
+        Ui.TestModal = null; Ui.TestModeless = null; Ui.TestToast = null; Ui.TestMenu = null; SoloEngine.TestStart = null;
         PostWindow.CloseCurrent(); CompareWindow.CloseCurrent();
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         SynchronizationContext.SetSynchronizationContext(context);
@@ -165,7 +165,7 @@ public class ResultsTests : IDisposable
     }
 
     [Fact]
-    public void VideoStudioOpensOnTheRunsViewAndKeepsItsFramesWhenNoEncoderIsThere()
+    public void VideoStudioOpensOnTheRunsViewAndEncodesItsFramesThroughTheInstalledEngine()
     {
         var (geo, part) = TestEnv.Duct();
         using var _ = geo;
@@ -185,9 +185,23 @@ public class ResultsTests : IDisposable
             Pump(30000, () => studio.LastStatus!.Contains(until));
         }
         var videos = Path.Combine(Studies.ResultsDir(r), "videos");
-        Film("could not");
+        Film("could not");                                                      // no engine installed: no encoder
         Assert.Contains("the video encoder (ffmpeg) was not found", studio.LastStatus);
         Assert.Equal(3, Directory.GetFiles(Path.Combine(videos, "Flow frames"), "f*.jpg").Length);
+
+        SoloEngine.TestStart = psi =>                                            // the installer's window: its -NoExit shell ends with its input
+        {
+            psi.UseShellExecute = false; psi.RedirectStandardInput = psi.RedirectStandardOutput = true;
+            using var p = System.Diagnostics.Process.Start(psi)!;
+            p.StandardInput.Close(); p.StandardOutput.ReadToEnd(); p.WaitForExit();
+        };
+        EngineInfo.Repair(null!);                                               // Settings › Install the simulation engine…
+        Assert.True(EngineInfo.Line().installed, EngineInfo.Line().line);
+        Film("Saved");
+        Assert.StartsWith("Saved: Flow.mp4", studio.LastStatus);
+        var probe = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 "
+            + "-show_entries stream=codec_name,nb_read_frames -of csv=p=0 \"" + Path.Combine(videos, "Flow.mp4") + "\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        Assert.Equal("h264,3", probe.StandardOutput.ReadToEnd().Trim());
     }
 
     [Fact]

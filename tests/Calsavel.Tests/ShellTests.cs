@@ -432,6 +432,7 @@ public class ShellTests : IDisposable
         var seen = new List<string>();
         var devEngine = Environment.GetEnvironmentVariable("CALSAVEL_SOLO_DEV_ENGINE");
         Environment.SetEnvironmentVariable("CALSAVEL_SOLO_DEV_ENGINE", null);    // no engine on this PC
+        SoloEngine.TestStart = psi => seen.Add(psi.FileName + " " + Path.GetFileName(psi.Arguments.Split('"')[1]));   // the installer's window, not opened
         try
         {
             foreach (var free in new[] { true, false })
@@ -455,12 +456,12 @@ public class ShellTests : IDisposable
                 SettingsDialog.Show();
                 seen.Add("ai help " + (UserSettings.Load().AiHelp ?? "unset"));
             }
-            Assert.Equal(new[] { "no engine installer here", "tutor False False", "asked before uninstalling", "ai help yes",
+            Assert.Equal(new[] { "powershell.exe install_engine.ps1", "tutor False False", "asked before uninstalling", "ai help yes",
                                  "tutor True True", "asked before uninstalling", "ai help no" }, seen);
         }
         finally
         {
-            SoloPlan.TestFree = null;
+            SoloPlan.TestFree = null; SoloEngine.TestStart = null;
             Environment.SetEnvironmentVariable("CALSAVEL_SOLO_DEV_ENGINE", devEngine);
             for (int i = 0; i < files.Length; i++) if (before[i] != null) File.WriteAllText(files[i], before[i]); else File.Delete(files[i]);
         }

@@ -186,7 +186,7 @@ public sealed partial class BoundaryWindow : PanelForm
         roughVal.TextChanged += (_, _) => RerollType();   // the window's own roughness, entered
         BuildSolidBox(); BuildContact(); faceCards.Visible = false; faceCards.Changed += () => MarkDirty();
         ed.Controls.Add(terrainColl, 0, 4); ed.Controls.Add(terrainEd, 1, 4); ed.SetColumnSpan(terrainEd, 5);
-        fanEd.Changed += () => { if (!building) MarkDirty(); };
+        fanEd.Changed += () => { if (!building && shownDone) MarkDirty(); };   // under Mono the grid commits its empty row as the window first shows: no change of the user's
         ed.Controls.Add(dirL, 0, 5); ed.Controls.Add(dir, 1, 5); ed.Controls.Add(vec, 2, 5);
         ed.Controls.Add(dirAngle, 3, 5);
         var turbEd = new TableLayoutPanel { AutoSize = true, ColumnCount = 5, RowCount = 2, Margin = new Padding(0) };

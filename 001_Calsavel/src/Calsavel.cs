@@ -383,7 +383,7 @@ public sealed class TagDialog : Form
         value = new TextBox { Width = Ui.Px(90) };
         unit = new Label { AutoSize = true };
 
-        var apply = new Button { Text = "Apply", DialogResult = DialogResult.OK, AutoSize = true, MinimumSize = new Size(Ui.Px(80), 0) };
+        var apply = new Button { Text = "Apply", AutoSize = true, MinimumSize = new Size(Ui.Px(80), 0) };
         var remove = new Button { Text = "Remove tag", AutoSize = true, MinimumSize = new Size(Ui.Px(90), 0) };
         var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true, MinimumSize = new Size(Ui.Px(80), 0) };
         // ClearTags also comes with OK, so the caller must check it before using SelectedRole or
@@ -392,20 +392,20 @@ public sealed class TagDialog : Form
 
         AcceptButton = apply;
         CancelButton = cancel;
-        // The Apply button's DialogResult OK is set on the form before Click runs, so setting None
-        // here is what keeps the dialog open after a bad number.
+        // Apply has no DialogResult of its own (under Mono it would close the dialog before Click
+        // runs): the dialog closes with OK once the value is read, and stays open after a bad number.
         apply.Click += (s, e) =>
         {
             RoleInfo r = Roles.All[role.SelectedIndex];
             // Roles without a value report 0, and the dialog still closes with OK.
-            if (!r.HasValue) { Value = 0; return; }
+            if (!r.HasValue) { Value = 0; DialogResult = DialogResult.OK; return; }
             double v;
             // Sync writes the value with the invariant culture, so parsing with it too
             // round-trips: 1.5 shows as "1.5" on every locale.
             if (!double.TryParse(Fmt.Typed(value.Text), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out v))
             { Ui.Notice("note", r.ValueName + " must be a number in " + r.Unit + ".", true, this); DialogResult = DialogResult.None; return; }
-            Value = v;
+            Value = v; DialogResult = DialogResult.OK;
         };
 
         var table = new TableLayoutPanel { ColumnCount = 3, AutoSize = true, Dock = DockStyle.Fill };

@@ -538,7 +538,7 @@ public static class GeometryDialog
         fillAgain.LinkClicked += (s, e) => { rFill.Checked = true; fillClick(); };
 
         var nav = Ui.Buttons(f, out var ok);
-        ok.Text = okText;
+        ok.Text = okText; ok.DialogResult = DialogResult.None;   // the handler closes with OK once every check passes
         if (name == null) Ui.AddNav(nav, f, ok, 1, false);
         stack.Controls.Add(nav);
         f.Controls.Add(stack);
@@ -546,8 +546,8 @@ public static class GeometryDialog
         Result res = null;
         ok.Click += (s, e) =>
         {
-            // Setting DialogResult to None keeps the window open after a refusal, so the engineer
-            // can correct the choice.
+            // OK has no DialogResult of its own (under Mono it would close the window before this
+            // runs): a refusal returns with the window open, so the engineer can correct the choice.
             if (mIn != null && !mIn.Checked && !mOut.Checked && !mHt.Checked) { Ui.Refuse("What do you want to model?", SoloChoice.KindRefusal(), f); f.DialogResult = DialogResult.None; return; }
             if (!rAuto.Checked && !rOwn.Checked && !rFill.Checked) { Ui.Refuse("Where is the fluid?", SoloChoice.InWindowRefusal(), f); f.DialogResult = DialogResult.None; return; }
             // Choosing the fill before it exists closes the window to build it, the same as the
@@ -607,6 +607,7 @@ public static class GeometryDialog
             if (remade) { res.Type = spec.Still ? FlowType.Internal : FlowType.ExternalBox; res.Air = spec; res.AirBody = air.Body; res.AirRebuild = air.Changed(spec); }
             // A removed air box is saved as Excluded, overwriting the role assigned above.
             if (air != null && fill && air.Body != null && air.Remove) { res.AirRemove = air.Body; res.Roles[air.Body] = BodyRole.Excluded; }
+            f.DialogResult = DialogResult.OK;
         };
         if (TestSnap != null)
         {

@@ -43,7 +43,7 @@ public sealed class MeshWindow : PanelForm
     readonly Button generate = new() { Text = "Generate mesh", AutoSize = true }, meshRun = new() { Text = "Mesh and run", AutoSize = true },
         cancel = new() { Text = "Cancel", AutoSize = true }, back = new() { Text = "Back", AutoSize = true },
         next = new() { Text = "Next", AutoSize = true }, inspect = new() { Text = "Inspect mesh", AutoSize = true };
-    readonly FlowLayoutPanel named = new() { AutoSize = true };
+    readonly FlowLayoutPanel named = new() { AutoSize = true, WrapContents = false };   // one row: a wrapped row is not counted in the window's size under Mono
     readonly System.Windows.Forms.Timer timer = new() { Interval = 1000 };
 
     public static MeshWindow Open(PartDocument doc, Host host)
@@ -72,6 +72,7 @@ public sealed class MeshWindow : PanelForm
         foreach (var m in Job.Marks)
         {
             var b = new Button { Text = m.Level, AutoSize = true };
+            if (SoloFreeCells.Segment(study, sim, m.Level) is { } full) b.Text += "\n" + full;   // Free: "Full version: about N cells"
             b.Click += (_, _) => SoloSetLevel(m.Level);
             named.Controls.Add(b);
         }
@@ -100,7 +101,9 @@ public sealed class MeshWindow : PanelForm
         inspect.Click += (_, _) => { var why = host.Inspect?.Invoke(folder); if (why != null) stageText.Text = why; };
         back.Click += (_, _) => { host.Keep?.Invoke(level); host.Back?.Invoke(); };
         next.Click += (_, _) => { host.Keep?.Invoke(level); host.Next?.Invoke(); };
-        flow.Controls.AddRange(new Control[] { new Label { Text = "Mesh fineness", AutoSize = true }, named, slider, levelText, rounded, more, onPart, stageText, buttons });
+        flow.Controls.AddRange(new Control[] { new Label { Text = "Mesh fineness", AutoSize = true }, named });
+        if (SoloPlan.IsFree) SoloFreeCells.AddNote(flow, SoloFreeCells.LevelLine, SoloFreeCells.LevelWhy, 420, "Free mesh levels: Why?");
+        flow.Controls.AddRange(new Control[] { slider, levelText, rounded, more, onPart, stageText, buttons });
         Controls.Add(flow);
         timer.Tick += (_, _) => Follow();
         timer.Start();

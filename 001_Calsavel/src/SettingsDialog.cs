@@ -273,15 +273,17 @@ namespace Calsavel
                 engRow.Controls.Add(bl, 1, 1);
                 SoloStack.Below(f, engRow, twoRight);
                 f.Controls.Add(engRow);
+                ok.DialogResult = DialogResult.None;   // under Mono a DialogResult closes the dialog before the check below
                 ok.Click += (x, y) =>
                 {
-                    // Setting DialogResult back to None keeps the dialog open so the user can fix
+                    // The dialog closes with OK only once the folders pass, so the user can fix
                     // the folder. Paths are trimmed, and an empty path fails Directory.Exists. The
                     // reports folder is checked only once the results folder passes.
                     if (other.Checked && !Directory.Exists(path.Text.Trim()))
                     { Ui.Notice("note", "Choose an existing folder (Browse…), or keep the results in Calsavel's own folder.", true, f); f.DialogResult = DialogResult.None; }
                     else if (rother.Checked && !Directory.Exists(rpath.Text.Trim()))
                     { Ui.Notice("note", "Choose an existing folder for reports (Browse…), or keep Downloads.", true, f); f.DialogResult = DialogResult.None; }
+                    else f.DialogResult = DialogResult.OK;
                 };
                 // The handler is copied now, so a later change to OnShown does not reach this
                 // dialog.

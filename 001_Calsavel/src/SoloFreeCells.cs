@@ -225,12 +225,12 @@ public static class SoloFreeCells
 
     // A finer mesh than Free allows: the line that says what it would need.
     public static string FinerLine(string what, long finest)
-        => what + " · " + FullVersion + ": its finer mesh needs about " + SoloCells.About(finest) + " cells, more than the 100,000 of Free.";
+        => what + " · " + FullVersion + ": its finer mesh needs " + SoloCells.About(finest) + " cells, more than the 100,000 of Free.";
     // The same, in one sentence for the "Verify the numbers" note and its dialog.
     public static string FinerWhy(bool three, long finest)
         => (three ? "Verify ×3 runs the study on three meshes: 2.5 times fewer cells than this run, this run's, and 2.5 times more. "
                   : "Check on a finer mesh adds one run with 2.5 times the cells of this run. ")
-           + "The finer mesh would have about " + SoloCells.About(finest) + " cells. On Free every mesh has at most 100,000 cells, so a finer mesh than this run's is in the full version, which has no cell limit.\n\nOn Free, Check the mesh compares this run with one coarser run: it shows how much the cell size still moves the result.";
+           + "The finer mesh would have " + SoloCells.About(finest) + " cells. On Free every mesh has at most 100,000 cells, so a finer mesh than this run's is in the full version, which has no cell limit.\n\nOn Free, Check the mesh compares this run with one coarser run: it shows how much the cell size still moves the result.";
     /// <summary>
     /// The fix button's text; it shows only when a coarser action is given.
     /// </summary>

@@ -33,7 +33,7 @@ public static partial class SoloWindows
         Ui.PendingRow = null;
         switch (step)
         {
-            case 1: OpenGeometry(part, view, owner); break;
+            case 1: if (part.Studies.Count == 0) NewStudy(part, view, owner); else OpenGeometry(part, view, owner); break;   // no study yet: step 1 begins it
             case 2: OpenBoundaries(part, view, owner, row); break;
             case 3: OpenFluid(part, view, owner); break;
             case 4: OpenMesh(part, view, owner); break;

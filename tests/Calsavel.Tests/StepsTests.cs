@@ -32,8 +32,9 @@ public class StepsTests : IDisposable
     static void Pump() { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(10); } }
 
     /// <summary>A STEP opened as the shell opens it, and a new study made in 1 Geometry with
-    /// <paramref name="model"/> ticked and the air box built around the part; later notices answered Later.</summary>
-    static StepPartModel NewStudy(string shape, string model, string? porous = null)
+    /// <paramref name="model"/> ticked and the air box built around the part; later notices answered Later.
+    /// <paramref name="open"/> opens the window another way than the tree's "New study…" row.</summary>
+    static StepPartModel NewStudy(string shape, string model, string? porous = null, Action<StepPartModel>? open = null)
     {
         var part = SoloProject.OpenAsync(TestEnv.Geo(), TestEnv.Step("part", shape)).GetAwaiter().GetResult().Part!;
         Ui.TestModal = f =>
@@ -49,7 +50,7 @@ public class StepsTests : IDisposable
             }
             return Press(f, "Create study");
         };
-        Assert.True(SoloWindows.NewStudy(part, null, null));
+        if (open != null) open(part); else Assert.True(SoloWindows.NewStudy(part, null, null));
         return part;
     }
 
@@ -239,6 +240,63 @@ public class StepsTests : IDisposable
         var again = Reopen(part);
         using var _ = again.Geo;
         Assert.Equal(c.RNow, Assert.Single(HeatSetup.ReadContacts(Store.ReadFlow(again.Doc))).RNow);
+    }
+
+    [Fact]
+    public void Job10_OneGeometryOnAPartWithNoStudyMakesTheStudy()
+    {
+        // the step button, as the bottom panel's "Choose where the fluid is…" opens it
+        var part = NewStudy(TestEnv.BoxWithHole, "Flow around a part", open: p => SoloWindows.OpenStep(1, p, null, null));
+        using var _ = part.Geo;
+        Assert.Equal("Study 1", Assert.Single(part.Studies).Name);
+        Assert.True(SoloChoice.Made(part));
+    }
+
+    [Fact]
+    public void Job10_ARefusedOkLeavesOneGeometryOpenWithWhatWasTyped()
+    {
+        var part = NewStudy(TestEnv.BoxWithHole, "Flow around a part");
+        using var _ = part.Geo;
+        var notes = new List<string>();
+        (bool open, string upstream, string down) seen = default;
+        Ui.TestModal = f =>
+        {
+            if (!Has(f, "Cancel")) { notes.Add(string.Join(" / ", All(f).Select(c => c.Text))); return DialogResult.OK; }
+            var sides = (TableLayoutPanel)All(f).OfType<Label>().First(l => l.Text == "Upstream").Parent;
+            TextBox up = (TextBox)sides.GetControlFromPosition(1, 0), down = (TextBox)sides.GetControlFromPosition(3, 0);
+            using var t = new System.Windows.Forms.Timer { Interval = 300 };
+            t.Tick += (s, e) =>                                   // on screen, as a user types and clicks OK, then looks again
+            {
+                if (down.Text != "1.25") { up.Text = ""; down.Text = "1.25"; Press(f, "OK"); }
+                else { t.Stop(); seen = (f.Visible, up.Text, down.Text); f.DialogResult = DialogResult.Cancel; }
+            };
+            t.Start();
+            return f.ShowDialog();
+        };
+        SoloWindows.OpenGeometry(part, null, null);
+        Assert.Contains("Air box: Upstream: type a number.", Assert.Single(notes));
+        Assert.Equal((true, "", "1.25"), seen);
+    }
+
+    [Fact]
+    public void Job11_AFreshBoundariesWindowAndARowSwitchAskNothingAndChangeNothing()
+    {
+        var part = NewStudy("Part.makeCompound([Part.makeBox(100,50,20), Part.makeBox(40,40,10,Vector(10,5,20))])", "Heat");
+        var before = Sets(part);
+        var asked = new List<string>();
+        Ui.TestModal = f => { asked.Add(string.Join(" / ", All(f).Select(c => c.Text))); return DialogResult.Yes; };   // Keep, were it asked
+        var w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null);
+        Pump();
+        var state = Field<Label>(w, "stateL").Text;
+        w.ShowKey(w.KeyAt(Row(w, "Body 1 ↔ Body 2")));
+        Pump();
+        w.ShowKey(w.KeyAt(Row(w, "Air box · face 1")));
+        Pump();
+        w.Close();
+        Assert.DoesNotContain("not applied", state);
+        Assert.Empty(asked);
+        Assert.Equal(before, Sets(part));
+        part.Geo.Dispose();
     }
 
     // --- the rules the steps rest on ---

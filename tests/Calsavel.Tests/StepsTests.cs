@@ -220,6 +220,23 @@ public class StepsTests : IDisposable
     }
 
     [Fact]
+    public void PorousCardOpensWithEveryBoxOfThePlateInsideTheWindow()
+    {
+        var part = NewStudy("Part.makeCompound([Part.makeBox(100,50,20), Part.makeBox(2,50,40,Vector(150,0,0))])", "Flow around a part", "Body 2");
+        using var _ = part.Geo;
+        var w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null);
+        Pump();
+        w.ShowKey(w.KeyAt(Row(w, "Body 2 · porous")));
+        Field<ComboBox>(w, "porMode").SelectedIndex = Array.IndexOf(PorousLaw.Modes, "plate");
+        Pump();
+        var boxes = All(Field<FlowLayoutPanel>(w, "porBox")).Where(c => c is TextBox or ComboBox && c.Visible).ToList();
+        Assert.Contains(Field<TextBox>(w, "porThick"), boxes);
+        // Mono measured the rows' table without its spanning cells: the window came out 254 wide, the plate cut off
+        foreach (var b in boxes)
+            Assert.True(w.ClientRectangle.Contains(w.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), $"{b.AccessibleName ?? b.Text} lies outside the window {w.ClientSize}");
+    }
+
+    [Fact]
     public void ContactBetweenTouchingSolidsIsSetAsAPadAndReadsBack()
     {
         var part = NewStudy("Part.makeCompound([Part.makeBox(100,50,20), Part.makeBox(40,40,10,Vector(10,5,20))])", "Heat");

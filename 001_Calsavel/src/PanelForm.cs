@@ -19,13 +19,13 @@ namespace Calsavel
         /// </summary>
         private PanelProvider uia;                // answers UI Automation before the base window procedure
 
-        private static readonly bool mono = Type.GetType("Mono.Runtime") != null;
+        internal static readonly bool Mono = Type.GetType("Mono.Runtime") != null;   // also read by PanelNarrow
 
         // Mono sizes an auto-sized form without the widths its docked children prefer (a table
         // docked at the top comes out 1 px wide): on Mono the widest of them is kept here.
         protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
         {
-            if (mono && AutoSize)
+            if (Mono && AutoSize)
             {
                 int docked = 0;
                 foreach (Control c in Controls)

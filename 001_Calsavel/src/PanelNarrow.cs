@@ -369,7 +369,7 @@ public static class PanelNarrow
         states.AddOrUpdate(f, s);
         // Mono's table counts the width of a control spanning n columns only when n - 1 more columns
         // follow it, so the rows' spans counted none: on Mono the rows' table gets those columns.
-        if (Type.GetType("Mono.Runtime") != null && ed() is TableLayoutPanel rows) rows.ColumnCount = 2 * rows.ColumnCount - 1;
+        if (PanelForm.Mono && ed() is TableLayoutPanel rows) rows.ColumnCount = 2 * rows.ColumnCount - 1;
 
         PanelPlace.Fitter(f, () =>
         {
@@ -1191,9 +1191,12 @@ public static class PanelNarrow
         int bar = SystemInformation.GetVerticalScrollBarWidthForDpi(PanelPlace.DpiOf(s.F));
         // Mono's table takes all the width the scroller offers, and the scroller offers at least the
         // table's own width, so it never shrinks: it is held at the rows' width or its content's.
-        s.Caps.TryAdd(ed, (ed.MaximumSize, false));
-        ed.MaximumSize = Size.Empty;
-        ed.MaximumSize = new Size(Math.Max(s.EdW, ed.GetPreferredSize(Size.Empty).Width), 0);
+        if (PanelForm.Mono)
+        {
+            s.Caps.TryAdd(ed, (ed.MaximumSize, false));
+            ed.MaximumSize = Size.Empty;
+            ed.MaximumSize = new Size(Math.Max(s.EdW, ed.GetPreferredSize(Size.Empty).Width), 0);
+        }
         Size size = new(
             s.Fixed > 0 ? s.Fixed : Math.Max(s.EdW, ed.Width) + ed.Margin.Horizontal + bar,
             s.EdMaxH > 0 ? s.EdMaxH : ed.Height + ed.Margin.Vertical);

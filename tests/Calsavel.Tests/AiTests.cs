@@ -169,15 +169,20 @@ public class AiTests : IDisposable
             await shell.OpenExampleAsync("duct");
             Click(All(shell).OfType<RibbonButton>().Single(b => b.AccessibleName == "AI study"));
             var w = Assert.Single(opened, f => f.Text == "Calsavel CFD: AI study");
-            All(w).OfType<TextBox>().Single(t => t.AccessibleName == "What you want to study").Text = "air through the duct at 3 m/s";
-            Click(All(w).OfType<Button>().Single(b => b.Text == "Send"));
             var go = All(w).OfType<Button>().Single(b => b.Text == "Go: set up and run");
-            Until(() => go.Enabled);                // the engine stand-in's plan: inside the body "Air"
+            foreach (var q in new[] { "air through the duct at 3 m/s", "the same at 1.5 m/s" })    // the latest speed counts
+            {
+                All(w).OfType<TextBox>().Single(t => t.AccessibleName == "What you want to study").Text = q;
+                Click(All(w).OfType<Button>().Single(b => b.Text == "Send"));
+                Until(() => go.Enabled);            // the engine stand-in's plan: inside the body "Air"
+            }
             Click(go);
             Assert.EndsWith("The run was not sent: ERROR The run was not started (see the message).", All(w).OfType<RichTextBox>().Single().Text);
             Assert.Equal("Calsavel CFD: Welcome to Calsavel CFD", opened.Last().Text);
             var st = Study.Analyse(shell.Part!.Doc);
             Assert.Equal(("AI study", FlowType.Internal, true), (Studies.Active(shell.Part.Doc).Name, st.Type, st.Ok));
+            Assert.All(st.Ports, p => Assert.Equal(4e-4, p.AreaM2, 9));          // inlet and outlet on the duct's 20 x 20 mm ends
+            Assert.Equal(1.5, st.Inlets.Single().Speed);
         }
         finally { SoloPlan.TestFree = null; }
     });

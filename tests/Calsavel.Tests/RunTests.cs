@@ -118,7 +118,7 @@ public class RunTests : IDisposable
     });
 
     [Fact]
-    public void SweepPointsRunAtTheirShareOfTheSetInflow()
+    public void SweepPointsRunAtTheirShareOfTheSetInflowAndShowSideBySideInTheResults() => OnOneThread(() =>
     {
         var (geo, part) = TestEnv.Duct();                                       // inlet 2 m/s into 20 x 20 mm
         using var _ = geo;
@@ -128,7 +128,12 @@ public class RunTests : IDisposable
         var drops = dirs.Select(d => JsonNode.Parse(File.ReadAllText(Path.Combine(d, "results", "summary.json")))!["pressure_drop"]!).ToList();
         Assert.Equal(new[] { 1.0, 3.0 }, drops.Select(p => (double)p["velocity_m_s"]!));
         Assert.Equal(new[] { 0.4, 1.2 }, drops.Select(p => Math.Round((double)p["flow_m3_s"]! * 1000, 6)));
-    }
+        SoloWindows.OpenPost(part, null, null, dirs[0]);                        // 6 Post-processing on the first point
+        Application.DoEvents();
+        var table = PostWindow.ParamTest().Split('\n');
+        Assert.Equal("Parameter study: Flow rate, 2 of 2 cases finished", table[0]);
+        Assert.Equal(new[] { "50", "150" }, table.Skip(2).Take(2).Select(l => l.Split(' ')[0]));
+    });
 
     [Fact]
     public void RunWindowShowsProgressStopsARunningJobAndCancelsAQueuedOneBeforeItStarts() => OnOneThread(() =>

@@ -375,6 +375,8 @@ class Job:
             s["still_air"] = m["still"] or None
             s["headline"] += (" · " if s["headline"] else "") + f"hottest surface {fmt(hot, 'degC')}"
         s["text"] = s["headline"] + ". " + STANDIN
+        if isinstance(self.job.get("param"), dict):
+            s["param_study"] = param_study(self.dir, self.job["param"], s)
         lo, hi = domain(m)          # the 3D export's record in its plainest form: the stand-in has no field, so it lists no files
         write(os.path.join(self.res, "view3d", "meta.json"), {"files": {}, "standin": STANDIN, "internal": m["internal"],
               "domain_m": {"min": lo, "max": hi}, "patches": patches(m, self.job)})
@@ -393,6 +395,23 @@ class Job:
         write(os.path.join(self.res, "Quality.html"), "<!DOCTYPE html><html><head><meta charset='utf-8'><title>Quality</title></head><body>"
               f"<p>{len(st)} checks on this run: {st.count('ok')} fine" + (f", {st.count('warn')} worth a look" if "warn" in st else "")
               + f".</p><p>{STANDIN}</p>{rows}</body></html>")
+
+def param_study(job_dir, p, mine):
+    """A sweep's cases side by side, as 6 Post-processing reads them: its cases are the job folders beside
+    this one with the same param.id, each with its results once it has finished, otherwise its status."""
+    root, found = os.path.dirname(job_dir), {}
+    for d in os.listdir(root):
+        j = read(os.path.join(root, d, "job.json"))
+        if isinstance(j, dict) and isinstance(j.get("param"), dict) and j["param"].get("id") == p.get("id"):
+            sm = mine if d == os.path.basename(job_dir) else read(os.path.join(root, d, "results", "summary.json"), {})
+            found[j["param"].get("index")] = (d, j.get("status"), sm)
+    cases = []
+    for i, share in enumerate(p.get("percents") or []):
+        d, st, sm = found.get(i, ("", "queued", {}))
+        pd = (sm or {}).get("pressure_drop") or {}
+        cases.append({"value": round(100 * share, 6), "job": d, "status": st or "queued",     # results: dp in Pa, flow in l/s
+                      "results": {k: pd[v] * f for k, v, f in (("dp", "total_Pa", 1), ("flow", "flow_m3_s", 1000)) if num(pd.get(v)) is not None}})
+    return {"name": "Flow rate", "unit": "%", "of": len(cases), "cases": cases}
 
 def run_job(job_dir, cores=1):
     job = read(os.path.join(job_dir, "job.json"))
@@ -616,9 +635,10 @@ def review(req):
 
 def study_plan(req):
     low = texts(req).lower()
+    turns = [texts(t).lower() for t in req.get("conversation") or [] if isinstance(t, dict)][::-1] + [low]   # the latest turn first
     bodies = next((v for d in dicts(req) for k, v in d.items() if k == "bodies" and isinstance(v, list)
                    and v and all(isinstance(b, dict) and "name" in b for b in v)), [])
-    sp, pw = re.search(r"(\d+(?:\.\d+)?)\s*m/s", low), re.search(r"(\d+(?:\.\d+)?)\s*w\b", low)
+    sp, pw = (next((m for t in turns for m in [re.search(pat, t)] if m), None) for pat in (r"(\d+(?:\.\d+)?)\s*m/s", r"(\d+(?:\.\d+)?)\s*w\b"))
     wd = re.search(r"(from\s+)?(?<![a-z])([+-])([xyz])(?![a-z])", low)     # "from -Y" blows along +Y
     typ = "wind" if "wind" in low else "still_air" if (pw and not sp) or "still air" in low else "inside"
     ck, fluid = [], None
@@ -635,11 +655,13 @@ def study_plan(req):
         plan["fluid_body"], fn = fluid.get("name"), fluid.get("name")
         planes = sorted((f for f in fluid.get("faces") or [] if isinstance(f, dict) and isinstance(f.get("normal"), list)),
                         key=lambda f: -(num(f.get("area")) or 0))
-        pair = next(((a, b) for a in planes for b in planes if sum(x * y for x, y in zip(a["normal"], b["normal"])) < -0.9), None)
-        if pair:               # the two largest flat faces that face each other
+        apart = lambda a, b: abs(sum((y - x) * n for x, y, n in zip(a.get("place") or [0] * 3, b.get("place") or [0] * 3, a["normal"])))
+        pair = max(((a, b) for a in planes for b in planes if sum(x * y for x, y in zip(a["normal"], b["normal"])) < -0.9),
+                   key=lambda ab: apart(*ab), default=None)
+        if pair:               # the facing flat faces farthest apart along their normal: the flow runs between them
             plan["boundaries"] = [{"body": fn, "face": pair[0].get("n"), "role": "inlet", "kind": "speed", "value": float(sp.group(1)) if sp else 0},
                                   {"body": fn, "face": pair[1].get("n"), "role": "outlet"}]
-            ck.append({"level": "orange", "text": f"Inlet and outlet are the two largest facing flat faces of “{fn}” (faces {pair[0].get('n')} and {pair[1].get('n')}): check them."})
+            ck.append({"level": "orange", "text": f"Inlet and outlet are the facing flat faces of “{fn}” farthest apart along their normal (faces {pair[0].get('n')} and {pair[1].get('n')}): check them."})
         else:
             ck.append({"level": "red", "text": f"Name the inlet and outlet faces of “{fn}”."})
         ck += [{"level": "red", "text": "Say the inlet's speed in m/s."}] * (not sp)

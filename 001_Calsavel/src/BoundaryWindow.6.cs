@@ -291,6 +291,7 @@ public sealed partial class BoundaryWindow
 
     private void FillContact(BRow r)
     {
+        selLabel.Text = r.Label;
         typeL.Visible = type.Visible = false;
         pickBtn.Visible = allBtn.Visible = false;
         if (r.Kind == "contacts")      // no contact row: a note instead

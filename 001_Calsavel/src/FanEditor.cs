@@ -494,6 +494,7 @@ public sealed class FanEditor : TableLayoutPanel
         // so an edit box's old text is not committed over the new rows by the next read.
         try
         {
+            _ = grid.Handle;   // made here, not as the table first shows: Mono then remakes its new row and current cell, which is no typing of the user's
             if (grid.IsCurrentCellInEditMode) grid.CancelEdit();
             grid.Rows.Clear(); foreach (var r in si) grid.Rows.Add(Fmt.Sig4(QOut(r.q)), Fmt.Sig4(POut(r.p)));
             if (grid.IsCurrentCellInEditMode) { grid.CancelEdit(); grid.CurrentCell = null; }

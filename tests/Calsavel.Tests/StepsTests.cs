@@ -296,23 +296,36 @@ public class StepsTests : IDisposable
     }
 
     [Fact]
-    public void Job11_AFreshBoundariesWindowAndARowSwitchAskNothingAndChangeNothing()
+    public void Job11_AReopenedFanRowAndARowSwitchAskNothingAndChangeNothingWhileATypedPointIsKept()
     {
         var part = NewStudy("Part.makeCompound([Part.makeBox(100,50,20), Part.makeBox(40,40,10,Vector(10,5,20))])", "Heat");
+        var w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null);
+        Pump();
+        w.FanForTest = "0:150;0.015:90;0.03:0";
+        w.SetRow(Row(w, "Air box · face 1"), "Inlet", "fan", 0, null, null);
+        w.Close();
+        part = Reopen(part);                                  // the fan row is filled from what is stored
         var before = Sets(part);
         var asked = new List<string>();
         Ui.TestModal = f => { asked.Add(string.Join(" / ", All(f).Select(c => c.Text))); return DialogResult.Yes; };   // Keep, were it asked
-        var w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null);
+        w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null);
         Pump();
         var state = Field<Label>(w, "stateL").Text;
-        w.ShowKey(w.KeyAt(Row(w, "Body 1 ↔ Body 2")));
-        Pump();
         w.ShowKey(w.KeyAt(Row(w, "Air box · face 1")));
         Pump();
-        w.Close();
+        Assert.Contains("| 3 points,", w.FanState);
+        w.ShowKey(w.KeyAt(Row(w, "Body 1 ↔ Body 2")));
+        Pump();
+        Assert.StartsWith("Body 1 ↔ Body 2", Field<Label>(w, "selLabel").Text);
         Assert.DoesNotContain("not applied", state);
         Assert.Empty(asked);
         Assert.Equal(before, Sets(part));
+        w.ShowKey(w.KeyAt(Row(w, "Air box · face 1")));
+        w.FanType(2, 0, "35");                                // a point typed: Keep is asked, and stores it
+        w.ShowKey(w.KeyAt(Row(w, "Body 1 ↔ Body 2")));
+        w.Close();
+        Assert.Contains("Keep the changes", Assert.Single(asked));
+        Assert.Equal(0.035, Roles.Read(Tagged(part.Doc, Role.Inlet).Single(f => Roles.Read(f)!.Kind == "fan"))!.FanCurve[2].FlowM3S, 9);
         part.Geo.Dispose();
     }
 

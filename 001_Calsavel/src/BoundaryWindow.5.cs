@@ -19,7 +19,7 @@ void FillEditorCore(BRow r)
 		foreach (Control o in new Control[]
 		{
 			typeL, type, kind, valueL, value, unit,
-			terrainL, terrain, dirL, dir, vec,
+			terrainL, terrain, fanL, fanEd, dirL, dir, vec,
 			turbL, turbI, turbU1, turbLen, turbU2, turbReset,
 			tempL, tempBox, tempU, emisBox, emisU,
 			pickBtn, allBtn, splitBtn, mergeBtn, removeBtn

@@ -317,6 +317,7 @@ public class StepsTests : IDisposable
         w.ShowKey(w.KeyAt(Row(w, "Body 1 ↔ Body 2")));
         Pump();
         Assert.StartsWith("Body 1 ↔ Body 2", Field<Label>(w, "selLabel").Text);
+        Assert.False(Field<FanEditor>(w, "fanEd").Visible);                  // the contact card holds no fan curve
         Assert.DoesNotContain("not applied", state);
         Assert.Empty(asked);
         Assert.Equal(before, Sets(part));

@@ -113,8 +113,8 @@ namespace Calsavel
                     name = b.Name, material = mat,
                     volume_l = System.Math.Round(volL, 0),
                     colours = col,
-                    size_cm = new[] { R(rb.MinPoint.X), R(rb.MinPoint.Y), R(rb.MinPoint.Z) },
-                    to_cm = new[] { R(rb.MaxPoint.X), R(rb.MaxPoint.Y), R(rb.MaxPoint.Z) },
+                    size_cm = new[] { System.Math.Round(rb.MinPoint.X, 3), System.Math.Round(rb.MinPoint.Y, 3), System.Math.Round(rb.MinPoint.Z, 3) },
+                    to_cm = new[] { System.Math.Round(rb.MaxPoint.X, 3), System.Math.Round(rb.MaxPoint.Y, 3), System.Math.Round(rb.MaxPoint.Z, 3) },
                     faces_total = total,
                     faces = shown.Select(x => x.O).ToList()
                 });

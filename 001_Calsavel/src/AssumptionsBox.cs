@@ -103,7 +103,7 @@ public sealed class AssumptionsBox : TableLayoutPanel
 			{
 				// Each fill starts folded.
 				list.Visible = false;
-				top.Visible = false;
+				top.Visible = true;
 			}
 			var (text, heavy) = Shown.Line();
 			line.Text = text + (foldable ? " ▸" : "");
@@ -233,7 +233,7 @@ public sealed class AssumptionsBox : TableLayoutPanel
 		// Null flips the list, while true or false forces it open or shut.
 		list.Visible = on ?? !list.Visible;
 		line.Text = Shown.Line().Item1 + (list.Visible ? " ▾" : " ▸");
-		top.Visible = false;
+		top.Visible = !list.Visible;
 	}
 
 	// Caps each label at the control's width; a label that already has a

@@ -195,7 +195,7 @@ public sealed partial class BoundaryWindow : PanelForm
         if (r.Side == "up")
         {
             typeL.Visible = true; typeL.Text = "Inlet:";
-            kind.Visible = true; kind.Items.Clear();
+            kind.Visible = true; kind.Items.Clear(); kindsLoaded = "";
             kind.Items.AddRange(["Wind EN 1991-1-4 (v_b,0)", "Uniform velocity"]);
             kind.SelectedIndex = f.WindKind == "en" ? 0 : 1;
             value.Visible = valueL.Visible = unit.Visible = true;

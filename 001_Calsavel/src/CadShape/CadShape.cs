@@ -253,7 +253,9 @@ namespace Calsavel.CadShape
                              && filters.Contains(SelectionFilterEnum.kPartFacePlanarFilter),
             };
             doc.Part.PickAsync(asked).ContinueWith(
-                x => Done(my, x), System.Threading.Tasks.TaskScheduler.Default);
+                x => Done(my, x), System.Threading.SynchronizationContext.Current != null
+                    ? System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()
+                    : System.Threading.Tasks.TaskScheduler.Default);
         }
 
         private void Done(int my, System.Threading.Tasks.Task<IReadOnlyList<string>> t)

@@ -19,26 +19,27 @@ public static class Cpu
         {
             int len = 0;
             // The first call with no buffer only reports the required byte length.
-            GetLogicalProcessorInformation(IntPtr.Zero, ref len);
+            GetLogicalProcessorInformationEx(0, IntPtr.Zero, ref len);
             IntPtr buffer = Marshal.AllocHGlobal(len);
             try
             {
-                if (GetLogicalProcessorInformation(buffer, ref len))
+                if (GetLogicalProcessorInformationEx(0, buffer, ref len))
                 {
-                    // Entry size is pointer-sized mask, 4-byte relationship (padded to 8 on
-                    // 64-bit), then a 16-byte union: 8+8+16 = 32, or 4+4+16 = 24.
-                    int entrySize = IntPtr.Size == 8 ? 32 : 24;
-                    int totalCores = 0, p = 0, logical = 0;
-                    for (int offset = 0; offset + entrySize <= len; offset += entrySize)
+                    // Each entry holds a 4-byte relationship and its own 4-byte size, then flags,
+                    // efficiency class, and the first group mask at offset 32.
+                    int totalCores = 0, p = 0, logical = 0, topClass = -1;
+                    for (int offset = 0, entrySize = 0; offset + 8 <= len; offset += entrySize)
                     {
-                        int relationship = Marshal.ReadInt32(buffer, offset + IntPtr.Size);
+                        entrySize = Marshal.ReadInt32(buffer, offset + 4);
+                        int relationship = Marshal.ReadInt32(buffer, offset);
                         if (relationship != 0) continue; // RelationProcessorCore
-                        long mask = IntPtr.Size == 8 ? Marshal.ReadInt64(buffer, offset) : Marshal.ReadInt32(buffer, offset);
-                        // Byte at the start of the union; cores where it is 1 are counted as
+                        long mask = IntPtr.Size == 8 ? Marshal.ReadInt64(buffer, offset + 32) : Marshal.ReadInt32(buffer, offset + 32);
+                        // Efficiency class; cores in the highest class are counted as
                         // performance cores.
-                        byte efficiency = Marshal.ReadByte(buffer, offset + IntPtr.Size + 4 + (IntPtr.Size == 8 ? 4 : 0));
+                        byte efficiency = Marshal.ReadByte(buffer, offset + 9);
                         totalCores++;
-                        if (efficiency == 1) p++;
+                        if (efficiency > topClass) { topClass = efficiency; p = 1; }
+                        else if (efficiency == topClass) p++;
                         logical += System.Numerics.BitOperations.PopCount((ulong)mask);
                     }
                     if (totalCores > 0)
@@ -46,8 +47,8 @@ public static class Cpu
                         cores = totalCores;
                         // Never reports fewer threads than the runtime sees.
                         threads = Math.Max(logical, Environment.ProcessorCount);
-                        // A split is kept only when some but not all cores are flagged, e.g. 8 of
-                        // 14 gives 8 + 6; otherwise all cores count as performance.
+                        // A split is kept only when some but not all cores are in the top class,
+                        // e.g. 8 of 14 gives 8 + 6; otherwise all cores count as performance.
                         perfCores = p > 0 && p < totalCores ? p : totalCores;
                         effCores = p > 0 && p < totalCores ? totalCores - p : 0;
                     }
@@ -67,7 +68,7 @@ public static class Cpu
         public ulong TotalPhys, AvailPhys, TotalPage, AvailPage, TotalVirtual, AvailVirtual, AvailExt;
     }
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetLogicalProcessorInformation(IntPtr buffer, ref int length);
+    private static extern bool GetLogicalProcessorInformationEx(int relationship, IntPtr buffer, ref int length);
     [DllImport("kernel32.dll")]
     private static extern bool GlobalMemoryStatusEx(ref MemStatus m);
 

@@ -208,9 +208,9 @@ BOOL GlobalMemoryStatusEx(MEMSTATUS *m)
     return 1;
 }
 
-/* ---- Processor cores: SYSTEM_LOGICAL_PROCESSOR_INFORMATION, RelationProcessorCore entries
- * only (32 bytes each on 64-bit: mask, relationship + padding, 16-byte union whose first byte
- * is Flags = 1 when the core runs more than one logical processor), from sysfs. ---- */
+/* ---- Processor cores: SYSTEM_LOGICAL_PROCESSOR_INFORMATION_EX, RelationProcessorCore entries
+ * only (48 bytes each: relationship 0, size, Flags = 1 when the core runs more than one logical
+ * processor, efficiency class 0, group count 1 at 30 and the group's mask at 32), from sysfs. ---- */
 static int read_int(const char *path, int *v)
 {
     FILE *f = fopen(path, "r");
@@ -218,7 +218,7 @@ static int read_int(const char *path, int *v)
     if (f) fclose(f);
     return ok;
 }
-BOOL GetLogicalProcessorInformation(void *buffer, unsigned *length)
+BOOL GetLogicalProcessorInformationEx(int relationship, void *buffer, unsigned *length)
 {
     uint64_t mask[64];
     int pkg[64], core[64], n = 0;
@@ -233,14 +233,18 @@ BOOL GetLogicalProcessorInformation(void *buffer, unsigned *length)
         if (i == n) { pkg[n] = p; core[n] = c; mask[n++] = 0; }
         mask[i] |= 1ULL << cpu;
     }
-    unsigned need = (unsigned)n * 32;
+    unsigned need = (unsigned)n * 48;
     if (!length || !n) { errno = ERROR_NOT_SUPPORTED; return 0; }
     if (!buffer || *length < need) { *length = need; errno = ERROR_INSUFFICIENT_BUFFER; return 0; }
     memset(buffer, 0, need);
     for (int i = 0; i < n; i++) {
-        unsigned char *e = (unsigned char *)buffer + i * 32;
-        memcpy(e, &mask[i], 8);                         /* relationship 0: RelationProcessorCore */
-        e[16] = __builtin_popcountll(mask[i]) > 1;
+        unsigned char *e = (unsigned char *)buffer + i * 48;
+        uint32_t size = 48;                              /* relationship 0: RelationProcessorCore */
+        uint16_t groups = 1;
+        memcpy(e + 4, &size, 4);
+        e[8] = __builtin_popcountll(mask[i]) > 1;
+        memcpy(e + 30, &groups, 2);
+        memcpy(e + 32, &mask[i], 8);
     }
     *length = need;
     return 1;

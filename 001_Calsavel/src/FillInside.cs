@@ -69,11 +69,11 @@ internal static class FillInside
             // rethrows the task's own exception rather than an AggregateException, so the catch
             // below sees the real message.
             var r = doc.Part.FillAsync(ids).GetAwaiter().GetResult();
-            outcome.Ok = r.Ok;
+            outcome.Ok = r.Ok && r.BodyId != null;
             outcome.Text = r.Text;
             // A level sent by the server wins; otherwise it is green for success and red for
             // failure.
-            outcome.Level = r.Level ?? (r.Ok ? "green" : "red");
+            outcome.Level = r.Level ?? (outcome.Ok ? "green" : "red");
             if (!r.Ok || r.BodyId == null)   // a failed fill, or one without a body, is a refusal
                 return outcome;
             // This must come before BodyById so the lookup finds the new body, not an earlier
@@ -500,7 +500,15 @@ internal static class FillInside
                 Log.Write("fill suggest: " + ex.Message);
             }
             // The server's note on what to check first, shown before any fill.
-            var checkFirst = FillInside.CurvedText(doc, found);
+            var checkFirst = "";
+            try
+            {
+                checkFirst = FillInside.CurvedText(doc, found);
+            }
+            catch (Exception ex)
+            {
+                Log.Write("fill check first: " + ex.Message);
+            }
             if (checkFirst != "")
             {
                 result.Visible = true;

@@ -520,7 +520,7 @@ public static class GeometryDialog
         SyncSoloFill();
         // HeatAgain carries the tick across exactly one reopen. It is cleared whether or not it
         // was used.
-        if (HeatAgain && mHt != null && mHt.Visible) mHt.Checked = true;
+        if (HeatAgain && mHt != null) f.Shown += (s, e) => { if (mHt.Visible) mHt.Checked = true; };
         HeatAgain = false;
 
         Action fillClick = () =>

@@ -685,6 +685,11 @@ public static class PanelNarrow
             s.LastNarrow = s.Narrow;
         }
 
+        if (key != s.LastKey)
+        {
+            s.LastNarrow = false;
+        }
+
         s.LastKey = key;
         s.Fresh = !f.IsDisposed;
         s.FitSize = f.Size;
@@ -821,9 +826,14 @@ public static class PanelNarrow
         {
             if (!two.tall || !OnWork(view, tree, window, work, size, margin))
             {
-                cramped = false;
-                need = WholeView(view, window, work, margin);
-                where = $"no room right of the view's centre and two columns {size.Width}x{size.Height} not on the working area: one column over the view";
+                Size whole = WholeView(view, window, work, margin);
+                // With no room at all, the rows stay in two columns.
+                if (whole.Width >= 1 && whole.Height >= 1)
+                {
+                    cramped = false;
+                    need = whole;
+                    where = $"no room right of the view's centre and two columns {size.Width}x{size.Height} not on the working area: one column over the view";
+                }
             }
         }
 

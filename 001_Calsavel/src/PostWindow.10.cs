@@ -44,7 +44,7 @@ public sealed partial class PostWindow : Form
             // For a run that is not transient the chip is unchecked and gets an empty tooltip.
             if ((string)cb.Text == "Flow in time video")
             {
-                cb.Visible = false;
+                cb.Visible = isTransientRun;
                 if (!isTransientRun) cb.Checked = false;
                 tip.SetToolTip(cb, isTransientRun
                     ? "The flow on the plane along the part at each saved time, with the time and the passes in the corner."

@@ -87,7 +87,9 @@ public sealed partial class PostWindow : Form
     // The timer tick calls Fill3d again, so the previous timer is stopped and disposed first.
     // Without this, each retry would add another timer.
     wait3d?.Stop(); wait3d?.Dispose(); wait3d = null;
+    var old3d = tv.Controls.Cast<Control>().ToList();
     tv.Controls.Clear();
+    foreach (var c in old3d) c.Dispose();
     Studies.CollectView3d(r);            // a finished run sheet may hold the export the copy is missing
     var dirs = new[] { Path.Combine(ResDir, "view3d"), Path.Combine(r.JobFolder ?? "", "results", "view3d") };
     string ready = dirs.FirstOrDefault(d => Studies.View3dState(d).complete);

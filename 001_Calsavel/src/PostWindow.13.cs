@@ -104,7 +104,7 @@ public sealed partial class PostWindow : Form
                 // throws, the folder stays unmarked and is tried again on the next poll.
                 Disk.WriteAllText(Path.Combine(d, "copied.txt"), dst);
             }
-            catch (Exception ex) { Log.Write("post-processing copy: " + ex.Message); }
+            catch (Exception ex) { seen.Remove(d); Log.Write("post-processing copy: " + ex.Message); }
         }
 
         if (makingDir != null)

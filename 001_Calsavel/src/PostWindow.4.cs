@@ -291,13 +291,12 @@ public sealed partial class PostWindow : WfForm
         if (F == null || flow == null) return L;
         L.Add($"Drag {Ls(Dot(F, flow))} · lift {Ls(Dot(F, up))} · side force {Ls(Dot(F, side))}");
         L.Add("Force in the part's axes (x, y, z) " + V3(F, Num) + " " + Units.Unit(Q.Force, us));
-        var c = SolidsCentre();
-        // Both moments are moved from the run's reference centre to the current centre of gravity.
+        var c = MomentPoint(out var at);
+        // Both moments are moved from the run's reference centre to the chosen moment point.
         // A missing moment or centre drops both moment lines.
         var mpInStudy = Mm != null && cog != null ? Shift(Mm, cog, c, F) : null;
         if (mpInStudy != null)
         {
-            MomentPoint(out var at);
             L.Add($"Moments {at}: pitch {MomentText(Dot(mpInStudy, side), us)} · " +
                 $"yaw {MomentText(Dot(mpInStudy, up), us)} · roll {MomentText(Dot(mpInStudy, flow), us)}");
             L.Add("Moment in the part's axes (x, y, z) " + V3(mpInStudy, Tnm) + " " + (us ? "lbf·ft" : "N·m"));
@@ -320,7 +319,7 @@ public sealed partial class PostWindow : WfForm
     }
 
     /// <summary>"Whole part", each group and the rest of the part: the force (Fx, Fy, Fz) and the moment
-    /// (Mx, My, Mz) of each, with each group's torque about the whole part's centre of gravity, and the
+    /// (Mx, My, Mz) of each, with each group's torque about the moment point, and the
     /// same values in the flow frame (pitch, yaw and roll) so the sizing numbers read next to them; the
     /// moment point, so the numbers feed a structural study. N and N·m, or lbf / lbf·ft.</summary>
     private string ForceValuesText()
@@ -344,7 +343,7 @@ public sealed partial class PostWindow : WfForm
         rows.Add(("Whole part" + (runSummary.TryGetProperty("jets", out _) ? " (with its openings' reaction)" : ""),
                   Vec3(whole, "F_N"), Vec3(whole, "M_Nm")));
         var (flow, up, side) = Frame(runSummary);
-        var c = SolidsCentre();
+        var c = at;
         var sb = new System.Text.StringBuilder();
         sb.Append($"Forces and moments of {SoloForceCopy.RunName(run?.Label)}, in the part's axes; moments {point}\n");
         // The columns are tab-separated, so the table pastes into spreadsheet columns.

@@ -340,7 +340,7 @@ namespace Calsavel
                         // Assumptions are refilled from Quality.json, or from a default element
                         // when the file is absent. Errors are ignored so that Reztify and the row
                         // refresh still run.
-                        try { if (ResDir != null) FillAssumptions(File.Exists(Path.Combine(ResDir, "Quality.json")) ? JsonDocument.Parse(File.ReadAllText(Path.Combine(ResDir, "Quality.json"))).RootElement : default, runs.Count > 0 ? runs[0] : null); } catch { }
+                        try { if (ResDir != null) FillAssumptions(File.Exists(Path.Combine(ResDir, "Quality.json")) ? JsonDocument.Parse(File.ReadAllText(Path.Combine(ResDir, "Quality.json"))).RootElement : default, r); } catch { }
                         Chip(); SoloChecksRow(soloCks, aiRev.Visible); },
                         dir: r?.JobFolder != null ? Path.Combine(r.JobFolder, "results") : null, pkey: AiReview.LooseKey(aiMark()));
                 }

@@ -144,10 +144,11 @@ public static class RunText
     {
         liquid &= internalFlow; // an outside build has no pressure DROP, whatever the fluid: nowhere for the bar to legally appear
         if (string.IsNullOrEmpty(t)) return t;
-        // These three passes undo any earlier US display first. "US at US (metric)" and "US
+        // These passes undo any earlier US display first. "US at US (metric)" and "US
         // (metric)" collapse to the bracketed metric text, then bare US values go back to metric,
         // so converting an already converted headline never stacks brackets.
         t = Regex.Replace(t, Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s+at\s+" + Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[3].Value);
+        t = Regex.Replace(t, Num + @"(?:\s(?:and|to)\s|\s?–\s?)" + Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[3].Value);
         t = Regex.Replace(t, Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[2].Value);
         t = Regex.Replace(t, Num + @"\s?(inH₂O|CFM|°F|ft/s|mph|psf)(?!\s*\()", m => {
             if (Parse(m.Groups[1].Value) is not { } v) return m.Value;
@@ -175,12 +176,13 @@ public static class RunText
             t = Regex.Replace(t, Num + @" mm\b", m => Parse(m.Groups[1].Value) is { } mmEng ? Fmt.SigN(mmEng / 25.4, 2) + " in" : m.Value);
         }
         // a range of two values sharing one unit is converted as a pair, with the metric pair kept in brackets
-        t = Regex.Replace(t, Num + @"(\s(?:and|to)\s|\s?–\s?)" + Num + @"\s?(m/s|Pa|l/s)(?![\w/²³])", m => {
+        t = Regex.Replace(t, Num + @"(\s(?:and|to)\s|\s?–\s?)" + Num + @"\s?(m/s|Pa|l/s|°C|℃)(?![\w/²³])", m => {
             if (Parse(m.Groups[1].Value) is not { } a || Parse(m.Groups[3].Value) is not { } b) return m.Value;
-            (double k, string u) = m.Groups[4].Value switch { "m/s" => internalFlow ? (3.280839895, "ft/s") : (2.236936292, "mph"),
+            (double k, string u) = m.Groups[4].Value switch { "°C" or "℃" => (1.8, "°F"), "m/s" => internalFlow ? (3.280839895, "ft/s") : (2.236936292, "mph"),
                                     "Pa" => liquid ? (0.00014503774389728312, "psi") : internalFlow ? (0.004014630920928231, "inH₂O") : (0.02088543, "psf"),
                                     _ => liquid ? (15.85032, "US gpm") : (2.118880003, "CFM") };
-            return $"{Fmt.Sig4(a*k)}{m.Groups[2].Value}{Fmt.Sig4(b*k)} {u} ({m.Groups[1].Value}{m.Groups[2].Value}{m.Groups[3].Value}\u0001{m.Groups[4].Value})";
+            double o = u == "°F" ? 32 : 0;
+            return $"{Fmt.Sig4(a*k+o)}{m.Groups[2].Value}{Fmt.Sig4(b*k+o)} {u} ({m.Groups[1].Value}{m.Groups[2].Value}{m.Groups[3].Value}\u0001{m.Groups[4].Value})";
         });
         //a single value gets its US unit first and the metric value in brackets; one already in brackets is joined with a comma
         t = Regex.Replace(t, Num + @"\s?(m/s|Pa|l/s|°C|℃|m³/h)(?![\w/²³])", m => {

@@ -234,11 +234,11 @@ internal static partial class SelfTest
             {
                 // A pass needs a "done" status and the token file gone afterwards. An item with no
                 // folder has neither, so it fails.
-                bool foot = (string?)item["status"]?["status"] == "done"
+                bool foot = (string?)(item["status"] as System.Text.Json.Nodes.JsonObject)?["status"] == "done"
                             && item["sidecar_after"] is System.Text.Json.Nodes.JsonValue sb
                             && !(bool)sb;
                 check("report " + (string?)item["dir"] + " ends done, its licence token removed",
-                    foot, (string?)item["status"]?["note"] ?? (string?)item["problem"]);
+                    foot, (string?)(item["status"] as System.Text.Json.Nodes.JsonObject)?["note"] ?? (string?)item["problem"]);
             }
         }
         finally { SoloRun.Hold = held; }

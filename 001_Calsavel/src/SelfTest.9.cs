@@ -137,7 +137,7 @@ internal static partial class SelfTest
             string other_pin = probe.Split('.')[0];
             // Only faces with no boundary of their own are candidates, so the move never
             // overwrites another boundary.
-            string move_to = np.Faces(other_pin).Select(f => f.Id).Where(x => !np.HasAttributes(x, "Calsavel")).OrderBy(x => x, StringComparer.Ordinal).FirstOrDefault();
+            string move_to = np.Faces(other_pin).Select(f => f.Id).Where(x => x != probe && !np.HasAttributes(x, "Calsavel")).OrderBy(x => x, StringComparer.Ordinal).FirstOrDefault();
             if (move_to != null)
             {
                 np.SetAttributes(move_to, "Calsavel", before, beforeT);
@@ -231,7 +231,7 @@ internal static partial class SelfTest
             T(f);
             // Controls with empty text are left out.
             b["texts"] = new JsonArray(texts.Where(x => x.Length > 0).Select(x => (JsonNode)x).ToArray());
-            if (step == "empty") { Drive.FindButton(f, "OK").PerformClick(); b["result"] = f.DialogResult.ToString(); return DialogResult.OK; }
+            if (step == "empty") { Drive.FindButton(f, "OK").PerformClick(); b["result"] = f.DialogResult.ToString(); texts.Clear(); T(f); b["after"] = new JsonArray(texts.Where(x => x.Length > 0).Select(x => (JsonNode)x).ToArray()); return DialogResult.OK; }
             b["picture_ticked"] = f.Controls.Find("ch", true)[0] is CheckBox cb && cb.Checked;
             b["guest_names_gone"] = texts.Any(x => x.Contains("Your name", StringComparison.OrdinalIgnoreCase) || x.Contains("Your email", StringComparison.OrdinalIgnoreCase) || x == "check:False");
             b["email_requested"] = texts.Contains("Reply to me by email.");
@@ -268,7 +268,7 @@ internal static partial class SelfTest
             s["outbox_files"] = new JsonArray((Directory.Exists(Suggest.Outbox) ? Directory.GetFiles(Suggest.Outbox, "*.json") : new string[0]).Select(p => (JsonNode)p).ToArray());
             string asked = boxes.Count > 0 ? boxes[0]["after"]?.ToJsonString() ?? "" : "";
             Check("Send with nothing typed says what is missing (the box stays open)", asked.Contains("Type your suggestion first.") && (string)boxes[0]["result"] == "None", asked);
-            Check("the picture is not ticked by itself (parts can be confidential)", boxes.All(b => (bool?)b["picture_ticked"] == false), null);
+            Check("the picture is not ticked by itself (parts can be confidential)", boxes.All(b => (bool?)b["picture_ticked"] != true), null);
             Check("no other program is named in the box", boxes.All(b => !b["texts"].ToJsonString().Contains("Inven" + "tor")), boxes.ToJsonString());
             string said = Ui.TestLog.LastOrDefault() ?? "";
             s["said"] = said;

@@ -172,6 +172,7 @@ namespace Calsavel
                 col.Controls.Add(new Label { Text = "Display and notices", AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Margin = new Padding(0, Ui.Px(10), 0, Ui.Px(2)) });
                 col.Controls.Add(notif);
                 col.Controls.Add(bcol);
+                col.Controls.Add(asave);
                 // Reports and checks start on only for an explicit "yes". The Tutor starts on
                 // unless it is "no", so an unset value counts as on.
                 CheckBox yReports = new CheckBox { Text = "Write reports with AI", AutoSize = true, Checked = s.AiReports == "yes" };
@@ -214,6 +215,7 @@ namespace Calsavel
                 // /select opens Explorer with the new zip highlighted.
                 support.Click += (x, y) => { try { var z = EngineInfo.SupportBundle(Job.LastJobFolder()); SoloLaunch.Start("explorer.exe", "/select,\"" + z + "\""); } catch (Exception xe) { Ui.Notice("note", "The support bundle could not be made: " + xe.Message, true, f); } };
                 engBtnRow.Controls.Add(engRepair);
+                engBtnRow.Controls.Add(support);
                 // Uninstall from here: the installer's own script runs in a PowerShell window that waits until
                 // the program has closed.
                 string unPath = Uninstaller();

@@ -258,6 +258,7 @@ public sealed class TutorWindow : PanelForm
 
     void Ask()
     {
+        if (Answering) return;
         string q = question.Text.Trim();
         if (q.Length == 0) { status.Text = "Type your question first."; return; }
         // No message here: the constructor already disabled Ask and said why.
@@ -303,7 +304,7 @@ public sealed class TutorWindow : PanelForm
             {
                 // A step may be a bare string, an object with "text", or anything else, which is
                 // shown as its raw JSON.
-                string text = st.ValueKind == JsonValueKind.String ? st.GetString()! : st.TryGetProperty("text", out var t) ? t.GetString()! : st.ToString();
+                string text = st.ValueKind == JsonValueKind.String ? st.GetString()! : st.ValueKind == JsonValueKind.Object && st.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : st.ToString();
                 answer.Controls.Add(new Label
                 {
                     AutoSize = true, MaximumSize = new Size(Ui.Px(460), 0), UseMnemonic = false,

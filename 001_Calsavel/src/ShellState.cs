@@ -129,7 +129,8 @@ public sealed class ShellState
         List<TreeRow> rows = tree.Build(doc);
         var study = Study.Analyse(doc);
         (Dictionary<string, (string Role, string Colour)> colours, List<(string Hex, string Text)> key)
-            = Looks(tree.BoundaryRows, study);
+            = UserSettings.Load().BoundaryColours ? Looks(tree.BoundaryRows, study)
+                : (new Dictionary<string, (string Role, string Colour)>(), new List<(string Hex, string Text)>());
         return new ShellState
         {
             Veils = VeilFaces(tree.BoundaryRows, study),

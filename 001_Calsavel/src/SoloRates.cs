@@ -328,15 +328,15 @@ public static class SoloRates {
             double perIter2 = e.Minutes / (e.Iterations * SlowPc);
             double low = perIter2 * Math.Min(e.Iterations, FewestIts);
             double high = perIter2 * Math.Min(e.Iterations, MostIts) * SlowPc;
-            string wide = LikelyFromRecord(st.Type) || high <= low ? ""
+            string wide = (st != null && LikelyFromRecord(st.Type)) || high <= low ? ""
                 : $" · could be {Fmt.About(cases * (low + 1))} to {Fmt.About(cases * (high + 1))}{(cases > 1 ? $" for the {cases} cases" : "")}: when the flow settles ({FewestIts}–{MostIts} iterations in our examples) and how fast this PC is";
-            return $"likely = about {Fmt.F(lThis, "N0")} iterations ({(LikelyFromRecord(st.Type) ? "where this PC's last runs of this kind stopped" : "the middle of our examples: no run of this kind on this PC so far")}) at " +
+            return $"likely = about {Fmt.F(lThis, "N0")} iterations ({(st != null && LikelyFromRecord(st.Type) ? "where this PC's last runs of this kind stopped" : "the middle of our examples: no run of this kind on this PC so far")}) at " +
                    "the speed we measured on these cores; this PC's own after its first run" + wide;
         }
         // Undoes the Margin and LikelyFactor that Apply put on the unmeasured figures, giving the
         // iteration count behind the likely minutes.
         int l = (int)Math.Round(e.Iterations * (e.LikelyMinutes / e.Minutes) * (measured ? Margin / LikelyFactor(KindOf(st, sim)) : 1));
-        return $"likely = about {Fmt.F(l, "N0")} iterations ({(LikelyFromRecord(st.Type) ? "where this PC's last runs of this kind stopped" : "the usual stop: no run of this kind on this PC so far")}) at " +
+        return $"likely = about {Fmt.F(l, "N0")} iterations ({(st != null && LikelyFromRecord(st.Type) ? "where this PC's last runs of this kind stopped" : "the usual stop: no run of this kind on this PC so far")}) at " +
                $"{(rates != null && rates.Runs > 0 ? $"this PC's measured speed ({rates.Runs} run{(rates.Runs == 1 ? "" : "s")})" : "the typical speed of the runs we measured")}";
     }
 

@@ -306,7 +306,7 @@ public static class SoloRun
             // 2 points to guard.json, anything else to runner.log.
             if (!File.Exists(Path.Combine(dir, "response.json"))) WriteAnswer(dir, new JsonObject { ["status"] = "failed", ["error"] = exit switch { 2 => "The measurement was refused before it started: see " + Path.Combine(dir, "guard.json"), _ => "The measurement did not run on this PC (its process ended" + (exit is int v ? $" with code {v}" : "") + "): see " + Path.Combine(dir, "runner.log") } });
         }
-        if (LiveMeasure != null) return;
+        if (LiveMeasure != null || closing) return;
         // One measurement at a time. While a run is live, only requests for which
         // MeasureNeedsNoSolver gives text are taken. An unreadable request gives null and waits
         // for the run to end.
@@ -386,7 +386,7 @@ public static class SoloRun
                 });
         }
         // At most AiAtOnce requests run together. Math.Max keeps the count at zero or more.
-        foreach (var d in AiWaiting().Take(Math.Max(0, AiAtOnce - LiveAi.Count)))
+        foreach (var d in AiWaiting().Take(closing ? 0 : Math.Max(0, AiAtOnce - LiveAi.Count)))
         {
             // "taken" is written before any check, so a request refused below is answered once and
             // not retried.
@@ -570,7 +570,7 @@ public static class SoloRun
         }
         // A report starts only when no run and no measurement is live. A still-running report has
         // already returned above.
-        if (Live != null || LiveMeasure != null) return;
+        if (Live != null || LiveMeasure != null || closing) return;
         var next = ReportsWaiting().FirstOrDefault();
         // With no report waiting, FirstOrDefault gives the default tuple, whose Job is null.
         if (next.Job == null) return;

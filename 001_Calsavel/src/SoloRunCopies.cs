@@ -151,13 +151,13 @@ namespace Calsavel
         /// <summary>
         /// The same check asks about the same pair of files again and again, re-reading both files'
         /// JSON each: so the answer is kept, keyed by both paths with their modified times, which
-        /// covers each change to either file.
+        /// covers each change to either file, and by what else the check depends on.
         /// </summary>
-        static bool Cached(string a, string b, Func<bool> check)
+        static bool Cached(string a, string b, Func<bool> check, string extra = null)
         {
             // With no second file, its part of the key is 0. A rewrite of either file changes its
             // ticks and so misses the cache.
-            string key = a + "|" + File.GetLastWriteTimeUtc(a).Ticks + "|" + b + "|" + (b == null ? 0 : File.GetLastWriteTimeUtc(b).Ticks);
+            string key = a + "|" + File.GetLastWriteTimeUtc(a).Ticks + "|" + b + "|" + (b == null ? 0 : File.GetLastWriteTimeUtc(b).Ticks) + "|" + extra;
             // The check runs outside the lock, so two threads may compute the same key at once.
             // Both store the same answer.
             lock (same) if (same.TryGetValue(key, out bool v)) return v;
@@ -216,7 +216,7 @@ namespace Calsavel
                     return a == null || b == null || Math.Abs((a.Value - b.Value).TotalSeconds) <= 120;
                 }
                 catch { return true; } // unreadable: pairing is not proven otherwise, and the old rule stands
-            });
+            }, (r.JobFolder ?? "") + "|" + r.Submitted);
         }
 
         static bool ThisJob(string job, string copy)

@@ -86,45 +86,51 @@ namespace Calsavel
             if (f.results.Count + f.jobs.Count > 0) Log.Write("delete study: removed " + string.Join(", ", f.results.Concat(f.jobs)));
         }
 
+        // the part, view and owner the run window's callbacks act on: those of the latest call
+        static IPartModel runWindowPart;
+        static IPartView runWindowView;
+        static IWin32Window runWindowOwner;
+
         public static RunWindow OpenRunStatus(IPartModel part, IPartView view, IWin32Window owner)
         {
             Bind(part, view, owner);
-            // The window is made once, and its callbacks keep the part, view and owner of that
-            // first call; later calls only bind and show it.
+            runWindowPart = part; runWindowView = view; runWindowOwner = owner;
+            // The window is made once, and its callbacks act on the part, view and owner of the
+            // latest call; later calls only bind and show it.
             if (runWindow == null)
             {
                 runWindow = new RunWindow(null, "Calsavel.Solo")
                 {
-                    OpenResults = () => OpenResults(part, view, owner),
+                    OpenResults = () => OpenResults(runWindowPart, runWindowView, runWindowOwner),
                     Back = () => { runWindow.Hide(); },
-                    OpenResultsNow = () => OpenResults(part, view, owner),
-                    OpenRun = () => OpenStep(5, part, view, owner),
-                    SwitchToTransient = f => SwitchToTransient(part, view, owner, f),
-                    SaveAndPost = f => OpenPost(part, view, owner, f),
-                    Discard = f => DiscardRun(part, view, owner, f),
-                    RunLonger = f => RunLonger(part, view, owner, f),
+                    OpenResultsNow = () => OpenResults(runWindowPart, runWindowView, runWindowOwner),
+                    OpenRun = () => OpenStep(5, runWindowPart, runWindowView, runWindowOwner),
+                    SwitchToTransient = f => SwitchToTransient(runWindowPart, runWindowView, runWindowOwner, f),
+                    SaveAndPost = f => OpenPost(runWindowPart, runWindowView, runWindowOwner, f),
+                    Discard = f => DiscardRun(runWindowPart, runWindowView, runWindowOwner, f),
+                    RunLonger = f => RunLonger(runWindowPart, runWindowView, runWindowOwner, f),
                     ShowMeshOnPart = f =>
                     {
-                        var doc = Bind(part, view, owner);
+                        var doc = Bind(runWindowPart, runWindowView, runWindowOwner);
                         var ri = Studies.Runs(doc, null).FirstOrDefault(x => string.Equals(x.JobFolder, f, StringComparison.OrdinalIgnoreCase));
                         // When no run record names the folder, the folder passed in is shown as it
                         // is.
-                        meshShown = ShowRunInViewer(part, view, ri?.JobFolder ?? f, "mesh");
+                        meshShown = ShowRunInViewer(runWindowPart, runWindowView, ri?.JobFolder ?? f, "mesh");
                         return meshShown ? null : "The mesh could not be shown in the 3D view.";
                     },
                     HideMeshOnPart = () =>
                     {
-                        if (meshShown) ShowRunInViewer(part, view, null, "result");  // back to the set-up
+                        if (meshShown) ShowRunInViewer(runWindowPart, runWindowView, null, "result");  // back to the set-up
                         meshShown = false;
                     },
                     MeshShown = () => meshShown,
                     // the Inspect mesh window, with the study's up axis
                     InspectMesh = f =>
                     {
-                        if (f != null) MeshViewerWindow.Open(f, Study.Analyse(Bind(part, view, owner)).UpAxis);
+                        if (f != null) MeshViewerWindow.Open(f, Study.Analyse(Bind(runWindowPart, runWindowView, runWindowOwner)).UpAxis);
                     },
                     // Cancel meshing outside its own window: the same as its Cancel button
-                    CancelMeshing = f => CancelMeshJob(part, f, view, owner, true),
+                    CancelMeshing = f => CancelMeshJob(runWindowPart, f, runWindowView, runWindowOwner, true),
                     AnyLive = () => runLive
                 };
             }

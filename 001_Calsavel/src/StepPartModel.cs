@@ -259,8 +259,8 @@ public sealed class StepPartModel : IPartModel
             .ConfigureAwait(false).GetAwaiter().GetResult();
         lock (sync)
             foreach (var kv in r["points"] as JsonObject ?? new JsonObject())
-                points[kv.Key] = Box3.Vec(kv.Value);
-        // A stored null counts as no point and throws, just like a face missing from the reply.
+                if (Box3.Vec(kv.Value) is { } pt) points[kv.Key] = pt;
+        // A face the server gave no point for throws, just like a face missing from the reply.
         return points.TryGetValue(faceId!, out var p) && p is not null ? p
             : throw new GeoProblem("no_point", $"We could not find a point on face {faceId}.");
     }

@@ -1384,10 +1384,12 @@ public static class StudyIO
                     };
                 bj["absorptivity"] = tb.Absorb;
             }
-            // an excluded body that is not refined says so
+            // an excluded body says so, with its refine levels when it is refined
             if (Study.RoleOf(doc.BodyOf(b.Id)) == BodyRole.Excluded)
-                if (tb is null || !tb.Refine)
-                bj["role"] = "excluded";
+            {
+                if (tb is null) bj["role"] = "excluded";
+                else ExcludedRole(bj, tb);
+            }
             bodies.Add(bj);
         }
         request["bodies"] = bodies;

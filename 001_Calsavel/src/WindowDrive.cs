@@ -859,9 +859,9 @@ namespace Calsavel
                 // Only the first inlet is changed.
                 var inlet = (study["boundaries"] as JsonArray ?? new JsonArray()).FirstOrDefault(b => Str(b["role"]) == "inlet")
                     ?? throw new DriveFailed("The study has no inlet to change.");
-                // Any fluid body other than "fill" is resolved on the air box.
-                var on = Str(study["fluid_body"], "fill") == "fill" ? "fill" : "airbox";
-                var faces = drive.Faces(inlet["faces"] as JsonArray ?? new JsonArray(), on);
+                // The faces are resolved on the same target the route's boundaries used.
+                var (on, body) = Target(study);
+                var faces = drive.Faces(inlet["faces"] as JsonArray ?? new JsonArray(), on, body);
                 var w = (BoundaryWindow)SoloWindows.OpenBoundaries(part, null, null, null, faces[0]);
                 Drive.Open(w);
                 Drive.RaiseShown(w);
@@ -891,6 +891,13 @@ namespace Calsavel
         public static List<string> FacesOf(StepPartModel part, JsonObject study, JsonArray selectors, string on)
             => new WindowDrive(part, study).Faces(selectors, on);
 
+        // The target and body Run's route resolves the boundaries' faces on.
+        private static (string On, string Body) Target(JsonObject study)
+        {
+            if (Str(study["flow_type"], "internal") != "around") return (Str(study["fluid_body"], "fill") == "fill" ? "fill" : "airbox", null);
+            return study["air_box"] == null && Str(study["fluid_body"]) is string own && own != "fill" ? ("body", own) : ("airbox", null);
+        }
+
         /// <summary>
         /// Sets again, through the boundary window, every boundary of which some face has lost its role,
         /// and names the roles it set.
@@ -902,11 +909,11 @@ namespace Calsavel
             var probe = new WindowDrive(part, study);
             var again = new JsonArray();
             var roles = new List<string>();
-            var on = Str(study["fluid_body"], "fill") == "fill" ? "fill" : "airbox";
+            var (on, body) = Target(study);
             foreach (var b in study["boundaries"] as JsonArray ?? new JsonArray())
             {
                 // A boundary is set again whole as soon as one of its faces has no role.
-                if (probe.Faces(b["faces"] as JsonArray ?? new JsonArray(), on).Any(f => Roles.Read(part.Doc.FaceById(f)) == null))
+                if (probe.Faces(b["faces"] as JsonArray ?? new JsonArray(), on, body).Any(f => Roles.Read(part.Doc.FaceById(f)) == null))
                 {
                     again.Add(b.DeepClone());
                     roles.Add(Str(b["role"], "?"));
@@ -926,7 +933,7 @@ namespace Calsavel
                 // problems of its own.
                 if (again.Count > 0)
                 {
-                    drive.Boundaries(on);
+                    drive.Boundaries(on, body);
                     drive.Mark("2 Boundaries: set again " + string.Join(", ", roles));
                 }
             }

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// The set-up file for Calsavel CFD: unpacks the installer files carried
@@ -186,6 +187,8 @@ internal static class Program
         // "C:\Program Files\Calsavel" is wrapped in quotes. An empty argument becomes "" so it is
         // not lost.
         if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
-        return "\"" + a.Replace("\"", "\\\"") + "\"";
+        string s = Regex.Replace(a, @"(\\*)""", "$1$1\\\"");
+        s = Regex.Replace(s, @"(\\+)\z", "$1$1");
+        return "\"" + s + "\"";
     }
 }

@@ -251,6 +251,9 @@ public class AiTests : IDisposable
         var part = await StepPartModel.OpenAsync(geo, path);
         const string fluid = "Duct", solid = "Heater";
         Assert.Equal(new[] { fluid, solid }, Study.Bodies(part.Doc).Select(b => b.Name));
+        // the part as the AI is told it: the heater's corners in cm, as their keys say
+        var heater = JsonSerializer.SerializeToElement(AiStudy.Describe(part.Doc)).GetProperty("bodies")[1];
+        Assert.Equal("[20,0,0] [21,1,1]", heater.GetProperty("size_cm") + " " + heater.GetProperty("to_cm"));
         List<string> Problems(string json) => AiStudy.Problems(part.Doc, JsonDocument.Parse(json).RootElement);
 
         Assert.Equal(new[] { "The plan has no study type yet." }, Problems("{\"type\":\"around\",\"wind_speed\":-1}"));

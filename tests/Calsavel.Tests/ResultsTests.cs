@@ -270,6 +270,9 @@ public class ResultsTests : IDisposable
             s["forces"] = JsonNode.Parse("{\"part\":{\"drag_N\":12.5,\"Cd\":0.9,\"F_N\":[12.5,0,0],\"Aref_m2\":0.01}}"); });
         Assert.Equal(("Drag 12.5 N (Cd 0.9 · A 0.01 m²)", "12.5 N"), Shown("si") is var f1 ? (f1.head, f1.tiles["Drag"]) : default);
         Assert.Equal(("Drag 2.81 lbf (Cd 0.9 · A 0.108 ft²)", "0.9"), Shown("us") is var f2 ? (f2.head, f2.tiles["Cd"]) : default);
+        // a range converts both ends, and converting it again gives the same text
+        Assert.Equal("68 – 86 °F (20 – 30 °C)", RunText.InUnits("20 – 30 °C", true, true));
+        Assert.Equal("6.562 – 13.12 ft/s (2 – 4 m/s)", RunText.InUnits(RunText.InUnits("2 – 4 m/s", true, true), true, true));
     }
 
     [Fact]

@@ -408,6 +408,8 @@ public class ShellTests : IDisposable
                 var other = All(f).OfType<RadioButton>().Single(r => r.Text == "another folder:" && Texts(r.Parent.Parent).Contains("Run results"));
                 other.Checked = true;
                 other.Parent.Controls.OfType<TextBox>().Single().Text = folder;
+                All(f).OfType<CheckBox>().Single(c => c.Text == "Save the part before a mesh or a run without asking").Checked = true;
+                Assert.Contains("Support bundle…", Texts(f));
                 return Press(f, "OK");
             };
             Click(All(shell).OfType<RibbonButton>().First(b => b.Text == "Settings"));
@@ -416,7 +418,7 @@ public class ShellTests : IDisposable
             Assert.Contains("Units:", shown[0]);
             Assert.Contains("Licence", shown[1]);
             var s = UserSettings.Load();
-            Assert.Equal(("si", 1, folder), (s.Units, s.Cores, s.ResultsFolder));
+            Assert.Equal(("si", 1, folder, true), (s.Units, s.Cores, s.ResultsFolder, s.AlwaysSaveFirst));
         }
         finally { if (before != null) File.WriteAllText(file, before); else File.Delete(file); }
     });

@@ -54,6 +54,10 @@ public class SetupTests
         Assert.True(rc == 0, output);
         Assert.True(File.Exists(Path.Combine(target, "Calsavel.exe")), output);
         Assert.Contains("Calsavel CFD is installed.", output);
+        // a folder named with its closing separator reaches the script whole
+        string slashed = Path.Combine(TempDir(), "Calsavel CFD");
+        (rc, output) = Run(Exe, "\"" + slashed + "\\\\\"");
+        Assert.True(rc == 0 && File.Exists(Path.Combine(slashed, "Calsavel.exe")), output);
     }
 
     [Fact] // --show-finish FILE: the window shows; its Start click (dry run) is logged; Main gives 0

@@ -9,10 +9,10 @@ using Calsavel.CadShape;
 
 namespace Calsavel
 {
-    // AI study (issue #28): set the flow up by talking to the AI. The conversation itself —
+    // AI study: set the flow up by talking to the AI. The conversation itself —
     //   the window, the memory, the API call, the consent page, the JSON plan, the "checking
-    //   yourself" turns, the "what does this word mean" questions — is SoloAi's (project law 5:
-    //   reused when called for the second time, not copied). This file only knows about this
+    //   yourself" turns, the "what does this word mean" questions — is SoloAi's (reused when
+    //   called for the second time, not copied). This file only knows about this
     //   program: what a part's description is, what a plan applies to, which questions the
     //   program can answer about itself, and the consent of AI study.
     public static class AiStudy
@@ -102,7 +102,7 @@ namespace Calsavel
                 BodyTag bt = Store.ReadBody(b);
                 string mat = null;
                 try { mat = string.IsNullOrEmpty(bt?.Material) ? Materials.InventorName(b) : bt.Material; } catch { }
-                // ---- issue #38: the volume, the colours ----------------------------------------
+                // ---- the volume, the colours ----------------------------------------------------
                 double volL = 0;
                 // For example, 0.002 m³ gives 2 l. Rounding to whole litres shows bodies under 0.5
                 // l as 0.
@@ -180,7 +180,7 @@ namespace Calsavel
             if (type == "inside" && B(p, "heat") && Edition.Heat && A(p, "bodies").Any(x => S(x, "role") == "porous")
                 && A(p, "bodies").Any(x => S(x, "role") == "solid" && N(x, "power_w") > 0))
                 pr.Add("A porous body cannot be combined with solid bodies that make heat in one study: give the heat to a face, or leave the porous body out.");
-            // issue #32 phase 3: a porous body is wanted only in a flow inside a part, and needs its own data
+            // A porous body is wanted only in a flow inside a part, and needs its own data
             foreach (JsonElement por in A(p, "bodies").Where(x => S(x, "role") == "porous"))
             {
                 if (type != "inside") pr.Add($"\"{S(por, "name")}\" is porous: a porous body is set up through AI study in a flow inside a part only.");
@@ -409,7 +409,7 @@ namespace Calsavel
             catch { return new List<SurfaceBody>(); }
         }
 
-        // ---- the run meter (#34): what the plan applies to, in the really used units -----------
+        // ---- the run meter: what the plan applies to, in the really used units -----------
         // one line per number/setting the plan applies to, in the units the run will really use
         public static List<string> Values(PartDocument doc, JsonElement p)
         {

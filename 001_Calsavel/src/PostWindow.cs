@@ -338,7 +338,7 @@ namespace Calsavel
                 {
                     AiReview.Ask(doc, aiRev, () => {
                         // Assumptions are refilled from Quality.json, or from a default element
-                        // when the file is absent. Errors are ignored so that Reztify and the row
+                        // when the file is absent. Errors are ignored so that Chip and the row
                         // refresh still run.
                         try { if (ResDir != null) FillAssumptions(File.Exists(Path.Combine(ResDir, "Quality.json")) ? JsonDocument.Parse(File.ReadAllText(Path.Combine(ResDir, "Quality.json"))).RootElement : default, r); } catch { }
                         Chip(); SoloChecksRow(soloCks, aiRev.Visible); },

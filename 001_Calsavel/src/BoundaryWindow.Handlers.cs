@@ -2,7 +2,7 @@ using Calsavel.CadShape;
 
 namespace Calsavel;
 
-/// <summary>The members the constructor (BoundaryWindow.3.cs) wires its controls to: the
+/// <summary>The members the constructor (BoundaryWindow.Constructor.cs) wires its controls to: the
 /// browse pane's fade, the panel fit's type visits, and the row buttons' changes.</summary>
 public sealed partial class BoundaryWindow : PanelForm
 {

@@ -257,7 +257,7 @@ public sealed partial class PostWindow : Form
     }
 
     /// <summary>Where a report goes; when the project has no copy of the run it refuses and says what to do
-    /// instead, rather than writing into another Calsavel's home (#210).</summary>
+    /// instead, rather than writing into another Calsavel's home.</summary>
     private string? SoloReportDir(string id)
     {
         var root = SoloReports.Base(doc, run, out var why);
@@ -291,7 +291,7 @@ public sealed partial class PostWindow : Form
     }
 
     /// <summary>The done note's "from run ..." reads, over a run that is not the project's, that it is not
-    /// what the project shows (#209).</summary>
+    /// what the project shows.</summary>
     internal void RunFrameTip(Label? note)
     {
         try

@@ -73,7 +73,7 @@ public static class BoundaryColours
             if (t.Role != Role.Inlet && t.Role != Role.Outlet) continue;
             if (r.Faces == null || r.Faces.Count == 0) continue;
             if (!heat.TryGetValue(t.Role, out var kinds)) heat[t.Role] = kinds = new();
-            var cond = Cdv(t);
+            var cond = ConditionKey(t);
             // Rows with the same condition share one slot, so they get the same colour.
             if (kinds.Any(x => x.cond == cond)) continue;
             kinds.Add((cond, t.Kind ?? "", t.Value));
@@ -108,7 +108,7 @@ public static class BoundaryColours
             else if (Ramp.TryGetValue(t.Role, out var run) && heat.TryGetValue(t.Role, out var kinds2))
             {
                 int span = kinds2.Count;
-                int at = kinds2.FindIndex(x => x.cond == Cdv(t));
+                int at = kinds2.FindIndex(x => x.cond == ConditionKey(t));
                 // A single condition sits mid-ramp, at index 2 of 6. Math.Round rounds halves to
                 // even: 3 conditions give 1*5/2 = 2.5, so index 2.
                 int stop = span == 1 ? run.Length / 2 - 1
@@ -122,7 +122,7 @@ public static class BoundaryColours
             else
             {
                 // This key rounds the value to nine decimal places, so family roles tell apart
-                // values that Cdv would merge.
+                // values that ConditionKey would merge.
                 string cond = $"{t.Kind}|{Math.Round(t.Value, 9).ToString("R", CultureInfo.InvariantCulture)}|{t.Terrain}|{t.Dir}";
                 if (!patchExtent.TryGetValue(t.Role, out var ex)) patchExtent[t.Role] = ex = new();
                 int at = ex.IndexOf(cond);
@@ -193,5 +193,5 @@ public static class BoundaryColours
     /// Condition identity rounds the value to three significant digits, so 1.2345 and 1.23 match,
     /// and 12345 becomes 12300.
     /// </summary>
-    internal static string Cdv(Roles.Tag t) => $"{t.Kind}|{double.Parse(t.Value.ToString("G3", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture)}|{t.Terrain}|{t.Dir}";
+    internal static string ConditionKey(Roles.Tag t) => $"{t.Kind}|{double.Parse(t.Value.ToString("G3", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture)}|{t.Terrain}|{t.Dir}";
 }

@@ -362,11 +362,11 @@ public static class FluidDialog
                         Text = "Next, in 2 Boundaries: what makes the heat (a body's power, a heater face) and where it goes (the outlets, faces to the room air, a breeze or a liquid, a face held at a temperature). This panel then lists them." });
                 else
                 {
-                    ov.Controls.Add(cfl("Heat comes in"));
+                    ov.Controls.Add(CaptionLabel("Heat comes in"));
                     foreach (var line in ovm.In) ov.Controls.Add(HeatLine(line));
                     if (ovm.In.Count == 0) ov.Controls.Add(new Label { Text = "· nothing yet", AutoSize = true, ForeColor = Card.Grey });
                     ov.Controls.Add(AddLink("+ Add a heat source ›"));
-                    ov.Controls.Add(cfl("Heat can leave"));
+                    ov.Controls.Add(CaptionLabel("Heat can leave"));
                     foreach (var line in ovm.Out)
                     {
                         var c = HeatLine(line);
@@ -547,5 +547,5 @@ public static class FluidDialog
     }
 
     // Small caption: bold left-aligned label for the overview's heads
-    internal static Label cfl(string t) => new() { Text = t, AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Padding = new Padding(0, Ui.Px(4), 0, 0) };
+    internal static Label CaptionLabel(string t) => new() { Text = t, AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Padding = new Padding(0, Ui.Px(4), 0, 0) };
 }

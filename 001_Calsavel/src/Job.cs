@@ -152,9 +152,9 @@ namespace Calsavel
         {
             var s = st.Inlets.Where(p => p.TempC.HasValue).ToList();
             if (s.Count == 0) return null;
-            // Weighted by cfz, roughly volume flow. Example: 0.01 m² at 2 m/s and 20 °C with 0.02
+            // Weighted by InletWeight, roughly volume flow. Example: 0.01 m² at 2 m/s and 20 °C with 0.02
             // m² at 1 m/s and 40 °C give equal weights, so 30 °C.
-            return s.Sum(p => p.TempC.Value * cfz(p)) / s.Sum(cfz);
+            return s.Sum(p => p.TempC.Value * InletWeight(p)) / s.Sum(InletWeight);
         }
         public static void FluidFromInlets(PartDocument doc)
         {
@@ -905,6 +905,6 @@ namespace Calsavel
         /// Area is floored at 1e-9 m² and speed at 1e-3 m/s, so an inlet at rest still counts a
         /// little and the weight sum in InletTemp is never zero.
         /// </summary>
-        internal static double cfz(Study.Port p) => Math.Max(1e-12, Math.Max(p.AreaM2, 1e-9) * Math.Max(Math.Abs(p.Speed), 1e-3));
+        internal static double InletWeight(Study.Port p) => Math.Max(1e-12, Math.Max(p.AreaM2, 1e-9) * Math.Max(Math.Abs(p.Speed), 1e-3));
     }
 }

@@ -418,13 +418,13 @@ internal static partial class SelfTest
 
     /// <summary>
     /// F reads a non-public instance field by name and throws DriveFailed when the field is
-    /// missing, null or of another type; FV returns null in those cases.
+    /// missing, null or of another type; FieldValue returns null in those cases.
     /// </summary>
     static T F<T>(object o, string name) where T : class
         => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o) as T
            ?? throw new DriveFailed("AI study window: no field " + name);
 
-    static object FV(object o, string name)
+    static object FieldValue(object o, string name)
         => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
 
     /// <summary>Ticks the run queue (it answers the AI's requests too) and pumps this thread until

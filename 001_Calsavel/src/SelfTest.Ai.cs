@@ -111,15 +111,15 @@ internal static partial class SelfTest
                     // only its own text and cost.
                     int at = log.TextLength; double c0 = SpendTotal();
                     Drive.Type(input, lines[t]); Drive.Click(send);
-                    WaitFor(() => !(bool)FV(win, "busy"), 300, "the AI study's answer");
+                    WaitFor(() => !(bool)FieldValue(win, "busy"), 300, "the AI study's answer");
                     done.Add(new JsonObject
                     {
                         ["sent"] = lines[t],
                         ["shown"] = log.Text[at..],
                         ["status"] = status.Text,
-                        ["ready"] = (bool)FV(win, "ready"),
+                        ["ready"] = (bool)FieldValue(win, "ready"),
                         ["go_enabled"] = go.Enabled,
-                        ["plan"] = FV(win, "plan") is JsonElement pe ? JsonNode.Parse(pe.GetRawText()) : null,
+                        ["plan"] = FieldValue(win, "plan") is JsonElement pe ? JsonNode.Parse(pe.GetRawText()) : null,
                         ["cost_usd"] = Math.Round(SpendTotal() - c0, 6)
                     });
                 }
@@ -136,8 +136,8 @@ internal static partial class SelfTest
                     else
                     {
                         Drive.Click(go);
-                        WaitFor(() => !(bool)FV(win, "busy"), 600, "Go (set up and start)");
-                        string? job = FV(win, "jobFolder") as string;
+                        WaitFor(() => !(bool)FieldValue(win, "busy"), 600, "Go (set up and start)");
+                        string? job = FieldValue(win, "jobFolder") as string;
                         var gres = new JsonObject { ["shown"] = log.Text[at..], ["status"] = status.Text, ["job_folder"] = job };
                         rec["go"] = gres;
                         if (job != null)
@@ -167,7 +167,7 @@ internal static partial class SelfTest
                         {
                             // WaitFor takes seconds, so "run_minutes" of 2 allows 120 seconds for
                             // the run to report.
-                            WaitFor(() => (bool)FV(win, "reported"), 60 * (double)(JsonNode)min!, "the run");
+                            WaitFor(() => (bool)FieldValue(win, "reported"), 60 * (double)(JsonNode)min!, "the run");
                             gres["run_status"] = RunState.Read(job).Status;
                             int after = log.TextLength;
                             // Only log text written after the run is searched, so an earlier "Your

@@ -274,7 +274,7 @@ static partial class SelfTest
 
         // The Ideas dialog: opening with none kept asks nothing; Generate asks once and the answer is kept with
         // the run (video ideas.json); the next opening lists the kept ideas with no second request.
-        string With(string rest) => cct(true);
+        string With(string rest) => IdeasRequest(true);
         if (spec["ideas"] is JsonValue ideaCheck && (bool)ideaCheck)
         {
             var idea = new JsonObject();
@@ -298,7 +298,7 @@ static partial class SelfTest
             mark = said.Count;
             var t0 = System.Diagnostics.Stopwatch.StartNew();
             Drive.Steps.Add("studio: Generate ideas for a script");
-            Send("ideas", cct(false));
+            Send("ideas", IdeasRequest(false));
             string? req = HaveReqs().Except(had).FirstOrDefault();
             idea["request_dir"] = req;
             if (req != null && File.Exists(Path.Combine(req, "request.json")))
@@ -338,7 +338,7 @@ static partial class SelfTest
             Send("ideas", With(",\"keptOnly\":true"));
             JsonNode? reopen = Said(said, "calsavel.storyIdeas(", mark);
             int mark2 = said.Count;
-            Send("ideas", cct(false));
+            Send("ideas", IdeasRequest(false));
             JsonNode? again = Said(said, "calsavel.storyIdeas(", mark2);
             idea["c"] = new JsonObject
             {

@@ -19,7 +19,7 @@ static partial class SelfTest
 {
     /// <summary>The ideas request body as JSON text: its facts with the fields they
     /// cover, and <c>keptOnly</c> set only when asked for.</summary>
-    internal static string cct(bool keptOnly = false)
+    internal static string IdeasRequest(bool keptOnly = false)
     {
         var named = new JsonObject();
         named["type"] = "ideas";

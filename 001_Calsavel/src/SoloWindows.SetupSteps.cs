@@ -22,11 +22,11 @@ namespace Calsavel
             // on its own, and in that case the repair search never runs.
             var drawn = Steps.PartIssues(bodies.Except(study.Excluded).ToList(), study.Type);
             // one line of the check: its text, and whether it stops the study
-            static CheckItem car(string text, bool problem) => new CheckItem(text, "", "", problem);
+            static CheckItem CheckLine(string text, bool problem) => new CheckItem(text, "", "", problem);
             string note = "The part is in " + UnitName(doc.Part.FileUnit) +
                 "; Calsavel converts it, so the results are right whatever the part's units.";
             if (drawn.Count > 0)
-                return new CheckReport(false, drawn.Select(i => car(i, true)).ToList(), note, null);
+                return new CheckReport(false, drawn.Select(i => CheckLine(i, true)).ToList(), note, null);
             List<Repairs.Finding> found;
             // If the repair search throws, the error is logged and treated as no findings, so the
             // report still passes.
@@ -34,8 +34,8 @@ namespace Calsavel
             catch (Exception ex) { Log.Write("part check: " + ex.Message); found = new List<Repairs.Finding>(); }
             // Distinct keeps a face named by several findings to one highlight entry.
             var lit = found.SelectMany(fd => fd.Faces).Select(f => f.Id).Distinct().ToList();
-            var items = found.Select(fd => car(fd.Message, false)).Concat(
-                doc.Part.Notices.Select(n => car(n.Text, false))).ToList();
+            var items = found.Select(fd => CheckLine(fd.Message, false)).Concat(
+                doc.Part.Notices.Select(n => CheckLine(n.Text, false))).ToList();
             // The toggle exists only when there are faces to light and a view to light them in;
             // otherwise the report carries null.
             Func<bool, bool> enable = lit.Count > 0 && view != null ? on =>

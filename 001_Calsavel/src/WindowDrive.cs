@@ -1010,7 +1010,7 @@ namespace Calsavel
                 // The slider's readout is the first Label after it among its parent's controls.
                 // Its text before " · " is the reading passed to Slide.
                 var label = siblings.Skip(siblings.IndexOf(slider) + 1).OfType<Label>().First();
-                Drive.Slide(slider, () => cip(label.Text), SoloRunName.Level(fineness));
+                Drive.Slide(slider, () => BeforeSeparator(label.Text), SoloRunName.Level(fineness));
             }
             Seen.Add($"[{Drive.Title(w)}, {fineness}] {string.Join(" | ", Drive.Texts(w))}");
             var transient = study["run"]?["transient"] is JsonValue tv && tv.TryGetValue(out bool isTransient) && isTransient;
@@ -1035,7 +1035,7 @@ namespace Calsavel
         }
 
         // The part of a line before its " · ".
-        internal static string cip(string s)
+        internal static string BeforeSeparator(string s)
         {
             // "1.2 M cells · Fine" gives "1.2 M cells". Null gives "", and text without " · " is
             // returned whole.

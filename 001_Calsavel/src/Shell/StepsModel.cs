@@ -100,7 +100,7 @@ namespace Calsavel.Shell
             }
             else if (!Confirmed(part, studyId, "geometry"))
             {
-                clr(s[0], "sug", "open Geometry and say where the fluid is (then OK)");
+                SetStepState(s[0], "sug", "open Geometry and say where the fluid is (then OK)");
                 // The warnings are listed already, but the step stays a suggestion until it is
                 // confirmed.
                 s[0].Missing.AddRange(warnings);
@@ -115,15 +115,15 @@ namespace Calsavel.Shell
             // Roles are compared ignoring case, so a tag with role "inlet" counts as an inlet.
             bool hasIn = roles.Contains("Inlet"), hasOut = roles.Contains("Outlet");
             if (!(hasIn && hasOut))
-                clr(s[1], "todo", "At least one inlet and one outlet must be defined.");
+                SetStepState(s[1], "todo", "At least one inlet and one outlet must be defined.");
             else if (!Confirmed(part, studyId, "boundaries"))
-                clr(s[1], "sug", "open Boundaries and check the inlets and outlets (then OK)");
+                SetStepState(s[1], "sug", "open Boundaries and check the inlets and outlets (then OK)");
             else s[1].State = "done";
 
             // 3 Fluid & flow: done once its OK is given; until then the medium is suggested.
             if (Confirmed(part, studyId, "fluid"))
                 s[2].State = "done";
-            else clr(s[2], "sug", "suggested: " + Medium(part, studyId) + "; open Fluid & flow and click OK to confirm");
+            else SetStepState(s[2], "sug", "suggested: " + Medium(part, studyId) + "; open Fluid & flow and click OK to confirm");
 
             // 4 Mesh: a confirmed level ticks; otherwise the page holds the Standard suggestion,
             // ready to confirm.
@@ -131,20 +131,20 @@ namespace Calsavel.Shell
             // A confirmation with no stored level does not tick the step; the page shows Standard
             // until a level is saved.
             if (Confirmed(part, studyId, "mesh") && level != null) s[3].State = "done";
-            else clr(s[3], "sug", "suggested: " + (level ?? "Standard") + "; open Mesh to see the estimate and confirm");
+            else SetStepState(s[3], "sug", "suggested: " + (level ?? "Standard") + "; open Mesh to see the estimate and confirm");
 
             // 5 Run, 6 Post-processing: both stay to do; the note says whether there is a run.
             if (!AnyRun(part, studyId))
             {
                 // Run and Post-processing never become done here, so Next always stops at step 5
                 // or before.
-                clr(s[4], "todo", "no run yet");
-                clr(s[5], "todo", "no run yet");
+                SetStepState(s[4], "todo", "no run yet");
+                SetStepState(s[5], "todo", "no run yet");
             }
             else
             {
-                clr(s[4], "todo", "the run windows show this run");
-                clr(s[5], "todo", "open Post-processing for the results");
+                SetStepState(s[4], "todo", "the run windows show this run");
+                SetStepState(s[5], "todo", "open Post-processing for the results");
             }
             return s;
         }
@@ -195,7 +195,7 @@ namespace Calsavel.Shell
             st.Any(x => x.State == "sug") ? "sug" :
             st.All(x => x.State == "done") ? "done" : "todo";
 
-        internal static void clr(StepState s, string state, string msg = null)
+        internal static void SetStepState(StepState s, string state, string msg = null)
         {
             s.State = state;
             // A null message changes the state and leaves Missing as it was.

@@ -105,7 +105,10 @@ public class RunTests : IDisposable
 
         var dir = TestEnv.WriteJob(part, meshOnly: false);
         Assert.Equal(SoloFreeCells.CellCap, (long)JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "job.json")))![SoloFreeCells.JobKey]!);
-        SoloWindows.OpenRunStatus(part);
+        var (otherGeo, other) = TestEnv.Duct();                                 // the run window shown for another part first
+        using var __ = otherGeo;
+        SoloWindows.OpenRunStatus(other);
+        var runWindow = SoloWindows.OpenRunStatus(part);
         var r = Until(dir, x => !x.Live && SoloRun.Live == null, () => SoloWindows.Tick(part));
         SoloWindows.Tick(part);
         Assert.Equal("done", r.Status);
@@ -115,6 +118,9 @@ public class RunTests : IDisposable
         var w = Assert.Single(Application.OpenForms.Cast<Form>(), f => f.Text.Contains("run status"));
         Assert.Contains("Done", Texts(w));
         Assert.Contains("Pressure drop", Texts(w));                             // the summary, read into the window
+        runWindow.OpenResults();                                               // its results: of this part's run
+        Assert.DoesNotContain(shown, s => s.Contains("No run yet"));
+        Assert.NotNull(PostWindow.Current);
     });
 
     [Fact]

@@ -145,6 +145,12 @@ public class ResultsTests : IDisposable
         Assert.Equal(new[] { ".html", ".pdf" }, made.Select(Path.GetExtension));
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, made[1])));
         Assert.Contains("For the team", File.ReadAllText(Path.Combine(folder, made[0])));
+        // a run in time offers its video of the flow in time
+        Summary(r, s => s["transient"] = JsonNode.Parse("{\"end_time_s\":0.5}"));
+        w = Open(part, r);
+        w.ShowReport(true);
+        Pump(200);
+        Assert.True(Field<List<CheckBox>>(w, "chipButtons").Single(c => c.Text == "Flow in time video").Visible);
     }
 
     [Fact]

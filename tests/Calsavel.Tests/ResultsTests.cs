@@ -273,9 +273,13 @@ public class ResultsTests : IDisposable
             new[] { "Hottest: the part's surface", "Margin to your limit", "Pressure drop", "Loss coefficient K", "Flow rate" }.Select(k => us[k]));
 
         Summary(r, s => { s.Remove("pressure_drop"); s.Remove("ports"); s.Remove("heat"); s["Aref_m2"] = 0.01;
-            s["forces"] = JsonNode.Parse("{\"part\":{\"drag_N\":12.5,\"Cd\":0.9,\"F_N\":[12.5,0,0],\"Aref_m2\":0.01}}"); });
+            s["forces"] = JsonNode.Parse("{\"part\":{\"drag_N\":12.5,\"Cd\":0.9,\"F_N\":[12.5,0,0],\"M_Nm\":[0,0,0],\"cofr_m\":[0,0.1,0],\"Aref_m2\":0.01}}"); });
         Assert.Equal(("Drag 12.5 N (Cd 0.9 · A 0.01 m²)", "12.5 N"), Shown("si") is var f1 ? (f1.head, f1.tiles["Drag"]) : default);
         Assert.Equal(("Drag 2.81 lbf (Cd 0.9 · A 0.108 ft²)", "0.9"), Shown("us") is var f2 ? (f2.head, f2.tiles["Cd"]) : default);
+        // the copied moments are about the point their heading names: the run's own moment centre
+        var copied = PostWindow.MeasureTest("forcetext").Split('\n');
+        Assert.Contains("moments about the run's moment centre", copied[0]);
+        Assert.StartsWith("Whole part\t12.5\t0\t0\t0\t0\t0\t", copied[2]);
         // a range converts both ends, and converting it again gives the same text
         Assert.Equal("68 – 86 °F (20 – 30 °C)", RunText.InUnits("20 – 30 °C", true, true));
         Assert.Equal("6.562 – 13.12 ft/s (2 – 4 m/s)", RunText.InUnits(RunText.InUnits("2 – 4 m/s", true, true), true, true));

@@ -93,6 +93,23 @@ public class RunTests : IDisposable
     });
 
     [Fact]
+    public void ARefinedModelInAFlowInsideAPartGoesToTheMeshWithItsLevels()
+    {
+        using var geo = TestEnv.Geo();
+        var part = (StepPartModel)SoloProject.OpenAsync(geo, TestEnv.Step("duct-and-pin",
+            "Part.makeCompound([Part.makeBox(100,20,20), Part.makeBox(10,10,10,Vector(200,0,0))])")).GetAwaiter().GetResult().Part;
+        var doc = part.Doc;
+        Studies.Create(doc, "Duct", "");
+        Store.WriteFlow(doc, new FlowSettings { Type = FlowType.Internal });
+        var bodies = Study.Bodies(doc).ToList();
+        Store.WriteBody(bodies[0], new BodyTag { Role = BodyRole.Fluid });
+        Store.WriteBody(bodies[1], new BodyTag { Role = BodyRole.Excluded, Refine = true, RefineLevels = 2 });
+        var study = StudyIO.Export(part, new StudyIO.Machine { Cores = 1, Run = 1, Mode = "mesh" });
+        var pin = study["bodies"]!.AsArray().Single(b => (string)b!["body"]! == bodies[1].Id)!;
+        Assert.Equal(("refine", 2), ((string)pin["role"]!, (int)pin["refine_levels"]!));
+    }
+
+    [Fact]
     public void RunDialogRunsIntoTheGateAndARunJobEndsDoneWithItsSummaryInTheRunWindow() => OnOneThread(() =>
     {
         var (geo, part) = TestEnv.Duct();

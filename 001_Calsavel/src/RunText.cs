@@ -8,6 +8,8 @@ public static class RunText
 {
     // a number, optionally grouped with narrow or no-break spaces
     private const string Num = @"(?<![\w.])(-?\d[\d.\u202F\u00A0]*\d|-?\d)";
+    // a US unit after its number, as the US display writes it
+    private const string UsUnit = @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)";
     /// <summary>
     /// Invariant culture makes '.' the decimal mark. A run like "1.2.3" that Num accepts fails
     /// here, and callers keep the text as it was.
@@ -147,9 +149,9 @@ public static class RunText
         // These passes undo any earlier US display first. "US at US (metric)" and "US
         // (metric)" collapse to the bracketed metric text, then bare US values go back to metric,
         // so converting an already converted headline never stacks brackets.
-        t = Regex.Replace(t, Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s+at\s+" + Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[3].Value);
-        t = Regex.Replace(t, Num + @"(?:\s(?:and|to)\s|\s?–\s?)" + Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[3].Value);
-        t = Regex.Replace(t, Num + @"\s?(?:mph|ft/s|ft²|ft|lbf|psf|inH₂O|°F|CFM|psi|US gpm|lb/ft³)\s*\(([^()]*)\)", m => m.Groups[2].Value);
+        t = Regex.Replace(t, Num + UsUnit + @"\s+at\s+" + Num + UsUnit + @"\s*\(([^()]*)\)", m => m.Groups[3].Value);
+        t = Regex.Replace(t, Num + @"(?:\s(?:and|to)\s|\s?–\s?)" + Num + UsUnit + @"\s*\(([^()]*)\)", m => m.Groups[3].Value);
+        t = Regex.Replace(t, Num + UsUnit + @"\s*\(([^()]*)\)", m => m.Groups[2].Value);
         t = Regex.Replace(t, Num + @"\s?(inH₂O|CFM|°F|ft/s|mph|psf)(?!\s*\()", m => {
             if (Parse(m.Groups[1].Value) is not { } v) return m.Value;
             return m.Groups[2].Value switch {

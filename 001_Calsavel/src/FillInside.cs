@@ -74,7 +74,7 @@ internal static class FillInside
             // A level sent by the server wins; otherwise it is green for success and red for
             // failure.
             outcome.Level = r.Level ?? (outcome.Ok ? "green" : "red");
-            if (!r.Ok || r.BodyId == null)   // a failed fill, or one without a body, is a refusal
+            if (!outcome.Ok)   // a failed fill, or one without a body, is a refusal
                 return outcome;
             // This must come before BodyById so the lookup finds the new body, not an earlier
             // cached one with the same id.

@@ -261,7 +261,7 @@ public sealed class StepPartModel : IPartModel
             foreach (var kv in r["points"] as JsonObject ?? new JsonObject())
                 if (Box3.Vec(kv.Value) is { } pt) points[kv.Key] = pt;
         // A face the server gave no point for throws, just like a face missing from the reply.
-        return points.TryGetValue(faceId!, out var p) && p is not null ? p
+        return points.TryGetValue(faceId!, out var p) ? p
             : throw new GeoProblem("no_point", $"We could not find a point on face {faceId}.");
     }
 

@@ -58,6 +58,8 @@ namespace Calsavel
         {
             // Turns a length in cm into mm rounded to 2 places, for example 1.2345 cm gives 12.35.
             double R(double cm) => System.Math.Round(cm * 10, 2);
+            // A length in cm kept in cm, rounded to 3 places, for the sizes labelled _cm.
+            double Cm(double cm) => System.Math.Round(cm, 3);
             var bodies = new List<object>();
             foreach (SurfaceBody b in Study.Bodies(doc))
             {
@@ -113,8 +115,8 @@ namespace Calsavel
                     name = b.Name, material = mat,
                     volume_l = System.Math.Round(volL, 0),
                     colours = col,
-                    size_cm = new[] { System.Math.Round(rb.MinPoint.X, 3), System.Math.Round(rb.MinPoint.Y, 3), System.Math.Round(rb.MinPoint.Z, 3) },
-                    to_cm = new[] { System.Math.Round(rb.MaxPoint.X, 3), System.Math.Round(rb.MaxPoint.Y, 3), System.Math.Round(rb.MaxPoint.Z, 3) },
+                    size_cm = new[] { Cm(rb.MinPoint.X), Cm(rb.MinPoint.Y), Cm(rb.MinPoint.Z) },
+                    to_cm = new[] { Cm(rb.MaxPoint.X), Cm(rb.MaxPoint.Y), Cm(rb.MaxPoint.Z) },
                     faces_total = total,
                     faces = shown.Select(x => x.O).ToList()
                 });

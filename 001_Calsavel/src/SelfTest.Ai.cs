@@ -297,6 +297,8 @@ internal static partial class SelfTest
                 string abs = Path.GetFullPath((string)c["datasheet"]!);
                 Drive.Steps.Add("2 Boundaries: the fan's Read from a datasheet, file " + Path.GetFileName(abs));
                 w.FanReadForTest(abs);
+                // The read's request is the folder that was not there before; the answer removes it.
+                reqDir = Directory.Exists(aiRoot) ? Directory.GetDirectories(aiRoot).FirstOrDefault(d => !before.Contains(d)) : null;
                 Drive.Pump(3);
                 // The read is done once the fan state differs from the state taken before it.
                 WaitFor(() => w.FanState != (string)o["fan_before"]!, 240, "the datasheet read");

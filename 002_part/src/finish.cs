@@ -175,8 +175,9 @@ public static class Finish
     /// <summary>Reads an image held inside the set-up file.</summary>
     private static Image Res(string name)
     {
-        using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
-            return s != null ? Image.FromStream(s) : null;
+        // The stream stays open: GDI+ reads the image from it for as long as the image is drawn.
+        Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
+        return s != null ? Image.FromStream(s) : null;
     }
 
     /// <summary>The window's place so that it sits in the middle of the usable area.</summary>
